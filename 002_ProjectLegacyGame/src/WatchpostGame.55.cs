@@ -1,0 +1,686 @@
+using System.Text.Json;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Audio;
+using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework.Input;
+using ProjectLegacy.Simulation;
+using ProjectLegacy.Simulation.Campaign;
+using ProjectLegacy.Simulation.Online;
+using Campaign = ProjectLegacy.Simulation.Campaign;
+using Online = ProjectLegacy.Simulation.Online;
+
+namespace ProjectLegacy.Game;
+
+public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
+{
+ /// <summary>
+ /// Shared state for building test world frames, so each frame reports the sequence number of the
+ /// last command sent.
+ /// </summary>
+ private sealed class FrameCapture
+ {
+  public WatchpostGame game;
+
+  public System.Collections.Generic.List<Online.GameCommand>sent;
+
+  public Campaign.CampaignWorld w;
+
+  internal void Send(Online.GameCommand c)
+  {
+   // The counter is bumped before stamping, so commands are numbered 1, 2, 3… and the counter
+   // always equals the latest stamped value.
+   game.onlineSequence=game.onlineSequence+1L;
+   sent.Add(c with{Sequence=game.onlineSequence});
+  }
+
+  /// <summary>
+  /// The second argument is the current sequence, so a frame built after Send reports that command
+  /// as already seen.
+  /// </summary>
+  internal Online.WorldFrame Frame(
+  Online.TradeView?trade=null,
+  params Online.ChatSignal[]signals)
+  =>new WorldFrame(3,
+  game.onlineSequence,
+  1,
+  game.choice,
+  new System.Collections.Generic.Dictionary<
+  System.String,System.Text.Json.JsonElement>(),
+  w.Map,
+  System.Array.Empty<ProjectLegacy.Simulation.Tile[]>(),
+  System.Array.Empty<ProjectLegacy.Simulation.Online.PlayerAppearance>(),
+  new System.Collections.Generic.Dictionary<
+  System.String,ProjectLegacy.Simulation.Campaign.Item>(),
+  System.String.Empty,
+  System.Array.Empty<System.String>(),
+  null,
+  null,
+  game.partyView,
+  trade,
+  signals,
+  null,
+  null);
+ }
+
+ private sealed class TellRowFit
+ {
+  public int fontHeight;
+
+  public WatchpostGame.FrameCapture capture;
+
+  /// <summary>
+  /// Item3 is the row's left offset in UI units. The measured text width is converted from pixels
+  /// by UiScale and rounded up. For example, offset 40 with 301 px at scale 2 takes 40 + 151 = 191,
+  /// which must be no more than the chat area width.
+  /// </summary>
+  internal bool Fits(System.ValueTuple<System.String,System.String,System.Int32,System.Boolean>row)
+  =>row.Item3+System.Math.Ceiling(
+  capture.game.nativeText.MeasureWidth(
+  row.Item2,fontHeight)/capture.game.UiScale)<=WatchpostGame.TellChatArea.Width;
+ }
+
+ private sealed class BookCheck
+ {
+  public Campaign.CampaignWorld w;
+
+  public int checks;
+
+  public WatchpostGame game;
+
+  public Campaign.Ability discovery;
+
+  public Campaign.Profession profession;
+
+  internal bool IsUnlearnedStory(Campaign.Ability a)
+  =>Learning.Source(a)==LearningSource.Story&&
+  !w.Hero.Learned.Contains(a.Id);
+
+  internal void Check(System.Boolean ok,System.String why)
+  {
+   if(!ok)
+   {
+    throw new System.Exception("Book scroll: "+why);
+   }
+   var old=checks;
+   checks=old+1;
+  }
+
+  internal void Click(Microsoft.Xna.Framework.Point p)
+  {
+   // The counter rises before the click, so each click gets a distinct number that follows the
+   // checks already passed.
+   var old=checks;
+   checks=old+1;
+   game.CampaignClick(p,checks);
+  }
+
+  internal System.Boolean IsDiscovery(Campaign.Ability a)
+  =>a.Id==discovery.Id;
+
+  internal System.Boolean IsDiscoveryListed(Campaign.Ability a)
+  =>a.Id==discovery.Id;
+
+  internal System.Boolean IsForeignStory(Campaign.Ability a)
+  =>a.Class!=profession&&
+  Learning.Source(a)==LearningSource.Story;
+
+  internal System.Boolean IsDiscoveryLearned(Campaign.Ability a)
+  =>a.Id==discovery.Id;
+ }
+
+ private sealed class HeroPlacement
+ {
+  public Campaign.CampaignWorld w;
+
+  internal void Place(Tile tile,System.Int32 region=0)
+  {
+   // Depth is set before Position, so the tile is read in the target region. UpdateVision(true)
+   // then rebuilds sight for the new spot.
+   typeof(Campaign.CampaignWorld).GetProperty("Depth").SetValue(w,region);
+   typeof(Campaign.CampaignWorld).GetProperty("Position").SetValue(w,tile);
+   typeof(Campaign.CampaignWorld).GetMethod("UpdateVision",
+   System.Reflection.BindingFlags.Instance|
+   System.Reflection.BindingFlags.NonPublic).Invoke(w,
+   new System.Object[]{true});
+  }
+
+  /// <summary>
+  /// Scans the 3x3 block column by column from (-1,-1) and skips the centre tile. First throws
+  /// InvalidOperationException when every neighbour is closed or occupied.
+  /// </summary>
+  internal Tile FreeNeighbour(Tile tile,System.Int32 region=0)
+  =>System.Linq.Enumerable.First(System.Linq.Enumerable.SelectMany(
+  System.Linq.Enumerable.Range(-1,3),x=>System.Linq.Enumerable.Select(
+  System.Linq.Enumerable.Range(-1,3),y=>new Tile(tile.X+x,tile.Y+y))),t=>
+  t!=tile&&w.Regions[region].Open(t)&&
+  !System.Linq.Enumerable.Any(w.Regions[region].Residents,n=>n.Position==t)&&
+  !System.Linq.Enumerable.Any(w.Regions[region].Mobs,m=>m.Alive&&m.Occupies(t)));
+ }
+
+ private sealed class InspectView
+ {
+  public WatchpostGame game;
+
+  public Campaign.Adventurer h;
+
+  internal bool IsSelected(Online.PlayerAppearance p)
+  =>p.Name==game.selectedPlayer;
+
+  internal System.String GearName(System.String slot)
+  {
+   // Shows "Empty hand" both for an empty slot and for an item id that is not in the catalog.
+   return h.Gear.GetValueOrDefault(slot) is{}id&&Catalog.Items.TryGetValue(id,out var item)?item.Name:"Empty hand";
+  }
+ }
+
+ private sealed class GuardPostView
+ {
+  public Tile post;
+
+  public WatchpostGame game;
+
+  public Campaign.CampaignWorld w;
+
+  internal bool IsPostGuard(Campaign.TownGuard g)
+  =>g.Post==post&&g.Health>0;
+
+  internal bool IsSelectedCreature(Campaign.Creature m)
+  =>m.Id==game.selectedCreatureId&&m.Alive;
+
+  internal bool IsSelectedVisible(Campaign.Creature m)
+  =>m.Id==game.selectedCreatureId&&m.Alive&&
+  System.Linq.Enumerable.Any(m.Footprint(),w.Visible.Contains);
+ }
+
+ private sealed class ObjectTargeting
+ {
+  public Campaign.CampaignWorld w;
+
+  public WatchpostGame game;
+
+  internal bool IsFree(Tile t)
+  =>w.Map.Open(t)&&!System.Linq.Enumerable.Any(game.onlinePeers,
+  p=>p.Position==t)&&!System.Linq.Enumerable.Any(w.Map.Residents,
+  n=>n.Position==t)&&w.EnemyAt(t)==null;
+
+  internal System.Int32 HorizontalDistance(Tile t)
+  =>System.Math.Abs(t.X-game.selectedObjectTile.X);
+
+  internal System.Int32 HeroDistance(Tile t)
+  =>Campaign.CampaignWorld.Distance(w.Position,t);
+
+  internal System.Boolean IsSelectedCreature(Campaign.Creature m)
+  =>m.Id==game.selectedCreatureId&&m.Alive;
+
+  internal System.Int32 HeroDistanceForPick(Tile t)
+  =>Campaign.CampaignWorld.Distance(w.Position,t);
+ }
+
+ private sealed class BankTransfer
+ {
+  public System.Int64 amount;
+
+  public System.Boolean deposit;
+
+  public WatchpostGame game;
+
+  internal System.Boolean Execute()
+  =>game.campaign.BankMoney(amount,deposit);
+ }
+
+ private sealed class RoleFilter
+ {
+  public System.String role;
+
+  internal System.Boolean Matches(Campaign.Resident n)
+  =>n.Role==role;
+ }
+
+ private sealed class BoxOverlap
+ {
+  public Microsoft.Xna.Framework.Rectangle box;
+
+  internal System.Boolean IsClear(Microsoft.Xna.Framework.Rectangle old)
+  =>!old.Intersects(box);
+ }
+
+ private sealed class UiChecks
+ {
+  public System.Int32 checks;
+
+  public Campaign.CampaignWorld w;
+
+  /// <summary>
+  /// A failed check stops the run at once. The counter counts only checks that passed.
+  /// </summary>
+  internal void Check(System.Boolean condition,System.String label)
+  {
+   if(!condition)
+   {
+    throw new System.InvalidOperationException(
+    "Update 9 UI: "+label);
+   }
+   checks++;
+  }
+
+  internal System.Boolean IsUnderHero(Campaign.GroundLoot p)
+  =>p.Position==w.Position;
+ }
+
+ private sealed class VisionProbe
+ {
+  public Campaign.CampaignWorld w;
+
+  public Tile desired;
+
+  public Campaign.Region map;
+
+  internal void MoveTo(Tile tile)
+  {
+   typeof(Campaign.CampaignWorld).GetProperty("Position").SetValue(w,tile);
+   w.RefreshOnlineVision();
+  }
+
+  internal System.Collections.Generic.IEnumerable<
+  Tile>Column(System.Int32 x)
+  =>System.Linq.Enumerable.Select(
+  System.Linq.Enumerable.Range(desired.Y-3,7),y=>new Tile(x,y));
+
+  internal System.Boolean IsFree(Tile t)
+  =>map.Inside(t)&&map.Open(t)&&map.At(t) is not(Campaign.Ground.Hole or
+  Campaign.Ground.RopeDown or Campaign.Ground.RopeUp)&&
+  !System.Linq.Enumerable.Any(map.Mobs,m=>m.Alive&&m.Occupies(t))&&
+  !System.Linq.Enumerable.Any(map.Residents,n=>n.Position==t)&&
+  !System.Linq.Enumerable.Any(map.Guards,g=>g.Position==t);
+
+  /// <summary>
+  /// This moves the hero as a side effect. Callers that only wanted a score must put the hero back
+  /// afterwards.
+  /// </summary>
+  internal System.Double Score(Tile tile)
+  {
+   MoveTo(tile);
+   // The score is the visible tiles in the 7x7 block around the tile, times 5, minus the distance
+   // to the desired tile, times 3. For example, 20 visible tiles at distance 4 score 100 - 12 =
+   // 88.
+   return System.Linq.Enumerable.Count(
+   System.Linq.Enumerable.SelectMany(System.Linq.Enumerable.Range(
+   tile.X-3,7),x=>System.Linq.Enumerable.Select(
+   System.Linq.Enumerable.Range(tile.Y-3,7),y=>new Tile(x,y))),w.Visible.Contains)*5-
+   Campaign.CampaignWorld.Distance(tile,desired)*3;
+  }
+ }
+
+ private sealed class QuestRunner
+ {
+  public Campaign.CampaignWorld w;
+
+  public System.Int32 attacks;
+
+  public System.Collections.Generic.List<System.String>log;
+
+  public System.Int32 moves;
+
+  public System.Int32 water;
+
+  public System.String id;
+
+  public System.Func<Campaign.Creature,System.Boolean>adjacentFoe;
+
+  public System.Func<Campaign.Creature,System.Boolean>nearbyFoe;
+
+  public System.Func<Campaign.QuestDefinition,System.Boolean>questMatch;
+
+  public System.Func<Campaign.ConversationTopic,System.Boolean>topicMatch;
+
+  public System.Func<Campaign.Creature,System.Int32>foeDistance;
+
+  public System.Func<Campaign.ConversationTopic,System.Boolean>followUpTopicMatch;
+
+  /// <summary>
+  /// Runs at most 200 ticks of 0.1, about 20 simulated seconds, waiting for Ready. A dead hero
+  /// aborts the whole run.
+  /// </summary>
+  internal void Settle()
+  {
+   for(var guard=0;!w.Ready&&guard<200;guard++)
+   {
+    w.Advance(0.1);
+   }
+   if(w.Hero.Health<=0)
+   {
+    throw new System.Exception("Test adventurer died");
+   }
+  }
+
+  internal void Recover()
+  {
+   Settle();
+   // Drinks a balm below 60% of max health; with max 50, that means below 30. Settling after each
+   // drink lets the action finish before the next check.
+   if(w.Hero.Health<w.Hero.MaxHealth*0.6)
+   {
+    w.Drink("balm");
+    Settle();
+   }
+   if(w.Hero.Endurance<30)
+   {
+    w.Drink("draught");
+    Settle();
+   }
+  }
+
+  internal void Fight(Campaign.Creature m)
+  {
+   if(!m.Alive)
+   {
+    return;
+   }
+   // Each pass heals first. When the foe is out of reach, the hero walks with fighting off so Walk
+   // cannot start a nested Fight. It gives up after 2500 passes.
+   for(var guard=0;m.Alive&&guard<2500;guard++)
+   {
+    Recover();
+    if(m.DistanceTo(w.Position)>1)
+    {
+     Walk(m.Position,1,false);
+     continue;
+    }
+    w.Attack(m.Position);
+    attacks++;
+    w.Advance(0.1);
+    Settle();
+   }
+   if(m.Alive)
+   {
+    throw new System.Exception("Combat unfinished: "+m.Name);
+   }
+   log.Add("Defeated "+m.Name);
+  }
+
+  /// <summary>
+  /// The route is planned again after every single step or fight, because creatures and doors
+  /// change between ticks.
+  /// </summary>
+  internal void Walk(
+  Tile target,
+  System.Int32 range,
+  System.Boolean fight=true)
+  {
+   for(var guard=0;
+   Campaign.CampaignWorld.Distance(w.Position,target)>range&&guard<3000;
+   guard++)
+   {
+    // Holds the chosen step so the Blocks predicate can read it after the search.
+    var chosen=new StepCheck();
+    Recover();
+    var visible=System.Linq.Enumerable.FirstOrDefault(w.Map.Mobs,
+    adjacentFoe??=new System.Func<Campaign.Creature,System.Boolean>(IsAdjacentFoe));
+    // Only foes that are adjacent and in line of sight interrupt the walk, and only when fighting
+    // is allowed.
+    if(fight&&visible!=null)
+    {
+     Fight(visible);
+     continue;
+    }
+    // This is a breadth-first search over the four orthogonal neighbours, so it finds a shortest
+    // route. The start maps to itself so the backtrack below can stop there.
+    var previous=new System.Collections.Generic.Dictionary<Tile,Tile>();
+    var queue=new System.Collections.Generic.Queue<Tile>();
+    queue.Enqueue(w.Position);
+    previous[w.Position]=w.Position;
+    Tile?found=null;
+    while(queue.TryDequeue(out var current))
+    {
+     if(Campaign.CampaignWorld.Distance(current,target)<=range)
+     {
+      found=current;
+      break;
+     }
+     var candidates=new[]
+     {
+      new Tile(current.X+1,current.Y),new Tile(current.X-1,current.Y),
+      new Tile(current.X,current.Y+1),new Tile(current.X,current.Y-1)
+     };
+     for(var i=0;i<candidates.Length;i++)
+     {
+      var next=candidates[i];
+      // Fragile ice is always avoided. Locked doors count as passable and are opened when reached.
+      // Creatures block the route only when fighting is off; otherwise they are fought when they
+      // stand on the next step.
+      if(previous.ContainsKey(next)||!w.Map.Inside(next)||w.Map.FragileIce(next)||!(w.Map.Open(next)||w.Map.At(next)==Ground.LockedDoor)||
+      System.Linq.Enumerable.Any(w.Map.Residents,r=>r.Position==next)||
+      System.Linq.Enumerable.Any(w.Map.Guards,g=>g.Health>0&&g.Position==next)||
+      !fight&&System.Linq.Enumerable.Any(w.Map.Mobs,m=>m.Alive&&m.Occupies(next)))
+      {
+       continue;
+      }
+      previous[next]=current;
+      queue.Enqueue(next);
+     }
+    }
+    if(found==null)
+    {
+     throw new System.Exception(
+     "No walking/swimming route from "+w.Depth+":"+w.Position+
+     " to "+target+" range "+range);
+    }
+    chosen.step=found.Value;
+    // Walks the trail back from the reached tile until it reaches the tile whose predecessor is
+    // the hero. That tile is the first step.
+    while(previous[chosen.step]!=w.Position)
+    {
+     chosen.step=previous[chosen.step];
+    }
+    if(fight)
+    {
+     if(System.Linq.Enumerable.FirstOrDefault(w.Map.Mobs,chosen.Blocks)is{}blocking)
+     {
+      Fight(blocking);
+      continue;
+     }
+    }
+    // Opening a door uses up this iteration, and the route is planned again from the same spot.
+    if(w.Map.At(chosen.step)==Ground.LockedDoor)
+    {
+     w.ToggleDoor(chosen.step);
+     Settle();
+     continue;
+    }
+    if(!w.Move(chosen.step))
+    {
+     throw new System.Exception("Move rejected "+chosen.step+": "+
+     System.Linq.Enumerable.LastOrDefault(w.Messages));
+    }
+    moves++;
+    // Counts steps that end in water, so a run can tell it has swum.
+    if(w.Swimming)
+    {
+     water++;
+    }
+    w.Advance(0.1);
+    Settle();
+   }
+   // Reached only when the 3000-iteration budget ran out before the target came within range.
+   if(Campaign.CampaignWorld.Distance(w.Position,target)>range)
+   {
+    throw new System.Exception("Travel step budget exceeded");
+   }
+  }
+
+  internal System.Boolean IsAdjacentFoe(Campaign.Creature m)
+  =>m.Alive&&m.DistanceTo(w.Position)<=1&&
+  w.Sight(m.Position,w.Position,false);
+
+  /// <summary>
+  /// Each outer pass crosses one exit, then searches again from the new region until the depth
+  /// matches.
+  /// </summary>
+  internal void GoToDepth(System.Int32 depth)
+  {
+   while(w.Depth!=depth)
+   {
+    var pathQueue=new System.Collections.Generic.Queue<System.Int32>();
+    pathQueue.Enqueue(w.Depth);
+    var pathTrail=new System.Collections.Generic.Dictionary<
+    System.Int32,(System.Int32 Region,Tile Exit)>();
+    var pathSeen=new System.Collections.Generic.HashSet<System.Int32>{w.Depth};
+    // Breadth-first search over the links between regions. It stops as soon as the target region
+    // has been reached.
+    while(pathQueue.TryDequeue(out var current)&&!pathSeen.Contains(depth))
+    {
+     foreach(var exit in w.Regions[current].Exits)
+     {
+      if(pathSeen.Add(exit.Value.Region))
+      {
+       pathTrail[exit.Value.Region]=(current,exit.Key);
+       pathQueue.Enqueue(exit.Value.Region);
+      }
+     }
+    }
+    if(!pathSeen.Contains(depth))
+    {
+     throw new System.Exception("No land connection");
+    }
+    var step=depth;
+    // Backtracks to the region directly linked to the current one. Its recorded exit tile is where
+    // the hero must go next.
+    while(pathTrail[step].Region!=w.Depth)
+    {
+     step=pathTrail[step].Region;
+    }
+    Walk(pathTrail[step].Exit,0);
+    Settle();
+    // On a rope tile, foes within 6 tiles in line of sight are cleared first. The hero then
+    // returns to the exit and waits out combat for up to 800 ticks, since leaving during combat
+    // can be refused.
+    if(w.Map.RopeAt(w.Position)!=null)
+    {
+     foreach(var creature in System.Linq.Enumerable.ToArray(
+     System.Linq.Enumerable.Where(w.Map.Mobs,
+     nearbyFoe??=new System.Func<Campaign.Creature,System.Boolean>(IsNearbyFoe))))
+     {
+      Fight(creature);
+     }
+     Walk(pathTrail[step].Exit,0);
+     for(var guard=0;w.InCombat&&guard<800;guard++)
+     {
+      w.Advance(0.1);
+     }
+    }
+    if(!w.Travel())
+    {
+     throw new System.Exception("Travel refused: "+
+     System.Linq.Enumerable.LastOrDefault(w.Messages));
+    }
+    Settle();
+    log.Add("Travelled to "+w.Map.Name);
+   }
+  }
+
+  internal System.Boolean IsNearbyFoe(Campaign.Creature m)
+  =>m.Alive&&m.DistanceTo(w.Position)<=6&&
+  w.Sight(m.Position,w.Position,false);
+
+  internal System.Boolean IsQuest(Campaign.QuestDefinition q)
+  =>q.Id==id;
+
+  internal System.Boolean IsQuestTopic(Campaign.ConversationTopic t)
+  =>t.QuestId==id;
+
+  internal System.Int32 DistanceToHero(Campaign.Creature m)
+  =>Campaign.CampaignWorld.Distance(w.Position,m.Position);
+
+  internal System.Boolean IsFollowUpQuestTopic(Campaign.ConversationTopic t)
+  =>t.QuestId==id;
+ }
+
+ private sealed class StepCheck
+ {
+  public Tile step;
+
+  internal System.Boolean Blocks(Campaign.Creature m)
+  =>m.Alive&&m.Occupies(step);
+ }
+
+ private sealed class NeighbourCheck
+ {
+  public Tile next;
+
+  internal System.Boolean HasResident(Campaign.Resident r)
+  =>r.Position==next;
+
+  internal System.Boolean HasGuard(Campaign.TownGuard g)
+  =>g.Health>0&&g.Position==next;
+
+  internal System.Boolean HasCreature(Campaign.Creature m)
+  =>m.Alive&&m.Occupies(next);
+ }
+
+ private sealed class InteriorFilter
+ {
+  public ah<Campaign.TownProp,System.Int32>v;
+
+  internal System.Boolean ContainsProp(Campaign.TownInterior h)
+  =>h.Contains(v.p.Position);
+ }
+
+ private sealed class SpawnSearch
+ {
+  public Campaign.Region map;
+
+  public Tile desired;
+
+  /// <summary>
+  /// Rows 0 and Height-1 are left out, so border tiles are never picked.
+  /// </summary>
+  internal System.Collections.Generic.IEnumerable<Tile>Column(System.Int32 x)
+  =>System.Linq.Enumerable.Select(
+  System.Linq.Enumerable.Range(1,map.Height-2),y=>new Tile(x,y));
+
+  /// <summary>
+  /// Climbing and falling tiles are excluded, so a placed hero does not change region on arrival.
+  /// </summary>
+  internal System.Boolean IsFree(Tile t)
+  =>map.Open(t)&&map.At(t) is not(Campaign.Ground.Hole or Campaign.Ground.Ladder or Campaign.Ground.RopeDown or Campaign.Ground.RopeUp);
+
+  internal System.Int32 Distance(Tile t)
+  =>Campaign.CampaignWorld.Distance(t,desired);
+
+  internal System.Int32 ManhattanDistance(Tile t)
+  =>System.Math.Abs(t.X-desired.X)+System.Math.Abs(t.Y-desired.Y);
+ }
+
+ private sealed class ClickContext
+ {
+  public Microsoft.Xna.Framework.Point p;
+
+  public Tile tile;
+
+  public WatchpostGame game;
+
+  public System.String cast;
+
+  internal System.Boolean InSlot(System.Int32 i)
+  =>WatchpostGame.ActionSlot(i).Contains(p);
+
+  internal System.Boolean IsSpiritHere(Online.PlayerAppearance peer)
+  =>peer.Spirit&&peer.Position==tile;
+
+  internal System.Boolean IsSelected(Online.PlayerAppearance peer)
+  =>peer.Name==game.selectedPlayer;
+
+  internal System.Boolean IsCast(Campaign.Ability a)
+  =>a.Id==cast;
+
+  /// <summary>
+  /// Resurrection may only target spirits; every other ability may target any peer on the tile.
+  /// </summary>
+  internal System.Boolean IsCastTarget(Online.PlayerAppearance peer)
+  =>peer.Position==tile&&
+  (cast!="cleric-resurrect"||peer.Spirit);
+
+  internal System.Boolean IsSelectedTarget(Online.PlayerAppearance peer)
+  =>peer.Name==game.selectedPlayer;
+ }
+}

@@ -1,0 +1,8 @@
+using ProjectLegacy.Simulation.Protocol;
+
+namespace ProjectLegacy.Simulation.Campaign;
+
+public sealed partial class CampaignWorld
+{
+    private sealed partial record RecoveryPart;
+}
