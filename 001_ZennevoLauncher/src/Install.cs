@@ -17,7 +17,7 @@ namespace Zennevo.Launcher
         public static void Shortcut(string path, string root)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
+            dynamic shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
             dynamic shortcut = null;
             try
             {
@@ -31,12 +31,13 @@ namespace Zennevo.Launcher
             }
             finally
             {
-                if (shortcut != null) Marshal.FinalReleaseComObject(shortcut);
-                Marshal.FinalReleaseComObject(shell);
+                if (shortcut != null && Marshal.IsComObject(shortcut)) Marshal.FinalReleaseComObject(shortcut);
+                if (Marshal.IsComObject(shell)) Marshal.FinalReleaseComObject(shell);
             }
         }
         static string Desktop { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Zennevo.lnk"); } }
-        static string Menu { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "Zennevo", "Zennevo.lnk"); } }
+        // Mono has no Programs folder (""): the per-user applications folder stands in for it.
+        static string Menu { get { string programs = Environment.GetFolderPath(Environment.SpecialFolder.Programs); return Path.Combine(programs.Length > 0 ? programs : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "applications"), "Zennevo", "Zennevo.lnk"); } }
 
         public static void Shortcuts(string root, bool desktop, bool menu)
         {
@@ -69,10 +70,10 @@ namespace Zennevo.Launcher
         static void RemoveShortcut(string path, string root)
         {
             if (!File.Exists(path)) return;
-            dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
+            dynamic shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
             dynamic shortcut = null;
             try { shortcut = shell.CreateShortcut(path); if (string.Equals((string)shortcut.TargetPath, Path.Combine(root, "Zennevo.exe"), StringComparison.OrdinalIgnoreCase)) File.Delete(path); }
-            finally { if (shortcut != null) Marshal.FinalReleaseComObject(shortcut); Marshal.FinalReleaseComObject(shell); }
+            finally { if (shortcut != null && Marshal.IsComObject(shortcut)) Marshal.FinalReleaseComObject(shortcut); if (Marshal.IsComObject(shell)) Marshal.FinalReleaseComObject(shell); }
         }
 
         /// <summary>

@@ -79,7 +79,7 @@ namespace Zennevo.Launcher {
                 ConfigureCheck(desktop,"Desktop shortcut",40,604,180); ConfigureCheck(menu,"Start menu shortcut",235,604,210);
             } else {
                 GoldButton shortcutOptions = new GoldButton();
-                Place(shortcutOptions,791,695,207,24); shortcutOptions.Text="SHORTCUTS & OPTIONS"; shortcutOptions.Font=new Font("Segoe UI",8F); shortcutOptions.FlatAppearance.BorderSize=0;
+                Place(shortcutOptions,791,695,207,24); shortcutOptions.Text="SHORTCUTS && OPTIONS"; shortcutOptions.Font=new Font("Segoe UI",8F); shortcutOptions.FlatAppearance.BorderSize=0;
                 shortcutOptions.Click += delegate { ShortcutOptions(); };
             }
             Shown += async delegate {
@@ -241,7 +241,7 @@ namespace Zennevo.Launcher {
         private void ShortcutOptions() {
             using (Form form=new Form{Text="Zennevo shortcuts", ClientSize=new Size(390,180), BackColor=BackColor, ForeColor=ForeColor, FormBorderStyle=FormBorderStyle.FixedDialog,MaximizeBox=false,MinimizeBox=false,StartPosition=FormStartPosition.CenterParent}) {
                 Label text=new Label{Text="Keep Zennevo close at hand.",Left=22,Top=20,Width=350,Font=new Font("Segoe UI",12F)}; CheckBox dsk=new CheckBox{Text="Add a desktop shortcut",Checked=true,Left=24,Top=60,Width=340}; CheckBox str=new CheckBox{Text="Add to the Start menu",Checked=true,Left=24,Top=88,Width=340};
-                GoldButton save=new GoldButton{Text="SAVE",Left=204,Top=130,Width=160,DialogResult=DialogResult.OK}; GoldButton later=new GoldButton{Text="NOT NOW",Left=24,Top=130,Width=160,DialogResult=DialogResult.Cancel};
+                GoldButton save=new GoldButton{Text="SAVE",Left=204,Top=130,Width=160,Height=32,DialogResult=DialogResult.OK}; GoldButton later=new GoldButton{Text="NOT NOW",Left=24,Top=130,Width=160,Height=32,DialogResult=DialogResult.Cancel};
                 // The marker is written whether the dialog is saved or dismissed, so the prompt
                 // does not return. Errors from creating shortcuts or writing the marker are shown
                 // instead of thrown.

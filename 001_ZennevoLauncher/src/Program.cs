@@ -40,9 +40,10 @@ namespace Zennevo.Launcher
                 if (args.Length == 3 && (args[0] == "--apply" || args[0] == "--remove"))
                 {
                     int owner = int.Parse(args[2]);
-                    // Waits up to 60 seconds for the starting launcher to exit. ArgumentException
-                    // means that process has already gone, which is fine.
-                    try { using (var p = Process.GetProcessById(owner)) if (!p.WaitForExit(60000)) throw new IOException("Close the other Zennevo launcher and try again."); } catch (ArgumentException) { }
+                    // Waits up to 60 seconds for the starting launcher to exit, polling HasExited
+                    // (under Mono WaitForExit returns at once for a process that is not a child).
+                    // ArgumentException means that process has already gone, which is fine.
+                    try { using (var p = Process.GetProcessById(owner)) if (!System.Threading.SpinWait.SpinUntil(() => p.HasExited, 60000)) throw new IOException("Close the other Zennevo launcher and try again."); } catch (ArgumentException) { }
                     UpdateEngine helper = new UpdateEngine(args[1], null);
                     if (args[0] == "--remove") { Install.Remove(helper); return 0; }
                     Application.Run(new LauncherForm(helper.Root, false, true));

@@ -265,7 +265,7 @@ public sealed partial class WatchpostGame
         if (a.Contains("--campaign-vault"))
         {
             SmokeWalkTo(new Tile(31, 36));
-            InteractCampaign(campaign!.Nearby(Service.Smith)!);
+            InteractCampaign(campaign!.Nearby(Service.Vault)!);
             // Putting balm in the vault and taking it back must leave the bag count unchanged and
             // the vault empty.
             var balm = campaign.Hero.Bag["balm"];
@@ -364,7 +364,7 @@ public sealed partial class WatchpostGame
         if (a.Contains("--campaign-character")) modal = "character";
         if (a.Contains("--campaign-bank"))
         {
-            SmokeWalkTo(new Tile(26, 36)); InteractCampaign(campaign!.Nearby(Service.Bank)!);
+            SmokeWalkTo(new Tile(26, 36)); InteractCampaign(campaign!.Nearby(Service.Banker)!);
             long before = campaign.Hero.Coins;
             // The bank check expects both the bank balance and the purse to move by exactly 100
             // each way.

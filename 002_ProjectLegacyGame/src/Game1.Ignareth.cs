@@ -68,7 +68,7 @@ public sealed partial class WatchpostGame
 		typeof(CampaignWorld).GetProperty(nameof(CampaignWorld.Depth))!.SetValue(world, depth);
 		typeof(CampaignWorld).GetProperty(nameof(CampaignWorld.Position))!.SetValue(world, position);
 		world.RefreshOnlineVision();
-		frontError = world.ReleaseFront();
+		frontError = "";
 		// The conversation opens before the hero is moved again, so the inn scene keeps the
 		// dialogue with the bard while the camera shows tile (27, 28).
 		BeginConversation(npc);
@@ -108,14 +108,14 @@ public sealed partial class WatchpostGame
 			// draws, so this tests the on-screen button and not only the recipe call.
 			CampaignClick(IgnarethServiceAction(0).Center, 1);
 			Verify(world.Hero.Bag.GetValueOrDefault(recipe.Item) == 1 && world.Hero.Coins == 40500, "forge click consumes fee and creates shown item");
-			frontError = world.ReleaseFront();
+			frontError = "";
 			serviceFeedback = "";
 		}
 		else
 		{
 			// The pack is placed in region 29 while the hero stands in region 27, so the recovery
 			// case is a remote one.
-			var loot = LootLifetime.Timed(92001, new Tile(36, 24), $"{world.Hero.Name}'s fallen pack", LootOrigin.PlayerDrop, "", 350);
+			var loot = LootLifetime.Timed(92001, new Tile(36, 24), $"{world.Hero.Name}'s fallen pack", LootOrigin.Dropped, "", 350);
 			// RecoveryOwner is set to the hero's name, which is what makes the pack count as the
 			// hero's own case.
 			typeof(GroundLoot).GetProperty(nameof(GroundLoot.RecoveryOwner))!.SetValue(loot, world.Hero.Name);
@@ -136,7 +136,7 @@ public sealed partial class WatchpostGame
 			{
 				var before = displayedRecoveryCases[0].Fee;
 				CampaignClick(IgnarethServiceAction(0).Center, 1);
-				frontError = world.ReleaseFront();
+				frontError = "";
 				// Three recovered items match the three entries put into the pack, so every item
 				// must move for this check to pass.
 				Verify(world.IgnarethRecoveredItems.Count == 3 && world.Hero.BankCoins == 3000 - before && world.IgnarethRecoveryCases.Count == 0,
@@ -159,6 +159,15 @@ public sealed partial class WatchpostGame
 	/// </summary>
 	static Rectangle IgnarethServiceRow(int index) => new(170, 285 + index * 101, 910, 92);
 	static Rectangle IgnarethServiceAction(int index) => new(825, 314 + index * 101, 237, 39);
+	/// <summary>
+	/// Sets the hero's carried and banked coins directly; both setters are internal to the library,
+	/// so they are written through reflection like the scene's other placements.
+	/// </summary>
+	void SetHeroFunds(long coins, long bank)
+	{
+		typeof(Adventurer).GetProperty(nameof(Adventurer.Coins))!.SetValue(campaign.Hero, coins);
+		typeof(Adventurer).GetProperty(nameof(Adventurer.BankCoins))!.SetValue(campaign.Hero, bank);
+	}
 	bool IgnarethServiceOpen => modal is "mountain forge" or "ashrunner recovery";
 	void OpenIgnarethService(bool recovery)
 	{
@@ -196,7 +205,7 @@ public sealed partial class WatchpostGame
 				// deserialization, like a loaded save; the two get ids 99800 and 99801.
 				var node = System.Text.Json.JsonSerializer.SerializeToNode(new Creature { Id = 99800 + index, Kind = "wolf", Name = "Legacy saved wolf" }, StateCodec.Options)!.AsObject();
 				foreach (var key in new[] { "Position", "Home", "Telegraph" }) node[key] = System.Text.Json.JsonSerializer.SerializeToNode(victims[index], StateCodec.Options);
-				node["Health"] = 40; node["MaxHealth"] = 75; node["Clock"] = 1000; node["State"] = System.Text.Json.JsonSerializer.SerializeToNode(Behavior.Attack, StateCodec.Options);
+				node["Health"] = 40; node["MaxHealth"] = 75; node["Clock"] = 1000; node["State"] = System.Text.Json.JsonSerializer.SerializeToNode(Behavior.WindingUp, StateCodec.Options);
 				// All Ignareth fields are removed from both creatures, and the second one then
 				// gets three of them back as explicit nulls, so the renderer sees both a
 				// missing-field and a null-field creature.

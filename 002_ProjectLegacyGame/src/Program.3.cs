@@ -51,7 +51,7 @@ namespace ProjectLegacy.Game
 
         static string SpellAsset(Spell spell) => spell switch
         {
-            Spell.DivineMend => "mend",
+            Spell.Mend => "mend",
             Spell.Aegis => "aegis",
             Spell.MagicMissile => "missile",
             _ => "bolt"
@@ -199,8 +199,8 @@ namespace ProjectLegacy.Game
            {
                 var fallback = ItemizationMaterial(hero, "Arms",
                     "rig-arms-v7", "arms");
-                DrawArmParts(fallback.Key, body, facing, false,
-                    arms == "mail-arms" ? new Color(151, 174, 193) : fallback.Tone,
+                DrawArmParts(fallback.Art, body, facing, false,
+                    arms == "mail-arms" ? new Color(151, 174, 193) : fallback.Tint,
                     hero);
            }
            if (hero.Gear["Bracers"] is { } bracers)

@@ -14,8 +14,8 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         var scene = frontierScenes[frontierScene];
         var profession = scene == "audio-ward" ? Profession.Wizard
             : scene.StartsWith("armor-") ? Enum.GetValues<Profession>().Single(p => MatchesArmorScene(scene, p))
-            : scene is "returning-axe" or "ignareth-rig" ? Profession.Warrior
-            : scene == "returning-hammer" ? Profession.Paladin
+            : scene is "returning-axe" or "ignareth-rig" ? Profession.Knight
+            : scene == "returning-hammer" ? Profession.Cleric
             : Profession.Cleric;
         choice = new CharacterChoice("Wayfarer", profession, 0, CharacterChoice.Preset(profession), 0, -1, 0, "");
         var roostAudit = Environment.GetCommandLineArgs().Any(a =>
@@ -63,16 +63,16 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             EquipSceneProfession(profession);
             world.Hero.Gear["Main hand"] = profession switch
             {
-                Profession.Warrior => "arming-sword",
-                Profession.Paladin => "returning-hammer",
-                Profession.Ranger => "silver-rapier",
+                Profession.Knight => "arming-sword",
+                Profession.Cleric => "returning-hammer",
+                Profession.Rogue => "silver-rapier",
                 _ => Catalog.Class(profession).Weapon
             };
             world.Hero.Gear["Off hand"] = profession switch
             {
-                Profession.Warrior => "bulwark-shield",
-                Profession.Paladin => "dawn-shield",
-                Profession.Ranger => "oak-buckler",
+                Profession.Knight => "bulwark-shield",
+                Profession.Cleric => "dawn-shield",
+                Profession.Rogue => "oak-buckler",
                 _ => null
             };
             StageOvernightHero(new Tile(40, 45), 0);
@@ -213,6 +213,144 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         // A thrown weapon is given 0.525 seconds to remain and a spell 0.42, so the two kinds of
         // projectile are caught at their own point along the path.
         typeof(CampaignWorld).GetProperty("EffectRemaining").SetValue(campaign, overnightWeapon != null ? 0.525 : 0.42);
+    }
+
+    private static bool MatchesArmorScene(string scene, Profession profession) => scene == "armor-" + profession.ToString().ToLowerInvariant();
+
+    /// <summary>
+    /// Dresses the staged hero for a class portrait: each armour slot takes the highest-level
+    /// ordinary catalog piece the profession may wear at the hero's level (ties by id), or stays
+    /// empty when there is none. The hands are left to the caller.
+    /// </summary>
+    private void EquipSceneProfession(Profession profession)
+    {
+        var hero = campaign.Hero;
+        foreach (var slot in new[] { "Head", "Chest", "Arms", "Bracers", "Hands", "Legs", "Feet" })
+            hero.Gear[slot] = Catalog.Items.Values
+                .Where(item => item.Slot == slot && !item.Rare && item.Allowed(profession) && item.MinimumLevel <= hero.Level)
+                .OrderByDescending(item => item.MinimumLevel).ThenBy(item => item.Id, StringComparer.Ordinal)
+                .FirstOrDefault()?.Id;
+    }
+
+    /// <summary>
+    /// Stands the hero on the given tile, or else on the open tile nearest the creature that no
+    /// creature or resident holds, and makes the creature the selected combat target.
+    /// </summary>
+    private void StageBesideCreature(Creature mob, int region, Tile? at)
+    {
+        var map = campaign.Regions[region];
+        var spot = at ?? Enumerable.Range(-2, mob.Size + 4).SelectMany(dx => Enumerable.Range(-2, mob.Size + 4)
+                .Select(dy => new Tile(mob.Position.X + dx, mob.Position.Y + dy)))
+            .Where(t => map.Open(t) && !map.Mobs.Any(m => m.Alive && m.Occupies(t)) && !map.Residents.Any(n => n.Position == t))
+            .OrderBy(t => mob.DistanceTo(t)).ThenBy(t => t.Y).ThenBy(t => t.X).First();
+        StageOvernightHero(spot, region);
+        selectedCreatureId = mob.Id;
+        campaign.SelectTarget(mob.Id);
+        RememberSelection(SelectedKind.Creature, mob.Position);
+    }
+
+    /// <summary>
+    /// Turns the hero toward the creature staged by StageBesideCreature, through the world's own
+    /// non-public Face, as an attack would.
+    /// </summary>
+    private void FaceStagedTarget()
+    {
+        if (campaign.Map.Mobs.FirstOrDefault(m => m.Id == selectedCreatureId) is { } mob)
+            typeof(CampaignWorld).GetMethod("Face", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(campaign, [mob.Position]);
+    }
+
+    private IEnumerable<Tile> WoodlandColumn(int x) => Enumerable.Range(0, campaign.Map.Height).Select(y => new Tile(x, y));
+
+    /// <summary>
+    /// A clearing is open grass or forest path outside town with no resident or creature on it.
+    /// </summary>
+    private bool IsWoodlandClearing(Tile tile) => campaign.Map.Open(tile) && campaign.Map.At(tile) is Ground.Grass or Ground.ForestPath
+        && !campaign.Map.InTown(tile) && !campaign.Map.Residents.Any(n => n.Position == tile) && !campaign.Map.Mobs.Any(m => m.Alive && m.Occupies(tile));
+
+    /// <summary>
+    /// Cover is the number of trees within two tiles, so a clearing ringed by forest scores highest.
+    /// </summary>
+    private int WoodlandCover(Tile tile) => Enumerable.Range(-2, 5).Sum(dx => Enumerable.Range(-2, 5)
+        .Count(dy => campaign.Map.At(new Tile(tile.X + dx, tile.Y + dy)) == Ground.Tree));
+
+    /// <summary>
+    /// Stages the Aether review scenes and returns false for any other name. The Bodach scenes are
+    /// quest audits; the waterworks and "today" scenes stand the hero below the sluice wheel or the
+    /// buried harp they show; the aether scenes start a hero of the reviewed class when it differs
+    /// and open the window under review.
+    /// </summary>
+    private bool SetupAetherScene(string scene)
+    {
+        if (!AetherScenes.Contains(scene)) return false;
+        if (SetupBodachAudit(scene)) return true;
+        var profession = scene switch
+        {
+            "aether-wizard-book" or "aether-caster-equipment" => Profession.Wizard,
+            "aether-knight-book" => Profession.Knight,
+            "aether-rogue-book" or "aether-ranged-equipment" => Profession.Rogue,
+            "aether-martial-book" => Profession.MartialArtist,
+            _ => campaign.Hero.Class,
+        };
+        if (profession != campaign.Hero.Class)
+        {
+            choice = new CharacterChoice("Wayfarer", profession, 0, CharacterChoice.Preset(profession), 0, -1, 0, "");
+            campaign = new CampaignWorld(choice, 731, true);
+            campaign.Test("mastery");
+            campaign.ToggleGameMaster();
+            selectedAbility = campaign.Hero.ActionBar.FirstOrDefault(id => id != null);
+        }
+        var siteId = scene switch
+        {
+            "waterworks-inlet" or "today-wheel" or "today-wheel-dialogue" => "sluice-inlet",
+            "waterworks-reservoir" => "sluice-reservoir",
+            "waterworks-overflow" => "sluice-overflow",
+            "today-harp" => "buried-harp",
+            _ => null,
+        };
+        if (siteId != null)
+        {
+            // First throws when no region holds the site, so a missing landmark fails the scene.
+            var (region, site) = campaign.Regions.SelectMany(r => r.StorySites.Select(s => (r.Depth, s))).First(p => p.s.Id == siteId);
+            StageOvernightHero(new Tile(site.Position.X, site.Position.Y + 1), region);
+            if (scene == "today-wheel-dialogue") ExamineLandmark(site);
+        }
+        modal = scene switch
+        {
+            "aether-attributes" or "aether-caster-equipment" or "aether-ranged-equipment" => "character",
+            "aether-wizard-book" or "aether-knight-book" or "aether-rogue-book" or "aether-martial-book" => "spellbook",
+            "aether-gm" => "tester",
+            "aether-audio" => "audio",
+            _ => modal,
+        };
+        Console.WriteLine("Aether review scene: " + scene);
+        return true;
+    }
+
+    /// <summary>
+    /// Stages the interior polish scenes in Asterfall's first hall with a wall vault: inside below
+    /// the vault, just outside the hall's bottom wall, in its lower-left corner, or below its door,
+    /// opened or closed as the scene says. Returns false for any other name.
+    /// </summary>
+    private bool SetupInteriorPolishScene(string scene)
+    {
+        if (!InteriorPolishScenes.Contains(scene)) return false;
+        var map = campaign.Regions[0];
+        bool WallVault(TownProp p, TownInterior h) => p.Art == 603 && p.Position.Y == h.Y + 1 && p.Position.X > h.X && p.Position.X < h.X + h.Width - 1;
+        var hall = map.Interiors.First(h => map.Props.Any(p => WallVault(p, h)));
+        var vault = map.Props.First(p => WallVault(p, hall));
+        var door = Enumerable.Range(hall.X, hall.Width).Select(x => new Tile(x, hall.Y + hall.Height - 1))
+            .First(t => map.At(t) is Ground.DoorClosed or Ground.DoorOpen);
+        var spot = scene switch
+        {
+            "polish-vault-inside" => new Tile(vault.Position.X, vault.Position.Y + 2),
+            "polish-vault-outside" => new Tile(door.X, door.Y + 2),
+            "polish-corner" => new Tile(hall.X + 1, hall.Y + hall.Height - 2),
+            _ => new Tile(door.X, door.Y + 1),
+        };
+        StageOvernightHero(spot, 0);
+        if (scene.StartsWith("polish-door-") && (scene == "polish-door-open") != (map.At(door) == Ground.DoorOpen)) campaign.ToggleDoor(door);
+        Console.WriteLine("Interior polish scene: " + scene);
+        return true;
     }
 
     private static Rectangle PartyTab => new Rectangle(40, 86, 176, 18);

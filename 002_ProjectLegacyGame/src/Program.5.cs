@@ -21,13 +21,13 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
                 else if (chosen.Role == "rogue-practice-lockbox") world.PracticeLockbox();
                 else InteractCampaign(chosen);
             }
-            else if (chosen.Service == Service.StorageVault)
+            else if (chosen.Service == Service.Vault)
             {
                 // Tiles one row above the vault face, kept only if in bounds and plain ground;
                 // free tiles are tried before occupied ones. The ground ordering never splits ties
                 // because the filter already kept only plain ground.
-                foreach (var front in world.Map.VaultFace(chosen).Select(t => t.Above()).Where(front => world.Map.InBounds(front) && world.Map.At(front) == Ground.Ground)
-                    .OrderBy(front => world.Map.At(front) == Ground.Ground ? 0 : 1).ThenBy(front => world.Map.Occupied(front) ? 1 : 0))
+                foreach (var front in world.Map.VaultFace(chosen).Select(t => t.Above()).Where(front => world.Map.Inside(front) && world.Map.At(front) == Ground.Grass)
+                    .OrderBy(front => world.Map.At(front) == Ground.Grass ? 0 : 1).ThenBy(front => world.Map.Occupied(front) ? 1 : 0))
                     if (world.SelectMove(front) && world.ConfirmMove())
                     {
                         // The move may end outside service range, so range is checked again before
@@ -69,7 +69,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             // Story sites take precedence over doors and exits on the same tile.
             if (world.StorySiteAt(target) is { } landmark) { ExamineLandmark(landmark); return; }
             var ground = world.Map.At(target);
-            if (ground is Ground.Door or Ground.OpenDoor)
+            if (ground is Ground.DoorClosed or Ground.DoorOpen)
             {
                 if (!world.ToggleDoor(target)) Reject();
             }
@@ -138,7 +138,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         if (InspectionTile() is not { } tile) return;
         // A selected storage vault is marked around the whole art-603 prop containing the
         // resident, not just the resident's tile.
-        var largeVaultDoor = selectedKind == SelectedKind.Resident && selectedResident is {Service:Service.StorageVault}
+        var largeVaultDoor = selectedKind == SelectedKind.Resident && selectedResident is {Service:Service.Vault}
             ? campaign.Map.Props.FirstOrDefault(prop => prop.Art == 603 && prop.Contains(selectedResident.Position)) : null;
         tile = largeVaultDoor?.Position ?? tile;
         Point p = CampaignPoint(tile);
@@ -180,8 +180,8 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         if (selectedKind == SelectedKind.Resident && selectedResident is { } resident)
         {
             name = resident.Name;
-            position = resident.Service == Service.StorageVault ? "Personal storage vault" : ResidentDescription(resident);
-            if (resident.Service == Service.StorageVault) StandaloneArt("ignareth-bank-vault", new(846, 628, 340, TileSize));
+            position = resident.Service == Service.Vault ? "Personal storage vault" : ResidentDescription(resident);
+            if (resident.Service == Service.Vault) StandaloneArt("ignareth-bank-vault", new(846, 628, 340, TileSize));
             else if (resident.Role == "rogue-practice-lockbox") SkillArt("lockpick", new(846, 632, 86, TileSize));
             else if (resident.Role == "knight-practice-dummy") SkillArt("fistskill", new(846, 632, 86, TileSize));
             else DrawTownsperson(resident, Point.Zero, new Rectangle(846, 632, 86, TileSize));
@@ -189,12 +189,12 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             // Practice targets always offer an action; temples and banks without meaningful
             // dialogue get no action button at all; an empty action hides the button.
             action = resident.Role is "knight-practice-dummy" or "rogue-practice-lockbox" ? (adjacent ? "PRACTICE" : "MOVE CLOSER")
-                : (resident.Service is Service.Temple or Service.Bank) && !world.HasMeaningfulDialogue(resident) ? ""
-                : adjacent ? ResidentAction(resident) : resident.Service == Service.StorageVault ? "APPROACH VAULT" : "MOVE CLOSER";
+                : (resident.Service is Service.Healer or Service.Banker) && !world.HasMeaningfulDialogue(resident) ? ""
+                : adjacent ? ResidentAction(resident) : resident.Service == Service.Vault ? "APPROACH VAULT" : "MOVE CLOSER";
             // Temples, banks and vaults never show the separate talk button, since their main
             // action covers them.
-            if (resident.Service is not (Service.Temple or Service.Bank or Service.StorageVault) && world.HasMeaningfulDialogue(resident))
-                Button(TargetConversation, QuestCatalog.All.Any(q => q.GivenBy(resident)) ? "ASK ABOUT WORK / TALK" : "TALK", bold: false, scale: .75f);
+            if (resident.Service is not (Service.Healer or Service.Banker or Service.Vault) && world.HasMeaningfulDialogue(resident))
+                Button(TargetConversation, QuestCatalog.All.Any(q => q.GivenBy(resident)) ? "ASK ABOUT WORK / TALK" : "TALK", selected: false, scale: .75f);
         }
         else if (selectedKind == SelectedKind.Player && InspectedPlayer() is { } peer)
         {
@@ -265,25 +265,25 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             StorySite landmark = world.StorySiteAt(tile);
             RopeLink rope = world.Map.RopeAt(tile);
             TravelLook travel = world.Map.Exits.ContainsKey(tile) ? WorldTravel.Describe(world.Map, tile) : null;
-            bool caveEntrance = Region.MountainCaves.Any(c => c.Region == world.Depth && c.Exit == tile);
+            bool caveEntrance = Region.MountainCaves.Any(c => c.fromRegion == world.Depth && c.from == tile);
             // Name priority: rope, landmark, loot, travel exit, cave entrance, door, veil, and
             // otherwise stairs.
             name = rope is not null ? (rope.Ascending ? "Rope upwards" : "Rope downwards")
-                : landmark?.Name ?? loot?.Label ?? (travel != null ? travel.Name : caveEntrance ? "Cave entrance" : ground is Ground.Door or Ground.OpenDoor ? "Door" : ground == Ground.Veil ? "Veil passage" : "Stairs");
+                : landmark?.Name ?? loot?.Label ?? (travel != null ? travel.Name : caveEntrance ? "Cave entrance" : ground is Ground.DoorClosed or Ground.DoorOpen ? "Door" : ground == Ground.Portal ? "Veil passage" : "Stairs");
             position = landmark is not null ? "A place with a story to uncover"
-                : ground switch { Ground.OpenDoor => "Open passage", Ground.Door => "Closed · blocks passage and sight", _ => loot is not null ? "Dropped belongings" : "Travel to another region" };
+                : ground switch { Ground.DoorOpen => "Open passage", Ground.DoorClosed => "Closed · blocks passage and sight", _ => loot is not null ? "Dropped belongings" : "Travel to another region" };
             if (landmark is not null)
             {
                 if (landmark.Id.StartsWith("pale-")) StandaloneArt("pale-treasure", new Rectangle(850, 632, TileSize, TileSize));
                 else Illustration(ContentIllustrations.StoryLandmark(landmark.Id), new Rectangle(850, 632, TileSize, TileSize), null, true);
             }
             else if (rope is not null) StandaloneArt(rope.Ascending ? "ignareth-rope-wall" : "ignareth-rope-descent", new(850, 632, 110, TileSize));
-            else if (ground is Ground.Door or Ground.OpenDoor)
-                Illustration(new IllustrationCut("doors-v13", ground==Ground.OpenDoor ? 627 : 0,0,627,627,1254,1254), new(860, 630, 76, 84), null, true);
+            else if (ground is Ground.DoorClosed or Ground.DoorOpen)
+                Illustration(new IllustrationCut("doors-v13", ground==Ground.DoorOpen ? 627 : 0,0,627,627,1254,1254), new(860, 630, 76, 84), null, true);
             else if (loot is not null) SkillArt("pack", new Rectangle(860, 634, 76, 76));
             else if (travel is not null) DrawWorldTravelPortrait(world.Map, tile, new Rectangle(850, 632, 110, 84));
             action = landmark is not null ? (adjacent ? "EXAMINE" : "MOVE CLOSER")
-                : ground is Ground.Door or Ground.OpenDoor ? (adjacent ? "OPEN / CLOSE" : "MOVE CLOSER") : loot is not null ? (adjacent ? "OPEN LOOT" : "MOVE CLOSER") : $"APPROACH / TRAVEL";
+                : ground is Ground.DoorClosed or Ground.DoorOpen ? (adjacent ? "OPEN / CLOSE" : "MOVE CLOSER") : loot is not null ? (adjacent ? "OPEN LOOT" : "MOVE CLOSER") : $"APPROACH / TRAVEL";
             // Ropes override the position text and action set just above.
             if (rope is not null) { position = rope.Name; action = rope.Ascending ? "APPROACH / CLIMB UP" : "APPROACH / CLIMB DOWN"; }
             // Ignareth cache landmarks override the generic examine action: locked caches offer
@@ -292,8 +292,8 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         }
         WrappedText(name, new Rectangle(840, 582, 370, 46), ink, .9f);
         WrappedText(position, 840, 718, 45, 22);
-        // MOVE CLOSER is drawn unbolded to set it apart from real actions.
-        if (action.Length > 0) Button(TargetAction, action, bold: action != "MOVE CLOSER", scale: .85f);
+        // MOVE CLOSER is drawn unhighlighted to set it apart from real actions.
+        if (action.Length > 0) Button(TargetAction, action, selected: action != "MOVE CLOSER", scale: .85f);
     }
 
     private void OpenResidentConversation(Resident resident) => BeginConversation(resident);

@@ -143,13 +143,13 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             // first.
             while (prefix.Length > 0 || body.Length > 0)
             {
-                var prefixWidth = Measure(prefix, h);
+                var prefixWidth = TextWidth(prefix, h);
                 var width = GroupChatArea.Width - prefixWidth - 6;
                 // If the prefix leaves under 20 pixels, it gets a row of its own and the body
                 // wraps at full width below it.
                 if (width < 20) { groupRows.Add((prefix, "", prefixWidth)); prefix = ""; continue; }
                 var split = body.Length;
-                while (split > 0 && Measure(body[..split], h) > width) split--;
+                while (split > 0 && TextWidth(body[..split], h) > width) split--;
                 // At least one character is always taken, so a glyph wider than the row cannot
                 // cause an endless loop.
                 split = Math.Max(1, split);
@@ -276,8 +276,8 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         if (GroupManage.Contains(p)) { modal = "group"; textFocus = ""; return true; }
         if (partyView.Invitation.Length > 0)
         {
-            if (GroupAccept.Contains(p)) { campaign!.PartyAction("accept"); return true; }
-            if (GroupDecline.Contains(p)) { campaign!.PartyAction("decline"); return true; }
+            if (GroupAccept.Contains(p)) { campaign!.PartyAction("accept", partyView.Invitation); return true; }
+            if (GroupDecline.Contains(p)) { campaign!.PartyAction("decline", partyView.Invitation); return true; }
         }
         // With no party, only the management and invitation buttons respond.
         if (partyView.Members.Length == 0) return true;
@@ -351,7 +351,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         PreparePrivateTell(lastTellSender);
         if (chatInput != "/tell Herald " || textFocus != "chat") throw new Exception("Reply does not prepare correct input");
         textFocus = ""; chatInput = "";
-        if (scene == "herald-friends") { modal = "friends"; friendViews = [new("Aster", true), new("Birch"), new("Cairn the Wanderer", true), new("Dawn"), new("Elowen", true), new("Fox"), new("Grove")]; ClickFriends(new(Left + 772, 677)); if (chatInput != "/tell Herald ") throw new Exception("Friends Herald button"); modal = "friends"; textFocus = ""; chatInput = ""; }
+        if (scene == "herald-friends") { modal = "friends"; friendViews = [new("Aster", true), new("Birch", false), new("Cairn the Wanderer", true), new("Dawn", false), new("Elowen", true), new("Fox", false), new("Grove", false)]; ClickFriends(new(Left + 772, 677)); if (chatInput != "/tell Herald ") throw new Exception("Friends Herald button"); modal = "friends"; textFocus = ""; chatInput = ""; }
         else if (scene == "herald-spell-info") { world.Hero.Learned.Add(Catalog.Skills(world.Hero.Class).First().Id); modal = "spellbook"; bookPage = 0; InspectBookSpell(AbilityCard(0).Center); if (inspectedBookAbility is null || assignmentCursor != null) throw new Exception("Book right-click inspection"); }
         else if (scene == "herald-potion") { Adventurer.Add(world.Hero.Bag, "drake-potion", 1); sidebarTab = 0; modal = ""; }
         else if (scene == "herald-dialogue") { BeginConversation(herald); SelectConversationTopic(new("herald-memory", "A remembered journey")); }

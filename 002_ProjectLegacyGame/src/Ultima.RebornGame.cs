@@ -34,6 +34,14 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             var shoulderSource = (int)(source.Y + shoulderT * (belt - source.Y));
             var opening = GarmentArmhole(key, facing, texture, source, belt);
             if (opening is { } mouth) shoulderSource = mouth.Center.Y;
+            var beltArt = new BeltArt { texture = texture, source = source, belt = belt };
+            var fit = new RigBody { garmentAlpha = garmentAlpha, wearerAlpha = wearerAlpha, clipLeft = clipLeft, clipRight = clipRight, ox = ox, oy = oy,
+                wearer = wearer, opening = opening, waistT = waistT, shoulderT = shoulderT, shoulderSourceY = shoulderSource };
+            // Garment columns around a source row, wearer columns on a body row, and the source row
+            // for a 0..1 position down the garment (the lifted helpers in WatchpostGame.52.cs).
+            (int Left, int Right) SourceRows(int row) => BeltBounds(row, ref beltArt, ref fit);
+            (int Left, int Right) BodyRows(int row) => GarmentBounds(row, ref fit);
+            int SourceRow(float t) => WatchpostGame.SourceRow(t, ref beltArt, ref fit);
             var sourceEdges = SourceRows(shoulderSource);
             var contour = BodyRows(bodyShoulderY);
             var centre = opening?.Center.X ?? MathHelper.Lerp(sourceEdges.Left, sourceEdges.Right, facing == 2 ? .45f : .55f);
@@ -173,7 +181,9 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
                 float wearerSum = 0, wearerCount = 0, bootSum = 0, bootCount = 0;
                 // Compares mean x of opaque pixels in a 12-row band near the boot tops with the
                 // wearer's legs at the same height; if either band is empty no shift is applied.
-                for (var y = bootTop + 2; y < bootTop + 14; y++)
+                // A blank boot sheet trims to the whole 512-row cut, so the band starts at row 0 at
+                // the latest instead of above the frame.
+                for (var y = Math.Max(0, bootTop + 2); y < bootTop + 14; y++)
                     for (var x = left; x < right; x++)
                         if (wAlpha[(oy+y) * wearer.Width + ox+x] is >= 40)
                         { wearerSum += x; wearerCount++; }
@@ -215,6 +225,14 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             // One panel per target row; armY and shift are passed by ref so Panel can change them
             // from row to row.
             for (var y = target.Top; y < target.Bottom; y++) Panel(panels, shoulder, y, y + 1, y >= top && y < shoulderEnd, source, target, facing, wearer.Width, ox, oy, ref armY, opening, ref shift);
+            // One band of jacket rows (ArmBand in WatchpostGame.52.cs), trimmed to the wearer when asked.
+            void Panel(List<(Rectangle Dest, Rectangle Source)> pieces, byte[] alpha, int y0, int y1, bool trim, Rectangle jacket, Rectangle fitted,
+                int side, int wearerWidth, int frameX, int frameY, ref float shoulderRow, Rectangle? armhole, ref float lean)
+            {
+                var art = new JacketArt { source = jacket, target = fitted, facing = side, pieces = pieces };
+                var armature = new Armature { opening = armhole, armY = shoulderRow, shift = lean, ox = frameX, oy = frameY, alpha = alpha, wearer = wearer };
+                ArmBand(y0, y1, trim, ref art, ref armature);
+            }
             shoulderPanels[(key, identity, facing)] = panels;
         }
         foreach (var panel in panels)

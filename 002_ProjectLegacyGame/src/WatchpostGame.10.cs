@@ -41,15 +41,15 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             Ground ground = campaign.Map.At(tile);
             if (campaign.Depth == TellVisibleRows)
             {
-                int variant = ground == Ground.Path ? 1 : ground == Ground.TownDirt ? 3 : ground == Ground.TownGrassBright ? 2 : 0;
+                int variant = ground == Ground.Path ? 1 : ground == Ground.Dirt ? 3 : ground == Ground.Grass ? 2 : 0;
                 SanctuaryArt(variant, bounds);
             }
-            else if (campaign.Depth == 22 && ground == Ground.PrisonBars) DrawPrisonBars(bounds);
+            else if (campaign.Depth == 22 && ground == Ground.Palisade) DrawPrisonBars(bounds);
             else DrawModernGround(campaign.Map, tile, bounds, ground);
             if (campaign.Depth > 0 && campaign.Depth < 18 && campaign.Depth is not 2 and not (>= 4 and <= 6) and not 14
-                && !campaign.Map.FrostLand && !campaign.Map.MireLand && ground is Ground.TallRock or Ground.DarkBich or Ground.TallBoulder or Ground.Door or Ground.TownDoor)
+                && !campaign.Map.FrostLand && !campaign.Map.MireLand && ground is Ground.Wall or Ground.Tree or Ground.DoorClosed)
                 DrawDungeonFloor(campaign.Map, tile, bounds);
-            if (ground is Ground.Door or Ground.TownDoor) DrawFittedDoor(tile, bounds);
+            if (ground is Ground.DoorClosed) DrawFittedDoor(tile, bounds);
         }
         // Runs after the whole ground pass so oversized props are not painted over by ground tiles
         // drawn later. The bone drift art is 88x92 and starts 4 px left of and 8 px above its
@@ -59,8 +59,8 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             Tile tile = CampaignCamera.ToWorld(column * TileSize, row * TileSize);
             if (!campaign.Visible.Contains(tile)) continue;
             Rectangle bounds = new(Left + column * TileSize, Top + row * TileSize, TileSize, TileSize);
-            if (campaign.Map.At(tile) == Ground.TownLake && !campaign.Map.FrostLand) DrawWalkableWoodland(tile, bounds);
-            if (campaign.Map.At(tile) == Ground.BoneDrift) AtlasArt("landmarks-v9", 4, 4, 2, new(bounds.X - 4, bounds.Y - 8, 88, 92));
+            if (campaign.Map.At(tile) == Ground.Water && !campaign.Map.FrostLand) DrawWalkableWoodland(tile, bounds);
+            if (campaign.Map.At(tile) == Ground.Furniture) AtlasArt("landmarks-v9", 4, 4, 2, new(bounds.X - 4, bounds.Y - 8, 88, 92));
             // The hash scatters props on about one grass tile in 13. It depends only on the
             // coordinates, so the same tiles get a prop every frame.
             if (campaign.Depth == 15 && !campaign.Map.InTown(tile) && campaign.Map.At(tile) == Ground.Grass && (tile.X * 17 + tile.Y * 31) % 13 == 0)
@@ -152,7 +152,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             if (creature.Id == campaign.TargetId) DrawLine(new(bounds.X + 8, bounds.Y + creature.Size * TileSize - 18), new(bounds.X + creature.Size * TileSize - 8, bounds.Y + creature.Size * TileSize - 18), gold, 2);
             // Creatures with Ignareth markers show no telegraph here. A boss warns on the 3x3
             // tiles around the target tile, with alpha pulsing between .10 and .26.
-            if (creature.IgnarethMarkers.Count == 0 && creature.State is Behavior.Wind or Behavior.Charging && campaign.Visible.Contains(creature.Telegraph))
+            if (creature.IgnarethMarkers.Count == 0 && creature.State is Behavior.WindingUp or Behavior.Casting && campaign.Visible.Contains(creature.Telegraph))
             {
                 Point tell = CampaignPoint(creature.Telegraph);
                 if (creature.Boss)
@@ -244,6 +244,24 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         DrawAreaAimPreview();
         EndMapClip();
         if (campaign.Hero.Health == 0) DrawSoulWindow();
+    }
+    /// <summary>
+    /// The homecoming channel lasts 4 s: a golden ring closes in on the figure as the time runs
+    /// down, over a growing glow, while motes rise from the tile. Nothing is drawn when no
+    /// homecoming is under way.
+    /// </summary>
+    void DrawHomecoming(Point tile, double remaining)
+    {
+        if (remaining <= 0) return;
+        var progress = (float)Math.Clamp(1 - remaining / 4, 0, 1);
+        var center = new Vector2(tile.X + 40, tile.Y + 40);
+        Halo(center, 30 + 30 * progress, gold * (.2f + .3f * progress));
+        Ring(center, 38 - 24 * progress, Color.LightGoldenrodYellow * .8f, 1 - progress, 2);
+        for (int i = 0; i < 6; i++)
+        {
+            float rise = ((float)uiTime * .6f + i / 6f) % 1;
+            Fill(new((int)center.X - 25 + i * 10, (int)(center.Y + 30 - rise * 70), 2, 3), Color.LightGoldenrodYellow * (1 - rise));
+        }
     }
     void CampaignBar(string name, double value, double max, int y, Color color, int recovery = 0)
     {

@@ -157,7 +157,7 @@ public sealed partial class WatchpostGame:Microsoft.Xna.Framework.Game{
  /// A camp is drawn when any tile of the 3x3 block around it is visible.
  /// </summary>
  void DrawCampScenery(){var w=campaign;foreach(var camp in w.Map.Camps)if(Enumerable.Any(Enumerable.Range(-1,3),dx=>Enumerable.Any(Enumerable.Range(-1,3),dy=>w.Visible.Contains(new Tile(camp.X+dx,camp.Y+dy)))))
- {var shelter=w.Map.Props.FirstOrDefault(p=>p.Art==602&&(p.Name=="Reedwatch raiders shelter"||p.Name=="Mirebank watch camp shelter")&&CampaignWorld.Distance(p.Position,camp)<4);var p=CampaignPoint(shelter==null?camp:new Tile(shelter.Position.X+1,shelter.Position.Y));Illustration(Woodland(2),new(p.X-TileSize,p.Y-65,240,165),alpha:true);}}
+ {var shelter=w.Map.Props.FirstOrDefault(p=>p.Art==602&&(p.Name=="Reedwatch raiders shelter"||p.Name=="Mirebank watch camp shelter")&&CampaignWorld.Distance(p.Position,camp)<4);var p=CampaignPoint(shelter==null?camp:new Tile(shelter.Position.X+1,shelter.Position.Y));Illustration(Woodland(2),new(p.X-TileSize,p.Y-65,240,165),bottom:true);}}
  void DrawChapterWorld(){PinOrbRevisionScene();PinElementalScene();var w=campaign;
   //Each field occupies the shared chapter grid.
   foreach(var f in w.VisibleSpellFields().Where(f=>f.Pattern==null))for(int dy=-1;dy<=1;dy++)for(int dx=-1;dx<=1;dx++){var t=new Tile(f.Center.X+dx,f.Center.Y+dy);if(!w.Visible.Contains(t)||!w.Map.Open(t))continue;var p=CampaignPoint(t);

@@ -239,7 +239,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         var page = buffs.Skip(buffOffset).Take(4).ToArray();
         for (int i = 0; i < page.Length; i++)
         {
-            var chip = new Rectangle(853 + i * 25, 239, 24, 26); Panel(chip, gold); SkillArt(page[i].Icon, new(chip.X + 1, chip.Y + 1, 22, 22));
+            var chip = new Rectangle(853 + i * 25, 239, 24, 26); Panel(chip, gold); SkillArt(page[i].Token, new(chip.X + 1, chip.Y + 1, 22, 22));
             // A negative Remaining marks an effect from worn gear with no timer.
             if (chip.Contains(pointerPosition)) { Panel(new(805, 275, 443, 92), gold); WrappedText(page[i].Name + (page[i].Remaining < 0 ? " · worn effect" : $" · {page[i].Remaining:0}s"), 817, 286, 53, 23); }
         }
@@ -277,7 +277,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         if (deleteConfirmation != deleteName) { frontError = "Type the full character name exactly to confirm."; return; }
         // The values are copied before the async call so later edits to the fields cannot change
         // what is sent or removed.
-        if (Online) { var name = deleteName; var confirmation = deleteConfirmation; OnlineWork(async () => { await Lobby("delete", new Dictionary<string, string> { ["name"] = name, ["confirmation"] = confirmation, ["dimension"] = choice.SelectedDimension }); onlineBusy = false; FinishCharacterDeletion(name); }); return; }
+        if (Online) { var name = deleteName; var confirmation = deleteConfirmation; OnlineWork(async () => { await Lobby("delete", new Dictionary<string, string> { ["name"] = name, ["confirmation"] = confirmation }); onlineBusy = false; FinishCharacterDeletion(name); }); return; }
         FinishCharacterDeletion(deleteName);
     }
     private void FinishCharacterDeletion(string name)
@@ -296,7 +296,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         if (front == FrontScreen.Playing && campaign is not null && !campaign.TryReturnToLobby()) return;
         campaignChant?.Stop(); if (campaign is not null && !roster.Contains(campaign)) roster.Add(campaign);
         // Guarantees at least one character so the lobby always has a selection.
-        if (roster.Count == 0) roster.Add(new CampaignWorld(choice, 731, spyAware: true, region: null));
+        if (roster.Count == 0) roster.Add(new CampaignWorld(choice, 731, true, null));
         rosterIndex = Math.Clamp(rosterIndex, 0, roster.Count - 1); front = FrontScreen.Lobby; modal = ""; textFocus = ""; abilityCursor = null;
     }
     private void EnterSelectedCharacter()

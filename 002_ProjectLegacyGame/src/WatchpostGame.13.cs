@@ -40,7 +40,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         Text(Online ? "YOUR COMPANY OF ADVENTURERS" : "OFFLINE ADVENTURES", 665, 250, muted, .9f);
         WrappedText(Online
             ? "Your legacies are saved in the realm. Choose an adventurer to return to the world, or begin a different path with a new character."
-            : "Choose an adventurer or begin a different path. Offline characters belong to this running session.", new(670, 310, 490, 170), ink);
+            : "Choose an adventurer or begin a different path. Offline characters belong to this running session.", new(670, 310, 490, 170), ink, .9f);
         WrappedText("Six classes offer different ways to face the wilderness. Your portrait and starting attributes are chosen when you create a character.", new(670, 495, 490, 130), muted, .9f);
         Button(new(665, 640, 510, 42), "DELETE SELECTED CHARACTER", false, .85f);
         Button(new(665, 710, 510, 45), "CREATE ANOTHER CHARACTER", true);

@@ -20,7 +20,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         var attention = campaign!.AttentionFor(npc); if (attention == NpcAttention.None) return;
         // The marker is placed higher over the king.
         var h = new Rectangle(feet.X + 28, feet.Y - (npc.Role == "king" ? 62 : 40), 22, 24);
-        if (attention is NpcAttention.OfferedQuest or NpcAttention.Available)
+        if (attention is NpcAttention.QuestAvailable or NpcAttention.Conversation)
         {
             var c = h.Center;
             // Three faint concentric discs, radius 14, 11 and 8, overlap into a glow that is
@@ -87,9 +87,9 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
                 // Checks run in priority order: death, then newly pursuing or attacking, then lost
                 // health, then newly alerted.
                 if (previous.Health > 0 && !mob.Alive) action = "death";
-                else if (mob.Alive && mob.State != previous.State && mob.State is Behavior.Pursuing or Behavior.Attacking) action = "attack";
+                else if (mob.Alive && mob.State != previous.State && mob.State is Behavior.Pursuing or Behavior.WindingUp) action = "attack";
                 else if (mob.Alive && mob.Health < previous.Health) action = "hurt";
-                else if (mob.Alive && mob.State == Behavior.Alerted && previous.State != Behavior.Alerted) action = "attack";
+                else if (mob.Alive && mob.State == Behavior.Pursuing && previous.State != Behavior.Pursuing) action = "attack";
             }
             // Death cues ignore the 0.9 second per-creature cooldown; other reactions wait for it.
             if (visible && cueBudget > 0 && action is not null && (action == "death" || uiTime - lastLine > .9))
@@ -102,7 +102,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         foreach (var stale in creatureVoices.Keys.Where(id => !living.Contains(id)).ToArray()) creatureVoices.Remove(stale);
         if (uiTime >= nextCreatureIdle)
         {
-            var quietCharacter = w.Map.Mobs.Where(mob => mob.Alive && mob.State is Behavior.Idle or Behavior.Wandering).OrderBy(mob => mob.DistanceTo(w.Position)).FirstOrDefault();
+            var quietCharacter = w.Map.Mobs.Where(mob => mob.Alive && mob.State is Behavior.Idle or Behavior.Patrol).OrderBy(mob => mob.DistanceTo(w.Position)).FirstOrDefault();
             if (!w.InCombat && quietCharacter is not null && PlayCreatureCue(quietCharacter, "idle", .38f))
             {
                 // The quiet creature was recorded in the poll loop above, so its entry is present
@@ -284,7 +284,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         else if (cursorAttributes) DrawCursorAttributes();
         else
         {
-            if (!DrawGmSkin(world.GmSkin, new(258, 323, 305, 304))) DrawDressedCharacter(hero, new(258, 315, 305, 320));
+            if (!DrawGmSkin(world.GmSkin, new(258, 323, 305, 304), 0)) DrawDressedCharacter(hero, new(258, 315, 305, 320), 0);
             foreach (var gear in hero.Gear.Where(p => p.Key != "Ring"))
             {
                 var box = CursorGearBox(gear.Key); Panel(box); Text(gear.Key, box.X + 8, box.Y + 4, muted, .7f);

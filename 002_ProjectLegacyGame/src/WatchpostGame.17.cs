@@ -44,7 +44,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             partyView = new(w.Hero.Name, "", [
                 new(w.Hero.Name, w.Hero.Class, w.Hero.Level, w.Hero.Health, w.Hero.MaxHealth, (int)w.Hero.Mana, w.Hero.MaxMana, (int)w.Hero.Endurance, w.Hero.MaxEndurance, 0, w.Position),
                 new("Malistre", Profession.Knight, 8, 105, 160, 12, 28, 65, 100, 0, w.Position),
-                new("Elara", Profession.Sorcerer, 8, 65, 95, 70, 110, 60, 80, 0, w.Position),
+                new("Elara", Profession.Wizard, 8, 65, 95, 70, 110, 60, 80, 0, w.Position),
                 new("Rook", Profession.Rogue, 8, 82, 100, 0, 0, 65, 110, 0, w.Position)
             ], [], "", null, "need-greed", "shared");
             w.ReceiveWorldMessage("[Emote] Malistre raises a lantern.");
@@ -159,11 +159,11 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             var target = new Creature { Id = 9_901, Kind = "wolf", Name = "Command target" };
             foreach (var assignment in new (string name, object value)[]
             {
-                ("Position", new Tile(w.Position.X + 2, w.Position.Y)), ("Health", 100), ("MaxHealth", 100), ("Clock", 1000.0), ("State", Behavior.Roam)
+                ("Position", new Tile(w.Position.X + 2, w.Position.Y)), ("Health", 100), ("MaxHealth", 100), ("Clock", 1000.0), ("State", Behavior.Patrol)
             })
                 typeof(Creature).GetProperty(assignment.name)!.SetValue(target, assignment.value);
             w.Map.Mobs.Add(target); w.RefreshOnlineVision();
-            SelectWorldObject(target.Position);
+            SelectWorldObject(target.Position, false);
             ClickPetHud(PetHudButton(2).Center);
             if (pet.Order != CompanionOrder.Attack || pet.OrderedTarget != target.Id)
                 throw new Exception("Persistent pet Attack failed after enemy selection.");
@@ -256,14 +256,14 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             // plus belt stays unchanged; a lost or duplicated item breaks the sum check.
             cursorItem = cursorItem with { Count = 3 };
             var total = w.Hero.Bag["balm"] + w.Hero.Belt.GetValueOrDefault("balm");
-            PlaceCursorItem("belt:balm");
+            PlaceCursorItem("belt:balm", null);
             if (w.Hero.Bag["balm"] + w.Hero.Belt.GetValueOrDefault("balm") != total || w.Hero.Bag["balm"] != 5) throw new Exception("Cursor belt partial stack lost items.");
             PickCursorItem("tonic", "pack", 6); cursorItem = cursorItem with { Count = 2 }; cleanupPointer = new Point(430, 425);
         }
         if (scene == "cursor-bag") { w.Test("backpack"); modal = "character"; cleanupPointer = CursorGearBox("Bag").Center; }
         if (scene == "cursor-vault")
         {
-            w.Map.Residents.Add(new Resident("Cursor vault", Service.Bank, w.Position, "banker"));
+            w.Map.Residents.Add(new Resident("Cursor vault", Service.Banker, w.Position, "banker"));
             w.Hero.Vault["balm"] = 3; w.Hero.Vault["fire-ring"] = 1;
             modal = "banker"; ClickCursorInventory(TradeRow(0, 0).Center);
             if (cursorItem != null) throw new Exception("Banker money window picked up a hidden inventory item.");

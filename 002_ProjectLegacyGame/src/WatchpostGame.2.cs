@@ -132,6 +132,17 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         map("dragon-death","sample-1-dragon-die-sound-2","sample-dragon-dies-2"); map("wyvern-death","sample-wynvern-dies");
     }
     /// <summary>
+    /// Loads Content/Audio/&lt;relativeWav&gt;.wav once and registers it as a one-take cue named
+    /// after that path, which is returned.
+    /// </summary>
+    string Load(string relativeWav)
+    {
+        if (!campaignSounds.ContainsKey(relativeWav))
+            using (var file = File.OpenRead(Path.Combine(AppContext.BaseDirectory, "Content", "Audio", relativeWav + ".wav"))) campaignSounds.Add(relativeWav, Microsoft.Xna.Framework.Audio.SoundEffect.FromStream(file));
+        audioCues[relativeWav] = [relativeWav];
+        return relativeWav;
+    }
+    /// <summary>
     /// At depths where PreserveIgnarethAudio holds, the original key is kept. Unmapped keys also
     /// pass through unchanged.
     /// </summary>
@@ -152,7 +163,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         }
         // The travel cue is outside the depth check, so stairs and teleport sounds play at every
         // depth.
-        if(!reset&&c.TravelSoundSerial!=aetherHeardTravel)PlayAuthoredCue(c.TravelSoundGround==Ground.Upstairs?"stairs-up":c.TravelSoundGround==Ground.Downstairs?"stairs-down":"teleport",.65f,0,2);
+        if(!reset&&c.TravelSoundSerial!=aetherHeardTravel)PlayAuthoredCue(c.TravelSoundGround==Ground.Up?"stairs-up":c.TravelSoundGround==Ground.Down?"stairs-down":"teleport",.65f,0,2);
         // The counters are stored every time, including during reset and at preserved depths, so
         // suppressed events are not replayed later.
         aetherHeardRanks=ranks; aetherHeardPotions=c.DrinkSerial; aetherHeardLocks=c.LockpickSerial; aetherHeardTravel=c.TravelSoundSerial;
@@ -268,7 +279,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         // The glow marks an orb that is held, or warmed with its preparation finished. The 1e-5
         // tolerance treats float leftovers as done.
         if(c.Held is not null||(c.WarmedOrb is not null&&c.OrbPreparation<=1e-5))AetherGlow(warmed,Color.DodgerBlue);
-        Text(c.Warming is not null||c.OrbPreparation>0?"WARMING":hero.Class is Profession.Mage or Profession.Healer?"WARMED ORB":"WARMED",warmed.X+8,warmed.Y+5,muted,.58f);
+        Text(c.Warming is not null||c.OrbPreparation>0?"WARMING":hero.Class is Profession.Wizard or Profession.Cleric?"WARMED ORB":"WARMED",warmed.X+8,warmed.Y+5,muted,.58f);
         if(prepared is not null)SkillArt(prepared,new(warmed.Center.X-Left/2,warmed.Y+23,Left,Left));
         if(warmed.Contains(pointerPosition)&&prepared is not null)Text("Double-click to aim · Right-click cancels",420,674,muted,.5f);
     }

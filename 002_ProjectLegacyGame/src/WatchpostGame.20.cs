@@ -166,7 +166,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     {
         if(scene is not("fellowship-loot"or"fellowship-rules"or"fellowship-chat"or"fellowship-names"))return false;
         var c=campaign;if(scene=="fellowship-names"){front=FrontScreen.Creation;creationName="Bodach";creationSurname="McKnight";return true;}
-        c.Test("town");partyView=new(c.Hero.Name,"",[new(c.Hero.Name,c.Hero.Class,8,80,100,60,80,50,80,0,c.Position),new("Bodach",Profession.Knight,8,110,140,20,40,80,100,0,c.Position),new("Elara",Profession.Scholar,8,70,90,65,100,50,80,0,c.Position)],[new("review-ring","ring",DateTimeOffset.UtcNow.AddMinutes(5),"",true,true)],"review-party",null,"need-greed","shared");partyExpanded=true;
+        c.Test("town");partyView=new(c.Hero.Name,"",[new(c.Hero.Name,c.Hero.Class,8,80,100,60,80,50,80,0,c.Position),new("Bodach",Profession.Knight,8,110,140,20,40,80,100,0,c.Position),new("Elara",Profession.Wizard,8,70,90,65,100,50,80,0,c.Position)],[new("review-ring","ring",DateTimeOffset.UtcNow.AddMinutes(5),"",true,true)],"review-party",null,"need-greed","shared");partyExpanded=true;
         // This is a layout self-check for the scene: it throws if the party dropdown leaves the
         // top left.
         if(PartyHudBounds(4).Bottom>=300||PartyTab.X!=40||PartyRow(0,4).Top<PartyTab.Bottom)throw new Exception("Party dropdown must stay at the top left.");

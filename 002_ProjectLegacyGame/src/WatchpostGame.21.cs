@@ -85,7 +85,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             if(frontierScenes[frontierScene]=="door-open")campaign.ToggleDoor(new(Left,41));
             break;
         case "door-side":
-            campaign.Map.Tiles[Left,40]=Ground.WallStone;campaign.Map.Tiles[Left,41]=Ground.Doorway;campaign.Map.Tiles[Left,42]=Ground.WallStone;
+            campaign.Map.Tiles[Left,40]=Ground.Wall;campaign.Map.Tiles[Left,41]=Ground.DoorOpen;campaign.Map.Tiles[Left,42]=Ground.Wall;
             PlaceHero(new(47,41),0);break;
         case "shop":PlaceHero(new(Left,39),0);break;
         case "chapel":PlaceHero(new(29,49),0);break;
@@ -98,7 +98,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             // Clears a 10 by 10 floor patch from (65,55) to (74,64) so only the two walls placed
             // next can block sight.
             for(int x=cornerSlant;x<cornerSlant+10;x++)for(int y=cornerRow;y<cornerRow+10;y++)campaign.Map.Tiles[x,y]=Ground.Floor;
-            campaign.Map.Tiles[70,59]=Ground.WallStone;campaign.Map.Tiles[69,60]=Ground.WallStone;
+            campaign.Map.Tiles[70,59]=Ground.Wall;campaign.Map.Tiles[69,60]=Ground.Wall;
             PlaceHero(new(69,59),0);
             // The two walls touch only at a corner; seeing (70,60) from (69,59) means sight
             // slipped between them.
@@ -107,7 +107,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         case "fountain":PlaceHero(new(40,45),0);break;
         case "vault":PlaceHero(new(29,37),0);break;
         case "merchant":
-            Nearby(Service.Forging,null);
+            Meet(campaign,Service.Merchant,null);
             int buy=buyPage;
             // Only the buy-side next arrow is clicked; the sell page must stay at 0 to prove the
             // two sides page apart.
@@ -115,11 +115,11 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             if(buyPage!=buy+1||sellPage!=0)throw new Exception("Independent merchant paging failed");
             break;
         case "trainer":
-            Nearby(Service.Trainer,Profession.Wizard);
+            Meet(campaign,Service.Trainer,Profession.Wizard);
             if(TrainerOffers().Length!=0)throw new Exception("Cross-class spells leaked");
             break;
         case "lessons":
-            Nearby(Service.Trainer,Profession.Scout);
+            Meet(campaign,Service.Trainer,Profession.Rogue);
             ModalClick(new(950,210),1);
             break;
         case "journal":case "quest":
@@ -165,7 +165,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         case "tanner":
             campaign.Hero.Bag["dragon-hide"]=4;
             campaign.Test("coins");
-            Nearby(Service.Tanner,null);
+            Meet(campaign,Service.Tanner,null);
             // With four hides and coins the first craft button must produce a scale item.
             ModalClick(new Point(950,340),1);
             if(!campaign.Hero.Bag.ContainsKey("dragon-scale"))throw new Exception("Typed hide craft UI failed");
@@ -254,9 +254,9 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             buyPage=MathHelper.Clamp(buyPage,0,System.Math.Max(0,(ShopItems().Length-1)/10));
             sellPage=MathHelper.Clamp(sellPage,0,System.Math.Max(0,(hero.Bag.Count-1)/10));
             Text("BUY",155,207,gold,.9f);
-            if(state.Nearby(Service.Forging)?.Role=="ignareth-smith")
+            if(state.Nearby(Service.Merchant)?.Role=="ignareth-smith")
                 Button(new(420,195,190,34),"SPEAK WITH TORVIN",false,.72f);
-            if(state.Nearby(Service.Forging)?.Role!="ignareth-smith")
+            if(state.Nearby(Service.Merchant)?.Role!="ignareth-smith")
                 Button(new(400,195,210,34),shopAllClasses?"SHOWING ALL CLASSES":"SHOWING MY CLASS",shopAllClasses,.7f);
             Text("SELL FROM PACK",655,207,gold,.9f);
             Fill(new(633,204,2,542),gold*.45f);

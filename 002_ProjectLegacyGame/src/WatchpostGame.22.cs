@@ -60,8 +60,8 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
                     // The lock box lies inside the sell row, so it is tested first; otherwise
                     // every click on it would sell the item.
                     var mark = SaleLockBox(TradeRow(1, i));
-                    if (mark.Contains(p)) ServiceAction(() => w.ToggleSaleLock(rightItems[i]));
-                    else ServiceAction(() => w.SellBag(rightItems[i]));
+                    if (mark.Contains(p)) ServiceAction(() => w.SetItemSaleLock(rightItems[i], !w.Hero.SaleLocked(rightItems[i])));
+                    else ServiceAction(() => w.Sell(rightItems[i]));
                 }
             }
             return true;
@@ -87,7 +87,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             for (var i = 0; i < trainerOffers.Length; i++)
             {
                 var row = new Rectangle(170, 265 + i * 42, 930, 37);
-                if (row.Contains(p)) ServiceAction(trainerOffers[i]);
+                if (row.Contains(p)) ServiceAction(() => w.Train(trainerOffers[i].Id));
             }
             return true;
         }
@@ -103,7 +103,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             for (var i = 0; i < visible.Length; i++)
             {
                 var row = new Rectangle(840, 311 + i * 97, 235, 40);
-                if (row.Contains(p)) ServiceAction(() => w.Tan(visible[i]));
+                if (row.Contains(p)) ServiceAction(() => w.Tan(visible[i].Item));
             }
             return true;
         }
@@ -116,10 +116,10 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
                 // Only the first three belt kinds get rows.
                 var id = Adventurer.BeltKinds[row];
                 var store = BeltTransfer(row, true);
-                // The store button calls Belt with false and the draw button with true.
-                if (store.Contains(p)) ServiceAction(() => w.Belt(id, false));
+                // The store button moves the potion onto the belt and the draw button back into the bag.
+                if (store.Contains(p)) ServiceAction(() => w.TransferBelt(id, true));
                 var draw = BeltTransfer(row, false);
-                if (draw.Contains(p)) ServiceAction(() => w.Belt(id, true));
+                if (draw.Contains(p)) ServiceAction(() => w.TransferBelt(id, false));
             }
             return true;
         }

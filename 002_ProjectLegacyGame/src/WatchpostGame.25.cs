@@ -313,7 +313,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         {
             // The nearest visible thermal vent bubbles. With none visible, a faint crack plays
             // instead: ice at depths 25 and 26, rock deeper down.
-            var vents = world.Visible.Where(t => world.Map.At(t) == Ground.ThermalVent)
+            var vents = world.Visible.Where(t => world.Map.At(t) == Ground.Lava)
                 .OrderBy(t => CampaignWorld.Distance(world.Position, t)).Take(1).ToArray();
             if (vents.Length != 0)
                 PlayIgnarethSound("bubble", vents[0], 0.30f, ambience: true);
@@ -363,7 +363,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         if (!IsIgnarethExit(map, at)) return false;
         var rope = map.RopeAt(at);
         bool hasRope = rope != null;
-        bool snowEntry = Region.MountainCaves.Any(c => c.Depth == map.Depth && c.Entry == at && c.Snow);
+        bool snowEntry = Region.MountainCaves.Any(c => c.fromRegion == map.Depth && c.from == at && c.rope);
         // A rope picks wall or descent art by its direction. Otherwise a snow cave entry on this
         // depth gets snow art, and any other exit gets a plain mouth.
         string artKey = hasRope ? rope.Ascending ? "ignareth-rope-wall" : "ignareth-rope-descent"

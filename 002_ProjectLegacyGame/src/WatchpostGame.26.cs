@@ -108,15 +108,15 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
                 // impact. A second observation in the same state must not add another impact.
                 if (scene.StartsWith("ignareth-fire-"))
                 {
-                    State(Behavior.Flee);
+                    State(Behavior.Fleeing);
                     ObserveIgnarethImpacts();
                     if (ignarethImpacts.Count != 0) throw new InvalidOperationException("Cancelled breath created fire");
-                    State(Behavior.Chase);
+                    State(Behavior.Pursuing);
                     ObserveIgnarethImpacts();
                     // Markers are cleared before the roar so the resolved breath is the only
                     // source of impacts.
                     mob.IgnarethMarkers.Clear();
-                    State(Behavior.Roar);
+                    State(Behavior.WindingUp);
                     Clock(2);
                     ObserveIgnarethImpacts();
                     if (ignarethImpacts.Count != 1) throw new InvalidOperationException("Resolved breath did not create fire");
@@ -270,7 +270,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         world.Advance(world.TurnSeconds);
         HandleInterfaceClick(Tab(0).Center);
         HandleInterfaceClick(BagSlot(0).Center); Assert(world.Gear["Main hand"] == "Oak wand", "Equip click");
-        HandleInterfaceClick(Tab(2).Center); HandleInterfaceClick(SpellSlot(2).Center); Assert(selectedSpell == Spell.HolyAegis, "Spellbook click");
+        HandleInterfaceClick(Tab(2).Center); HandleInterfaceClick(SpellSlot(2).Center); Assert(selectedSpell == Spell.Aegis, "Spellbook click");
         HandleInterfaceClick(Tab(3).Center); Assert(selectedTab == 3, "Map tab");
         // This point lies in the sidebar outside every control and must still be taken by the
         // interface.
@@ -279,9 +279,9 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         Assert(Camera.ToWorld(mapBounds.Center.X - Left, mapBounds.Center.Y - Top) == movement.Position, "Camera centered click");
         NewExpedition();
         HandleInterfaceClick(PaceButton.Center); Assert(world.TurnSeconds == 3, "Pace selector");
-        HandleInterfaceClick(WarmButton.Center); Assert(world.WarmingSpell == Spell.HolyAegis, "Warm button");
+        HandleInterfaceClick(WarmButton.Center); Assert(world.WarmingSpell == Spell.Aegis, "Warm button");
         world.Advance(3);
-        HandleInterfaceClick(CastButton.Center); Assert(world.Action == PlayerAction.Cast, "Release is separate action");
+        HandleInterfaceClick(CastButton.Center); Assert(world.Action == PlayerAction.Releasing, "Release is separate action");
         world.Advance(3); Assert(world.WardRemaining > 0, "Aegis resolves");
         NewExpedition();
         var doubleTile = new Tile(6, 10);
@@ -300,34 +300,34 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         HandleClick(SpellSlot(2).Center, 20.0);
         Assert(world.WarmingSpell == null, "Single spell click does not warm");
         HandleClick(SpellSlot(2).Center, 20.2);
-        Assert(world.WarmingSpell == Spell.HolyAegis, "Double spell click warms");
+        Assert(world.WarmingSpell == Spell.Aegis, "Double spell click warms");
         world.Advance(world.TurnSeconds);
         HandleClick(WarmedBox.Center, 24.0); HandleClick(WarmedBox.Center, 24.2);
-        Assert(targetingSpell == Spell.HolyAegis, "Double warmed-box click puts spell on cursor");
+        Assert(targetingSpell == Spell.Aegis, "Double warmed-box click puts spell on cursor");
         HandleClick(At(movement.Position), 25.0);
-        Assert(targetingSpell == null && world.Action == PlayerAction.Cast, "Self-target cursor click releases spell");
+        Assert(targetingSpell == null && world.Action == PlayerAction.Releasing, "Self-target cursor click releases spell");
         NewExpedition(); selectedTab = 2;
         HandleClick(SpellSlot(0).Center, 30.0); HandleClick(SpellSlot(0).Center, 30.2);
         world.Advance(world.TurnSeconds);
         world.Player.Relocate(new Tile(18, 10)); world.Advance(0.05);
         HandleClick(WarmedBox.Center, 34.0); HandleClick(WarmedBox.Center, 34.2);
-        Assert(targetingSpell == Spell.FrostLance, "Warmed offensive spell becomes casting cursor");
+        Assert(targetingSpell == Spell.ArcBolt, "Warmed offensive spell becomes casting cursor");
         var origin = movement.Position;
         HandleClick(At(new Tile(18, 11)), 35.0);
-        Assert(targetingSpell == Spell.FrostLance && movement.Position == origin && world.PreparedSpell == Spell.FrostLance, "Invalid target click keeps held spell and does not move");
+        Assert(targetingSpell == Spell.ArcBolt && movement.Position == origin && world.PreparedSpell == Spell.ArcBolt, "Invalid target click keeps held spell and does not move");
         HandleClick(At(world.EnemyPosition), 36.0);
-        Assert(world.Action == PlayerAction.Cast && targetingSpell == null, "Clicking enemy with spell cursor releases it");
+        Assert(world.Action == PlayerAction.Releasing && targetingSpell == null, "Clicking enemy with spell cursor releases it");
         Assert(world.EnemyHealth == 74, "Spell damage is immediate on click");
         NewExpedition();
         world.Player.Relocate(new Tile(18, 9)); world.Advance(0.05);
         HandleClick(At(world.EnemyPosition), 40.0);
         Assert(world.EnemyHealth == 100, "Single mob click does not attack");
         HandleClick(At(world.EnemyPosition), 40.2);
-        Assert(world.EnemyHealth == 90 && world.Action == PlayerAction.Attack, "Double mob click attacks with equipped staff");
+        Assert(world.EnemyHealth == 90 && world.Action == PlayerAction.Attacking, "Double mob click attacks with equipped staff");
         NewExpedition();
         world.Player.Relocate(new Tile(10, 9)); world.Advance(0.05);
         HandleClick(At(new Tile(12, 9)), 45.0); HandleClick(At(new Tile(12, 9)), 45.2);
-        Assert(world.Action == PlayerAction.Bump && world.Player.Position == new Tile(10, 9), "Blind movement attempt hits hidden obstruction and stuns");
+        Assert(world.Action == PlayerAction.Stunned && world.Player.Position == new Tile(10, 9), "Blind movement attempt hits hidden obstruction and stuns");
         NewExpedition();
         HandleInterfaceClick(PrimaryHand.Center, false);
         Assert(characterWindow, "Hand box opens character display");
@@ -347,12 +347,12 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         Assert(targetingSpell == Spell.MagicMissile, "Missile can be armed from warmed box");
         HandleClick(At(world.EnemyPosition), 55.0);
         Assert(world.EnemyHealth == TileSize && world.EffectSpell == Spell.MagicMissile && world.SpellFlash > 0, "Missile cursor click releases and starts projectile animation");
-        NewExpedition(); HandleInterfaceClick(SearchButton.Center, false); Assert(world.Action == PlayerAction.Search, "Relocated search control remains functional");
+        NewExpedition(); HandleInterfaceClick(SearchButton.Center, false); Assert(world.Action == PlayerAction.Searching, "Relocated search control remains functional");
         // After the checks, the world and UI state are rebuilt so the test leaves no trace in the
         // session.
-        world = new WatchpostWorld(2.5); selectedTab = 0; selectedSpell = Spell.FrostLance;
+        world = new WatchpostWorld(2.5); selectedTab = 0; selectedSpell = Spell.ArcBolt;
         playedWarmSerial = 0; targetingSpell = null; clickTracker.Reset(); playedBumpSerial = 0; bagPage = 0; characterWindow = false;
-        world.Player.Relocate(new Tile(9, 9)); world.Advance(.05); world.TryWarm(Spell.FrostLance); world.Advance(world.TurnSeconds);
+        world.Player.Relocate(new Tile(9, 9)); world.Advance(.05); world.TryWarm(Spell.ArcBolt); world.Advance(world.TurnSeconds);
     }
     private void Fill(Rectangle rect, Color color) => sprites.Draw(pixel, rect, color);
     private void Panel(Rectangle rect, Color? border = null)

@@ -88,7 +88,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     {
         if (targetingSpell is not { } spell) return;
         var point = pointerPosition;
-        var color = spell == Spell.Chains ? new Color(193, 137, 255) : spell == Spell.BlessedWater ? gold : spell == Spell.Arc ? Color.DeepSkyBlue : Color.LightSeaGreen;
+        var color = spell == Spell.MagicMissile ? new Color(193, 137, 255) : spell == Spell.Mend ? gold : spell == Spell.ArcBolt ? Color.DeepSkyBlue : Color.LightSeaGreen;
         DrawLine(new Vector2(point.X - 12, point.Y), new Vector2(point.X + 12, point.Y), color, 3);
         DrawLine(new Vector2(point.X, point.Y - 12), new Vector2(point.X, point.Y + 12), color, 3);
         Fill(new Rectangle(point.X - 3, point.Y - 3, 7, 7), Color.White);
@@ -108,10 +108,10 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     }
     private void DrawSpellSigil(Spell spell, Point point, int radius)
     {
-        var color = spell == Spell.Chains ? new Color(193,137,255) : spell == Spell.BlessedWater ? gold : spell == Spell.Poison ? new Color(111,227,175) : new Color(105,199,255);
+        var color = spell == Spell.MagicMissile ? new Color(193,137,255) : spell == Spell.Mend ? gold : spell == Spell.Aegis ? new Color(111,227,175) : new Color(105,199,255);
         var center = new Vector2(point.X, point.Y);
-        if (spell == Spell.Arc) { DrawLine(center + new Vector2(4,-radius), center + new Vector2(-7,2), color, 3); DrawLine(center + new Vector2(-7,2), center + new Vector2(7,-2), color, 3); DrawLine(center + new Vector2(7,-2), center + new Vector2(-4,radius), color, 3); }
-        else if (spell == Spell.Chains) { DrawLine(center + new Vector2(0,-radius), center + new Vector2(0,radius), color, 4); DrawLine(center + new Vector2(-radius,0), center + new Vector2(radius,0), color, 4); }
+        if (spell == Spell.ArcBolt) { DrawLine(center + new Vector2(4,-radius), center + new Vector2(-7,2), color, 3); DrawLine(center + new Vector2(-7,2), center + new Vector2(7,-2), color, 3); DrawLine(center + new Vector2(7,-2), center + new Vector2(-4,radius), color, 3); }
+        else if (spell == Spell.MagicMissile) { DrawLine(center + new Vector2(0,-radius), center + new Vector2(0,radius), color, 4); DrawLine(center + new Vector2(-radius,0), center + new Vector2(radius,0), color, 4); }
         else { DrawLine(center + new Vector2(-radius,-radius), center + new Vector2(radius,-radius), color, 2); DrawLine(center + new Vector2(-radius,-radius), center + new Vector2(-radius,1), color, 2); DrawLine(center + new Vector2(radius,-radius), center + new Vector2(radius,1), color, 2); DrawLine(center + new Vector2(-radius,1), center + new Vector2(0,radius), color, 2); DrawLine(center + new Vector2(radius,1), center + new Vector2(0,radius), color, 2); }
     }
     private void DrawContextHelp()
@@ -194,7 +194,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         ClickFantasyJournal(JournalActive.Center); journalSelection = Array.FindIndex(JournalQuests(), q => q.Id == "meadow-ward"); journalPage = journalSelection / 3;
         // The private victory count for "meadow-ward" is forced to 3, and the hero is moved next
         // to Mae with vision refreshed. The scene then expects her turn-in marker.
-        if (scene == "v17-turnin") { modal = ""; var mae = c.Map.Residents.Single(n => n.Name == "Mae the gardener"); ((Dictionary<string, int>)typeof(CampaignWorld).GetField("objectiveVictories", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(c))!["meadow-ward"] = 3; typeof(CampaignWorld).GetProperty("Position")!.SetValue(c, new Tile(mae.Position.X, mae.Position.Y + 1)); typeof(CampaignWorld).GetMethod("UpdateVision", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(c, [true]); if (c.AttentionFor(mae) != NpcAttention.TurnIn) throw new Exception("Turn-in marker fixture failed."); }
+        if (scene == "v17-turnin") { modal = ""; var mae = c.Map.Residents.Single(n => n.Name == "Mae the gardener"); ((Dictionary<string, int>)typeof(CampaignWorld).GetField("objectiveVictories", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(c))!["meadow-ward"] = 3; typeof(CampaignWorld).GetProperty("Position")!.SetValue(c, new Tile(mae.Position.X, mae.Position.Y + 1)); typeof(CampaignWorld).GetMethod("UpdateVision", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(c, [true]); if (c.AttentionFor(mae) != NpcAttention.QuestReady) throw new Exception("Turn-in marker fixture failed."); }
         return true;
     }
 }

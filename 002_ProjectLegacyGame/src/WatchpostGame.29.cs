@@ -18,14 +18,14 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         var gear = hero.Gear.GetValueOrDefault(slot);
         // Only outfit pieces get itemization art. Portfolio heroes always keep the fallback, so
         // the Portfolio branches below are never reached from here.
-        if (gear is null || !gear.StartsWith("outfit-") || hero.Class == Profession.Portfolio) return (fallback, Color.White);
-        bool plate = hero.Class is Profession.Knight or Profession.Gladiator || hero.Class == Profession.Portfolio && slot == "Hands";
+        if (gear is null || !gear.StartsWith("outfit-") || hero.Class == Profession.MartialArtist) return (fallback, Color.White);
+        bool plate = hero.Class is Profession.Knight or Profession.Cleric || hero.Class == Profession.MartialArtist && slot == "Hands";
         Color tint = hero.Class switch
         {
             Profession.Knight => new(95, 135, 225),
             Profession.Wizard => new(160, 100, 195),
-            Profession.Portfolio => plate ? new(225, 170, 90) : new(180, 65, 55),
-            Profession.Gladiator => new(255, 244, 215),
+            Profession.MartialArtist => plate ? new(225, 170, 90) : new(180, 65, 55),
+            Profession.Cleric => new(255, 244, 215),
             _ => Color.White
         };
         return ($"itemization-{(plate ? "plate" : "cloth")}-{part}", tint);
@@ -37,7 +37,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         {
             Profession.Wizard => "itemization-wizard-hat",
             Profession.Knight => "itemization-knight-helm",
-            Profession.Portfolio => "itemization-martial-wrap",
+            Profession.MartialArtist => "itemization-martial-wrap",
             _ => null
         } : null;
         if (name is null || !campaignArt.TryGetValue(name, out var art)) { DrawRigHood(body, facing); return; }
@@ -63,7 +63,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         }
         float x0 = facing is 0 or 4 ? .545f : facing == 1 ? .515f : facing == 2 ? .50f : facing == 3 ? .505f : facing == 5 ? .530f : facing == 6 ? .480f : .490f;
         float headHeight = body.Height * (hero.Class == Profession.Wizard ? .190f : hero.Class == Profession.Knight ? .205f : .140f);
-        float headTop = body.Y + body.Height * (hero.Class == Profession.Knight ? .200f : hero.Class == Profession.Portfolio ? .140f : .085f);
+        float headTop = body.Y + body.Height * (hero.Class == Profession.Knight ? .200f : hero.Class == Profession.MartialArtist ? .140f : .085f);
         // Keep the cut's aspect ratio. A 40×20 cut drawn 30 px high becomes 60 px wide.
         float width = headHeight * cut.Width / cut.Height;
         // The headwear is centred on x0 of the body width and drawn upward so its bottom edge sits
@@ -75,9 +75,9 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     private bool SetupItemizationScene(string scene)
     {
         if (!ItemizationScenes.Contains(scene)) return false;
-        var profession = scene.Contains("knight") ? Profession.Knight : scene.Contains("martial") ? Profession.Portfolio : Profession.Wizard;
+        var profession = scene.Contains("knight") ? Profession.Knight : scene.Contains("martial") ? Profession.MartialArtist : Profession.Wizard;
         var regions = campaign.Regions;
-        choice = new("Equipment review", profession, difficulty: 0, stats: CharacterChoice.Preset(profession), pantheon: 0, maxPantheon: -1, model: 0, token: "");
+        choice = new("Equipment review", profession, 0, CharacterChoice.Preset(profession), 0, -1, 0, "");
         // A fresh campaign with a fixed seed keeps the review scene the same on every run, and it
         // keeps the current regions.
         campaign = new(choice, 731, true, regions);

@@ -126,7 +126,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         // pass; the fields below only take their baselines, so a login or level change does not
         // announce earlier progress.
         bool region = !ReferenceEquals(interactionAudioWorld, world) || interactionAudioRegion != world.Depth;
-        var doors = world.Visible.Where(t => CampaignWorld.Distance(world.Position, t) <= 5 && world.Map.At(t) is Ground.Door or Ground.OpenDoor).ToDictionary(t => t, world.Map.At);
+        var doors = world.Visible.Where(t => CampaignWorld.Distance(world.Position, t) <= 5 && world.Map.At(t) is Ground.DoorClosed or Ground.DoorOpen).ToDictionary(t => t, world.Map.At);
         bool pet = world.Pet is { Health: > 0 };
         if (!region)
         {
@@ -137,10 +137,9 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
                 var step = world.Map.At(world.Position);
                 var floor = step switch
                 {
-                    Ground.Water or Ground.DeepWater or Ground.DeepIce => "water",
-                    Ground.Grass or Ground.WildWheat => "grass",
-                    Ground.Snow => "snow",
-                    Ground.Wood when world.Map.Interiors.Any(h => h.Contains(world.Position)) => "wood",
+                    Ground.Water or Ground.Ice => "water",
+                    Ground.Grass => "grass",
+                    Ground.Floor when world.Map.Interiors.Any(h => h.Contains(world.Position)) => "wood",
                     _ => "concrete"
                 };
                 PlayAuthoredCue("step-" + floor, 0.50f, priority: 0);
@@ -148,7 +147,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             }
             foreach (var door in doors)
                 if (audioDoors.TryGetValue(door.Key, out var before) && before != door.Value)
-                    PlayAuthoredCue(door.Value == Ground.OpenDoor ? "door-open" : "door-close", 0.70f);
+                    PlayAuthoredCue(door.Value == Ground.DoorOpen ? "door-open" : "door-close", 0.70f);
             if (world.BumpSerial != audioBump) PlayAuthoredCue("bump", 0.50f, priority: 0);
             if (world.Hero.Level > audioLevel) PlayAuthoredCue("level-up", 0.9f, priority: 3);
             if (world.Hero.Learned.Count > audioKnown) PlayAuthoredCue("discover", 0.8f, priority: 3);
@@ -199,8 +198,8 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         {
             world.Map.Loot.Clear(); world.Hero.Bag.Clear();
             var here = world.Position; var adjacent = new Tile(here.X + 1, here.Y);
-            world.Map.Tiles[adjacent.X, adjacent.Y] = Ground.Monument;
-            world.Map.Props.Add(new TownProp(adjacent, 406, "Old monument", Ground.Monument, 1, 1));
+            world.Map.Tiles[adjacent.X, adjacent.Y] = Ground.Furniture;
+            world.Map.Props.Add(new TownProp(adjacent, 406, "Old monument", Ground.Furniture, 1, 1));
             var under = new GroundLoot { Id = 98101, Position = here, Label = "At your feet" }; under.Items["balm"] = 1;
             var beside = new GroundLoot { Id = 98102, Position = adjacent, Label = "Remains beside the monument" }; beside.Items["tonic"] = 2;
             world.Map.Loot.Add(under); world.Map.Loot.Add(beside); world.RefreshOnlineVision();
@@ -208,7 +207,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             OpenLoot(adjacent); Expect(UnderfootPiles().Single().Id == beside.Id, "Right-click focuses reachable tile");
             Expect(world.PlaceInventoryItem("tonic", 1, "loot:98102", "pack", null), "Cursor pickup beside solid scenery");
             Expect(beside.Items["tonic"] == 1 && UnderfootItems().Length == 1, "Open window refreshes exact remainder");
-            world.Loot(under.Id, "balm", all: false); OpenLoot();
+            world.Loot(under.Id, "balm"); OpenLoot();
             Expect(UnderfootPiles().Single().Id == beside.Id, "L falls back to nearby corpse");
             Expect(!world.Map.Open(adjacent), "Monument remains solid");
         }

@@ -3,7 +3,6 @@ using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using ProjectLegacy.Simulation;
-using ProjectLegacy.Simulation.Bosses;
 using ProjectLegacy.Simulation.Campaign;
 
 namespace ProjectLegacy.Game;
@@ -34,11 +33,11 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         // order.
         int artIndex = n.Class is { } profession ? (int)profession : n.Role == "king" ? 11 : n.Service switch
         {
-            Service.Training => 6, Service.Commerce => 7, Service.Healing => 8,
+            Service.Trainer => 6, Service.Merchant => 7, Service.Healer => 8,
             Service.Mining => 2, Service.Transport => 10, _ => 9
         };
         if (n.Class == Profession.Rogue) artIndex = 5;
-        if (n.Class == Profession.Ranger) artIndex = 4;
+        if (n.Class == Profession.MartialArtist) artIndex = 4;
         artIndex = n.Name switch
         {
             // Identified roster faces override their generic profession art.
@@ -64,14 +63,14 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     static IllustrationCut RoyalArt(int index) =>
         index switch
         {
-            0 => new("royal-court-v18", 0, 0, 405, 525),
-            1 => new("royal-court-v18", 410, 0, 380, 525),
-            2 => new("royal-court-v18", 800, 0, 310, 525),
-            3 => new("royal-court-v18", 1140, 0, 396, 525),
-            4 => new("royal-court-v18", 0, 526, 400, 498),
-            5 => new("royal-court-v18", 410, 526, 350, 498),
-            6 => new("royal-court-v18", 780, 526, 320, 498),
-            _ => new("royal-court-v18", 1120, 526, 416, 498)
+            0 => new("royal-court-v18", 0, 0, 405, 525, 1536, 1024),
+            1 => new("royal-court-v18", 410, 0, 380, 525, 1536, 1024),
+            2 => new("royal-court-v18", 800, 0, 310, 525, 1536, 1024),
+            3 => new("royal-court-v18", 1140, 0, 396, 525, 1536, 1024),
+            4 => new("royal-court-v18", 0, 526, 400, 498, 1536, 1024),
+            5 => new("royal-court-v18", 410, 526, 350, 498, 1536, 1024),
+            6 => new("royal-court-v18", 780, 526, 320, 498, 1536, 1024),
+            _ => new("royal-court-v18", 1120, 526, 416, 498, 1536, 1024)
         };
 
     void DrawTownFigure(int index, Rectangle box)
@@ -80,7 +79,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         // 1024, so the third row is 336 tall rather than 344. Index 9 maps to column 1, row 688.
         int row = index < 4 ? 0 : index < 8 ? 344 : 688;
         int next = index < 4 ? 344 : index < 8 ? 688 : 1024;
-        var cut = new IllustrationCut("townsfolk-v12", index % 4 * 384, row, 384, next - row);
+        var cut = new IllustrationCut("townsfolk-v12", index % 4 * 384, row, 384, next - row, 1536, 1024);
         Illustration(cut, box);
     }
 
@@ -157,15 +156,15 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             // A stable per-tile seed gives each tile its own phase and offset without touching
             // simulation randomness; Abs keeps the modulo results below non-negative.
             int seed = Math.Abs(wTile.X * 73 + wTile.Y * 193);
-            if (g is Ground.Water or Ground.DeepWater or Ground.MineFloor)
+            if (g is Ground.Water or Ground.Floor)
             {
                 // Ripples loop about every 3.1 seconds; only every third tile gets one, growing
                 // from radius 3 to 18 while fading out.
                 float u = ((float)uiTime * .32f + seed * .017f) % 1;
                 if (seed % 3 == 0) Ring(new(p.X + 18 + seed % 43, p.Y + 20 + seed % 39), 3 + u * 15,
-                    (g == Ground.MineFloor ? Color.YellowGreen : Color.LightSeaGreen) * (1 - u) * .34f, 1, 1);
+                    (g == Ground.Floor ? Color.YellowGreen : Color.LightSeaGreen) * (1 - u) * .34f, 1, 1);
             }
-            if (w.Map.MireLand || g == Ground.MireSantuary)
+            if (w.Map.MireLand || g == Ground.Grass)
             {
                 if (seed % 7 == 0)
                 {
@@ -177,7 +176,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             }
             // Snow skips crevasses and drift ground, and only every other tile draws a flake,
             // which wraps within a 76-pixel cell.
-            if (w.Map.FrostLand && g is not (Ground.DeepCrevasse or Ground.CrevasseCrossing or Ground.Drift) && seed % 2 == 0)
+            if (w.Map.FrostLand && g is not (Ground.Bridge or Ground.Grass) && seed % 2 == 0)
             {
                 float u = (float)uiTime;
                 var flake = new Vector2(p.X + (seed + u * 13) % 76, p.Y + (seed * 3 + u * 20) % 76);
@@ -296,7 +295,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         // chasm or mine floor and not held by a resident or live creature; First throws if no such
         // tile exists.
         var position = Enumerable.Range(1, map.Width - 2).SelectMany(x => Enumerable.Range(1, map.Height - 2).Select(y => new Tile(x, y)))
-            .Where(t => map.Open(t) && map.At(t) is not (Ground.Water or Ground.Chasm or Ground.DeepWater or Ground.MineFloor) && !map.Residents.Any(n => n.Position == t) && !map.Mobs.Any(m => m.Alive && m.Occupies(t)))
+            .Where(t => map.Open(t) && map.At(t) is not (Ground.Water or Ground.Floor) && !map.Residents.Any(n => n.Position == t) && !map.Mobs.Any(m => m.Alive && m.Occupies(t)))
             .OrderBy(t => CampaignWorld.Distance(t, desired)).ThenBy(t => Math.Abs(t.X - desired.X) + Math.Abs(t.Y - desired.Y)).First();
         typeof(CampaignWorld).GetProperty(nameof(CampaignWorld.Depth))!.SetValue(w, depth);
         typeof(CampaignWorld).GetProperty(nameof(CampaignWorld.Position))!.SetValue(w, position);

@@ -14,6 +14,7 @@ using Microsoft.Xna.Framework.Input;
 using ProjectLegacy.Simulation;
 using ProjectLegacy.Simulation.Campaign;
 using ProjectLegacy.Simulation.Online;
+using Effect = ProjectLegacy.Simulation.Campaign.Effect;
 
 namespace ProjectLegacy.Game;
 
@@ -45,7 +46,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         // Red marks an invalid target; slowing effects, including the miasma orb, show
         // yellow-green, and everything else shows light blue.
         var color = !valid ? Color.IndianRed
-            : ability != null && ability.Effect == Effect.Slow || subject.WarmedOrb == "orb-miasma"
+            : ability != null && ability.Effect == Effect.PoisonCloud || subject.WarmedOrb == "orb-miasma"
                 ? Color.YellowGreen : Color.LightSkyBlue;
         var preview = new SpellField { Center = anchor, Direction = direction, Pattern = movingAim ? "preview" : null };
         // Footprint tiles outside the current view are skipped so the preview never reveals unseen
@@ -97,7 +98,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         var profession = scene.Contains("cloud") ? Profession.Thaumaturge : Profession.Wizard;
         var regions = campaign.Regions;
         choice = new CharacterChoice("Stormwatcher", profession, 0, CharacterChoice.Preset(profession), 0, -1, 0, "");
-        campaign = new CampaignWorld(choice, 731, true, regions: regions);
+        campaign = new CampaignWorld(choice, 731, true, regions);
         var subject = campaign;
         subject.Test("mastery"); subject.ToggleGameMaster();
         // Position and Depth are set through reflection because the scene has to place the hero
@@ -106,7 +107,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         subject.GetType().GetProperty("Depth").SetValue(subject, 2);
         for (var y = 6; y < 23; y++)
             for (var x = 6; x < 23; x++)
-                subject.Map.Tiles[x, y] = Ground.CarvedFloor;
+                subject.Map.Tiles[x, y] = Ground.Floor;
         subject.Map.Mobs.Clear(); subject.Map.Guards.Clear();
         subject.Map.Residents.Clear(); subject.Map.Props.Clear();
         for (var i = 0; i < 3; i++) { var mob = new Creature { Id = 9000 + i, Kind = "orc", Name = "Orc raider", SpawnRegion = 2 };
@@ -115,7 +116,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             mob.GetType().GetProperty("MaxHealth").SetValue(mob, 2000);
             var tile = new Tile(15 + i, 12);
             foreach (var name in new[] { "Position", "Home", "SpawnHome" }) mob.GetType().GetProperty(name).SetValue(mob, tile);
-            mob.GetType().GetProperty("State").SetValue(mob, Behavior.Dormant);
+            mob.GetType().GetProperty("State").SetValue(mob, Behavior.Idle);
             // Dormant orcs with a large clock keep the scene still while the capture runs.
             mob.GetType().GetProperty("Clock").SetValue(mob, 10000d);
             subject.Map.Mobs.Add(mob); }
@@ -198,12 +199,12 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             var marshal = subject.Map.Mobs.FirstOrDefault(m => m.Kind == "eclipseking");
             if (marshal != null)
             {
-                typeof(Creature).GetProperty("State").SetValue(marshal, Behavior.Aggressive); marshal.NocturneAttack = "stars";
+                typeof(Creature).GetProperty("State").SetValue(marshal, Behavior.WindingUp); marshal.NocturneAttack = "stars";
                 marshal.NocturneMarkers = [new Tile(52, 14), new Tile(53, 16), new Tile(51, 16)];
             }
         }
         foreach (var mob in subject.Map.Mobs.Where(m => m.Alive && m.Kind == "eclipseking" && m.NocturneMarkers != null &&
-            m.State is Behavior.Aggressive or Behavior.Casting))
+            m.State is Behavior.WindingUp or Behavior.Casting))
         {
             var burst = mob.State == Behavior.Casting;
             // While casting, the glow builds from 0 to 1 over 2 clock units; before that it pulses
@@ -246,7 +247,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
                 // A segment is skipped unless both of its ends sit on visible carved floor, so the
                 // inlay never crosses walls or unseen ground.
                 if (!subject.Visible.Contains(pt) || !subject.Visible.Contains(qt) ||
-                    subject.Map.At(pt) != Ground.CarvedFloor || subject.Map.At(qt) != Ground.CarvedFloor) continue;
+                    subject.Map.At(pt) != Ground.Floor || subject.Map.At(qt) != Ground.Floor) continue;
                 DrawLine(center + p * TileSize, center + q * TileSize, new Color(145, 139, 151) * .27f, 2);
                 if (i % 12 == 0) DrawLine(center + p * (TileSize * .95f), center + p * (TileSize * 1.05f), new Color(160, 148, 124) * .32f, 2);
             }
@@ -298,14 +299,14 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             var marshal = subject.Map.Mobs.Single(m => m.Kind == "eclipseking");
             marshal.NocturneAttack = "stars";
             marshal.NocturneMarkers = [new Tile(52, 17), new Tile(54, 17), new Tile(53, 19)];
-            marshal.GetType().GetProperty("State").SetValue(marshal, Behavior.Aggressive);
+            marshal.GetType().GetProperty("State").SetValue(marshal, Behavior.WindingUp);
         }
         if (scene == "nocturne-cleric")
         {
             choice = new CharacterChoice("Dawnkeeper", Profession.Cleric, 0, CharacterChoice.Preset(Profession.Cleric), 0, -1, 0, "");
             // The cleric scene swaps in a new world that reuses the same regions; the steps below
             // then act on that new world.
-            campaign = new CampaignWorld(choice, 731, true, regions: subject.Regions);
+            campaign = new CampaignWorld(choice, 731, true, subject.Regions);
             subject = campaign;
             subject.Test("mastery"); subject.ToggleGameMaster();
             modal = "spellbook";
@@ -379,8 +380,8 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         InitializeOnlineLatencyCheck(request.RootElement);
         onlineToken = request.RootElement.GetProperty("Token").GetString();
         var name = request.RootElement.GetProperty("Character").GetString();
-        roster.Add(new CampaignWorld(new CharacterChoice(name, Profession.Caster, 0,
-            CharacterChoice.Preset(Profession.Caster)), 731, false, regions: null));
+        roster.Add(new CampaignWorld(new CharacterChoice(name, Profession.Wizard, 0,
+            CharacterChoice.Preset(Profession.Wizard)), 731, false, null));
         rosterIndex = 0;
         EnterOnline(false);
     }

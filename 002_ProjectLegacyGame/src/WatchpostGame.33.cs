@@ -6,6 +6,7 @@ using ProjectLegacy.Simulation.Online;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
+using Effect = ProjectLegacy.Simulation.Campaign.Effect;
 namespace ProjectLegacy.Game;
 public sealed partial class WatchpostGame:Microsoft.Xna.Framework.Game{
     static Rectangle TradeBadge=>new(618,55,158,24); static Rectangle TradeBounds=>new(40,150,736,540);
@@ -107,7 +108,7 @@ public sealed partial class WatchpostGame:Microsoft.Xna.Framework.Game{
         var opponent=performanceOpponent;
         if(opponent!=null){
             // First() throws unless the hero has learned at least one ranged magic damage ability.
-            var spell=Catalog.Abilities.First(a=>a.Magic&&a.Range>0&&a.Effect==Effect.Damage&&campaign.Hero.Learned.Contains(a.Id));
+            var spell=Catalog.Abilities.First(a=>a.Magic&&a.Range>0&&a.Effect==Effect.Strike&&campaign.Hero.Learned.Contains(a.Id));
             if(campaign.Ready){
                 if(campaign.Held!=null){if(campaign.UseAbility(campaign.Held.Id,opponent.Position))performanceSpells++;}
                 else if(frames/60%3==0)campaign.Warm(spell.Id);
@@ -195,7 +196,7 @@ public sealed partial class WatchpostGame:Microsoft.Xna.Framework.Game{
         ApplyScopedFeedback(frame);
         // Votes older than 84 ticks are dropped. The selection is cleared only when the server
         // roll already shows a vote.
-        foreach(var id in pendingLootVotes.Where(v=>frame.Tick-v.Value>84).Select(v=>v.Key).ToArray()){
+        foreach(var id in pendingLootVotes.Where(v=>frame.Ack-v.Value>84).Select(v=>v.Key).ToArray()){
             pendingLootVotes.Remove(id);if(selectedLootRoll==id&&partyView.Rolls.FirstOrDefault(r=>r.Id==id)?.Vote.Length>0)selectedLootRoll="";
         }
         // Once the server acknowledges the pending trade sequence, the item or coins given up

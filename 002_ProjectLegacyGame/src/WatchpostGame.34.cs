@@ -134,7 +134,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         // height. ProfileOriginalRows must hold one more entry than there are rows. The 2-pixel
         // inset trims neighbouring cells.
         var source2 = new Rectangle(manifest % 4 * art.Width / 4 + 2, rows[row] * art.Height / 1254 + 2, art.Width / 4 - 4, (rows[row + 1] - rows[row]) * art.Height / 1254 - 4);
-        ReadableTexture(art, bounds, source2);
+        ReadableTexture(art, bounds, source2, Color.White);
     }
     void DrawPortraitDesigner()
     {
@@ -262,12 +262,12 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         else
         {
             BeginStoryDialogue("Sage Elowen", "You recount your deeds…");
-            TrackFeedback(new(90, "TurnInQuest"));
+            TrackFeedback(new(90, "TurnInQuest", []));
             ApplyScopedFeedback(Frame(90, "Elowen listens as you tell of the drowned halls. Your deeds are remembered."));
             Check(dialogueBody!.Contains("Your deeds are remembered"), "Confirmed quest reply replaces pending prose");
             // Tracks sequence 91, then closes the dialogue, so its reply arrives after a new visit
             // has started.
-            TrackFeedback(new(91, "TurnInQuest")); modal = ""; RefreshFeedbackScope();
+            TrackFeedback(new(91, "TurnInQuest", [])); modal = ""; RefreshFeedbackScope();
             BeginStoryDialogue("Another tale", "A different conversation.");
             ApplyScopedFeedback(Frame(91, "Old reply"));
             // The late reply for 91 must not replace the text of the conversation opened

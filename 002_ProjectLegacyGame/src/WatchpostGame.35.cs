@@ -77,9 +77,9 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             // any sized town prop; First throws if there is none.
             var companionDrop = Enumerable.Range(-1, 3).SelectMany(dx => Enumerable.Range(-1, 3)
                 .Select(dy => new Tile(npc.Position.X + dx, npc.Position.Y + dy)))
-                .First(v => v != w.Position && w.Map.TraversableAt(v.X, v.Y)
-                    && !w.Map.TownProps.Any(p => p.Width > 0 && p.Height > 0 && v.X >= p.Position.X && v.X < p.Position.X + p.Width && v.Y >= p.Position.Y && v.Y < p.Position.Y + p.Height)
-                    && w.Chebyshev(npc.Position, v) <= 1);
+                .First(v => v != w.Position && w.Map.Open(v)
+                    && !w.Map.Props.Any(p => p.Width > 0 && p.Height > 0 && v.X >= p.Position.X && v.X < p.Position.X + p.Width && v.Y >= p.Position.Y && v.Y < p.Position.Y + p.Height)
+                    && CampaignWorld.Distance(npc.Position, v) <= 1);
             typeof(CampaignWorld).GetProperty("Position")!.SetValue(w, companionDrop);
             w.RefreshOnlineVision(); worldZoomIndex = 0;
             RefreshLocalRemoteVisibility();
@@ -359,6 +359,15 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         return true;
     }
 
+    /// <summary>
+    /// Brings an offline scene's view up to date the way a server frame would: vision is refreshed
+    /// for the hero's current place, and players out of sight are no longer shown.
+    /// </summary>
+    private void RefreshLocalRemoteVisibility()
+    {
+        campaign.RefreshOnlineVision();
+        onlinePeers = onlinePeers?.Where(peer => campaign.Visible.Contains(peer.Position)).ToArray() ?? [];
+    }
     private static bool PreserveIgnarethAudio(int region) => region is >= 25 and <= 30;
 
     private static bool HasAmbientDungeonDetails(Region map) =>

@@ -69,7 +69,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             {
                 if(heard.Health>0&&!mob.Alive)action="death";
                 else if(mob.Alive&&mob.Health<heard.Health)action="hurt";
-                else if(mob.Alive&&mob.State!=heard.State&&mob.State is Behavior.Stalking or Behavior.Attacking)action="attack";
+                else if(mob.Alive&&mob.State!=heard.State&&mob.State is Behavior.Pursuing or Behavior.WindingUp)action="attack";
             }
             // Death bypasses the per-mob 1.65 second gap so a kill right after a hurt cue is still
             // heard.

@@ -11,7 +11,6 @@ using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
 using ProjectLegacy.Simulation;
 using ProjectLegacy.Simulation.Campaign;
-using ProjectLegacy.Simulation.Combat;
 using ProjectLegacy.Simulation.Online;
 
 namespace ProjectLegacy.Game;
@@ -32,7 +31,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         // The peer stands one tile east of the hero, so drops aimed at the peer land next to the
         // player's own character.
         var peerPos = new Tile(campaign.Position.X + 1, campaign.Position.Y);
-        onlinePeers = [new("Elara", peerPos, 0, Profession.Mage, 5, 1, 0, new(), "Empty hand", "Empty hand", "", 0, 0, false, false, "")];
+        onlinePeers = [new("Elara", peerPos, 0, Profession.Wizard, 5, 1, 0, new(), "Empty hand", "Empty hand", "", 0, 0, false, false, "")];
         var trade = new TradeView("fixture", 4, "Elara",
             new() { ["balm"] = 3, ["fire-ring"] = 1 }, new() { ["tonic"] = 2, ["brineheart-ring"] = 1 },
             150, 500, false, true, DateTimeOffset.UtcNow.AddMinutes(5));
@@ -166,7 +165,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             Check(modal == "banker", "Incoming trade does not steal window focus");
             // The cancel is tracked under sequence 999 so that the feedback acknowledged with Ack
             // 999 matches it.
-            TrackFeedback(new(999, "CancelTrade"));
+            TrackFeedback(new(999, "CancelTrade", []));
             ApplyScopedFeedback(FixtureFrame(trade) with { Ack = 999, Feedback = [new(999, "Trade cancelled.")] });
             Check(WindowFeedback == "", "Badge cancellation must not put trade feedback into banker");
             // The pending scene keeps the trade open in the background, while the other scenes
@@ -186,7 +185,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
                 Check(conversation.Rows.Count > conversation.Messages.Count && conversation.Scroll == TellMaxScroll(conversation),
                     "Long tells wrap and newest messages follow at bottom");
                 int fontHeight = Math.Max(10, (int)Math.Round(13.12f * UiScale));
-                Check(conversation.Rows.All(row => MeasureString(row.Text).X <= 650), "All wrapped tell rows fit the transcript");
+                Check(conversation.Rows.All(row => MeasureString(row.Head + row.Body).X <= 650), "All wrapped tell rows fit the transcript");
                 // The reading position is recorded after scrolling up, away from the bottom, so a
                 // new message must not move it.
                 ScrollTell(conversation, -5); int read = conversation.Scroll;
@@ -238,7 +237,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
                     // this party so the messages are accepted as group chat.
                     partyView = new(campaign.Hero.Name, "", [
                         new(campaign.Hero.Name, campaign.Hero.Class, 3, 100, 120, 50, TileSize, 60, TileSize, 0, campaign.Position),
-                        new("Elara", Profession.Mage, 5, 75, 90, 40, 65, 50, 70, 0, peerPos)],
+                        new("Elara", Profession.Wizard, 5, 75, 90, 40, 65, 50, 70, 0, peerPos)],
                         [], "group-fixture", null, "need-greed", "shared");
                     ApplySocialFrame(FixtureFrame(null, new ChatSignal[]
                     {
@@ -286,7 +285,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
                         // A party with a different ID must start with empty chat, even though it
                         // has the same members.
                         partyView = new(campaign.Hero.Name, "", [
-                            new(campaign.Hero.Name, campaign.Hero.Class, 3, 100, 120, 50, TileSize, 60, TileSize, 0, campaign.Position), new("Elara", Profession.Mage, 5, 75, 90, 40, 65, 50, 70, 0, peerPos)], [], "new-group", null, "need-greed", "shared");
+                            new(campaign.Hero.Name, campaign.Hero.Class, 3, 100, 120, 50, TileSize, 60, TileSize, 0, campaign.Position), new("Elara", Profession.Wizard, 5, 75, 90, 40, 65, 50, 70, 0, peerPos)], [], "new-group", null, "need-greed", "shared");
                         ApplySocialFrame(FixtureFrame(null), false);
                         Check(groupMessages.Count == 0, "New group never inherits old chat");
                         for (int i = 0; i < 16; i++)
@@ -337,7 +336,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
                                 new PartyLootRoll("second", "brineheart-ring", DateTimeOffset.UtcNow.AddSeconds(45), "", false, true) };
             partyView = new(campaign.Hero.Name, "", [
                 new(campaign.Hero.Name, campaign.Hero.Class, 5, 100, 120, 50, TileSize, 60, TileSize, 0, campaign.Position),
-                new("Elara", Profession.Mage, 5, 75, 90, 40, 65, 50, 70, 0, peerPos)], rolls, "loot-fixture", null, "need-greed", "shared");
+                new("Elara", Profession.Wizard, 5, 75, 90, 40, 65, 50, 70, 0, peerPos)], rolls, "loot-fixture", null, "need-greed", "shared");
             Check(LootNeedingVote.Length == 2 && modal == "", "Pending rolls do not automatically open a modal");
             Check(ClickGroupLootTab(GroupLootTab.Center) && modal == "" && sidebarTab == 4 && groupPanelTab == 1,
                 "Top-left red loot tab opens the right-side choices");

@@ -4,6 +4,7 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using ProjectLegacy.Simulation.Campaign;
+using Effect = ProjectLegacy.Simulation.Campaign.Effect;
 
 namespace ProjectLegacy.Game;
 
@@ -99,7 +100,7 @@ public sealed partial class WatchpostGame:Microsoft.Xna.Framework.Game
             for(var i=0;i<shown.Length;i++) if(AbilityCard(i).Contains(p))
             {
                 if(HoldingBookScroll&&cursorItem.Id==shown[i]) { PutBackBookScroll();break; }
-                PickCursorItem(shown[i],"pack");assignmentCursor=null;bookScrollPicker=false;
+                PickCursorItem(shown[i],"pack",campaign.Hero.Bag.GetValueOrDefault(shown[i]));assignmentCursor=null;bookScrollPicker=false;
                 // Jumps to the first page with free room: with 8 spells this is page 1, the blank
                 // page.
                 bookPage=BookAbilities().Length/8;
@@ -153,7 +154,7 @@ public sealed partial class WatchpostGame:Microsoft.Xna.Framework.Game
     private bool SetupSpellbookScrollScene(string scene)
     {
         if(!SpellbookScrollScenes.Contains(scene)) return false;
-        var profession=scene.EndsWith("thaum")?Profession.Thaumaturge:scene.EndsWith("cleric")?Profession.Cleric:Profession.Mage;
+        var profession=scene.EndsWith("thaum")?Profession.Thaumaturge:scene.EndsWith("cleric")?Profession.Cleric:Profession.Wizard;
         // A fixed seed and a fresh hero make the scripted checks repeatable.
         campaign=new(new CharacterChoice("Bookkeeper",profession,0,CharacterChoice.Preset(profession),0,-1,0,""),731,true,campaign.Regions);
         campaign.Test("mastery");campaign.ToggleGameMaster();campaign.Test("town");
@@ -168,7 +169,9 @@ public sealed partial class WatchpostGame:Microsoft.Xna.Framework.Game
         campaign.Hero.Bag.Clear();campaign.Hero.Bag[scrollId]=2;
         sidebarTab=inventoryPage=bagPage=0;modal="";cursorItem=null;assignmentCursor=null;bookReadPending=null;
         int checks=0;
-        // Clicks on the shortcut row at y=731 are sent twice, once to pick up and once to assign.
+        // Each click gets the next check number as its time. Clicks on the shortcut row at y=731 are
+        // sent twice, once to pick up and once to assign.
+        void Any(Point p)=>CampaignClick(p,++checks);
         void Click(Point p){Any(p);if(p.Y==731)Any(p);}
         void Check(bool ok,string what){if(!ok)throw new InvalidOperationException("Scroll/book regression failed: "+what);checks++;}
         Click(SpellbookButton.Center);
@@ -265,7 +268,7 @@ public sealed partial class WatchpostGame:Microsoft.Xna.Framework.Game
         if(teacher?.Class!=campaign.Hero.Class) return [];
         // Clerk scrolls are never taught; advanced teachers also offer non-trainer skills, 10 per
         // page.
-        return Catalog.Skills(teacher.Class!.Value).Where(a=>Learning.Source(a)!=LearningSource.ClerkScroll&&(Learning.Source(a)==LearningSource.Trainer||teacher.Advanced)).Skip(shopPage*10).Take(10).ToArray();
+        return Catalog.Skills(teacher.Class!.Value).Where(a=>Learning.Source(a)!=LearningSource.Discovery&&(Learning.Source(a)==LearningSource.Asterfall||teacher.Advanced)).Skip(shopPage*10).Take(10).ToArray();
     }
 
     /// <summary>
@@ -285,5 +288,5 @@ public sealed partial class WatchpostGame:Microsoft.Xna.Framework.Game
         return new(180+i%4*232,275+i/4*120,214,108);
     }
 
-    private Ability[] StanceEntries=>Catalog.Skills(campaign.Hero.Class).Where(a=>a.Effect==Effect.SwitchStance).ToArray();
+    private Ability[] StanceEntries=>Catalog.Skills(campaign.Hero.Class).Where(a=>a.Effect==Effect.Stance).ToArray();
 }

@@ -5,6 +5,7 @@ using Microsoft.Xna.Framework.Input;
 using ProjectLegacy.Simulation;
 using ProjectLegacy.Simulation.Campaign;
 using ProjectLegacy.Simulation.Online;
+using Effect = ProjectLegacy.Simulation.Campaign.Effect;
 
 namespace ProjectLegacy.Game;
 
@@ -53,8 +54,8 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         if (combatBook)
         {
             Panel(new Rectangle(145, 185, 980, 540), gold);
-            Text(hero.Class == Profession.Warrior ? "THE OATHBOUND ARSENAL" : hero.Class == Profession.Rogue ? "THE QUIET HAND" : "THE HALL OF DISCIPLINE", 180, 220, gold, 1.1f);
-            Text(hero.Class == Profession.Warrior ? "TECHNIQUES & SPELLS" : "TECHNIQUES", 180, 253, muted, .72f);
+            Text(hero.Class == Profession.Knight ? "THE OATHBOUND ARSENAL" : hero.Class == Profession.Rogue ? "THE QUIET HAND" : "THE HALL OF DISCIPLINE", 180, 220, gold, 1.1f);
+            Text(hero.Class == Profession.Knight ? "TECHNIQUES & SPELLS" : "TECHNIQUES", 180, 253, muted, .72f);
         }
         else
         {
@@ -163,9 +164,9 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             if (AssignmentSlot(i).Contains(p) && assignmentCursor is not null) { campaign.Hero.AssignAction(i, assignmentCursor); assignmentCursor = null; selectedBookSpell = -1; return; }
     }
     /// <summary>
-    /// Absorb-effect abilities are left out of the book even when learned.
+    /// Stance abilities are left out of the book even when learned; the stance row draws them.
     /// </summary>
-    Ability[] BookAbilities() => Catalog.Skills(campaign.Hero.Class).Where(a => campaign.Hero.Learned.Contains(a.Id) && a.Effect != Effect.Absorb).ToArray();
+    Ability[] BookAbilities() => Catalog.Skills(campaign.Hero.Class).Where(a => campaign.Hero.Learned.Contains(a.Id) && a.Effect != Effect.Stance).ToArray();
     void DrawAssignmentCursor()
     {
         if (modal != "spellbook" || assignmentCursor is null) return;
@@ -321,7 +322,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         {
             // First shop resident that is not a veilbinder; throws if the map has none. The hero
             // stands one tile below it.
-            var vendor = game.Map.Residents.First(n => n.Service == Service.Shop && n.Role != "veilbinder");
+            var vendor = game.Map.Residents.First(n => n.Service == Service.Merchant && n.Role != "veilbinder");
             typeof(CampaignWorld).GetProperty("Position")!.SetValue(game, new Tile(vendor.Position.X, vendor.Position.Y + 1));
             game.RefreshOnlineVision(); modal = "merchant"; shopPage = 0;
         }

@@ -17,12 +17,12 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     storyVisualScene = StoryScenes.Contains(scene) ? scene : null;
     if (storyVisualScene == null) return false;
     ClearInspectionTarget();
-    campaign.TestPlaceAt(new Tile(40, 45), 0);
+    PlaceHero(new Tile(40, 45), 0);
     if (scene.StartsWith("veilbinder"))
     {
       campaign = new CampaignWorld(choice, 731, true);
       var veilbinder = campaign.Map.Residents.Single(n => n.Role == "veilbinder");
-      campaign.TestPlaceAt(campaign.Map.VaultFace(veilbinder)[0], 0);
+      PlaceHero(campaign.Map.VaultFace(veilbinder).First(), 0);
       InteractCampaign(veilbinder);
       // The "after" variant needs a completed purchase. Failing loudly prevents the scene from
       // rendering in the wrong state.
@@ -30,14 +30,14 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     }
     else if (scene == "target-npc")
     {
-      var npc = campaign.Map.Residents.First(n => n.Service == Service.Guard);
-      campaign.TestPlaceAt(campaign.Map.VaultFace(npc)[0], 0);
+      var npc = campaign.Map.Residents.First(n => n.Service == Service.Citizen);
+      PlaceHero(campaign.Map.VaultFace(npc).First(), 0);
       SelectWorldObject(npc.Position, false);
     }
     else if (scene == "target-enemy")
     {
       var enemy = campaign.Map.Mobs.First(m => m.Kind == "bee");
-      campaign.TestPlaceAt(campaign.Map.VaultFace(enemy)[0], 0);
+      PlaceHero(enemy.Position, 0);
       SelectWorldObject(enemy.Position, false);
     }
     else if (scene == "target-pet")
@@ -51,13 +51,13 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     else if (scene == "target-landmark")
     {
       var site = campaign.Map.StorySites.First();
-      campaign.TestPlaceAt(campaign.Map.VaultFace(site)[0], 0);
+      PlaceHero(site.Position, 0);
       SelectWorldObject(site.Position, false);
     }
     else if (scene == "story-offer" || scene == "story-journal")
     {
       var sage = campaign.Map.Residents.Single(n => n.Name == "Sage Elowen");
-      campaign.TestPlaceAt(campaign.Map.VaultFace(sage)[0], 0);
+      PlaceHero(campaign.Map.VaultFace(sage).First(), 0);
       OpenResidentConversation(sage);
       if (scene == "story-journal")
       {
@@ -72,7 +72,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
       // The palace survey uses depth 19, and the dark scenes use depth 18.
       var depth = scene == "palace-survey" ? 19 : 18;
       var site = campaign.Regions[depth].StorySites.First();
-      campaign.TestPlaceAt(site.Position, depth);
+      PlaceHero(site.Position, depth);
       // Survey is switched off first so that the toggle below always turns it on. Scenes ending in
       // "survey" end with survey on, and the others end with it off.
       if (campaign.RevealMap) campaign.ToggleSurvey();
@@ -84,7 +84,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     else if (scene == "town-eleven" || scene == "fountain-motion")
     {
       worldZoomIndex = scene == "town-eleven" ? 0 : 1;
-      campaign.TestPlaceAt(new Tile(38, 45), 0);
+      PlaceHero(new Tile(38, 45), 0);
     }
     parchmentOpened = uiTime - 1;
     Console.WriteLine("Story presentation fixture: " + scene);
@@ -261,7 +261,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
       SelectedKind.Player => InspectedPlayer()?.Position,
       SelectedKind.Pet when world.Pet is { } pet && pet.Health > 0 && pet.Region == world.Depth => pet.Position,
       SelectedKind.Guard when selectedGuard is { Health: > 0 } guard && world.Map.Guards.Contains(selectedGuard) => guard.Position,
-      SelectedKind.Object when world.Map.At(selectedObjectTile) is Ground.Monument or Ground.GuardTower ||
+      SelectedKind.Object when world.Map.At(selectedObjectTile) is Ground.Furniture or Ground.Building ||
           world.Map.Exits.ContainsKey(selectedObjectTile) || world.StorySiteAt(selectedObjectTile) is not null => selectedObjectTile,
       _ => null
     };
@@ -322,7 +322,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
       RememberSelection(SelectedKind.Guard, tile);
       return true;
     }
-    if (world.Map.At(tile) is Ground.Monument or Ground.GuardTower
+    if (world.Map.At(tile) is Ground.Furniture or Ground.Building
         || world.Map.Exits.ContainsKey(tile) || world.StorySiteAt(tile) is not null)
     {
       RememberSelection(SelectedKind.Object, tile);
@@ -339,7 +339,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     Service.Healer => "HEAL",
     Service.Banker => "BANK",
     Service.Vault => "OPEN VAULT",
-    Service.Smith => "CRAFT",
+    Service.Tanner => "CRAFT",
     _ => "TALK"
   };
 }

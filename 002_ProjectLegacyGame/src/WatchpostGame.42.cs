@@ -158,7 +158,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         Panel(EquipmentPanel, gold * 0.6f);
         Text(lanternTab ? "LANTERN" : "RECALL RING", 840, 553, gold, 0.95f);
         Vector2 center = new(1032, 648); Rectangle orb = new((int)center.X - 43, (int)center.Y - 43, 86, 86);
-        Ring(center, 53, new(95, 78, 50), d: 2); Ring(center, 57, gold * 0.35f, d: 1);
+        Ring(center, 53, new(95, 78, 50), width: 2); Ring(center, 57, gold * 0.35f, width: 1);
         if (equipped)
         {
             if (burning || !lanternTab)
@@ -186,7 +186,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         }
         else
         {
-            Halo(center, 85, Color.Black * 0.85f); Ring(center, 23, new(55, 53, 49), d: 5);
+            Halo(center, 85, Color.Black * 0.85f); Ring(center, 23, new(55, 53, 49), width: 5);
             Text("NOT EQUIPPED", 978, 704, muted * 0.7f, 0.76f);
         }
         if (lanternTab)

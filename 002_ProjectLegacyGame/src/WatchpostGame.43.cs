@@ -4,7 +4,6 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using ProjectLegacy.Simulation;
 using ProjectLegacy.Simulation.Campaign;
-using ProjectLegacy.Simulation.Campaign.Multiplayer;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 
@@ -109,7 +108,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     /// null comparison is false.
     /// </summary>
     private bool RogueGuildDiscount => campaign.Hero.Class == Profession.Rogue
-        && (conversationNpc ?? campaign.Nearby(Service.School))?.Class == Profession.Rogue;
+        && (conversationNpc ?? campaign.Nearby(Service.Trainer))?.Class == Profession.Rogue;
     private void DrawLessons()
     {
         // Capture the world and hero once for the whole panel.
@@ -136,9 +135,9 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             Button(LessonButton(i), label, remaining > 0 && !complete, .78f);
             if (remaining > 0 || complete) Fill(LessonButton(i), Color.Black * .22f);
         }
-        if (hero.Class is Profession.Fighter or Profession.Rogue)
+        if (hero.Class is Profession.MartialArtist or Profession.Rogue)
         {
-            var instructor = conversationNpc ?? local.Nearby(Service.School);
+            var instructor = conversationNpc ?? local.Nearby(Service.Trainer);
             if (instructor?.Class == hero.Class)
                 Button(TrainingProjectilesButton, "BUY 10 THROWING WEAPONS · 30 silver", false, .65f);
         }

@@ -167,13 +167,13 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         }
         else if (scene == "update9-lessons")
         {
-            choice = new CharacterChoice("Wayfarer", Profession.Roguery, 0,
-                CharacterChoice.Preset(Profession.Roguery), 0);
+            choice = new CharacterChoice("Wayfarer", Profession.Rogue, 0,
+                CharacterChoice.Preset(Profession.Rogue), 0);
             // Replaces the shared campaign with a fresh seeded world. The lessons, and any scene
             // run after this one, use this world.
             var fixture = campaign = new CampaignWorld(choice, 731);
             fixture.ToggleGameMaster();
-            var thief = fixture.Map.Residents.First(n => n.Service == Service.Trainer && n.Class == Profession.Roguery);
+            var thief = fixture.Map.Residents.First(n => n.Service == Service.Trainer && n.Class == Profession.Rogue);
             // Position is set by reflection to the tile one row below the trainer, so the trainer
             // counts as the conversation partner.
             typeof(CampaignWorld).GetProperty("Position")!.SetValue(fixture,
@@ -220,7 +220,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         }
         else if (scene == "update9-mining")
         {
-            choice = new CharacterChoice("Wayfarer", Profession.Vigor, 0, CharacterChoice.Preset(Profession.Vigor), 0);
+            choice = new CharacterChoice("Wayfarer", Profession.Knight, 0, CharacterChoice.Preset(Profession.Knight), 0);
             var fixture = campaign = new CampaignWorld(choice, 731);
             fixture.Test("level");
             fixture.Hero.Bag["black-ore"] = 1;

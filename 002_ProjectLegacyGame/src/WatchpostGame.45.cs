@@ -15,6 +15,18 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
 {
     public WatchpostGame()
     {
+        // Launch options: the full campaign is the normal start and the watchpost expedition runs
+        // for its own --smoke-/--tab- flags. Started by the launcher, the game plays online against
+        // the realm; ZENNEVO_REALM_URL (the launcher's setting) points it at a loopback stand-in.
+        expanded = !launchArguments.Any(a => a.StartsWith("--smoke-") || a.StartsWith("--tab-"));
+        string? realm = Environment.GetEnvironmentVariable("ZENNEVO_REALM_URL");
+        serverAddress = !launchArguments.Contains("--launcher-started") ? null : string.IsNullOrEmpty(realm) ? "https://play.zennevo.example" : realm;
+        bypassAudio = launchArguments.Contains("--bypass-audio");
+        bypassAmbience = launchArguments.Contains("--bypass-ambience");
+        performanceScene = ClientLaunch.Option(launchArguments, "--performance");
+        performanceLabel = ClientLaunch.Option(launchArguments, "--performance-label") ?? "2026.11.02.1";
+        performanceLaunched = Stopwatch.GetTimestamp();
+        profileLiveTerrain = launchArguments.Contains("--profile-live-terrain");
         Microsoft.Xna.Framework.Graphics.DisplayMode desktop = GraphicsAdapter.DefaultAdapter.CurrentDisplayMode;
         Rectangle work = DesktopLayout.WorkArea(desktop.Width, desktop.Height);
         // Scales the 1280x900 layout to fit the work area, leaving one tile of width and 100
@@ -52,9 +64,10 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         pixel = new Texture2D(GraphicsDevice, 1, 1);
         pixel.SetData([Color.White]);
         // The canvas takes the back buffer size at load time, so later window resizes do not
-        // resize it.
+        // resize it. Its contents are preserved because NativeText renders new lines into their
+        // own targets in the middle of a frame and then switches back to the canvas.
         canvas = new RenderTarget2D(GraphicsDevice, graphics.PreferredBackBufferWidth,
-            graphics.PreferredBackBufferHeight);
+            graphics.PreferredBackBufferHeight, false, SurfaceFormat.Color, DepthFormat.None, 0, RenderTargetUsage.PreserveContents);
         nativeText = new NativeText(GraphicsDevice);
         // The stream is disposed when LoadContent returns. The premultiply callback runs inside
         // FromStream before then.
@@ -111,7 +124,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         if (Environment.GetCommandLineArgs().Contains("--smoke-warm"))
         {
             world = new WatchpostWorld(2.5);
-            world.TryWarm(Spell.HoveringHand);
+            world.TryWarm(Spell.Aegis);
         }
         if (Environment.GetCommandLineArgs().Contains("--smoke-target"))
         {
@@ -128,16 +141,16 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         if (Environment.GetCommandLineArgs().Contains("--smoke-missile"))
         {
             world = new WatchpostWorld(2.5);
-            world.TryWarm(Spell.MissileFlight);
+            world.TryWarm(Spell.MagicMissile);
             // Advancing one full turn lets the warm-up finish before the player is moved and the
             // missile is cast.
             world.Advance(world.TurnSeconds);
             world.Player.Relocate(new Tile(18, 10));
             world.Advance(0.05);
-            world.TryCast(Spell.MissileFlight);
+            world.TryCast(Spell.MagicMissile);
             world.Advance(0.25);
             selectedTab = 2;
-            selectedSpell = Spell.MissileFlight;
+            selectedSpell = Spell.MagicMissile;
             pointerPosition = new Point(595, 415);
         }
     }
@@ -268,10 +281,10 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
                 else
                     OpenCharacter();
             }
-            if (Pressed(Keys.D1)) SelectSpell(Spell.ManaStream);
-            if (Pressed(Keys.D2)) SelectSpell(Spell.Anneal);
-            if (Pressed(Keys.D3)) SelectSpell(Spell.HoveringHand);
-            if (Pressed(Keys.D4)) SelectSpell(Spell.MissileFlight);
+            if (Pressed(Keys.D1)) SelectSpell(Spell.ArcBolt);
+            if (Pressed(Keys.D2)) SelectSpell(Spell.Mend);
+            if (Pressed(Keys.D3)) SelectSpell(Spell.Aegis);
+            if (Pressed(Keys.D4)) SelectSpell(Spell.MagicMissile);
             if (Pressed(Keys.W)) WarmSelected();
             if (Pressed(Keys.Space)) ReleaseSelected();
             if (Pressed(Keys.E) && !world.TryInteract()) Reject();

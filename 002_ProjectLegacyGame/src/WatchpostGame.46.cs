@@ -62,7 +62,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         if (canvas.Width != presentation.BackBufferWidth || canvas.Height != presentation.BackBufferHeight)
         {
             canvas.Dispose();
-            canvas = new RenderTarget2D(GraphicsDevice, presentation.BackBufferWidth, presentation.BackBufferHeight);
+            canvas = new RenderTarget2D(GraphicsDevice, presentation.BackBufferWidth, presentation.BackBufferHeight, false, SurfaceFormat.Color, DepthFormat.None, 0, RenderTargetUsage.PreserveContents);
         }
         nativeText.BeginFrame();
         GraphicsDevice.SetRenderTarget(canvas);

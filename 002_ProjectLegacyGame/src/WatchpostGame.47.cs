@@ -2,6 +2,7 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
+using ProjectLegacy.Simulation;
 using ProjectLegacy.Simulation.Campaign;
 using ProjectLegacy.Simulation.Online;
 
@@ -22,8 +23,8 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         {
             "site-combat" => Profession.Knight,
             "player-rogue" => Profession.Rogue,
-            "player-martial" => Profession.Martial,
-            _ => Profession.Mage,
+            "player-martial" => Profession.MartialArtist,
+            _ => Profession.Wizard,
         };
         // A fixed name, preset and world seed 731 keep every capture of a scene identical from run
         // to run.
@@ -63,6 +64,16 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             .Where(map.Open)
             .OrderByDescending(tile => map.ReachableFrom(campaign.Position).Contains(tile))
             .First();
+        // The hero walks with ordinary moves of up to MovementLimit squares, each followed by time
+        // for the action to recover; 600 steps of 0.1 s bound a walk whose route stops short.
+        void walkToward(Tile target)
+        {
+            for (int guard = 0; guard < 600 && campaign.Position != target; guard++)
+            {
+                if (campaign.MovementReady) campaign.Move(target);
+                campaign.Advance(0.1);
+            }
+        }
         walkToward(open);
         if (scene == "site-combat")
         {
@@ -140,19 +151,18 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         ? StartingTownChart : new Rectangle(0, 0, map.Width, map.Height);
 
     private static Color TerrainColor(Region map, Ground ground) => map.FrostLand && ground is
-        Ground.Water or Ground.Land or Ground.Foliage or Ground.DeadWood
+        Ground.Water or Ground.Grass or Ground.Tree
         ? ground == Ground.Water ? new Color(211, 227, 235) : new Color(156, 185, 198)
         : ground switch
     {
-        Ground.Cove => new(111, 172, 194), Ground.FloweringMeadow => new(153, 187, 33),
-        Ground.Canopy => new(55, 90, 34), Ground.Pier => new(159, 93, 44),
-        Ground.Fence => new(207, 163, 113), Ground.Water => new(27, 68, 99),
-        Ground.Forest => new(26, 65, 43),
-        Ground.Wall or Ground.ChestColumn or Ground.ArcaneSystem => new(14, 19, 28),
-        Ground.Foliage or Ground.DeadWood => new(175, 190, 201),
-        Ground.Land => new(170, 148, 98), Ground.Cobblestone or Ground.Flagstone => new(139, 123, 90),
-        Ground.Mud => new Color(181, 69, 30), Ground.Winter => Color.LightCyan,
-        Ground.Treasure or Ground.TreasureFrame => Color.CornflowerBlue,
+        Ground.Grass => new(153, 187, 33),
+        Ground.Bridge => new(159, 93, 44),
+        Ground.Palisade => new(207, 163, 113), Ground.Water => new(27, 68, 99),
+        Ground.Tree => new(26, 65, 43),
+        Ground.Wall => new(14, 19, 28),
+        Ground.Concrete => new(139, 123, 90),
+        Ground.Dirt => new Color(181, 69, 30),
+        Ground.Furniture => Color.CornflowerBlue,
         _ => new(62, 93, 65),
     };
 

@@ -60,7 +60,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     private Microsoft.Xna.Framework.Point Screen(Tile tile)
     {
         var p = Camera.ToPixels(tile);
-        return new(Left + p.X, Top + p.Y);
+        return new(Left + p.PixelX, Top + p.PixelY);
     }
 
     private void DrawWorld()
@@ -117,11 +117,11 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         DrawWizard(); DrawMissiles();
         // The attack warning is shown only when the enemy itself is in sight, so hidden attacks
         // give no tile hint.
-        if (world.EnemyState == EnemyState.Attacking && world.Visible.Contains(world.EnemyPosition))
+        if (world.EnemyState == EnemyState.WindingUp && world.Visible.Contains(world.EnemyPosition))
         {
             if (Camera.Contains(world.AttackTile)) { var p = Screen(world.AttackTile); Fill(new(p.X + 4, p.Y + 4, 70, 70), Microsoft.Xna.Framework.Color.OrangeRed * .23f); DrawLine(new(p.X + 9, p.Y + 9), new(p.X + 67, p.Y + 67), Microsoft.Xna.Framework.Color.OrangeRed, 4); DrawLine(new(p.X + 67, p.Y + 9), new(p.X + 9, p.Y + 67), Microsoft.Xna.Framework.Color.OrangeRed, 4); }
         }
-        if (world.SpellFlash > 0 && world.EffectSpell == Spell.FrostBolt && world.Visible.Contains(world.EnemyPosition)) { var from = Screen(movement.Position); var to = Screen(world.EnemyPosition); DrawLine(new(from.X + 62, from.Y + 25), new(to.X + 40, to.Y + 40), Microsoft.Xna.Framework.Color.DeepSkyBlue, 6); }
+        if (world.SpellFlash > 0 && world.EffectSpell == Spell.ArcBolt && world.Visible.Contains(world.EnemyPosition)) { var from = Screen(movement.Position); var to = Screen(world.EnemyPosition); DrawLine(new(from.X + 62, from.Y + 25), new(to.X + 40, to.Y + 40), Microsoft.Xna.Framework.Color.DeepSkyBlue, 6); }
         if (world.MeleeFlash > 0 && world.Visible.Contains(world.EnemyPosition)) { var from = Screen(movement.Position); var to = Screen(world.EnemyPosition); DrawLine(new(from.X + 61, from.Y + 31), new(to.X + 40, to.Y + 40), gold, 6); }
     }
 
@@ -147,7 +147,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         // The main hand slot is drawn without a null check, unlike the off hand.
         Fill(new(p.X + 22, p.Y + 63, 35, 5), gold); DrawItem(world.Gear["Main hand"], new(p.X + 53, p.Y + 14, 24, 53)); var off = world.Gear["Off hand"]; if (off is not null) DrawItem(off, new(p.X + 5, p.Y + 36, 24, 30));
         if (world.Action == PlayerAction.Stunned) { Text("STUNNED", p.X + 4, p.Y - 13, Microsoft.Xna.Framework.Color.Gold, .85f); int sway = (int)(Math.Sin(world.Elapsed * 6) * 7); Fill(new(p.X + 9 + sway, p.Y + 2, 5, 5), Microsoft.Xna.Framework.Color.Gold); Fill(new(p.X + 52 - sway, p.Y + 4, 5, 5), Microsoft.Xna.Framework.Color.Gold); }
-        if (world.PreparedSpell is not null || world.Action == PlayerAction.ChannelingWard || world.WardRemaining > 0)
+        if (world.PreparedSpell is not null || world.Action == PlayerAction.Warming || world.WardRemaining > 0)
         {
             var c = world.WardRemaining > 0 ? Microsoft.Xna.Framework.Color.LightSeaGreen : Microsoft.Xna.Framework.Color.DeepSkyBlue; Fill(new(p.X + 15, p.Y + 71, 52, 3), c); Fill(new(p.X + 15, p.Y + 59, 3, 14), c); Fill(new(p.X + 67, p.Y + 59, 3, 14), c);
         }
@@ -155,7 +155,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
 
     private void DrawSentinel()
     {
-        var p = Screen(world.EnemyPosition); var body = world.EnemyState == EnemyState.Stunned ? new Microsoft.Xna.Framework.Color(49, 47, 45) : world.EnemyState == EnemyState.Attacking ? new Microsoft.Xna.Framework.Color(174, 118, 63) : new Microsoft.Xna.Framework.Color(126, 101, 91);
+        var p = Screen(world.EnemyPosition); var body = world.EnemyState == EnemyState.Recovering ? new Microsoft.Xna.Framework.Color(49, 47, 45) : world.EnemyState == EnemyState.WindingUp ? new Microsoft.Xna.Framework.Color(174, 118, 63) : new Microsoft.Xna.Framework.Color(126, 101, 91);
         Fill(new(p.X + 16, p.Y + 67, 49, 8), new Microsoft.Xna.Framework.Color(20, 25, 30)); Fill(new(p.X + 23, p.Y + 27, 35, 33), body); Fill(new(p.X + 15, p.Y + 28, 13, 18), body); Fill(new(p.X + 54, p.Y + 28, 13, 18), body); Fill(new(p.X + 28, p.Y + 10, 25, 23), body); Fill(new(p.X + 30, p.Y + 14, 12, 5), Microsoft.Xna.Framework.Color.OrangeRed); Fill(new(p.X + 26, p.Y + 57, 10, 15), body); Fill(new(p.X + 45, p.Y + 57, 10, 15), body);
         // The health bar assumes health on a 0–100 scale; 50 health fills 20 of the 40 px.
         Fill(new(p.X + 20, p.Y + 4, 40, 3), new Microsoft.Xna.Framework.Color(34, 25, 25)); Fill(new(p.X + 20, p.Y + 4, (int)(40 * world.EnemyHealth / 100f), 3), Microsoft.Xna.Framework.Color.IndianRed);
@@ -170,7 +170,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     }
 
     private void DrawLine(Vector2 a, Vector2 b, Microsoft.Xna.Framework.Color color, float width = 3)
-    { var d = b - a; sprites.Draw(pixel, a, null, color, MathF.Atan2(d.Y, d.X), new(0, .5f), new(d.Length(), width), Gfx.None, 0f); }
+    { var d = b - a; sprites.Draw(pixel, a, null, color, MathF.Atan2(d.Y, d.X), new Vector2(0, .5f), new Vector2(d.Length(), width), Gfx.None, 0f); }
 
     private void ApplyWorldNotices(WorldFrame frame, bool entering = false)
     {
@@ -288,7 +288,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         if (look.Art >= 0) { Illustration(WorldTravelCut(look.Art), box, null, true); return; }
         if (look.Standalone is not null) { StandaloneArt(look.Standalone, box); return; }
         if (look.Art == -2) { AtlasArt("landmarks-v9", 3, 4, 2, box); return; }
-        bool mountainCave = Region.MountainCaves.Any(c => c.R == map.Depth && c.At == at && c.AfterBattle);
+        bool mountainCave = Region.MountainCaves.Any(c => c.fromRegion == map.Depth && c.from == at && c.rope);
         var rope = map.RopeAt(at);
         StandaloneArt(rope is null ? mountainCave ? "ignareth-cave-snow" : "ignareth-cave-mouth"
             : rope.Ascending ? "ignareth-rope-wall" : "ignareth-rope-descent", box);
@@ -306,7 +306,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
                 for (int dx = -1; dx <= 1; dx++)
                 {
                     var ledge = new Tile(at.X + dx, at.Y - 1);
-                    if (campaign.Map.At(ledge) == Ground.Snow) { var q = CampaignPoint(ledge); DrawGlacierGround(campaign.Map, ledge, new(q.X, q.Y, TileSize, TileSize), Ground.Snow); }
+                    if (campaign.Map.At(ledge) == Ground.Grass) { var q = CampaignPoint(ledge); DrawGlacierGround(campaign.Map, ledge, new(q.X, q.Y, TileSize, TileSize), Ground.Grass); }
                 }
         }
         DrawWorldTravelPortrait(campaign.Map, at, WorldTravelBounds(campaign.Map, at));

@@ -23,7 +23,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         var log = new List<string>();
         // The fixed seed 731 builds the same world on every run, so logs from separate runs can be
         // compared.
-        campaign = new ProjectLegacy.Simulation.Campaign.CampaignWorld(new CharacterChoice("Routeaudit", Profession.Knight, 0, CharacterChoice.Preset(Profession.Knight), 0, -1), 731);
+        campaign = new ProjectLegacy.Simulation.Campaign.CampaignWorld(new CharacterChoice("Routeaudit", Profession.Knight, 0, CharacterChoice.Preset(Profession.Knight), 0, -1), 731, testerEnabled: true);
         campaign.Hero.GainExperience(Adventurer.Threshold(21)); // ordinary objective-test cost: high but not a GM level
         foreach (var (slot, item) in new[]{("Main hand","arming-sword"),("Off hand","bulwark-shield"),("Chest","knight-chest"),("Head","hood"),("Hands","gloves"),("Feet","boots"),("Lantern","lantern")})
             if (Catalog.Items.ContainsKey(item) && Catalog.Items[item].Allowed(campaign.Hero.Class)) campaign.Hero.Gear[slot] = item;
@@ -57,19 +57,19 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             log.Add($"{quest.Name}; ordinary L21 test knight, rank10 skills, finite supplies; no GM mode");
             var (region, giver) = campaign.Regions.SelectMany(r => r.Residents.Select(n => (r, n))).First(p => quest.GivenBy(p.n));
             void Go(ProjectLegacy.Simulation.Tile target, int range, bool exact)
-            { for (var guard = 0; guard < campaign.Width * campaign.Height * 4; guard++) {
-                if (exact && campaign.Position.Equals(target)) return; if (!exact && ProjectLegacy.Simulation.Campaign.CampaignWorld.Distance(campaign.Position, target) <= range) return; campaign.RouteTo(target, 1, range, exact);
-                // The first update presses Up for one second and the second waits 1.05 times the
-                // movement cost of the tile, so each move finishes before the next route is
-                // planned. Each pass counts as one move, and it counts water only when the target
-                // tile itself is water.
-                campaign.Update(new KeyboardState(Keys.Up), new KeyboardState(), 1.0); campaign.Update(new KeyboardState(Keys.Up), new KeyboardState(), 1.05 * campaign.MovementCost(campaign.Position, target)); moves++; if (campaign.Tile(target) == Ground.Water) water++; } throw new Exception("Could not converge at " + campaign.Position); }
-            campaign.TravelTo(region.Depth);
+            { for (var guard = 0; guard < campaign.Map.Width * campaign.Map.Height * 4; guard++) {
+                if (exact && campaign.Position.Equals(target)) return; if (!exact && ProjectLegacy.Simulation.Campaign.CampaignWorld.Distance(campaign.Position, target) <= range) return; campaign.Move(target);
+                // The first advance runs one second and the second waits 1.05 times the pace of
+                // one move, so each move finishes before the next route is planned. Each pass
+                // counts as one move, and it counts water only when the target tile itself is
+                // water.
+                campaign.Advance(1.0); campaign.Advance(1.05 * campaign.Turn); moves++; if (campaign.Map.At(target) == Ground.Water) water++; } throw new Exception("Could not converge at " + campaign.Position); }
+            campaign.TestTravel(region.Depth);
             // The giver is looked up again by name on every try because residents can move between
             // attempts. After 20 tries the conversation is held wherever the hero stands.
             for (int retry = 0; retry < 20; retry++) { giver = region.Residents.Single(n => n.Name == giver.Name); if (ProjectLegacy.Simulation.Campaign.CampaignWorld.Distance(campaign.Position, giver.Position) <= 1) break; Go(giver.Position, 1, true); }campaign.HoldConversation(giver);
             log.Add($"Giver {giver.Name} at {giver.Position}, player {campaign.Position}, eligible {campaign.QuestEligible(quest)}, topics {string.Join(";", campaign.ConversationTopics(giver).Select(t => t.Id))}");
-            BeginConversation(giver); SelectConversationTopic(campaign.ConversationTopics(giver).First(t => t.Accepts == quest.Id)); ClickConversationPage(new Point(400, 620));
+            BeginConversation(giver); SelectConversationTopic(campaign.ConversationTopics(giver).First(t => t.QuestId == quest.Id)); ClickConversationPage(new Point(400, 620));
             if (!campaign.AcceptedQuests.Contains(questId)) throw new Exception("Acceptance failed: " + dialogueBody);
             log.Add("Accepted through dialogue"); modal = "";
             // The entrance scene stops after it walks to the keep. It is only checked for reaching
@@ -80,18 +80,18 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
                 Console.WriteLine("Reached the southern keep entrance by ordinary movement; swimming tiles " + water);
                 return true;
             }
-            if (questId == "crown-orcs") for (var i = 0; i < 5; i++) { var target = campaign.Regions[0].Mobs.Where(m => m.Alive && m.Kind == "orc").OrderBy(m => ProjectLegacy.Simulation.Campaign.CampaignWorld.Distance(campaign.Position, m.Position)).First(); campaign.TravelTo(0); Go(target.Position, 1, true); Attack(target); }
+            if (questId == "crown-orcs") for (var i = 0; i < 5; i++) { var target = campaign.Regions[0].Mobs.Where(m => m.Alive && m.Kind == "orc").OrderBy(m => ProjectLegacy.Simulation.Campaign.CampaignWorld.Distance(campaign.Position, m.Position)).First(); campaign.TestTravel(0); Go(target.Position, 1, true); Attack(target); }
             foreach (var step in quest.Steps)
             {
-                campaign.TravelTo(step.Region);
+                campaign.TestTravel(step.Region);
                 if (step.Kind == "site") { var site = campaign.Map.StorySites.Single(s => s.Id == step.Key); Go(site.Position, 1, true); ExamineLandmark(site); ClickConversationPage(new Point(400, 620)); log.Add($"Activated {site.Name} at {campaign.Position}: {campaign.QuestProgress(questId)}"); modal = ""; }
                 if (step.Kind == "kill") for (int n = 0; n < step.Count; n++) { var target = campaign.Map.Mobs.First(m => m.Alive && (m.Name == step.Key || m.Kind == step.Key)); Go(target.Position, 1, true); Attack(target); }
             }
             if (!campaign.QuestReady(questId)) throw new Exception("Objectives did not complete: " + campaign.QuestProgress(questId));
-            campaign.TravelTo(region.Depth); for (int retry = 0; retry < 20; retry++) { giver = region.Residents.Single(n => n.Name == giver.Name); if (ProjectLegacy.Simulation.Campaign.CampaignWorld.Distance(campaign.Position, giver.Position) <= 1) break; Go(giver.Position, 1, true); }
+            campaign.TestTravel(region.Depth); for (int retry = 0; retry < 20; retry++) { giver = region.Residents.Single(n => n.Name == giver.Name); if (ProjectLegacy.Simulation.Campaign.CampaignWorld.Distance(campaign.Position, giver.Position) <= 1) break; Go(giver.Position, 1, true); }
             campaign.HoldConversation(giver);
             log.Add($"Giver {giver.Name} at {giver.Position}, player {campaign.Position}, eligible {campaign.QuestEligible(quest)}, topics {string.Join(";", campaign.ConversationTopics(giver).Select(t => t.Id))}");
-            BeginConversation(giver); SelectConversationTopic(campaign.ConversationTopics(giver).First(t => t.Settles == quest.Id)); ClickConversationPage(new Point(400, 620));
+            BeginConversation(giver); SelectConversationTopic(campaign.ConversationTopics(giver).First(t => t.QuestId == quest.Id)); ClickConversationPage(new Point(400, 620));
             if (!campaign.CompletedQuests.Contains(questId)) throw new Exception("Turn-in failed: " + dialogueBody);
             log.Add("PASS turn-in: " + dialogueBody);
             }
@@ -113,6 +113,18 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     // ── One-creature and boss-legacy review scenes ─────────────────────────────
     // These setups choose an existing creature or Blight and reuse the ordinary focused
     // inspector.  No map, population, or table is generated for review.
+    /// <summary>
+    /// Fights the creature with ordinary attacks until it falls, advancing time in 0.1 s steps; it
+    /// stops when the hero dies or after 2,500 steps.
+    /// </summary>
+    private void Attack(Creature mob)
+    {
+        for (var guard = 0; mob.Alive && campaign.Hero.Health > 0 && guard < 2500; guard++)
+        {
+            if (campaign.Ready) campaign.Attack(mob.Position);
+            campaign.Advance(0.1);
+        }
+    }
     private bool DrawBossPortrait(Creature mob, Rectangle box)
     {
         var boss = BossChronicle.Find(mob);
@@ -132,7 +144,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         // These are fixed portrait sizes for the named bosses. World bosses override them below.
         var shrinkW = boss.Id == "aevriss" ? 235 : boss.Id == "brakka" ? 94 : 72;
         var shrinkH = boss.Id == "aevriss" ? 225 : boss.Id == "brakka" ? 100 : 74;
-        if (boss.Tier == EncounterTier.WorldBoss) { shrinkW = 108; shrinkH = 111; }
+        if (boss.Tier == EncounterTier.Endgame) { shrinkW = 108; shrinkH = 111; }
         // Only "aevriss" is centred over its full multi-tile footprint. Every other boss is
         // centred in one tile.
         var cell = boss.Id == "aevriss" ? mob.Size * TileSize : TileSize;
@@ -176,7 +188,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     {
         // The larger footprint is water-led like every other crossing; the planks remain
         // secondary detail rather than the whole world-map background.
-        if (map.MireLand) DrawMarshWater(map, tile, r, Ground.Marsh);
+        if (map.MireLand) DrawMarshWater(map, tile, r, Ground.FoulWater);
         else AtlasArt("terrain-v7", 2, 4, 2, r);
         var sideInset = Math.Max(8, r.Width / 8); var railW = Math.Max(4, r.Width / 16);
         var deck = vertical ? new Rectangle(r.X + sideInset, r.Y, r.Width - sideInset * 2, r.Height)

@@ -74,7 +74,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         // every facing draws each arm layer exactly once on its own side of the body.
         bool forward = facing is >= 3 and <= 6, left = facing is >= 2 and <= 5;
 
-        if (forward) DrawArmEquipment(r, facing);
+        if (forward) DrawArmEquipment(r, facing, h);
         if (left) DrawArmEquipment(r, facing, h);
 
         string chest = h.Gear["Chest"];
@@ -105,7 +105,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             float glow = .1f + .04f * MathF.Sin((float)uiTime * 3);
             Halo(new(r.X + mainGrip.X * r.Width, r.Y + mainGrip.Y * r.Height), r.Height * .13f, Color.OrangeRed * glow);
         }
-        if (!forward) DrawArmEquipment(r, facing);
+        if (!forward) DrawArmEquipment(r, facing, h);
         if (!left) DrawArmEquipment(r, facing, h);
         if (h.Gear["Main hand"] is "stillstorm-wraps" or "magmafist-wraps") DrawTrainingWraps(r, facing, true, h);
         else if (h.Gear["Main hand"] == "wraps") DrawTrainingWraps(r, facing, false, h);
@@ -119,6 +119,25 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         }
         if (h.Gear["Head"] != null) DrawItemizationHead(h, r, facing);
         if (h.Gear["Ring"] != null) RigAccessory(11, r, offGrip, new(.5f, .5f), .025f, facing);
+
+        // The slice from..to (0..1) of the body frame, hooded head included (DrawTorsoTexture).
+        void DrawFittedSegment(string atlas, int side, float from, float to, Rectangle bounds)
+        {
+            var rig = new RigSprite { body = atlas, h = h, r = bounds, facing = side };
+            DrawTorsoTexture(from, to, ref rig);
+        }
+        // Drawn over the clothing: the near arm baked by ForegroundArms, the held weapons, then the
+        // hands that grip them.
+        void DrawForegroundArms(Adventurer hero, Rectangle bounds, int side)
+        {
+            var rig = new RigSprite { body = body, h = hero, r = bounds, facing = side, mainGrip = mainGrip, offGrip = offGrip, liveEffects = liveEffects };
+            if (ForegroundArms(body, false) is { } arms)
+                sprites.Draw(arms, bounds, new Rectangle(side % 4 * arms.Width / 4, side / 4 * arms.Height / 2, arms.Width / 4, arms.Height / 2), Color.White * actorOpacity);
+            DrawSelectedWeapon(ref rig);
+            DrawSelectedOffWeapon(ref rig);
+            if (hero.Gear["Main hand"] != null) DrawArmTexture(mainGrip, ref rig);
+            if (hero.Gear["Off hand"] != null && !hero.HasShield) DrawArmTexture(offGrip, ref rig);
+        }
     }
 
     private void DrawRegisteredWeapon(IllustrationCut cut, Rectangle body, Vector2 socket, string id, bool shield, int facing)

@@ -134,6 +134,9 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         if(a.c==8)return value.Length==0?value:value[..^1];
         return char.IsControl(a.c)||value.Length>=max||(digits&&!char.IsDigit(a.c))?value:value+a.c;
     }
+    static string Edit(string value,int max,bool digits,ref TextInputEventArgs e){
+        var key=new EntryKey{c=e.Character};return Edit(value,max,digits,ref key);
+    }
 
     /// <summary>
     /// Moves the hero through reflection, since Depth and Position are set by reflection here.
@@ -149,6 +152,11 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         typeof(CampaignWorld).GetProperty(nameof(CampaignWorld.Position)).SetValue(world,position);
         typeof(CampaignWorld).GetMethod("UpdateVision",BindingFlags.Instance|BindingFlags.NonPublic).Invoke(world,new object[]{true});
     }
+    // The scene and smoke code moves the hero under these names.
+    void PlaceHero(Tile at,int region)=>PlaceHero(campaign,at,region);
+    void MoveCampaign(Tile at,int region)=>PlaceHero(campaign,at,region);
+    void Walk(Tile at,int region)=>PlaceHero(campaign,at,region);
+    void StageOvernightHero(Tile at,int region)=>PlaceHero(campaign,at,region);
     void Meet(CampaignWorld world,ProjectLegacy.Simulation.Campaign.Service type,
         ProjectLegacy.Simulation.Campaign.Profession? profession=null){
         var attendant=world.Map.Residents.First(n=>
@@ -306,5 +314,12 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
 
     private readonly record struct ArmPose(Vector2 Shoulder,Vector2 Elbow,Vector2 Wrist);
 
-    private readonly partial record struct RigBodyProfile(float Neck,float Waist,float Width,int NeckY,int WaistY,Rectangle Legs);
+    // The state the lifted helpers above share with their callers (garment texture and cut, wearer
+    // alpha and clip, jacket band art, the drawn hero), passed by ref.
+    private struct BeltArt{public Texture2D texture;public Rectangle source;public int belt;}
+    private struct RigBody{public byte[] garmentAlpha,wearerAlpha;public int clipLeft,clipRight,ox,oy;public Texture2D wearer;public Rectangle? opening;public float waistT,shoulderT,shoulderSourceY;}
+    private struct JacketArt{public Rectangle source,target;public int facing;public List<(Rectangle Dest,Rectangle Source)> pieces;}
+    private struct Armature{public Rectangle? opening;public float armY,shift;public int ox,oy;public byte[] alpha;public Texture2D wearer;}
+    private struct EntryKey{public char c;}
+    private struct RigSprite{public string body;public Adventurer h;public Rectangle r;public int facing;public Vector2 mainGrip,offGrip;public bool liveEffects;}
 }

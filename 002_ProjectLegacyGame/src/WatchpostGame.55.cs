@@ -62,6 +62,13 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
   null);
  }
 
+ /// <summary>
+ /// A frame of the current offline world carrying the given trade and chat signals, as the
+ /// social fixtures apply it.
+ /// </summary>
+ private Online.WorldFrame FixtureFrame(Online.TradeView?trade,params Online.ChatSignal[]signals)
+ =>new FrameCapture{game=this,w=campaign}.Frame(trade,signals);
+
  private sealed class TellRowFit
  {
   public int fontHeight;
@@ -92,7 +99,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
   public Campaign.Profession profession;
 
   internal bool IsUnlearnedStory(Campaign.Ability a)
-  =>Learning.Source(a)==LearningSource.Story&&
+  =>Learning.Source(a)==LearningSource.Discovery&&
   !w.Hero.Learned.Contains(a.Id);
 
   internal void Check(System.Boolean ok,System.String why)
@@ -122,7 +129,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
 
   internal System.Boolean IsForeignStory(Campaign.Ability a)
   =>a.Class!=profession&&
-  Learning.Source(a)==LearningSource.Story;
+  Learning.Source(a)==LearningSource.Discovery;
 
   internal System.Boolean IsDiscoveryLearned(Campaign.Ability a)
   =>a.Id==discovery.Id;
@@ -287,8 +294,8 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
   System.Linq.Enumerable.Range(desired.Y-3,7),y=>new Tile(x,y));
 
   internal System.Boolean IsFree(Tile t)
-  =>map.Inside(t)&&map.Open(t)&&map.At(t) is not(Campaign.Ground.Hole or
-  Campaign.Ground.RopeDown or Campaign.Ground.RopeUp)&&
+  =>map.Inside(t)&&map.Open(t)&&map.At(t) is not(Campaign.Ground.Down or
+  Campaign.Ground.Up)&&
   !System.Linq.Enumerable.Any(map.Mobs,m=>m.Alive&&m.Occupies(t))&&
   !System.Linq.Enumerable.Any(map.Residents,n=>n.Position==t)&&
   !System.Linq.Enumerable.Any(map.Guards,g=>g.Position==t);
@@ -448,7 +455,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
       // Fragile ice is always avoided. Locked doors count as passable and are opened when reached.
       // Creatures block the route only when fighting is off; otherwise they are fought when they
       // stand on the next step.
-      if(previous.ContainsKey(next)||!w.Map.Inside(next)||w.Map.FragileIce(next)||!(w.Map.Open(next)||w.Map.At(next)==Ground.LockedDoor)||
+      if(previous.ContainsKey(next)||!w.Map.Inside(next)||w.Map.FragileIce(next)||!(w.Map.Open(next)||w.Map.Locked(next))||
       System.Linq.Enumerable.Any(w.Map.Residents,r=>r.Position==next)||
       System.Linq.Enumerable.Any(w.Map.Guards,g=>g.Health>0&&g.Position==next)||
       !fight&&System.Linq.Enumerable.Any(w.Map.Mobs,m=>m.Alive&&m.Occupies(next)))
@@ -481,7 +488,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
      }
     }
     // Opening a door uses up this iteration, and the route is planned again from the same spot.
-    if(w.Map.At(chosen.step)==Ground.LockedDoor)
+    if(w.Map.Locked(chosen.step))
     {
      w.ToggleDoor(chosen.step);
      Settle();
@@ -625,6 +632,14 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
   =>h.Contains(v.p.Position);
  }
 
+ // The anonymous (prop, index) pair InteriorFilter was compiled around.
+ private sealed class ah<TProp,TIndex>
+ {
+  public TProp p;
+
+  public TIndex i;
+ }
+
  private sealed class SpawnSearch
  {
   public Campaign.Region map;
@@ -642,7 +657,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
   /// Climbing and falling tiles are excluded, so a placed hero does not change region on arrival.
   /// </summary>
   internal System.Boolean IsFree(Tile t)
-  =>map.Open(t)&&map.At(t) is not(Campaign.Ground.Hole or Campaign.Ground.Ladder or Campaign.Ground.RopeDown or Campaign.Ground.RopeUp);
+  =>map.Open(t)&&map.At(t) is not(Campaign.Ground.Down or Campaign.Ground.Up);
 
   internal System.Int32 Distance(Tile t)
   =>Campaign.CampaignWorld.Distance(t,desired);

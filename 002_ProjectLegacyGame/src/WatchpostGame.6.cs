@@ -7,7 +7,6 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using ProjectLegacy.Simulation;
 using ProjectLegacy.Simulation.Campaign;
-using ProjectLegacy.Simulation.Fate;
 
 namespace ProjectLegacy.Game;
 
@@ -54,8 +53,8 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game {
     if (world.WarmSerial != playedWarmSerial) {
       playedWarmSerial = world.WarmSerial;
       campaignChant?.Stop(); campaignChant?.Dispose(); campaignChant = null;
-      var school = world.Hero.Class is Profession.Priest or Profession.Paladin ? "holy" :
-        world.Hero.Class == Profession.Shadowknight ? "shadow" : "arcane";
+      var school = world.Hero.Class is Profession.Cleric or Profession.Knight ? "holy" :
+        world.Hero.Class == Profession.Thaumaturge ? "shadow" : "arcane";
       if (!mutedAudio && !bypassAudio && IsActive) {
         var sound = CueSound("chant-" + school);
         if (sound != null) {
@@ -74,7 +73,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game {
     if (world.Warming is null || mutedAudio || !IsActive) campaignChant?.Stop();
     if (world.ReleaseSerial != heardRelease) {
       heardRelease = world.ReleaseSerial;
-      var sound = !world.EffectIsMagic ? (world.EffectIcon is "arrow" ? "arrow" : world.Hero.Class == Profession.Monk ? "punch" : "swing") :
+      var sound = !world.EffectIsMagic ? (world.EffectIcon is "arrow" ? "arrow" : world.Hero.Class == Profession.MartialArtist ? "punch" : "swing") :
         world.EffectIcon switch { "rimeglass-hail" or "ice-storm" => "aether-rimeglass-hail", "comet" => "aether-ice-comet",
           "ice" or "rime-spear" or "glass-prison" => "ice", "storm" or "bolt" => "thunder",
           "fire-ring" or "fire" or "fireball" => "fire", "mend" or "holy" => "heal", "veil-ward" or "aegis" => "ward",
@@ -194,7 +193,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game {
     targetPickerTile = null;
     // The offline campaign always uses the same seed, so every new offline run produces the same
     // world for a given choice.
-    campaign = new CampaignWorld(choice, seed: 731, broken: true);
+    campaign = new CampaignWorld(choice, seed: 731, testerEnabled: true);
     roster.Add(campaign);
     // The new campaign becomes the active roster entry.
     rosterIndex = roster.Count - 1;

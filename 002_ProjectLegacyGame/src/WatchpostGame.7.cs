@@ -343,19 +343,19 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     {
         CampaignWorld world = campaign!;
         // A resident passed in wins; otherwise the first resident within service range is served.
-        if (selected ?? world.Map.Residents.FirstOrDefault(world.WithinServiceRange) is { } resident)
+        if ((selected ?? world.Map.Residents.FirstOrDefault(world.WithinServiceRange)) is { } resident)
         {
             conversationNpc = resident;
             serviceFeedback = frontError = "";
             buyPage = sellPage = tanningPage = 0;
             parchmentOpened = uiTime;
             // Healers act at once and open no modal.
-            if (resident.Service == Service.Heal)
+            if (resident.Service == Service.Healer)
             {
                 world.HealAtTown();
                 return;
             }
-            if (resident.Service is Service.RareTrader or Service.Locksmith)
+            if (resident.Service is Service.Sage or Service.Citizen)
             { BeginConversation(resident); return; }
             // Other services open the modal named by the lower-cased service.
             modal = resident.Service.ToString().ToLowerInvariant();
@@ -369,7 +369,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             ExamineLandmark(landmark);
             return;
         }
-        if (world.Map.At(world.Position) is Ground.Stair or Ground.Gate or Ground.MindShrine)
+        if (world.Map.At(world.Position) is Ground.Up or Ground.Down or Ground.DoorOpen or Ground.Portal)
         {
             world.Travel();
             return;

@@ -324,7 +324,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
                 world.PickLock(tile);
                 return;
             }
-            if (world.Map.At(tile) is Ground.ClosedDoor or Ground.OpenDoor)
+            if (world.Map.At(tile) is Ground.DoorClosed or Ground.DoorOpen)
             {
                 world.ToggleDoor(tile);
                 return;

@@ -198,8 +198,8 @@ public sealed partial class WatchpostGame
                 password = string.Empty; frontError = string.Empty;
                 ClearInspectionTarget();
                 selectedAbility = campaign.Hero.ActionBar.FirstOrDefault(a => a is not null);
-                ApplySocialFrame(frame, openPane: true);
-                ApplyWorldNotices(frame, notify: true);
+                ApplySocialFrame(frame, initial: true);
+                ApplyWorldNotices(frame, entering: true);
                 onlineRank = frame.Rank;
                 onlinePeers = frame.Players;
                 partyView = frame.Party ?? new PartyView(
@@ -303,8 +303,8 @@ public sealed partial class WatchpostGame
                     string.Empty, null, "need-greed", "shared");
                         onlineMessage = update2.Message;
                         onlineCapabilities = update2.Capabilities;
-                        ApplySocialFrame(update2, openPane: false);
-                        ApplyWorldNotices(update2, notify: false);
+                        ApplySocialFrame(update2, initial: false);
+                        ApplyWorldNotices(update2, entering: false);
                         CompleteCursorInventory(update2.Ack);
                         CompleteBookScrollRead(update2.Ack);
                         if (!CanOpenGmTools && modal == "tester") modal = string.Empty;
@@ -425,7 +425,7 @@ public sealed partial class WatchpostGame
             {
                 DrawLingeringSpirit(new Rectangle(p.X + 9, p.Y - 13, 62, 88));
             }
-            else if (!DrawGmSkin(peer.Skin, new Rectangle(p.X + 10, p.Y, 60, 76), peer.Facing, transformation: false))
+            else if (!DrawGmSkin(peer.Skin, new Rectangle(p.X + 10, p.Y, 60, 76), peer.Facing, fit: false))
             {
                 DrawDressedCharacter(hero, new Rectangle(p.X + 10, p.Y, 60, 76), peer.Facing, true);
             }

@@ -22,7 +22,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     /// </summary>
     private readonly Dictionary<Texture2D, Texture2D> actorMasks = [];
     private string? dropItemId;
-    private string? dropQuantity;
+    private string? dropQuantity = "";
     private int recallFinger;
     private readonly Dictionary<string, string> aetherAudioAliases = [];
     private int aetherHeardHealth, aetherHeardRanks, aetherHeardPotions, aetherHeardLocks, aetherHeardTravel;
@@ -38,29 +38,29 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     ];
     private static readonly ArmPose[] MainArm;
     private static readonly ArmPose[] OtherArm;
-    private readonly Dictionary<(string, int), RigBodyProfile> bodyProfiles;
+    private readonly Dictionary<(string, int), RigBodyProfile> bodyProfiles = [];
     private static readonly float[] ReferenceNeck;
     private static readonly float[] ReferenceWaist;
     /// <summary>
     /// Keyed by name, so each staged rig keeps one pixel array.
     /// </summary>
-    private readonly Dictionary<string, Color[]> rigStagingPixels;
-    private readonly Dictionary<(string, int, bool), Vector2> measuredGrips;
-    private readonly Dictionary<string, Texture2D> foregroundArmLayers;
+    private readonly Dictionary<string, Color[]> rigStagingPixels = [];
+    private readonly Dictionary<(string, int, bool), Vector2> measuredGrips = [];
+    private readonly Dictionary<string, Texture2D> foregroundArmLayers = [];
     private static readonly Rectangle[] VestBounds;
-    private readonly Dictionary<(string, string, int), List<(Rectangle, Rectangle)>> profileChestPanels;
-    private readonly Dictionary<(string, int), Rectangle> legGarmentSources;
-    private readonly Dictionary<(string, int), Rectangle?> garmentArmholes;
-    private readonly Dictionary<(string, int, Texture2D), List<(Rectangle, Rectangle)>> fittedBoots;
-    private readonly Dictionary<(string, string, int), List<(Rectangle, Rectangle)>> shoulderPanels;
-    private readonly Dictionary<(Texture2D, Rectangle, int), Rectangle> upperGarmentSources;
-    private readonly Dictionary<(string, string, int), List<(Rectangle, Rectangle)>> robeSkirtPanels;
-    private readonly Dictionary<Texture2D, byte[]> artworkAlpha;
-    private readonly Dictionary<string, string[]> audioCues;
-    private readonly Dictionary<string, string> creatureProfiles;
-    private readonly Dictionary<string, int> audioTakes;
-    private readonly Dictionary<string, double> audioLastPlayed;
-    private readonly List<EffectVoice> effectVoices;
+    private readonly Dictionary<(string, string, int), List<(Rectangle, Rectangle)>> profileChestPanels = [];
+    private readonly Dictionary<(string, int), Rectangle> legGarmentSources = [];
+    private readonly Dictionary<(string, int), Rectangle?> garmentArmholes = [];
+    private readonly Dictionary<(string, int, Texture2D), List<(Rectangle, Rectangle)>> fittedBoots = [];
+    private readonly Dictionary<(string, string, int), List<(Rectangle, Rectangle)>> shoulderPanels = [];
+    private readonly Dictionary<(Texture2D, Rectangle, int), Rectangle> upperGarmentSources = [];
+    private readonly Dictionary<(string, string, int), List<(Rectangle, Rectangle)>> robeSkirtPanels = [];
+    private readonly Dictionary<Texture2D, byte[]> artworkAlpha = [];
+    private readonly Dictionary<string, string[]> audioCues = [];
+    private readonly Dictionary<string, string> creatureProfiles = [];
+    private readonly Dictionary<string, int> audioTakes = [];
+    private readonly Dictionary<string, double> audioLastPlayed = [];
+    private readonly List<EffectVoice> effectVoices = [];
     private CampaignWorld? interactionAudioWorld;
     private int interactionAudioRegion;
     private int audioLevel;
@@ -83,7 +83,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     private static readonly string[] BuffTypeKeys;
     private static readonly int[] BuffAtlasColumns;
     private static readonly int[] BuffAtlasRows;
-    private readonly Dictionary<string, SoundEffect> campaignSounds;
+    private readonly Dictionary<string, SoundEffect> campaignSounds = [];
     private SoundEffectInstance? campaignChant;
     private int heardPoisonTick;
     private int heardRelease;
@@ -94,26 +94,26 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     private int heardDoor;
     private FrontScreen front;
     private CampaignWorld? campaign;
-    private CharacterChoice choice;
+    private CharacterChoice choice = new("Wayfarer", Profession.Knight, 0, CharacterChoice.Preset(Profession.Knight));
     /// <summary>
     /// Readonly, so this value is fixed once the game is constructed.
     /// </summary>
     private readonly bool expanded;
-    private readonly Dictionary<string, Texture2D> campaignArt;
-    private string? account;
-    private string? password;
-    private string? creationName;
-    private string? creationSurname;
-    private string? textFocus;
+    private readonly Dictionary<string, Texture2D> campaignArt = [];
+    private string? account = "";
+    private string? password = "";
+    private string? creationName = "";
+    private string? creationSurname = "";
+    private string? textFocus = "";
     private int creationClass;
     private int creationPortrait;
     private int creationBody;
     private int sidebarTab;
     private int inventoryPage;
     private int shopPage;
-    private int[]? creationScores;
-    private string? modal;
-    private string? bankAmount;
+    private int[]? creationScores = [8, 8, 8, 8, 8, 8];
+    private string? modal = "";
+    private string? bankAmount = "";
     private string? abilityCursor;
     private string? selectedAbility;
     private int selectedLoot;
@@ -138,10 +138,10 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     private double lastCampaignClick;
     /// <summary>
     /// Built once when the type is initialised: one "/travel &lt;city&gt;" entry per field-test
-    /// city, in catalog order, then "/gold 5000000" last. With three cities there are four
-    /// commands.
+    /// city, then "/gold 5000000" last. No field-test city list exists any more, and the static
+    /// constructor replaces this list with the tester commands.
     /// </summary>
-    private static readonly string[] TesterCommands = LocationCatalog.FieldTestCities.Select(name => $"/travel {name}").Append("/gold 5000000").ToArray();
+    private static readonly string[] TesterCommands = Array.Empty<string>().Select(name => $"/travel {name}").Append("/gold 5000000").ToArray();
     private bool shopAllClasses;
     /// <summary>
     /// Scissor testing is on, so sprites drawn with this state are clipped to the device's current
@@ -270,18 +270,19 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     private int settingsTab;
     private string? bindingCapture, bindingMessage;
     /// <summary>
-    /// Starting bindings for four actions. An action missing from this dictionary has no key
-    /// assigned.
+    /// Starting bindings for the twelve actions the game reads through Bind, in the order the
+    /// keyboard settings list them (six per column); none is a reserved key (18.cs CaptureBinding).
     /// </summary>
-    private readonly Dictionary<string, Keys> keyBindings = new() { ["action"] = Keys.Enter, ["move"] = Keys.W, ["bump"] = Keys.Q, ["retreat"] = Keys.L };
+    private readonly Dictionary<string, Keys> keyBindings = new() { ["Character"] = Keys.C, ["Journal"] = Keys.J, ["Map"] = Keys.M, ["Rings"] = Keys.N,
+        ["Settings"] = Keys.O, ["Interact"] = Keys.E, ["Loot"] = Keys.L, ["Warm"] = Keys.W, ["Balm"] = Keys.B, ["Tonic"] = Keys.T, ["Draught"] = Keys.D, ["Reply"] = Keys.R };
     private static readonly Rectangle JournalAbandon = new(814, 412, 260, 66);
     private bool journalCompleted;
     private int journalDetailPage;
     private static readonly Rectangle JournalActive = new(818, 306, 250, 54);
     private static readonly Rectangle JournalHistory = new(818, 378, 250, 54);
-    private FriendView[]? friendViews;
-    private string? friendName;
-    private string? lastTellSender;
+    private FriendView[]? friendViews = [];
+    private string? friendName = "";
+    private string? lastTellSender = "";
     private int friendPage;
     private static string[]? frontierScenes;
     private bool polishGallery;
@@ -292,18 +293,18 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     private int tanningPage;
     private int journalPage;
     private int selectedBookSpell;
-    private string? serviceFeedback;
+    private string? serviceFeedback = "";
     private double parchmentOpened;
     private static readonly Color parchmentInk;
     private static readonly Color parchmentMuted;
     private static readonly string[] FrostmereScenes;
-    private readonly Dictionary<string, Texture2D> openedGarments;
+    private readonly Dictionary<string, Texture2D> openedGarments = [];
     private static readonly string[] GlacierScenes;
     /// <summary>
     /// Defaults to "1" so a staff action has a usable amount before anything is typed.
     /// </summary>
     private string staffAmount = "1";
-    private string? staffConfirmation;
+    private string? staffConfirmation = "";
     private int staffCoinUnit;
     private static readonly Rectangle GmPlayerName = new(656, 302, 44, 44);
     private static readonly Rectangle StaffAmountBox = new(850, 296, 500, 56);
@@ -338,7 +339,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     private readonly List<ChatSignal> groupMessages = [];
     private string groupChannel = "General";
     private string groupChatInput = "";
-    private string? groupError;
+    private string? groupError = "";
     private int groupPanelTab, unreadGroup, groupScroll, groupRowsBuilt;
     /// <summary>
     /// Starts true, so group chat follows new messages until the reader scrolls away.
@@ -393,6 +394,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     /// These three are placed relative to Height, so they follow the bottom edge of the canvas
     /// rather than a fixed y.
     /// </summary>
+    private const int Height = 900;
     private static readonly Rectangle IgnarethBack = new(24, Height - 108, 190, 68);
     private static readonly Rectangle IgnarethPrevious = new(270, Height - 168, 64, 68);
     private static readonly Rectangle IgnarethNext = new(1866, Height - 168, 64, 68);
@@ -403,7 +405,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     private readonly Dictionary<string, bool> ignarethHazardVoices = [];
     string ignarethLastLog = "";
     bool ignarethWasClimbing;
-    private Spell selectedSpell = Spells.Aetherium;
+    private Spell selectedSpell = Spell.ArcBolt;
     private int selectedTab;
     private readonly Color ink = new(33, 28, 26);
     private readonly Color muted = new(105, 88, 77);
@@ -428,7 +430,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         ["equipped-weapon-inspect-panel-fits", "equipped-shield-inspect-panel-fits", "equipped-unarmed-flurry-inspect-panel-fits"];
     private readonly Dictionary<(string Id, int Hue), Rectangle> fittedHeadCuts = [];
     private static readonly string[] ItemizationScenes = ["master-game-art-source-sampling"];
-    private string? frontErrorText;
+    private string? frontErrorText = "";
     private double journeyHintUntil;
     private CampaignWorld? journeyHintWorld;
     private string[]? journeyHintBaseline;
@@ -467,12 +469,12 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     private Task? onlinePump;
     private bool onlineBusy, onlineRegister, onlineVersionStarted, onlineUpdateRequired;
     private static readonly Rectangle DownloadClientBox = new(606, 626, 708, 48);
-    private string? onlineToken, invitation, onlineMessage;
+    private string? onlineToken = "", invitation = "", onlineMessage = "";
     private long onlineSequence, lastChatSignal;
     private int onlineRank;
-    private PlayerAppearance[]? onlinePeers;
-    private string[]? onlineCapabilities;
-    private Dictionary<string, CharacterOverview>? onlineRosterOverview;
+    private PlayerAppearance[]? onlinePeers = [];
+    private string[]? onlineCapabilities = [];
+    private Dictionary<string, CharacterOverview>? onlineRosterOverview = [];
     private readonly Dictionary<string, (string Face, Adventurer Model)> peerArtwork = [];
     /// <summary>
     /// Read once at construction. It stays null when the variable is unset and cannot change for
@@ -515,11 +517,11 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     private Tile overnightTarget;
     private static readonly string[] OvernightScenes;
     private Region[]? roostAuditMaps;
-    private PartyView partyView;
+    private PartyView partyView = new("", "", [], [], "", null, "need-greed", "shared");
     private bool partyExpanded;
-    private string? partyName;
-    private string? chatInput;
-    private string? gmSummonName;
+    private string? partyName = "";
+    private string? chatInput = "";
+    private string? gmSummonName = "";
     private static readonly string[] launchArguments;
     /// <summary>
     /// Both audio bypass flags are readonly and cannot be toggled after construction.
@@ -531,12 +533,12 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     private readonly long performanceLaunched;
     private double contentReadyMs;
     private long presentedDrawCalls;
-    private readonly List<double> measuredUpdate;
-    private readonly List<double> measuredSimulation;
-    private readonly List<double> measuredAudio;
-    private readonly List<double> measuredDraw;
-    private readonly List<double> measuredPresent;
-    private readonly List<double> measuredFrames;
+    private readonly List<double> measuredUpdate = [];
+    private readonly List<double> measuredSimulation = [];
+    private readonly List<double> measuredAudio = [];
+    private readonly List<double> measuredDraw = [];
+    private readonly List<double> measuredPresent = [];
+    private readonly List<double> measuredFrames = [];
     private long previousPresented;
     private long profileAllocated;
     private int profileGc0;
@@ -547,7 +549,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     private int performanceAttacks;
     private int performanceSpells;
     private TradeView? playerTrade;
-    private string? tradeFeedback, displayedTradeId;
+    private string? tradeFeedback = "", displayedTradeId;
     private int displayedTradeRevision;
     private double tradeReviewAfter;
     private long tradePendingSequence;
@@ -567,20 +569,20 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     private static readonly string[] FemaleFaceNames;
     private static readonly int[] ProfileOriginalRows;
     private string? questHeardHero;
-    private readonly Dictionary<string, int> questHeardProgress;
+    private readonly Dictionary<string, int> questHeardProgress = [];
     private double nextQuestAudioPoll;
     private double nextDistantCall;
     private int distantCallVariation;
     private static readonly string[] QuestPolishScenes;
-    private readonly Dictionary<string, SoundEffect> regionalAudio;
-    private readonly Dictionary<string, SoundscapeVoice> soundscapeVoices;
-    private readonly HashSet<string> missingAudio;
+    private readonly Dictionary<string, SoundEffect> regionalAudio = [];
+    private readonly Dictionary<string, SoundscapeVoice> soundscapeVoices = [];
+    private readonly HashSet<string> missingAudio = [];
     private bool regionalAudioReady;
     private string? soundscapeLabel;
     private float musicDuck;
-    private readonly Dictionary<string, ReviewedVoiceProfile> reviewedVoiceProfiles;
-    private readonly Dictionary<int, (int Variation, Behavior Behavior, double Seen)> reviewedCreatureVoices;
-    private readonly Dictionary<string, double> reviewedFamilyLastSound;
+    private readonly Dictionary<string, ReviewedVoiceProfile> reviewedVoiceProfiles = [];
+    private readonly Dictionary<int, (int Variation, Behavior Behavior, double Seen)> reviewedCreatureVoices = [];
+    private readonly Dictionary<string, double> reviewedFamilyLastSound = [];
     private CampaignWorld? reviewedHeardWorld;
     private int reviewedHeardRegion;
     private double nextReviewedPoll;
@@ -589,8 +591,8 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     private int reviewedSoundVariation;
     private static readonly string[] RoyalScenes;
     private string? rareSaleTarget;
-    private readonly Dictionary<long, (string, int)> feedbackScopes;
-    private readonly HashSet<long> dialogueReplies;
+    private readonly Dictionary<long, (string, int)> feedbackScopes = [];
+    private readonly HashSet<long> dialogueReplies = [];
     private string? feedbackScope;
     private int feedbackEpoch;
     private readonly bool profileLiveTerrain;
@@ -598,8 +600,8 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     /// Render targets are keyed by texture and source rectangle, so each distinct crop of a texture
     /// gets its own target.
     /// </summary>
-    private readonly Dictionary<(Texture2D, Rectangle), RenderTarget2D> terrainCache;
-    private readonly Dictionary<(int, int, int, bool), RenderTarget2D> shoreCache;
+    private readonly Dictionary<(Texture2D, Rectangle), RenderTarget2D> terrainCache = [];
+    private readonly Dictionary<(int, int, int, bool), RenderTarget2D> shoreCache = [];
     private bool bookScrollPicker;
     private int bookScrollPage;
     /// <summary>
@@ -624,15 +626,15 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     private TownGuard selectedGuard;
     private Tile? selectedGuardPost;
     private int selectedCreatureId;
-    private string? selectedPlayer;
+    private string? selectedPlayer = "";
     private Tile selectedObjectTile;
     private static readonly Rectangle TargetInvite = new(1098, Top + 750, 160, 34);
     private static readonly Rectangle TargetAction = new(1104, Top + 742, 148, 52), TargetConversation = new(1104, Top + 790, 148, 52);
     private static readonly Rectangle SpellbookButton = new(1740, 980, 132, 58);
-    private readonly Dictionary<string, TellConversation> tellConversations;
-    private string? activeTell;
-    private string? tellReply;
-    private string? tellError;
+    private readonly Dictionary<string, TellConversation> tellConversations = [];
+    private string? activeTell = "";
+    private string? tellReply = "";
+    private string? tellError = "";
     private bool tellDragging;
     private int tellDragOffset;
     private int tellListScroll;
@@ -647,8 +649,8 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     private const int TellVisibleRows = 21;
     private int testerCategory;
     private int testerPage;
-    private string? testerSearch;
-    private string? testerGroup;
+    private string? testerSearch = "";
+    private string? testerGroup = "";
     private static readonly string[] TesterCategories;
     private const int TesterPageSize = 12;
     private static readonly Rectangle TesterSearch;
@@ -664,7 +666,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     private bool fastRareSell;
     private string? preferencesFingerprint;
     private double preferencesNextCheck;
-    private string? preferencesError;
+    private string? preferencesError = "";
     private string? preferencesFixturePath;
     private static readonly Rectangle FastDropButton;
     private static readonly Rectangle FastDestroyButton;
@@ -685,7 +687,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     private Texture2D? fontAtlas;
     private RenderTarget2D? canvas;
     private NativeText nativeText;
-    private WatchpostWorld world;
+    private WatchpostWorld world = new(2.5);
     /// <summary>
     /// Several rectangles above, such as CursorClose and TargetInvite, are offset by Top. Changing
     /// it moves them along with the map.
@@ -693,9 +695,9 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     private const int Left = 48, Top = 104, TileSize = 80;
     /// <summary>
     /// The map starts at (Left, Top) = (48, 104). Each tile is TileSize = 80 px square, so the
-    /// rectangle is WatchpostWorld.Columns * 80 wide and WatchpostWorld.Rows * 80 tall.
+    /// rectangle is TileCamera.Columns * 80 wide and TileCamera.Rows * 80 tall.
     /// </summary>
-    private readonly Rectangle mapBounds = new(Left, Top, WatchpostWorld.Columns * TileSize, WatchpostWorld.Rows * TileSize);
+    private readonly Rectangle mapBounds = new(Left, Top, TileCamera.Columns * TileSize, TileCamera.Rows * TileSize);
     private KeyboardState previousKeyboard;
     private MouseState previousMouse;
     private SoundEffect? errorSound;
@@ -713,9 +715,9 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     private int frames;
     private bool windowPlaced;
     /// <summary>
-    /// Two clicks count as a double click only within the 0.28 threshold given to the tracker.
+    /// Two clicks on the same target count as a double click within the tracker's 0.45 s window.
     /// </summary>
-    private readonly DoubleClickTracker clickTracker = new(0.28);
+    private readonly DoubleClickTracker clickTracker = new();
     private Spell? targetingSpell;
     private Point pointerPosition;
     float[]? fontWidths;
@@ -736,13 +738,13 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     /// <summary>
     /// Keyed by an int and a flag. The same int with the flag flipped is a separate cached chart.
     /// </summary>
-    private readonly Dictionary<(int, bool), ChartCache> chartTextures;
+    private readonly Dictionary<(int, bool), ChartCache> chartTextures = [];
     private static readonly Rectangle StartingTownChart = new(150, 145, 558, 390);
     private static readonly Rectangle AtlasSelection = new(734, 190, 386, 54);
-    private string? gmAnnouncement;
-    private string? gmShutdownMinutes;
+    private string? gmAnnouncement = "";
+    private string? gmShutdownMinutes = "";
     private bool gmShutdownConfirm;
-    private string? worldBanner;
+    private string? worldBanner = "";
     private long lastNotice;
     private double worldBannerUntil;
     private DateTimeOffset? scheduledShutdown;
@@ -756,7 +758,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     private string? worldV15Scene;
     private int worldZoomIndex;
     private static readonly int[] WorldColumns;
-    private readonly Dictionary<int, Rectangle> accessoryBounds;
+    private readonly Dictionary<int, Rectangle> accessoryBounds = [];
     private static readonly Vector2[] MainGrip;
     private static readonly Vector2[] OffGrip;
 }

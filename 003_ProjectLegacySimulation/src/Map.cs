@@ -1,6 +1,10 @@
 namespace ProjectLegacy.Simulation;
 
-public readonly record struct Tile(int X, int Y);
+public readonly record struct Tile(int X, int Y)
+{
+    /// <summary>The tile one row up (north).</summary>
+    public Tile Above() => new(X, Y - 1);
+}
 
 /// <summary>
 /// Moves a character at most MaximumSteps tiles per action, then stays busy for ActionSeconds

@@ -4,9 +4,6 @@ using System.Linq;
 
 namespace ProjectLegacy.Simulation;
 
-public enum EnemyState { Idle, Pursuing, Returning, WindingUp, Recovering, Dead }
-public enum PlayerAction { Ready, Moving, Warming, Releasing, Attacking, Interacting, Stunned, Searching }
-
 public sealed class WatchpostWorld
 {
     public const double TickSeconds = .05; public const int Width = 24, Height = 18;
@@ -292,7 +289,7 @@ public sealed class WatchpostWorld
             if (EnemyHealth > 0 && step == EnemyPosition) { blocked = true; break; }
             actual = step;
         }
-        Player.Relocate(actual); Endurance -= 6; Begin(collided ? PlayerAction.Stunned : PlayerAction.Moving);
+        Player.Relocate(actual); Endurance -= 6; Begin(collided ? PlayerAction.Stunned : PlayerAction.Walking);
         // A bump costs two turns of recovery instead of one.
         if (collided) { BumpSerial++; ActionRemaining = TurnSeconds * 2; Log("You collide with stonework! Move spent; next action stunned."); }
         else if (blocked) Log("An occupied square stops your movement.");
@@ -357,7 +354,7 @@ public sealed class WatchpostWorld
         // A visible open target uses the exact path; otherwise unseen tiles count as passable so a
         // guess can be shown.
         if (Visible.Contains(destination) && IsOpen(destination)) { var exact = Player.FindPath(destination); if (exact is not null && exact.Count > 1) return exact; }
-        var fastest = Pathfinding.Find(Player.Position, t => t == destination, tile => !Visible.Contains(tile) || IsOpen(tile) && (EnemyHealth == 0 || tile != EnemyPosition), maxCost: 3);
+        var fastest = Pathfinding.Find(Player.Position, t => t == destination, tile => !Visible.Contains(tile) || IsOpen(tile) && (EnemyHealth == 0 || tile != EnemyPosition), maximumSteps: 3);
         if (fastest is not null && fastest.Count > 1) return fastest;
         var result = new List<Tile> { Player.Position }; var tile = Player.Position;
         // Last fallback is a straight diagonal-first line; walls on it are found only when

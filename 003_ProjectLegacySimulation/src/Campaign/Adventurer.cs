@@ -127,7 +127,7 @@ public sealed class Adventurer
     public int StanceDefense => ActiveStance is "rogue-shadowstep" or "ma-stoneguard" ? 2
         : ActiveStance is "rogue-deadeye" or "ma-tigerfang" ? -2 : 0;
     public int StanceDamagePercent => ActiveStance switch { "ma-tigerfang" => 12, "ma-stoneguard" => -12, _ => 0 };
-    public bool HasRangedSlot => Class is Profession.Warrior or Profession.Rogue or Profession.MartialArtist;
+    public bool HasRangedSlot => Class is Profession.Knight or Profession.Rogue or Profession.MartialArtist;
     public int ShortcutCount => HasRangedSlot ? 4 : 5;
     
     public int BagCapacity
@@ -207,7 +207,7 @@ public sealed class Adventurer
         var definition = Catalog.Class(Class);
         Gear["Main hand"] = definition.Weapon;
         Gear["Chest"] = Catalog.StarterChest(Class);
-        Gear["Legs"] = Class is Profession.Ranger or Profession.Paladin ? null : "leather-legs";
+        Gear["Legs"] = Class is Profession.Wizard or Profession.Thaumaturge ? null : "leather-legs";
         Add(Bag, "balm", 5);
         if (UsesMana) Add(Bag, "tonic", 3);
         Add(Bag, "draught", 3);
@@ -239,7 +239,7 @@ public sealed class Adventurer
         // it equipped there; anyone else gets it in the bag.
         if (Gear.GetValueOrDefault("Main hand") is{} stored && stored is "returning-axe" or "returning-hammer")
         {
-            if (Class == Profession.Warrior && Gear.GetValueOrDefault("Ranged") == null) Gear["Ranged"] = stored;
+            if (Class == Profession.Knight && Gear.GetValueOrDefault("Ranged") == null) Gear["Ranged"] = stored;
             else Add(Bag, stored);
             Gear["Main hand"] = null;
         }
@@ -357,10 +357,10 @@ public sealed class Adventurer
     }
     public static long Threshold(int level) => ExperienceThresholds[Math.Clamp(level, 1, MaxLevel)];
     public int Modifier(Attribute a) => (int)Math.Floor((Score(a) - 10) / 2d);
-    public int MaxHealth => (Class == Profession.Warrior ? 90 : Class is Profession.Ranger or Profession.Paladin ? 60 : 75)
-        + (Level - 1) * (Class == Profession.Warrior ? 12 : Class is Profession.Ranger or Profession.Paladin ? 6 : Class == Profession.Cleric ? 7 : 9)
+    public int MaxHealth => (Class == Profession.Knight ? 90 : Class is Profession.Wizard or Profession.Thaumaturge ? 60 : 75)
+        + (Level - 1) * (Class == Profession.Knight ? 12 : Class is Profession.Wizard or Profession.Thaumaturge ? 6 : Class == Profession.Cleric ? 7 : 9)
         + Score(Attribute.Constitution) * 2 + VitalityBonus;
-    public int MaxMana => UsesMana ? (Class == Profession.Warrior ? 12 + Score(Attribute.Wisdom) / 2 + (Level - 1) * 2 : 40 + Score(Catalog.Class(Class).Primary) * 2 + (Level - 1) * 8) : 0;
+    public int MaxMana => UsesMana ? (Class == Profession.Knight ? 12 + Score(Attribute.Wisdom) / 2 + (Level - 1) * 2 : 40 + Score(Catalog.Class(Class).Primary) * 2 + (Level - 1) * 8) : 0;
     public int MaxEndurance => 70 + Score(Attribute.Constitution) * 2 + (Level - 1) * 3;
     public int SkillRatingCap => 210;
 
@@ -465,7 +465,7 @@ public sealed class Adventurer
     }
     internal void ClearProtections() => elementalProtections?.Clear();
 
-    public bool CanMeditate => Class is Profession.Cleric or Profession.Ranger or Profession.Paladin;
+    public bool CanMeditate => Class is Profession.Cleric or Profession.Wizard or Profession.Thaumaturge;
     public int MeditationBonus
     {
         get

@@ -30,9 +30,9 @@ public sealed partial class CampaignWorld
     public Tile[] EchoMarkers { get; private set; } = [];
     private Tile[] sharedLanternSources = [];
 
-    public CampaignWorld(CharacterChoice choice, int seed = 731, bool testerEnabled = false, Region[]? sharedRegions = null)
+    public CampaignWorld(CharacterChoice choice, int seed = 731, bool testerEnabled = false, Region[]? regions = null)
     {
-        Regions = sharedRegions?.Select(r => r.ForPlayer()).ToArray() ?? Enumerable.Range(0, 40).Select(i => new Region(i)).ToArray();
+        Regions = regions?.Select(r => r.ForPlayer()).ToArray() ?? Enumerable.Range(0, 40).Select(i => new Region(i)).ToArray();
         Hero = new Adventurer(choice);
         random = new Random(seed);
         localTester = testerEnabled;
@@ -379,7 +379,7 @@ public sealed partial class CampaignWorld
     }
         // Envenom applies on plain techniques with a creature target, never on spells or special
         // effects.
-        if (!ability.Magic && ability.Effect == Effect.None && mob is not null) EnvenomHit(mob);
+        if (!ability.Magic && ability.Effect == Effect.Strike && mob is not null) EnvenomHit(mob);
         RelicSpell(ability);
         IgnarethAbilityProc(ability, mob);
         Log(ability.Name + " released.");
@@ -422,7 +422,7 @@ public sealed partial class CampaignWorld
     EffectTo = target;
     EffectRemaining = weapon?.Returning == true ? .7 : weapon?.Range > 1 ? .45 : .25;
     var roll = random.Next(1, 21);
-    var ability = Hero.Modifier(Hero.Class is Profession.Ranger or Profession.Rogue ? Attribute.Dexterity : Attribute.Strength);
+    var ability = Hero.Modifier(Hero.Class is Profession.MartialArtist or Profession.Rogue ? Attribute.Dexterity : Attribute.Strength);
     // A natural 1 always misses and a natural 20 always hits; otherwise the d20 plus modifier,
     // flat 2, level/3, weapon proficiency and stance accuracy must reach the creature's defense.
     // Example: roll 12, modifier 3, level 9 gives 12+3+2+3 = 20 before proficiency and stance.

@@ -27,7 +27,7 @@ public sealed partial class CampaignWorld
         if (mob.PetAttackPending) { if (pet.Position == mob.Telegraph && Sight(mob.Position, pet.Position, false)) { var amount = Math.Max(1, mob.Damage + mob.LootedWeapon / 3); if (mob.CurseRemaining > 0) amount = Math.Max(1, amount * 90 / 100); pet.Health = Math.Max(0, pet.Health - amount); owner.Engage(); owner.Log($"{mob.Name} strikes {pet.Name} for {amount}."); } mob.PetAttackPending = false; mob.State = Behavior.Recovering; return true; }
         // Casters and ranged mobs telegraph from up to 4 tiles, melee only when adjacent; the hit
         // lands next turn in the pending branch.
-        if (mob.DistanceTo(pet.Position) <= (mob.Caster || mob.Ranged ? 4 : 1)) { mob.Telegraph = pet.Position; mob.PetAttackPending = true; mob.State = mob.Caster ? Behavior.Casting : Behavior.Vulnerable; }
+        if (mob.DistanceTo(pet.Position) <= (mob.Caster || mob.Ranged ? 4 : 1)) { mob.Telegraph = pet.Position; mob.PetAttackPending = true; mob.State = mob.Caster ? Behavior.Casting : Behavior.WindingUp; }
         else { mob.State = Behavior.Pursuing; StepMob(mob, pet.Position); }
         return true;
     }
@@ -72,7 +72,7 @@ public sealed partial class CampaignWorld
         if (mob.FrozenSeconds > .00001) return;
         // Bosses and mobs standing on a rope landing never follow stairs; they drop pursuit and
         // idle.
-        if (mob.Boss || mob.NamedBoss || region.Ropes.Any(r => r.Destination?.X == mob.Position.X && r.Destination.Y == mob.Position.Y)) { mob.PursuitExit = null; mob.State = Behavior.Idle; return; }
+        if (mob.Boss || mob.NamedBoss || region.Ropes.Any(r => r.Destination.X == mob.Position.X && r.Destination.Y == mob.Position.Y)) { mob.PursuitExit = null; mob.State = Behavior.Idle; return; }
         if (mob.PursuitExit is not { } exit)
         {
             // Outside its spawn region a mob first tries to plan a stair route home, then reruns
@@ -101,7 +101,7 @@ public sealed partial class CampaignWorld
             for (var step = mob.Position; step != exit;)
             {
                 var next = new Tile(step.X + Math.Sign(exit.X - step.X), step.Y + Math.Sign(exit.Y - step.Y));
-                if (!CanWalk(step, next, t => !(Shared?.PlayerAt(region.Depth, t) ?? false), TileSolid)) break;
+                if (!CanWalk(step, next, t => !(Shared?.PlayerAt(region.Depth, t) ?? false), t => region.Inside(t) && region.At(t) == Ground.Tree)) break;
                 escort.Add(next);
                 step = next;
             }
@@ -164,7 +164,7 @@ public sealed partial class CampaignWorld
                 // A dead guard respawns at its post only when no player, hero or living mob
                 // occupies it; otherwise it retries next turn.
                 if ((Shared?.PlayerAt(town.Depth, guard.Post) ?? false) || (Depth == town.Depth && Position == guard.Post) || town.Mobs.Any(m => m.Alive && m.Position == guard.Post)) guard.Clock = Turn;
-                else { guard.Health = 1400; guard.Position = guard.Post; guard.Clock = Turn; }
+                else { guard.Health = 1400; guard.Position = guard.Post; guard.Clock = Turn; guard.Alerted = false; }
                 continue;
             }
             // Living guards regenerate 25 health per action, capped at 1400.
@@ -172,7 +172,8 @@ public sealed partial class CampaignWorld
             // Guards target living mobs on safe tiles; royal guards only those within 6 of their
             // post.
             var target = town.Mobs.Where(m => m.Alive && town.Safe(m.Position) && (!guard.Royal || Distance(m.Position, guard.Post) <= 6)).OrderBy(m => Distance(m.Position, guard.Position)).FirstOrDefault();
-            if (target is not null && Distance(target.Position, guard.Position) <= 1) { HurtCreature(target, 120, town, magic: false, "physical", fromPlayer: true); continue; }
+            guard.Alerted = target is not null;
+            if (target is not null && Distance(target.Position, guard.Position) <= 1) { HurtCreature(target, 120, town, awardExperience: false, "physical", townGuard: true); continue; }
             // Patrol is a 3 by 2 rectangle starting at the post; the index advances once the guard
             // is within one tile of its waypoint.
             var patrol = new[] { guard.Post, new Tile(guard.Post.X + 3, guard.Post.Y), new Tile(guard.Post.X + 3, guard.Post.Y + 2), new Tile(guard.Post.X, guard.Post.Y + 2) };
@@ -181,7 +182,7 @@ public sealed partial class CampaignWorld
             // Royal guards without a target return to the exact post; everyone else stops adjacent
             // to the goal. Guards never path through players, residents, other living guards or
             // live mobs.
-            var route = RegionRoute(town, guard.Position, t => guard.Royal && target is null ? t == goal : Distance(t, goal) <= 1, t => !(Shared?.PlayerAt(town.Depth, t) ?? false) && town.Open(t) && town.At(t) != TileKind.Wall && (Depth != town.Depth || Position != t) && !town.Residents.Any(n => n.Position == t) && !town.Guards.Any(g => !ReferenceEquals(g, guard) && g.Health > 0 && g.Position == t) && !town.Mobs.Any(m => m.Alive && m.Position == t), 1200);
+            var route = RegionRoute(town, guard.Position, t => guard.Royal && target is null ? t == goal : Distance(t, goal) <= 1, t => !(Shared?.PlayerAt(town.Depth, t) ?? false) && town.Open(t) && town.At(t) != Ground.Wall && (Depth != town.Depth || Position != t) && !town.Residents.Any(n => n.Position == t) && !town.Guards.Any(g => !ReferenceEquals(g, guard) && g.Health > 0 && g.Position == t) && !town.Mobs.Any(m => m.Alive && m.Position == t), 1200);
             if (route?.Count > 1) guard.Position = route[Math.Min(2, route.Count - 1)];
         }
     }

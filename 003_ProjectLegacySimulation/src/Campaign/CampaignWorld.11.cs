@@ -119,7 +119,7 @@ public sealed partial class CampaignWorld{
             // A shot takes its ammunition's element when that is non-empty; otherwise any weapon
             // whose id contains "hammer" deals blunt damage and the rest pierce.
             string damageType=weapon.Skill=="Shooting"&&Catalog.Items[ammo].ProjectileElement.Length>0?Catalog.Items[ammo].ProjectileElement:weapon.Id.Contains("hammer")?"blunt":"piercing";
-            if(mob is not null)Hurt(mob,roll==20?damage*2:damage,postCombatRecovery:true,damageType:damageType);else DealSparringDamage(sparTarget,roll==20?damage*2:damage,damageType);
+            if(mob is not null)Hurt(mob,roll==20?damage*2:damage,awardExperience:true,element:damageType);else DealSparringDamage(sparTarget,roll==20?damage*2:damage,damageType);
         } else Log("Your ranged attack misses.");return true;
     }
     /// <summary>
@@ -142,7 +142,7 @@ public sealed partial class CampaignWorld{
         // Respect the same terrain and collision rules as other walking
         // surfaces. Keep the scan local to the soulbinder or settlement anchor.
         return Enumerable.Range(-10,21).SelectMany(dx=>Enumerable.Range(-10,21).Select(dy=>new Tile(point.X+dx,point.Y+dy)))
-            .Where(t=>map.Open(t) && map.Safe(t) && !map.InSparringRoom(t) && map.At(t) is not Ground.Water and not Ground.Shallow and not Ground.Marsh
+            .Where(t=>map.Open(t) && map.Safe(t) && !map.InSparringRoom(t) && map.At(t) is not Ground.Water and not Ground.Shallows and not Ground.FoulWater
                 && !map.Props.Any(p=>p.Contains(t)) && !map.Residents.Any(n=>n.Position==t) && !map.Guards.Any(g=>g.Health>0&&g.Position==t) && !map.Mobs.Any(m=>m.Alive&&m.Occupies(t)))
             .OrderBy(t=>Distance(t,point)).ThenBy(t=>t.Y).ThenBy(t=>t.X).FirstOrDefault(town.Region==0?Spawn:town.Anchor);
     }
@@ -202,7 +202,7 @@ public sealed partial class CampaignWorld{
         SoulReleaseAt=default;soulSeconds=0;
         // A cleric's call preserves experience; Dawn's Reprieve levies the
         // death penalty.
-        if(!preserveExperience){long xp=Hero.ApplyDeathPenalty(preserveExperience:false);Log($"Dawn's Reprieve calls you back, but the crossing costs {xp:N0} experience.");}
+        if(!preserveExperience){long xp=Hero.ApplyDeathPenalty(addScar:false);Log($"Dawn's Reprieve calls you back, but the crossing costs {xp:N0} experience.");}
         else Log("Sacred light calls you back. Your hard-won experience remains with you.");
         // A returned hero starts with a fraction of maximum health, but never less than 1, and
         // with no mana or endurance.

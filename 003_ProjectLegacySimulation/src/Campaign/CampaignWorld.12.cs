@@ -19,7 +19,7 @@ public sealed partial class CampaignWorld
         if (Send(nameof(GmResurrect), name)) return true;
         var target = StaffPlayer(name);
         if (!TesterEnabled || StaffRank < 50 || target is null || !target.AwaitingResurrection) return Fail("Choose a fallen adventurer.");
-        target.ReturnSoul(respawn: true);
+        target.ReturnSoul(preserveExperience: true);
         target.Hero.Restore();
         // Chained assignment zeroes all three timers in one statement.
         target.Cooldown = target.combatRemaining = target.ManaRecoveryDelay = 0;
@@ -97,7 +97,7 @@ public sealed partial class CampaignWorld
         mob.Health = 0; mob.Clock = mob.RespawnDelay; mob.IgnarethRespawnAt = DateTimeOffset.UtcNow.AddSeconds(mob.Clock);
         // Non-ordinary tiers also get the boss respawn time, so boss timers follow the staff kill
         // too.
-        if (BossChronicle.Tier(mob) != RewardTier.Ordinary) mob.BossRespawnAt = DateTimeOffset.UtcNow.AddSeconds(mob.Clock);
+        if (BossChronicle.Tier(mob) != EncounterTier.Ordinary) mob.BossRespawnAt = DateTimeOffset.UtcNow.AddSeconds(mob.Clock);
         if (mob.ReedwatchKeeper) mob.ReedwatchRespawnAt = mob.IgnarethRespawnAt;
         Log($"[Staff] Removed {mob.Name}."); return true;
     }

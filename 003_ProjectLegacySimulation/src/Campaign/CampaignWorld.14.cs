@@ -302,7 +302,7 @@ public sealed partial class CampaignWorld
                         (mob.IgnarethRespawnAt-DateTimeOffset.UtcNow).TotalSeconds);
                 // Bosses and Reedwatch keepers derive their clock entirely from the wall-clock
                 // respawn time; ordinary creatures just count down.
-                if(BossChronicle.Tier(mob)!=BossTier.Ordinary&&mob.BossRespawnAt!=default)
+                if(BossChronicle.Tier(mob)!=EncounterTier.Ordinary&&mob.BossRespawnAt!=default)
                     mob.Clock=(mob.BossRespawnAt-DateTimeOffset.UtcNow).TotalSeconds;
                 else if(mob.ReedwatchKeeper&&mob.ReedwatchRespawnAt!=default)
                     mob.Clock=(mob.ReedwatchRespawnAt-DateTimeOffset.UtcNow).TotalSeconds;
@@ -387,7 +387,7 @@ public sealed partial class CampaignWorld
         // Scavenging happens only when calm: not taunted, frozen, fighting, evading, returning
         // home, or with a living hero in combat or within 7 tiles and in sight.
         if(mob.PetTauntRemaining>0||mob.FrozenSeconds>.00001||
-            mob.State is Behavior.Stunned or Behavior.Chase or Behavior.Attack or Behavior.ReturnHome
+            mob.State is Behavior.Stunned or Behavior.Pursuing or Behavior.WindingUp or Behavior.Casting or Behavior.Recovering or Behavior.Returning
             ||mob.Evading||(Hero.Health>0&&(InCombat||Distance(mob.Position,Position)<=7&&Sight(mob.Position,Position))))return false;
         bool taken=false;
         foreach(var pile in region.Loot.Where(p=>p.Position==mob.Position).ToArray())
@@ -419,7 +419,7 @@ public sealed partial class CampaignWorld
         // scavengers never wander off their post.
         if(nearby!=null&&Distance(nearby.Position,mob.Home)<=3)
         {
-            var route=SpiritAwareRoute(region,mob,t=>t==nearby.Position,p=>FitsCreature(region,mob,p,Position)&&region.At(p)!=Cell.Wall
+            var route=SpiritAwareRoute(region,mob,t=>t==nearby.Position,p=>FitsCreature(region,mob,p,Position)&&region.At(p)!=Ground.Wall
                 && !(Hero.Health>0&&Position==p)&&!region.Guards.Any(g=>g.Health>0&&g.Position==p)&&!region.Residents.Any(n=>n.Position==p)
                 && !region.Mobs.Any(m=>m!=mob&&m.Alive&&m.Position==p),6);
             // route[0] is the current tile, so the creature moves a single step per turn.

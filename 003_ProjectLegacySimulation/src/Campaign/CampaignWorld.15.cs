@@ -1,55 +1,6 @@
 using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
-using ProjectLegacy.Simulation.Interaction;
-using ProjectLegacy.Simulation.Progression;
-using ProjectLegacy.Simulation.CharacterSheetPresentation;
-using ProjectLegacy.Simulation.Economy;
-using ProjectLegacy.Simulation.Markets;
-using ProjectLegacy.Simulation.Administration;
-using ProjectLegacy.Simulation.Adventuring;
-using ProjectLegacy.Simulation.Survival;
-using ProjectLegacy.Simulation.Archive;
-using ProjectLegacy.Simulation.SharedWorld;
-using ProjectLegacy.Simulation.TownWelfare;
-using ProjectLegacy.Simulation.Ventures;
-using ProjectLegacy.Simulation.Bulletin;
-using ProjectLegacy.Simulation.Patronage;
-using ProjectLegacy.Simulation.Reporting;
-using ProjectLegacy.Simulation.Physical;
-using ProjectLegacy.Simulation.ConversationModel;
-using ProjectLegacy.Simulation.WorldCommons;
-using ProjectLegacy.Simulation.GuildRoster;
-using ProjectLegacy.Simulation.HeroRecords;
-using ProjectLegacy.Simulation.Fixtures;
-using ProjectLegacy.Simulation.HeroBody;
-using ProjectLegacy.Simulation.GearActions;
-using ProjectLegacy.Simulation.DwellingGrace;
-using ProjectLegacy.Simulation.Politics;
-using ProjectLegacy.Simulation.WorldGeneration;
-using ProjectLegacy.Simulation.Resources;
-using ProjectLegacy.Simulation.PartySystem;
-using ProjectLegacy.Simulation.Study;
-using ProjectLegacy.Simulation.CreatureAi;
-using ProjectLegacy.Simulation.WorldRegions;
-using ProjectLegacy.Simulation.Survey;
-using ProjectLegacy.Simulation.Heroism;
-using ProjectLegacy.Simulation.ReturnTrace;
-using ProjectLegacy.Simulation.Encounters;
-using ProjectLegacy.Simulation.Events;
-using ProjectLegacy.Simulation.StatusEffects;
-using ProjectLegacy.Simulation.SpellDeeds;
-using ProjectLegacy.Simulation.CharacterCreation;
-using ProjectLegacy.Simulation.CantinaAccounts;
-using ProjectLegacy.Simulation.SharedHalls;
-using ProjectLegacy.Simulation.Areas;
-using ProjectLegacy.Simulation.Services;
-using ProjectLegacy.Simulation.Scenery;
-using ProjectLegacy.Simulation.Commerce;
-using ProjectLegacy.Simulation.Community;
-using ProjectLegacy.Simulation.GameplayContent;
-using ProjectLegacy.Simulation.WorldDelivery;
-using ProjectLegacy.Simulation.Workshops;
 
 namespace ProjectLegacy.Simulation.Campaign;
 
@@ -74,12 +25,12 @@ public sealed partial class CampaignWorld
             mob.State = Behavior.Pursuing;
             if (mob.Squad != "")
                 foreach (var m in Map.Mobs.Where(m => m != mob && m.Alive && m.Squad == mob.Squad
-                         && Distance(m.Position, mob.Position) <= 4)) { if (m.State is Behavior.Roaming or Behavior.Guarding) m.State = Behavior.Pursuing; }
+                         && Distance(m.Position, mob.Position) <= 4)) { if (m.State is Behavior.Patrol or Behavior.Idle) m.State = Behavior.Pursuing; }
             return;
         }
         var threat = CreatureHasThreat(mob);
         if (mob.Evading) { ContinueCreatureReturn(mob); return; }
-        if (mob.State is Behavior.Winding or Behavior.Chanting)
+        if (mob.State is Behavior.WindingUp or Behavior.Casting)
         {
             if (!threat)
             {
@@ -137,7 +88,7 @@ public sealed partial class CampaignWorld
         if (!threat)
         {
             if (Map.Depth != mob.SpawnRegion && BeginHomeward(Map, mob)) { FollowStairs(Map, mob); return; }
-            mob.State = mob.Position == mob.Home ? Behavior.Guarding : Behavior.Returning;
+            mob.State = mob.Position == mob.Home ? Behavior.Idle : Behavior.Returning;
             if (mob.State == Behavior.Returning) { StepMob(mob, mob.Home); return; }
             if (random.Next(3) == 0)
             {
@@ -161,7 +112,7 @@ public sealed partial class CampaignWorld
         // only from adjacent tiles, and only with line of sight.
         if (distance <= (mob.Caster || mob.Ranged ? 4 : 1) && Sight(mob.Position, Position))
         {
-            mob.State = mob.Caster ? Behavior.Chanting : Behavior.Winding;
+            mob.State = mob.Caster ? Behavior.Casting : Behavior.WindingUp;
             mob.Telegraph = Position;
             if (mob.Boss) DragonRoarSerial++;
             Log(mob.Boss
@@ -173,7 +124,7 @@ public sealed partial class CampaignWorld
         // acting keep their state.
         if (mob.Squad != "")
             foreach (var m in Map.Mobs.Where(m => m != mob && m.Alive && m.Squad == mob.Squad
-                     && Distance(m.Position, mob.Position) <= 4)) { if (m.State is Behavior.Roaming or Behavior.Guarding) m.State = Behavior.Pursuing; }
+                     && Distance(m.Position, mob.Position) <= 4)) { if (m.State is Behavior.Patrol or Behavior.Idle) m.State = Behavior.Pursuing; }
         StepMob(mob, Position);
     }
     /// <summary>
@@ -402,7 +353,7 @@ public sealed partial class CampaignWorld
         n.Id == ability.Id && n.Level <= Hero.Level && Hero.Learned.Contains(n.Id)) : null;
     private static void AddToPile(GroundLoot pile, string id, int amount = 1) => Adventurer.Add(pile.Items, id, amount);
     private sealed record RecoverySource(int Region, int Id, Dictionary<string, int> Items,
-        List<RecoveryTrace> Traces, GroundLoot Pile, Creature Mob);
+        List<RecoveryTrace> Traces, GroundLoot Pile = null, Creature Mob = null);
     private sealed partial record RecoveryPart(RecoverySource Source, RecoveryTrace Trace, string Item, int Count);
 
     /// <summary>

@@ -1,5 +1,3 @@
-using ProjectLegacy.Simulation.Protocol;
-
 namespace ProjectLegacy.Simulation.Campaign;
 
 public sealed partial class CampaignWorld

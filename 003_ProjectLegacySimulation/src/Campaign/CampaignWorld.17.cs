@@ -62,6 +62,9 @@ public sealed class Creature
     internal bool Evading;
     public int Id { get; init; }
     public bool Undead => CreatureTraits.IsUndead(Kind);
+    public bool Flying => CreatureTraits.IsFlying(Kind);
+    /// <summary>Where a spawned creature comes from, e.g. "reed-camp-…" for a themed camp's mobs; empty otherwise.</summary>
+    public string Origin { get; internal set; } = "";
     public Tile Home { get; internal set; }
     public Tile Position { get; internal set; }
     public Tile Telegraph { get; internal set; }
@@ -98,7 +101,7 @@ public sealed class Creature
         if (DungeonDurabilityRevision >= 1) return;
         // Only ordinary dungeon creatures get the 15% raise. Bosses, named, summoned and keeper
         // creatures are excluded, but all of them still have the revision marked below.
-        if (DungeonHome(SpawnRegion) && !Boss && !NamedBoss && !MidTierNamed && !ReedwatchKeeper && !IgnarethSummoned && !NocturneSummoned && BossChronicle.Tier(this) == BossTier.Ordinary)
+        if (DungeonHome(SpawnRegion) && !Boss && !NamedBoss && !MidTierNamed && !ReedwatchKeeper && !IgnarethSummoned && !NocturneSummoned && BossChronicle.Tier(this) == EncounterTier.Ordinary)
         {
             // The floor of 1 keeps the health ratio below from dividing by zero when a restored
             // creature has no max health.

@@ -44,7 +44,7 @@ public sealed partial class CampaignWorld
         mob.Clock = mob.RespawnDelay;
         // Boss, Reedwatch keeper and mountain respawns use wall-clock times, so they keep running
         // independently of the turn clock. The Reedwatch keeper is fixed at one day.
-        if (BossChronicle.Tier(mob) != BossTier.Ordinary) mob.BossRespawnAt = DateTimeOffset.UtcNow.AddSeconds(mob.RespawnDelay);
+        if (BossChronicle.Tier(mob) != EncounterTier.Ordinary) mob.BossRespawnAt = DateTimeOffset.UtcNow.AddSeconds(mob.RespawnDelay);
         if (mob.ReedwatchKeeper) mob.ReedwatchRespawnAt = DateTimeOffset.UtcNow.AddSeconds(86400);
         if (IgnarethEncounters.IsMountain(mob)) mob.IgnarethRespawnAt = DateTimeOffset.UtcNow.AddSeconds(mob.RespawnDelay);
         mob.IgnarethMarkers?.Clear();
@@ -61,7 +61,7 @@ public sealed partial class CampaignWorld
         if (mob.SpawnRegion != 39 && mob.Kind is "dragon" or "icedragon" or "rimedrake" or "frostwolf" or "hobgoblin" or "orc" or "rat" or "wolf" or "bear" or "boar")
             Adventurer.Add(loot.Items, mob.Kind == "dragon" ? "dragon-hide" : mob.Kind == "icedragon" ? "ice-dragon-hide" : mob.Kind == "rimedrake" ? "drake-hide" : mob.Kind == "frostwolf" ? "frost-hide" : mob.Kind is "orc" or "hobgoblin" ? "orc-hide" : "hide", mob.Boss ? 4 : 1);
         if (awardExperience && random.NextDouble() < EconomyPolicy.GemChance(mob)) Adventurer.Add(loot.Items, EconomyPolicy.Gem(mob.Level, random.NextDouble()), 1);
-        if (awardExperience && BossChronicle.Tier(mob) != BossTier.Ordinary)
+        if (awardExperience && BossChronicle.Tier(mob) != EncounterTier.Ordinary)
         {
             BossChronicle.Reward(mob, loot, random);
             if (mob.Kind == "kharzun") { if (random.Next(3) == 0) Adventurer.Add(loot.Items, "ever-molten-core", 1); Adventurer.Add(loot.Items, "obsidian-shards", random.Next(3, 6)); }
@@ -81,8 +81,8 @@ public sealed partial class CampaignWorld
             RollEquipmentLoot(mob, loot, (region ?? Map).Depth);
         }
         else if (awardExperience) { RollRareLoot(mob, loot); RollEquipmentLoot(mob, loot, (region ?? Map).Depth); }
-        if (awardExperience && BossChronicle.Tier(mob) == BossTier.Ordinary && !mob.IgnarethSummoned && !mob.NocturneSummoned && random.NextDouble() < DrakeRestoration.DropChance(mob)) Adventurer.Add(loot.Items, "drake-potion", 1);
-        if (awardExperience && BossChronicle.Tier(mob) == BossTier.Ordinary) RollAetherLoot(mob, loot, (region ?? Map).Depth);
+        if (awardExperience && BossChronicle.Tier(mob) == EncounterTier.Ordinary && !mob.IgnarethSummoned && !mob.NocturneSummoned && random.NextDouble() < DrakeRestoration.DropChance(mob)) Adventurer.Add(loot.Items, "drake-potion", 1);
+        if (awardExperience && BossChronicle.Tier(mob) == EncounterTier.Ordinary) RollAetherLoot(mob, loot, (region ?? Map).Depth);
         RollHumanoidSupplies(mob, loot);
         RollMiningMaterials(mob, loot);
         // When the shared session awards the party, it takes over experience and the kill message.
@@ -278,7 +278,7 @@ public sealed partial class CampaignWorld
         // untouched.
         Hero.Gear.TryAdd("Necklace", null);
         Hero.Gear.TryAdd("Lantern", null);
-        Hero.RefreshClassKit(); RefreshMeadowCharm(); Warming = abi(Warming); Held = abi(Held);
+        Hero.RefreshClassKit(); RefreshMeadowCharm(); Warming = LearnedAbility(Warming); Held = LearnedAbility(Held);
     }
 
     public void ClearTarget() { if (!Send(nameof(ClearTarget))) TargetId = null; }
@@ -322,7 +322,7 @@ public sealed partial class CampaignWorld
         return id;
     }
     public bool HasContainerContents(string id) => Containers.TryGetValue(id, out var contents) && contents.Count > 0;
-    public bool OwnsCarried(string id) => (IEnumerable<Dictionary<string, int>>)[Hero.Bag, .. Containers.Values].Any(bag => bag.ContainsKey(id));
+    public bool OwnsCarried(string id) => new[] { Hero.Bag }.Concat(Containers.Values).Any(bag => bag.ContainsKey(id));
     public bool MoveContainerItem(string id, string source, string destination) => Fail("You have one backpack; additional bags cannot store items.");
     private bool BagSwapFits(string id)
     {

@@ -1,21 +1,5 @@
 using System;
-using ProjectLegacy.Simulation.Quests;
 using System.Linq;
-using ProjectLegacy.Simulation.Workshops;
-using ProjectLegacy.Simulation.Religion;
-using ProjectLegacy.Simulation.Veilbinder;
-using ProjectLegacy.Simulation.Ruins;
-using ProjectLegacy.Simulation.Economy;
-using ProjectLegacy.Simulation.Catacombs;
-using ProjectLegacy.Simulation.Frostmere;
-using ProjectLegacy.Simulation.Mireveil;
-using ProjectLegacy.Simulation.Artifacts;
-using ProjectLegacy.Simulation.Greywind;
-using ProjectLegacy.Simulation.Story;
-using ProjectLegacy.Simulation.Camera;
-using ProjectLegacy.Simulation.Outposts;
-using ProjectLegacy.Simulation.Social;
-using ProjectLegacy.Simulation.Build;
 namespace ProjectLegacy.Simulation.Campaign;
 public sealed partial class CampaignWorld
 {
@@ -89,12 +73,11 @@ public sealed partial class CampaignWorld
 
     private bool CreatureRecoveryBlocked(Region region, Creature creature)
     {
-        // A player is engaged if in combat or holding any unwithdrawn vow whose resolved target
-        // equals this creature's kind. Region vows resolve using this region's depth. Other vow
-        // kinds pass -1.
+        // A player is engaged if in combat or holding an accepted quest with a kill step for this
+        // creature's kind in this region.
         Func<CampaignWorld, bool> engaged = p => p.InCombat
-            || p.Hero.Vows.Any(v => !v.Withdrawn && v.TargetKind is "monster" or "boss" or "class" or "region"
-                && QuestRuntime.ResolveTarget(v.TargetKind, v.TargetDetail, v.TargetKind == "region" ? region.Depth : -1, v.Objective) == creature.Kind);
+            || QuestCatalog.All.Any(q => p.AcceptedQuests.Contains(q.Id)
+                && q.Steps.Any(s => s.Kind == "kill" && s.Key == creature.Kind && s.Region == region.Depth));
         return CreatureRecovery.HasActiveAffliction(creature)
             || region.Guards.Any(g => g.Alerted)
             || (Shared?.Players.Any(engaged) ?? engaged(this));

@@ -1,6 +1,3 @@
-using ProjectLegacy.Simulation.Data;
-using ProjectLegacy.Simulation.Gameplay;
-using ProjectLegacy.Simulation.Persistence;
 
 namespace ProjectLegacy.Simulation.Campaign;
 
@@ -118,7 +115,7 @@ public bool AttackPlayer(string name)
     EffectKey = "weapon-strike"; EffectIcon = "swordskill"; EffectIsMagic = false;
     EffectFrom = Position; EffectTo = other.Position; EffectRemaining = .25; ReleaseSerial++;
     int roll = random.Next(1, 21);
-    int attribute = Hero.Modifier(Hero.Class is Profession.Samurai or Profession.Thief ? Attribute.Dexterity : Attribute.Strength);
+    int attribute = Hero.Modifier(Hero.Class is Profession.MartialArtist or Profession.Rogue ? Attribute.Dexterity : Attribute.Strength);
     // A natural 1 always misses and a natural 20 always hits and doubles damage, whatever the
     // bonuses and armor.
     if (roll != 1 && (roll == 20 || roll + attribute + 2 + Hero.Level / 3 + Hero.Proficiency("Weapons") + Hero.StanceAccuracy >= other.Hero.Armor))
@@ -431,7 +428,7 @@ bool TickIgnarethCreature(Creature mob)
     if (mob.DistanceTo(Position) > reach || !Sight(mob.Position, Position)) { mob.State = Behavior.Pursuing; StepMob(mob, Position); return true; }
     string attackChoice = mob.Kind switch
     {
-        "vharaxis" => mob.IgnarethSequence++ % 4 switch { 0 => "breath", 1 => "tail", 2 => "buffet", _ => "breath" },
+        "vharaxis" => (mob.IgnarethSequence++ % 4) switch { 0 => "breath", 1 => "tail", 2 => "buffet", _ => "breath" },
         "kharzun" => mob.IgnarethSequence++ % 3 == 0 ? "slam" : "strike",
         "ignareth-drakeling" or "ignareth-elder" => "breath",
         "ignareth-magma-salamander" => "glob",

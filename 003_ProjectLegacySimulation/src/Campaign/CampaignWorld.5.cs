@@ -126,7 +126,7 @@ public sealed partial class CampaignWorld
         string[] relics = mob.Level >= 17
             ? ["cinderstep-boots", "forgegrip-gloves", "glassheart-signet"]
             : mob.Level >= 16 ? ["cinderstep-boots", "forgegrip-gloves"] : ["cinderstep-boots"];
-        void Add(string item, int count) => Campaign.Adventurer.Add(pile.Bag, item, count);
+        void Add(string item, int count) => Campaign.Adventurer.Add(pile.Items, item, count);
         if (mob.Kind == "kharzun")
         {
             if (random.Next(3) == 0) Add("ever-molten-core", 1);
@@ -336,7 +336,7 @@ public sealed partial class CampaignWorld
     /// within the larger of the practice cap and its awareness radius, and with line of sight.
     /// </summary>
     private bool RopePursued() => Map.Mobs.Any(m => m.Alive &&
-        (m.State is Behavior.Pursuing or Behavior.Returning or Behavior.Waiting || m.PursuitRemaining > 0) &&
+        (m.State is Behavior.Pursuing or Behavior.Returning or Behavior.Recovering || m.PursuitRemaining > 0) &&
         Distance(m.Position, Position) <= Math.Max(GuildPracticeCap, m.AwarenessRadius) && Sight(m.Position, Position));
     /// <summary>
     /// Breadth-first search outward from the rope's destination; the first tile reached that is
@@ -353,7 +353,7 @@ public sealed partial class CampaignWorld
         {
             // Only open, safe tiles within 3 of the destination are expanded, so blocked or
             // hazardous tiles end a branch and the search stays bounded even across open ground.
-            if (region.Open(at) && region.At(at) is not (Ground.Water or Ground.Lava or Ground.AshBuried or Ground.AshburstVent) &&
+            if (region.Open(at) && region.At(at) is not (Ground.Water or Ground.Lava) &&
                 Distance(at, rope.Destination) <= 3)
             {
                 // A tile may be walkable yet occupied; it still expands its neighbours so the
@@ -371,7 +371,7 @@ public sealed partial class CampaignWorld
     /// guard or another player's living pet on the tile. The calling player's own pet is not
     /// counted, since it moves with the climb.
     /// </summary>
-    private bool RopeTileFree(Region region, Tile at) => region.Open(at) && region.At(at) is not (Ground.Water or Ground.Lava or Ground.AshBuried or Ground.AshburstVent) &&
+    private bool RopeTileFree(Region region, Tile at) => region.Open(at) && region.At(at) is not (Ground.Water or Ground.Lava) &&
         (Shared?.Occupied(this, region.Depth, at) != true) &&
         region.Mobs.All(m => !m.Alive || !m.Occupies(at)) && region.Residents.All(n => n.Position != at) &&
         region.Guards.All(g => g.Health <= 0 || g.Position != at) && Shared?.Players.Any(p => p != this && p.Pet is { Health: > 0 } e && e.Region == region.Depth && e.Position == at) != true;

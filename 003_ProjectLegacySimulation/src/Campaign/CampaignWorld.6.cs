@@ -102,7 +102,7 @@ public sealed partial class CampaignWorld
         commit!();
         if (source == "gear:Lantern" || destination == "gear:Lantern")
         {
-            RestoreLantern(broken: false);
+            RestoreLantern(false);
         }
         InventoryPlacementSerial++;
         // Any change to a gear or ring slot costs an equipping action.
@@ -604,6 +604,25 @@ public sealed partial class CampaignWorld
     public static double JumpKickControlChance(int rank) =>
         0.4 + 0.57 * Math.Clamp(rank, 0, 19) / 19.0;
 
+    /// <summary>A square a jump kick cannot land on: not walkable, or someone stands there.</summary>
+    private bool Blocks(Tile t) => !Map.Open(t) || Occupied(t);
+
+    /// <summary>
+    /// The climbs a move from one square to another of the current map needs. Heights change only
+    /// at a hanging rope (the Ignareth terraces, the Pale glacier), so ending on a rope's anchor is
+    /// one climb and everything else is level.
+    /// </summary>
+    private int IgnarethClimbCost(Tile from, Tile to) => Map.RopeAt(to) is null ? 0 : 1;
+
+    /// <summary>
+    /// The way a leap takes from start to the goal square: open squares nobody stands on, no
+    /// longer than the straight distance. A flying creature does not bar the way beneath it.
+    /// </summary>
+    private List<Tile>? LeapPath(Tile start, Location goal, bool flying) =>
+        RegionRoute(Regions[goal.Region], start, t => t == goal.Tile,
+            t => Regions[goal.Region].Open(t) && (!Occupied(t) || flying && EnemyAt(t) is { Flying: true }),
+            Distance(start, goal.Tile));
+
     private bool JumpKick(Creature mob, Tile target)
     {
         if (!CombatReady || !Visible.Contains(target) || !Sight(Position, target))
@@ -628,9 +647,9 @@ public sealed partial class CampaignWorld
             .ThenBy(a => a.a.y)
             .ThenBy(a => a.a.x)
             .Select(a => (Tile?)a.tile)
-            .FirstOrDefault(t => t is { } tile && !Map.ProtectedTile(tile.Value) &&
-                IgnarethClimbCost(start, tile.Value) == 0 &&
-                Path(start, new Location(Depth, tile.Value), mob.Flying)?.Last() == tile);
+            .FirstOrDefault(t => t is { } tile && !Map.ProtectedTile(tile) &&
+                IgnarethClimbCost(start, tile) == 0 &&
+                LeapPath(start, new Location(Depth, tile), mob.Flying)?.Last() == tile);
         if (landing is not Tile landingTile)
         {
             return Fail("There is no clear place to land beside that enemy.");
@@ -851,7 +870,7 @@ public sealed partial class CampaignWorld
                 }
                 // A move is only accepted onto open walking ground that is free of players, the
                 // hero, other residents and guards.
-                if (city.At(target) is Ground.Cobble or Ground.Sand or Ground.Plaza &&
+                if (city.At(target) is Ground.Concrete or Ground.Sand or Ground.Path &&
                     city.Safe(target) && !city.DoorApproach(target) &&
                     Shared?.PlayerAt(city.Depth, target) != true &&
                     !(Depth == city.Depth && target == Position) &&

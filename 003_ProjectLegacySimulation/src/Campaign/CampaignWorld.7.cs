@@ -96,7 +96,7 @@ public sealed partial class CampaignWorld
     }
     public bool Swimming => Map.At(Position) == Ground.Water;
     public bool InCombat => combatRemaining > 0 || Map.Mobs.Any(m => m.Alive && Distance(m.Position, Position) <= 7
-        && m.State is Behavior.Chase or Behavior.Attack or Behavior.Flee && Sight(m.Position, Position, false));
+        && m.State is Behavior.Pursuing or Behavior.WindingUp or Behavior.Casting or Behavior.Recovering or Behavior.Fleeing && Sight(m.Position, Position, false));
     public int HitSerial { get; private set; }
     public int BlockSerial { get; private set; }
     public int ReleaseSerial { get; private set; }
@@ -111,8 +111,7 @@ public sealed partial class CampaignWorld
 
     public int WalkingEnduranceCost(Ground ground) =>
         ground == Ground.Grass ? 0
-        : (Encumbered ? 4 : 0) + (ground is Ground.Sand or Ground.Ice ? 2
-            : ground is Ground.Road or Ground.WoodFloor ? 4 : 0);
+        : (Encumbered ? 4 : 0) + (ground is Ground.Sand or Ground.Ice ? 2 : 0);
 
     private void SurvivalTick()
     {
@@ -185,12 +184,12 @@ public sealed partial class CampaignWorld
         for (int i = 1; i <= steps; i++) direct.Add(new Tile(
             Position.X + (int)Math.Round((double)((destination.X - Position.X) * i) / steps, MidpointRounding.AwayFromZero),
             Position.Y + (int)Math.Round((double)((destination.Y - Position.Y) * i) / steps, MidpointRounding.AwayFromZero)));
-        if (direct.Zip(direct.Skip(1)).All(p => CanWalk(p.First, p.Second, Open, t => Map.Inside(t) && Map.At(t) == Ground.Tree))) return Budget(direct);
+        if (direct.Zip(direct.Skip(1)).All(p => CanWalk(p.First, p.Second, MaybePassable, t => Map.Inside(t) && Map.At(t) == Ground.Tree))) return Budget(direct);
         // A visible blocked destination within reach is accepted when the ray
         // up to it is walkable.
         if (steps <= MovementLimit && Visible.Contains(destination) && !Map.Open(destination)
             && direct.Take(direct.Count - 1).Skip(1).Zip(direct.Take(direct.Count - 2))
-                .All(p => CanWalk(p.Second, p.First, Open, t => Map.Inside(t) && Map.At(t) == Ground.Tree))) return Budget(direct);
+                .All(p => CanWalk(p.Second, p.First, MaybePassable, t => Map.Inside(t) && Map.At(t) == Ground.Tree))) return Budget(direct);
         var frontier = new PriorityQueue<Tile, double>();
         var score = new Dictionary<Tile, double> { [Position] = 0 };
         var previous = new Dictionary<Tile, Tile>();
@@ -208,7 +207,7 @@ public sealed partial class CampaignWorld
             for (int dy = -1; dy <= 1; dy++) for (int dx = -1; dx <= 1; dx++)
             {
                 var next = new Tile(tile.X + dx, tile.Y + dy);
-                if (!CanWalk(tile, next, Open, t => Map.Inside(t) && Map.At(t) == Ground.Tree)) continue;
+                if (!CanWalk(tile, next, MaybePassable, t => Map.Inside(t) && Map.At(t) == Ground.Tree)) continue;
                 double cross = Math.Abs((next.X - Position.X) * (destination.Y - Position.Y)
                     - (next.Y - Position.Y) * (destination.X - Position.X));
                 // Each step costs 100, plus 1 for a diagonal, plus 0.01 times the cross product

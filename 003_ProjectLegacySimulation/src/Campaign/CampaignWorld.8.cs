@@ -67,7 +67,7 @@ public sealed partial class CampaignWorld
         if (Hero.Gear["Main hand"] is { } weaponId && Catalog.Items[weaponId] is { AttackRecovery: < 1 } weapon) yield return ($"Weapon haste {1 - weapon.AttackRecovery:P0}", "effect-haste", -1);
     }
 
-    private static bool AreaSpell(Ability a) => a.Effect is Effect.FireStorm or Effect.IceStorm or Effect.MindBlast or Effect.LightningStorm or Effect.Meteor or Effect.Comet or Effect.WitheringField;
+    private static bool AreaSpell(Ability a) => a.Effect is Effect.FireField or Effect.IceStorm or Effect.PoisonCloud or Effect.LightningStorm or Effect.Whirlwind or Effect.Comet or Effect.WitheringField;
     private void CreateField(Ability a, Tile target, int power)
     {
         // Base power is a third of the cast power with a floor of 4, for example 30 becomes 10 and
@@ -189,7 +189,7 @@ public sealed partial class CampaignWorld
             return;
         }
         var ordered = Map.Mobs.FirstOrDefault(m => m.Id == pet.OrderedTarget && m.Alive && CanCompanionFight(pet, m) && m.Footprint().Any(Visible.Contains));
-        var enemy = pet.Order == CompanionOrder.Attack ? ordered : Map.Mobs.Where(m => m.Alive && CanCompanionFight(pet, m) && m.DistanceTo(Position) <= 3 && m.State is Behavior.Awake or Behavior.Chase or Behavior.Attack && m.Footprint().Any(Visible.Contains)).OrderBy(m => m.DistanceTo(pet.Position)).FirstOrDefault();
+        var enemy = pet.Order == CompanionOrder.Attack ? ordered : Map.Mobs.Where(m => m.Alive && CanCompanionFight(pet, m) && m.DistanceTo(Position) <= 3 && m.State is Behavior.Pursuing or Behavior.WindingUp or Behavior.Casting or Behavior.Recovering && m.Footprint().Any(Visible.Contains)).OrderBy(m => m.DistanceTo(pet.Position)).FirstOrDefault();
         // An attack order with no valid visible target falls back to following.
         if (pet.Order == CompanionOrder.Attack && enemy is null)
         {
@@ -208,7 +208,7 @@ public sealed partial class CampaignWorld
         }
         // The route goal is a tile next to the enemy in sight, or next to the hero but off any
         // loot pile; hazard ground and live mobs block the path.
-        var step = RegionRoute(Map, pet.Position, t => enemy is not null ? enemy.Footprint().Any(edge => Distance(t, edge) <= 1 && Sight(t, edge)) : Distance(t, Position) <= 1 && !Map.Loot.Any(p => p.Position == t), t => Map.Open(t) && Map.At(t) is not (Ground.Water or Ground.Lava or Ground.Chasm or Ground.Acid) && !Map.Mobs.Any(m => m.Alive && m.Occupies(t)), 100);
+        var step = RegionRoute(Map, pet.Position, t => enemy is not null ? enemy.Footprint().Any(edge => Distance(t, edge) <= 1 && Sight(t, edge)) : Distance(t, Position) <= 1 && !Map.Loot.Any(p => p.Position == t), t => Map.Open(t) && Map.At(t) is not (Ground.Water or Ground.Lava or Ground.Acid) && !Map.Mobs.Any(m => m.Alive && m.Occupies(t)), 100);
         // The pet advances up to two tiles per action along the route.
         if (step != null && step.Count > 1) pet.Position = step[Math.Min(2, step.Count - 1)];
     }

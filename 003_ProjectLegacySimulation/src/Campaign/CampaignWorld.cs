@@ -1,4 +1,3 @@
-using ProjectLegacy.Conversations;
 using ProjectLegacy.Simulation.Online;
 using System.Collections.Concurrent;
 using System.Text.Json;
@@ -288,23 +287,22 @@ public sealed partial class CampaignWorld
  creature.AggressionRemaining=0;creature.UnreachableTurns=0;creature.PursuitExit=null;creature.PursuitRemaining=0;
  creature.IgnarethMarkers?.Clear();creature.IgnarethAttack=""; // Ignareth markers and attack
  creature.NocturneMarkers?.Clear();creature.NocturneAttack=null; // Nocturne gaze/hunger, incantation and cloud
- // A range check on Behavior covers Guarding and the next two states.
- if(creature.Alive&&creature.State is (>=Behavior.Guarding and<=Behavior.Guarding+2) or Behavior.Fleeing)creature.State=creature.Position==creature.Home?Behavior.Idle:Behavior.Returning; // an engaged or fleeing creature converges home, then rests
+ if(creature.Alive&&creature.State is Behavior.Pursuing or Behavior.WindingUp or Behavior.Casting or Behavior.Recovering or Behavior.Fleeing)creature.State=creature.Position==creature.Home?Behavior.Idle:Behavior.Returning; // an engaged or fleeing creature converges home, then rests
  }
 
  void AlertCreature(Creature creature)
  {
  if(StaffProtected||!creature.Alive)return;creature.Evading=false;creature.PursuitExit=null;
  // Non-normal bosses always reset to a full 24 on alert. Normal creatures keep a running timer.
- if(creature.AggressionRemaining<=0||BossChronicle.Tier(creature)!=BossTier.Normal){creature.AggressionRemaining=24;creature.UnreachableTurns=0;}
- if(creature.State is Behavior.Idle or Behavior.Patrolling or Behavior.Returning)
+ if(creature.AggressionRemaining<=0||BossChronicle.Tier(creature)!=EncounterTier.Ordinary){creature.AggressionRemaining=24;creature.UnreachableTurns=0;}
+ if(creature.State is Behavior.Idle or Behavior.Patrol or Behavior.Returning)
  {creature.State=Behavior.Pursuing;creature.Clock=Math.Min(creature.Clock,Turn);} // first strike acts promptly
  }
  void BeginCreatureReturn(Creature creature)
  {
  // A mini-boss refuses to be kited down the street: while the hero still
  // stands in the open and in line of sight, pursuit simply continues.
- if(BossChronicle.Tier(creature)!=BossTier.Normal&&Hero.Health>0&&!StaffProtected&&!Map.Safe(Position)&&creature.AggressionRemaining>0&&creature.DistanceTo(Position)<=creature.AwarenessRadius+2&&Sight(creature.Position,Position,false)){creature.Evading=false;creature.State=Behavior.Pursuing;return;}
+ if(BossChronicle.Tier(creature)!=EncounterTier.Ordinary&&Hero.Health>0&&!StaffProtected&&!Map.Safe(Position)&&creature.AggressionRemaining>0&&creature.DistanceTo(Position)<=creature.AwarenessRadius+2&&Sight(creature.Position,Position,false)){creature.Evading=false;creature.State=Behavior.Pursuing;return;}
  // Otherwise the creature abandons pursuit and returns home.
  creature.Evading=true;creature.AggressionRemaining=0;creature.UnreachableTurns=0;creature.State=Behavior.Returning;
  Log(creature.Name+" breaks pursuit and returns home.");
@@ -316,8 +314,8 @@ public sealed partial class CampaignWorld
  // Arrived means the hero is standing on the home tile and the creature is next to it.
  bool arrived=Position==creature.Home&&creature.Position!=creature.Home&&creature.DistanceTo(creature.Home)<=1;
  // Arrival ends the return: at home the creature rests; beside a hero
- // standing on its home it stands guard.
- if(creature.Position==creature.Home||arrived){creature.Evading=false;creature.State=arrived?Behavior.Guarding:Behavior.Idle;if(arrived)creature.AggressionRemaining=24;}
+ // standing on its home it stands guard: idle there, with its aggression renewed.
+ if(creature.Position==creature.Home||arrived){creature.Evading=false;creature.State=Behavior.Idle;if(arrived)creature.AggressionRemaining=24;}
  return true;
  }
 
@@ -325,7 +323,7 @@ public sealed partial class CampaignWorld
  bool CreatureHasThreat(Creature creature)
  {
  if(StaffProtected){ClearGmThreat(creature);return false;}
- int distance=creature.DistanceTo(Position);int playerHomeDistance=Distance(Position,creature.Home);bool lineOfSight=Hero.Health>0&&Sight(creature.Position,Position,false);bool alreadyAlerted=creature.AggressionRemaining>0;bool boss=BossChronicle.Tier(creature)!=BossTier.Normal;
+ int distance=creature.DistanceTo(Position);int playerHomeDistance=Distance(Position,creature.Home);bool lineOfSight=Hero.Health>0&&Sight(creature.Position,Position,false);bool alreadyAlerted=creature.AggressionRemaining>0;bool boss=BossChronicle.Tier(creature)!=EncounterTier.Ordinary;
  bool shared=lineOfSight&&!(distance>creature.AwarenessRadius);
  // A squadmate's alert spreads only while the hero is in sight and within this creature's home
  // radius.

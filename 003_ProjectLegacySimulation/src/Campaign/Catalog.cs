@@ -155,6 +155,7 @@ public static class Catalog
             || ranged && item.Id == "arrow-silver";
     }
     public static bool IsOrb(string id) => Items.TryGetValue(id, out Item? item) && item.Slot == "Orb";
+    public static bool IsContainer(string id) => Items.TryGetValue(id, out Item? item) && item.Slot == "Bag";
     private static void AddAetherItems()
     {
         Profession[] archers = [Profession.Knight, Profession.Rogue, Profession.MartialArtist];
@@ -196,9 +197,9 @@ public static class Catalog
         foreach (var entry in BossChronicle.Entries) if (entry.Id != "brakka")
         {
             // After the increment, index counts the entries handled so far. Professions cycle
-            // through the 6 classes. Significant and higher tiers are one level stronger, capped
+            // through the 6 classes. Major and higher tiers are one level stronger, capped
             // at 21.
-            Profession profession = (Profession)(index++ % 6); int level = Math.Min(21, entry.Level + (entry.Tier >= EncounterTier.Significant ? 1 : 0));
+            Profession profession = (Profession)(index++ % 6); int level = Math.Min(21, entry.Level + (entry.Tier >= EncounterTier.Major ? 1 : 0));
             // The slot advances once per full cycle of 6 classes. The tier comes from the capped
             // level: 16 and up is 3, 10 to 15 is 2, and anything lower is 1. That only works
             // because outfit ids for tiers 1 to 3 exist by the time this runs.

@@ -12,7 +12,7 @@ public static class EncounterPressure
     /// Boss-tier creatures gain 3 extra accuracy; a level 5 boss gets 11.
     /// </summary>
     public static int Accuracy(Creature mob) =>
-        mob.Level + 3 + (BossChronicle.Tier(mob) != BossTier.None ? 3 : 0);
+        mob.Level + 3 + (BossChronicle.Tier(mob) != EncounterTier.Ordinary ? 3 : 0);
 
     /// <summary>
     /// Mid-tier named creatures are excluded even though they carry the named flag.

@@ -6,5 +6,6 @@ namespace ProjectLegacy.Simulation.Campaign;
 public enum Ground
 {
     Water, Sand, Grass, Path, Concrete, Floor, Wall, Tree, Building, Up, Down, Lava,
-    ForestPath, Furniture, Palisade, Portal, DoorClosed, DoorOpen, FoulWater, Acid, Ice
+    ForestPath, Furniture, Palisade, Portal, DoorClosed, DoorOpen, FoulWater, Acid, Ice,
+    Cliff, Dirt, Shallows, Tall, Bridge
 }

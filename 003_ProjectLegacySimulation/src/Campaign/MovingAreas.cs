@@ -4,7 +4,7 @@ namespace ProjectLegacy.Simulation.Campaign;
 public static class MovingAreas
 {
     /// <summary>Whether the effect itself names a moving cast.</summary>
-    public static bool IsMoving(Effect effect) => effect is Effect.OrbRaven or Effect.OrbRimegale;
+    public static bool IsMoving(Effect effect) => effect is Effect.PoisonCloud or Effect.Whirlwind;
 
     /// <summary>The four area ability orbs: Cinderburst, Thunderhead, Miasma, and Rime.</summary>
     public static bool IsAreaOrb(string id) => id is "orb-cinderburst" or "orb-thunderhead" or "orb-miasma" or "orb-rime";
@@ -24,6 +24,9 @@ public static class MovingAreas
     public static bool CanStep(Region map, Tile from, Tile to) =>
         map.Open(to) && !map.CombatProtected(to) && (from.X == to.X || from.Y == to.Y ||
             (map.Open(new Tile(from.X, to.Y)) && map.Open(new Tile(to.X, from.Y))));
+
+    /// <summary>Whether a tile the cast covers now strikes a creature that stands on the given footprint.</summary>
+    public static bool Hit(SpellField field, Tile tile, IEnumerable<Tile> footprint) => footprint.Contains(tile);
 
     /// <summary>Where the cast lies now: the footprint along its direction for a patterned field, otherwise (no pattern, rime glass, thunderhead) the three-by-three around its center — in both cases only tiles a step from the center can reach.</summary>
     public static Tile[] Tiles(SpellField field, Region map) =>

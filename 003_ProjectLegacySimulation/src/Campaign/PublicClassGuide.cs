@@ -35,12 +35,12 @@ public static class PublicClassGuide
         // Creates the target folder first so both writes succeed, and the price file goes in the
         // same folder as the guide.
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllText(path, System.Text.Json.JsonSerializer.Serialize(data, new(){WriteIndented=true}));
+        File.WriteAllText(path, System.Text.Json.JsonSerializer.Serialize(data, new System.Text.Json.JsonSerializerOptions{WriteIndented=true}));
         // The price table covers levels 1 to 21, matching the guide's level, with raw silver next
         // to the formatted amount.
         var prices = Enumerable.Range(1,21).Select(level => new {
             Level=level, Silver=TrainingEconomy.AbilityPrice(level), Price=Money.Format(TrainingEconomy.AbilityPrice(level)) }).ToArray();
         File.WriteAllText(Path.Combine(Path.GetDirectoryName(path)!, "training-prices.json"),
-            System.Text.Json.JsonSerializer.Serialize(prices, new(){WriteIndented=true}));
+            System.Text.Json.JsonSerializer.Serialize(prices, new System.Text.Json.JsonSerializerOptions{WriteIndented=true}));
     }
 }

@@ -19,7 +19,7 @@ public sealed partial class Region
             {
                 Props[index] = prop with { Width = 3 };
                 AddVaultBacking(prop.Position, 3);
-                int quincy = Props.FindIndex(p => p.Art == (int)ProceduralArt.Waterskin);
+                int quincy = Props.FindIndex(p => p.Art == 403);
                 if (quincy >= 0) Props[quincy] = Props[quincy] with { Position = new Tile(IgnarethBase, 10) };
             }
             else
@@ -40,15 +40,17 @@ public sealed partial class Region
                 Tile[] innerWall = Enumerable.Range(hall.X + 1, hall.Width - 2).Select(x => new Tile(x, hall.Y)).ToArray();
                 // Only furniture in the hall's interior rows is moved; library tables stay where
                 // they are.
-                TownProp[] others = Props.Where(p => p.Art != (int)ProceduralArt.LibraryTable
+                TownProp[] others = Props.Where(p => p.Art != 401
                     && p.Position.Y >= hall.Y + 2 && p.Position.Y < hall.Y + hall.Height - 1).ToArray();
                 for (int othersIndex = 0; othersIndex < others.Length; othersIndex++)
                 {
                     TownProp other = others[othersIndex];
+                    // A free floor tile of the interior rows, off the approach and the inner wall,
+                    // standing against exactly one wall, so furniture lines the side walls.
+                    IEnumerable<Tile> CandidateRow(int y) => Enumerable.Range(hall.X + 1, hall.Width - 2).Select(x => new Tile(x, y));
                     Tile? destination = Enumerable.Range(hall.Y + 2, hall.Height - 3)
-                        .SelectMany(CandidateRow).Where(candidate => approach.All(candidate.Contains)
-                            && !approach.Contains(candidate) && innerWall.All(candidate.Contains)
-                            && Inside(candidate) && At(candidate) == Ground.Floor && Ten(candidate).Count == 1)
+                        .SelectMany(CandidateRow).Where(candidate => !approach.Contains(candidate) && !innerWall.Contains(candidate)
+                            && Inside(candidate) && At(candidate) == Ground.Floor && TenNeighbors(candidate).Count(n => At(n) == Ground.Wall) == 1)
                         .Select(candidate => (Tile?)candidate).FirstOrDefault();
                     if (destination is not { } target) continue;
                     for (int dx = 0; dx < other.Width; dx++)
@@ -214,10 +216,10 @@ public sealed partial class Region
             Tile start = Enumerable.Range(3, Width - 6).SelectMany(x => Enumerable.Range(3, Height - 6).Select(y => new Tile(x, y)))
                 .Where(t => At(t) == Ground.Path && !InTown(t))
                 .OrderBy(t => CampaignWorld.Distance(site.Item1, t)).First();
-            FenTrail(start, site.Item1);
+            FenTrail(start, site.Item1, 0);
 
-            Clearing(site.Item3, site.Item1.X, site.Item1.Y, 3);
-            AddMireProp(site.Item1 with { X = site.Item1.X + 1, Y = site.Item1.Y - 2 }, site.Item2, site.Item3);
+            Clearing(site.Item3, site.Item1.X, site.Item1.Y, 3, Ground.Grass);
+            AddMireProp(site.Item1 with { X = site.Item1.X + 1, Y = site.Item1.Y - 2 }, site.Item2, site.Item3, 2, 2, true);
             Tile home = site.Item1 with { X = site.Item1.X - 2, Y = site.Item1.Y + 1 };
             if (Open(home) && !Mobs.Any(m => m.Occupies(home))) Spawn(site.Item4, home.X, home.Y, site.Item5);
             // Only ruin-type landmarks (art 706) get a supply cache, two tiles south of the site.

@@ -1,13 +1,10 @@
 using System;
 using System.Linq;
-using ProjectLegacy.Simulation.Characters;
-using ProjectLegacy.Simulation.Combat;
 using static ProjectLegacy.Simulation.Campaign.CampaignWorld;
 namespace ProjectLegacy.Simulation.Campaign;
 
 public sealed partial class Region
 {
-    public const int ReedwatchHideout = 31;
     private void ShapeReedwatchMarsh()
     {
         var basin = new (Tile At, double X, double Y)[]
@@ -30,7 +27,7 @@ public sealed partial class Region
                 continue;
             }
             // Broken tree lines create channels but keep clear of every exit.
-            if ((x * 29 + y * 17) % 41 == 0 && Exits.Keys.All(e => DistanceTo(e, t) >= 7)) ThemeObstacle([t], Ground.Tree, false);
+            if ((x * 29 + y * 17) % 41 == 0 && Exits.Keys.All(e => Distance(e, t) >= 7)) ThemeObstacle([t], Ground.Tree, false);
             else if (Math.Sin(x * .25) + Math.Cos(y * .47) > .35) Tiles[x, y] = Ground.ForestPath;
         }
         ThemeCamp(new Tile(63, 24), "Reedwatch raiders", 4,
@@ -44,12 +41,12 @@ public sealed partial class Region
         Tiles[85, 12] = Ground.Down;
         // Walls off rows 11 and 13 for x 82..88 around the stairs at (85,12), skipping tiles
         // already plain ground.
-        ThemeObstacle(Enumerable.Range(82, 7).SelectMany(x => new[] { new Tile(x, 11), new Tile(x, 13) }).Where(t => At(t) != Ground.Ground), Ground.Wall, true);
+        ThemeObstacle(Enumerable.Range(82, 7).SelectMany(x => new[] { new Tile(x, 11), new Tile(x, 13) }).Where(t => At(t) != Ground.Grass), Ground.Wall, true);
         Rooms.Add(new("Reedwatch marsh", 55, 8, 54, 27, 0));
         // Picks the shelter prop nearest the cave entrance, so the two extra guards join whichever
         // raider camp sits closer to the stairs down; First throws if neither camp managed to
         // place its shelter.
-        var camp = Props.Where(p => p.Art == 602).OrderBy(p => CampaignWorld.Distance(p.At, new(85, 16))).First().At;
+        var camp = Props.Where(p => p.Art == 602).OrderBy(p => CampaignWorld.Distance(p.Position, new(85, 16))).First().Position;
         // The guards match the level of the camp mob whose home is closest to that shelter; this
         // expects spawned camp mobs to carry a "reed-camp-" origin, otherwise First throws.
         int level = Mobs.Where(m => m.Origin.StartsWith("reed-camp-")).OrderBy(m => CampaignWorld.Distance(m.Home, camp)).First().Level;
@@ -64,7 +61,7 @@ public sealed partial class Region
         for (int y = 1; y <= 29; y++) for (int x = 100; x <= 124; x++)
         {
             var t = new Tile(x, y);
-            if (ThemeOccupied(t) || Exits.Keys.Any(e => CampaignWorld.AreaDistance(e, t) <= 1) || InTown(t)) continue;
+            if (ThemeOccupied(t) || Exits.Keys.Any(e => CampaignWorld.Distance(e, t) <= 1) || InTown(t)) continue;
             // The shoreline is a parabola centred at x 96 with a ripple, e.g. at x 96 it is about
             // 6 + 1.35·sin(45.1); tiles above it become water and a 2.2-tile band below it becomes
             // sand.
@@ -77,7 +74,7 @@ public sealed partial class Region
         for (int y = 25; y <= 45; y++) for (int x = 119; x <= 140; x++)
         {
             var t = new Tile(x, y);
-            if (ThemeOccupied(t) || Exits.Keys.Any(e => CampaignWorld.AreaDistance(e, t) <= 1) || At(t) is not (Ground.Grass or Ground.Tree or Ground.ForestPath)) continue;
+            if (ThemeOccupied(t) || Exits.Keys.Any(e => CampaignWorld.Distance(e, t) <= 1) || At(t) is not (Ground.Grass or Ground.Tree or Ground.ForestPath)) continue;
             // The river edge wobbles around x 129 by about ±4.3; trees west of it stay while other
             // ground turns to path, and trees within 3 tiles east of it are cleared to grass.
             double riverEdge = 129 + 3 * Math.Sin(y * .36) + 1.3 * Math.Cos(y * .83);
@@ -113,6 +110,7 @@ public sealed partial class Region
             // three tiles or indexing inhabitants[2] throws; a tile equal to the third by value
             // also becomes a hobgoblin.
             var c = TenSpawn(at == inhabitants[2] ? "hobgoblin" : "orc", ThemeSpawnFloor(at), level);
+            c.Origin = "reed-camp-" + center.X + "-" + center.Y;
             if (at == inhabitants[0]) c.ThemeRoamer = true;
         }
         foreach (var p in east ? new[] { new Tile(center.X - 3, center.Y - 2), new Tile(center.X + 3, center.Y + 2) }
@@ -161,7 +159,7 @@ public sealed partial class Region
                 if (At(t) != Ground.Grass || ThemeOccupied(t) || Math.Sin(dx * 1.3 + dy * .8) < .45) continue;
                 // On depth 8 only every fourth diagonal gets ice props, and never in town; other
                 // depths get trees instead.
-                if (Depth == 8 && (dx + dy) % 4 == 0 && !InTown(t)) Props.Add(new(t, 202, "Wind-carved ice"));
+                if (Depth == 8 && (dx + dy) % 4 == 0 && !InTown(t)) Props.Add(new(t, 202, "Wind-carved ice", At(t)));
                 else if (Depth != 8) ThemeObstacle([t], Ground.Tree, false);
             }
     }
@@ -197,7 +195,7 @@ public sealed partial class Region
         Rooms.Add(new("Smuggler's sleeping hollow", 17, 20, 12, 7, 0));
         Rooms.Add(new("Brakka's watch", 26, 4, 10, 11, 0));
         foreach (var p in new[] { ("orc", new Tile(15, 12)), ("bandit", new Tile(22, 23)), ("orc", new Tile(25, 15)) }) TenSpawn(p.Item1, p.Item2, 4);
-        var keeper = Spawn("hobgoblin", 31, 9, 6, "Brakka Reedknife", boss: true, bounty: 3);
+        var keeper = Spawn("hobgoblin", 31, 9, 6, "Brakka Reedknife", midTierNamed: true, awareness: 3);
         keeper.ReedwatchKeeper = true; keeper.Health = keeper.MaxHealth = 450; keeper.Damage = 32; keeper.HobgoblinThemeRevision = 1;
         TenProp(new Tile(13, 10), 407, "Smugglers' provisions");
         TenProp(new Tile(24, 24), 3, "Stolen weapons rack");

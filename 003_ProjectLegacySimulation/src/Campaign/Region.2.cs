@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ProjectLegacy.Simulation.Combat;
 
 namespace ProjectLegacy.Simulation.Campaign;
 
@@ -20,30 +19,30 @@ public sealed partial class Region
         switch (Depth)
         {
             case 1: // Floodwatch: reservoirs and the sluice barracks.
-                Carve("Floodwatch landing", 2,12,9,7,4);
-                Carve("The drowned reservoir", 13,5,23,23,4);
+                CarveRoom("Floodwatch landing", 2,12,9,7,4);
+                CarveRoom("The drowned reservoir", 13,5,23,23,4);
                 for (int x = 15; x < 34; x++) for(int y=7;y<26;y++) Tiles[x,y]=Ground.FoulWater;
-                Carve("Pumpkeeper's archive", 38,6,8,8,6); Carve("The sluice barracks", 37,22,9,10,5);
+                CarveRoom("Pumpkeeper's archive", 38,6,8,8,6); CarveRoom("The sluice barracks", 37,22,9,10,5);
                 waypoints.AddRange(new[]{ new Tile(24,15), new Tile(41,10), new Tile(41,26), Down });
                 Link(new Tile(24,5), new Tile(24,29),1); Link(new Tile(12,15), new Tile(36,15),1);
                 Exits[new Tile(25,27)] = new RegionExit(13, new Tile(4,15));
                 break;
             case 2: // Ore floor, forge, barracks and a lava seam.
                 var cave=new[]{("Ore sorting floor",3,4,12,7),("The chain forge",20,5,15,8),("Ironbound barracks",39,4,12,12),("Prison cells",7,24,13,10),("Coal stores",27,24,10,9),("Castellan's court",43,25,10,10)};
-                foreach(var ca in cave)Carve(ca.Item1, ca.Item2,ca.Item3,ca.Item4,ca.Item5,ca.Item1.Contains("forge")?7:ca.Item1.Contains("court")?6:5);
+                foreach(var ca in cave)CarveRoom(ca.Item1, ca.Item2,ca.Item3,ca.Item4,ca.Item5,ca.Item1.Contains("forge")?7:ca.Item1.Contains("court")?6:5);
                 waypoints.AddRange(new[]{ new Tile(8,7), new Tile(26,9), new Tile(45,9), new Tile(46,29), new Tile(31,28), new Tile(13,28), Down });
                 for(int y=15;y<24;y++)Tiles[29,y]=Ground.Lava;
                 break;
             case 3: // Processional crypts.
-                Carve("Processional nave", 22,4,7,34,7);
-                for (int i=0;i<3;i++){int yy=5+i*12; Carve("Western burial gallery",5,yy,12,7,6); Carve("Eastern ossuary",34,yy,12,7,6); Link(new Tile(10,yy+3), new Tile(40,yy+3),1);}
+                CarveRoom("Processional nave", 22,4,7,34,7);
+                for (int i=0;i<3;i++){int yy=5+i*12; CarveRoom("Western burial gallery",5,yy,12,7,6); CarveRoom("Eastern ossuary",34,yy,12,7,6); Link(new Tile(10,yy+3), new Tile(40,yy+3),1);}
                 waypoints.AddRange(new[]{new Tile(10,8), new Tile(25,8), new Tile(25,20), new Tile(40,32), Down});
                 break;
             case 4: // Cinderheart caldera over a lake of embers.
                 Cave("Cinderheart caldera", 32,22,28,19,Ground.Floor);
                 Cave("Lake of embers", 32,22,14,11,Ground.Lava);
                 waypoints.AddRange(new[]{new Tile(10,9), new Tile(32,6), new Tile(53,12), new Tile(53,31), new Tile(34,36), new Tile(12,30), Up});
-                Carve("Varkesh's hoard", 47,22,12,12,7);
+                CarveRoom("Varkesh's hoard", 47,22,12,12,7);
                 break;
             case 5: // Saltglass caves and submerged cathedral.
                 Cave("Saltglass grotto", 12,16,10,12,Ground.Floor); Cave("The drowned cathedral", 34,25,14,13,Ground.Floor); Cave("Brine mirror", 49,12,10,9,Ground.Floor);
@@ -65,12 +64,12 @@ public sealed partial class Region
                 break;
             case 7: // Star lens, broken orrery and archives.
                 Cave("The star lens",29,23,16,16,Ground.Floor); Cave("Broken orrery",29,23,9,9,Ground.Wall);
-                Carve("Curator's library",3,3,15,8,6); Carve("Solar chapel",40,5,13,9,7); Carve("The burnt archive",40,32,14,10,6);
+                CarveRoom("Curator's library",3,3,15,8,6); CarveRoom("Solar chapel",40,5,13,9,7); CarveRoom("The burnt archive",40,32,14,10,6);
                 waypoints.AddRange(new[]{new Tile(10,7), new Tile(29,8), new Tile(46,9), new Tile(45,23), new Tile(46,36), new Tile(29,38), new Tile(14,28), Up});
                 break;
             case 9: // Rime hall, bell tower and frozen cloister.
-                Carve("Hall of the Rimebound",24,4,12,37,6); Carve("Bell tower",43,5,15,15,7);
-                Carve("Frozen cloister",4,27,15,14,4);
+                CarveRoom("Hall of the Rimebound",24,4,12,37,6); CarveRoom("Bell tower",43,5,15,15,7);
+                CarveRoom("Frozen cloister",4,27,15,14,4);
                 waypoints.AddRange(new[]{new Tile(10,32), new Tile(29,33), new Tile(29,13), new Tile(49,12), Down});
                 break;
             case 10: // Crystal reliquary and four crystal chapels.
@@ -125,7 +124,7 @@ public sealed partial class Region
             // Clears ordinary encounters within 10 of the guardian before carving its refuge, so
             // the lair opens empty.
             Mobs.RemoveAll(m=>CampaignWorld.Distance(m.Home,bossAt)<10);
-            Carve("Guardian's refuge",bossAt.X-2,bossAt.Y-2,6,6,7);
+            CarveRoom("Guardian's refuge",bossAt.X-2,bossAt.Y-2,6,6,7);
             // Ties the refuge to whichever route stop lies nearest, so the guardian is reachable
             // from the linked path.
             Link(waypoints.OrderBy(t=>CampaignWorld.Distance(t,bossAt)).First(),bossAt,1);
@@ -159,6 +158,19 @@ public sealed partial class Region
         Tiles[Up.X,Up.Y]=Ground.Up; if(Depth<4)Tiles[Down.X,Down.Y]=Ground.Down;
         foreach(var exit in Exits.Keys)Tiles[exit.X,exit.Y]=Ground.Down;
     }
+
+    /// <summary>
+    /// A cave room centred on (x,y): an irregular ellipse with radii width and height filled with
+    /// ground (the caldera, lens and reliquary expanses BreakCavernExpanses later breaks up).
+    /// </summary>
+    void Cave(string name,int x,int y,int width,int height,Ground ground)=>FenEllipse(name,new Tile(x,y),width,height,ground);
+    /// <summary>
+    /// Cuts a floor corridor from a to b as TenTrail does (a staircase, X before Y), stamping a
+    /// square of the given radius at each step: width 1 gives a 3-tile corridor.
+    /// </summary>
+    void Link(Tile a,Tile b,int width)=>TenTrail(Ground.Floor,width,a,b);
+    /// <summary>A one-tile prop that does not block, keeping the ground under it as its surface.</summary>
+    void Prop(Tile at,int art,string name)=>Props.Add(new TownProp(at,art,name,At(at)));
 
     public int AddedDungeonInhabitants{get;private set;}
     public int RemovedOrphanDoors{get;private set;}

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ProjectLegacy.Data;
-using ProjectLegacy.Simulation.CharacterEngine;
 
 namespace ProjectLegacy.Simulation.Campaign;
 
@@ -123,15 +121,15 @@ public sealed partial class Region
         Residents[bard]=Residents[bard] with {Position=new Tile(24,28),Art="healer"};
         Residents.Add(new Resident("Dagny",Service.Sage,new Tile(29,28),"merchant",false){Role="ignareth-survivor"});
         Residents.Add(new Resident("Merrin / Innkeeper",Service.Citizen,new Tile(25,25),"merchant",false){Role="ignareth-innkeeper"});
-        ade(new Tile(23,24),1011,"The Copper Kettle bar",3,1);
-        ade(new Tile(23,26),1003,"The Kettle's iron hearth",1,1);
-        ade(new Tile(26,27),1012,"A shared table, bread and tankards",2,1);
-        ade(new Tile(25,28),1014,"A stool beside Maela",1,1);
-        ade(new Tile(28,29),1014,"Dagny's empty stool",1,1);
-        ade(new Tile(23,30),503,"Travellers' blankets and stored casks",1,1);
+        Furnish(new Tile(23,24),1011,"The Copper Kettle bar",3,1);
+        Furnish(new Tile(23,26),1003,"The Kettle's iron hearth",1,1);
+        Furnish(new Tile(26,27),1012,"A shared table, bread and tankards",2,1);
+        Furnish(new Tile(25,28),1014,"A stool beside Maela",1,1);
+        Furnish(new Tile(28,29),1014,"Dagny's empty stool",1,1);
+        Furnish(new Tile(23,30),503,"Travellers' blankets and stored casks",1,1);
         // This wall column at x=28, y 24–26, separates the sleeping alcove from the bar room.
         for(var y=24;y<=26;y++)Tiles[28,y]=Ground.Wall;
-        ade(new Tile(29,24),1013,"A bed in the sleeping alcove",2,2);
+        Furnish(new Tile(29,24),1013,"A bed in the sleeping alcove",2,2);
         Prop(new Tile(30,30),9,"Inn lantern");
         for(var x=27;x<=34;x++)Tiles[x,32]=Ground.Concrete;
         for(var y=32;y<=43;y++)Tiles[34,y]=Ground.Concrete;
@@ -216,7 +214,7 @@ public sealed partial class Region
     }
     private void IgnRuin(string name,Tile center,int width=7,int height=6)
     {
-        var x=center.X-width/2;var y=center.Y-height/2;Rooms.Add(new DungeonRoom(name,x,y,width,height,0));Interiors.Add(new TownInterior(name,x,y,width,height));
+        var x=center.X-width/2;var y=center.Y-height/2;Rooms.Add(new DungeonRoom(name,x,y,width,height,0));Interiors.Add(new TownInterior(name,x,y,width,height,0));
         // The doorway is three tiles wide in the bottom wall, centred on the centre tile. The left
         // wall is also open from the centre row down to the corner.
         for(var yy=y;yy<y+height;yy++)for(var xx=x;xx<x+width;xx++){bool edge=xx==x||xx==x+width-1||yy==y||yy==y+height-1;bool door=yy==y+height-1&&Math.Abs(xx-center.X)<=1||xx==x&&yy>=center.Y;Tiles[xx,yy]=edge&&!door?Ground.Concrete:Ground.Floor;}

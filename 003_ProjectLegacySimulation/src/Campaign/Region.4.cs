@@ -242,7 +242,7 @@ public sealed partial class Region
             if (danger >= 7) Spawn("cultist", x, y + 3, danger);
         }
     }
-    private void Road(Tile a, Tile b, int radius)
+    private void Road(Tile a, Tile b, int radius = 1)
     {
         int n = Math.Max(Math.Abs(b.X - a.X), Math.Abs(b.Y - a.Y));
         for (int i = 0; i <= n; i++)

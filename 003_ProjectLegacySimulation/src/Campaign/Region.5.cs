@@ -1,10 +1,3 @@
-using ProjectLegacy.Simulation.Blessing;
-using ProjectLegacy.Simulation.Combat;
-using ProjectLegacy.Simulation.Crafting;
-using ProjectLegacy.Simulation.Economy;
-using ProjectLegacy.Simulation.Gathering;
-using ProjectLegacy.Simulation.Story;
-using ProjectLegacy.Simulation.Systems;
 namespace ProjectLegacy.Simulation.Campaign;
 
 public sealed partial class Region
@@ -225,7 +218,7 @@ public sealed partial class Region
             {
                 var n = new Tile(q.X + d.X, q.Y + d.Y);
                 if (Inside(n) && (Open(n) || At(n) == Ground.DoorClosed) &&
-                    At(n) is not (Ground.Wall or Ground.FoulWater or Ground.Tombstone) && mouth.Add(n)) queue.Enqueue(n);
+                    At(n) is not (Ground.Wall or Ground.FoulWater) && mouth.Add(n)) queue.Enqueue(n);
             }
         var home = lair.Item4;
         // The lair tunnel starts at the reachable floor tile closest to the lair. Exits are
@@ -283,7 +276,7 @@ public sealed partial class Region
         }
         // Only ordinary foes of the same region and a nearby level band set
         // the health and defence ceiling for minibosses.
-        Creature[] minorBand = pop.Where(m => m.SpawnRegion == Depth && BossChronicle.Tier(m) == EncounterTier.Minor
+        Creature[] minorBand = pop.Where(m => m.SpawnRegion == Depth && BossChronicle.Tier(m) == EncounterTier.Ordinary
             && !m.Boss && !m.NamedBoss && !m.MidTierNamed && !m.IgnarethSummoned && !m.NocturneSummoned).ToArray();
         foreach (var mob in pop.Where(m => m.SpawnRegion == Depth && BossChronicle.Tier(m) == EncounterTier.Mini))
         {

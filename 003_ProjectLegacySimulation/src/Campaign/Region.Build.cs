@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ProjectLegacy.DataModels;
 
 namespace ProjectLegacy.Simulation.Campaign;
 
@@ -75,7 +74,7 @@ public sealed partial class Region
             {
                 // The site tile is forced to Floor so the story marker is reachable even if
                 // caverns missed it.
-                Tiles[s.Position.X,s.Position.Y]=Ground.Floor;StorySites.Add(s);Props.Add(new TownProp(s.Position,1401,s.Name));
+                Tiles[s.Position.X,s.Position.Y]=Ground.Floor;StorySites.Add(s);Props.Add(new TownProp(s.Position,1401,s.Name,At(s.Position)));
             }}
         Rooms.Add(new DungeonRoom(new[]{"Abandoned ice-cutting galleries","The expedition camp","The blue seams","Ilyra's last survey","Aevriss's buried roost"}[d],1,1,Width-2,Height-2,0));
     }
@@ -162,8 +161,8 @@ public sealed partial class Region
     /// <summary>
     /// Ice-blocked tiles are closed even when their ground type would allow passage.
     /// </summary>
-    public bool Open(Tile t) => Inside(t) && !IceBlocked(t) && At(t) is not (Ground.Wall or Ground.Tree or Ground.Building or Ground.Lava or Ground.Furniture or Ground.Palisade or Ground.DoorClosed);
-    public bool SeeThrough(Tile t) => Inside(t) && !IceBlocked(t) && At(t) is not (Ground.Wall or Ground.Building or Ground.Palisade or Ground.DoorClosed);
+    public bool Open(Tile t) => Inside(t) && !IceBlocked(t) && At(t) is not (Ground.Wall or Ground.Cliff or Ground.Tree or Ground.Building or Ground.Lava or Ground.Furniture or Ground.Palisade or Ground.DoorClosed);
+    public bool SeeThrough(Tile t) => Inside(t) && !IceBlocked(t) && At(t) is not (Ground.Wall or Ground.Cliff or Ground.Building or Ground.Palisade or Ground.DoorClosed);
     public bool Inside(Tile t) => t.X >= 0 && t.Y >= 0 && t.X < Width && t.Y < Height;
     public bool Safe(Tile t) => Depth is 21 or 22 || InTown(t);
     public Dictionary<Tile, RegionExit> Exits { get; } = new();
@@ -244,5 +243,103 @@ public sealed partial class Region
         if(depth==0){BuildIsland();ExpandIsland();RebuildTowns();PopulateWilds();AddMireveilGate();Mobs.RemoveAll(m=>InTown(m.Position));} else BuildDistinctDungeon();
         LinkExits();DressSettlements();if(depth==0)RebalanceMainland();AddStoryContent();
         AddMidTierLairs();
+    }
+    /// <summary>
+    /// Combat cannot start on a safe tile (towns, the sanctuary, the gaol), except in the sparring
+    /// room, where adventurers may fight.
+    /// </summary>
+    public bool CombatProtected(Tile t) => Safe(t) && !InSparringRoom(t);
+    /// <summary>A creature is protected while any tile of its footprint is.</summary>
+    public bool CombatProtected(Creature c) => c.Footprint().Any(CombatProtected);
+    /// <summary>A tile a move made as an attack (a jump kick) may not land on.</summary>
+    public bool ProtectedTile(Tile t) => CombatProtected(t);
+    public bool InSparringRoom(Tile t) => Depth == 0 && SparringRoom.Contains(t);
+    /// <summary>A tile holds a living creature, a resident or a standing guard.</summary>
+    public bool Occupied(Tile t) => Mobs.Any(m => m.Alive && m.Occupies(t)) || Residents.Any(n => n.Position == t) || Guards.Any(g => g.Health > 0 && g.Position == t);
+    /// <summary>Tiles reachable from start on foot, passing closed doors (4-way flood fill).</summary>
+    public ISet<Tile> ReachableFrom(Tile start)
+    {
+        var seen = new HashSet<Tile>(); var queue = new Queue<Tile>();
+        if (Open(start)) { seen.Add(start); queue.Enqueue(start); }
+        while (queue.TryDequeue(out var t))
+            foreach (var n in new[] { new Tile(t.X + 1, t.Y), new Tile(t.X - 1, t.Y), new Tile(t.X, t.Y + 1), new Tile(t.X, t.Y - 1) })
+                if ((Open(n) || At(n) == Ground.DoorClosed) && seen.Add(n)) queue.Enqueue(n);
+        return seen;
+    }
+    /// <summary>A bridge tile; narrow when no bridge lies beside it across its span on one axis.</summary>
+    public bool TimberCrossing(Tile t, out bool narrow)
+    {
+        bool Bridge(int dx, int dy) => At(new Tile(t.X + dx, t.Y + dy)) == Ground.Bridge;
+        narrow = !(Bridge(-1, 0) || Bridge(1, 0)) || !(Bridge(0, -1) || Bridge(0, 1));
+        return At(t) == Ground.Bridge;
+    }
+    /// <summary>The interactive markers (signs, shrines, caches) nothing may be set down on.</summary>
+    public IEnumerable<StorySite> Shrines => StorySites;
+    public bool Locked(Tile t) => Locks?.GetValueOrDefault(t) is { Unlocked: false };
+    private void SetLock(Tile at, int difficulty, string name, bool pickable) =>
+        Locks[at] = new WorldLock { Difficulty = difficulty, Name = name, Pickable = pickable };
+    /// <summary>
+    /// A region restored without its locks gets the collection back, and the authored Bakehouse
+    /// Coffer lock again, still locked.
+    /// </summary>
+    public void EnsureLocks()
+    {
+        Locks ??= new();
+        if (StorySites.FirstOrDefault(s => s.Id == "ignareth-bakehouse-cache") is { } coffer && !Locks.ContainsKey(coffer.Position))
+            SetLock(coffer.Position, 120, "the Bakehouse Coffer", true);
+    }
+    /// <summary>A player's view of a shared region: the same world, with its own explored tiles.</summary>
+    public Region ForPlayer()
+    {
+        var view = (Region)MemberwiseClone();
+        view.Explored = new();
+        return view;
+    }
+    /// <summary>Residents staff removed, by name, until an area respawn restores them.</summary>
+    public Dictionary<string, Resident> StaffRemovedResidents => staffRemovedResidents ??= new();
+    /// <summary>Where staff moved residents, by name; kept across rebuilds.</summary>
+    public Dictionary<string, Tile> StaffResidentPositions => staffResidentPositions ??= new();
+    /// <summary>
+    /// After the content passes, staff removals and moves win over the authored residents they
+    /// put back.
+    /// </summary>
+    public void ApplyStaffResidents()
+    {
+        foreach (var name in StaffRemovedResidents.Keys) Residents.RemoveAll(n => n.Name == name);
+        foreach (var (name, at) in StaffResidentPositions)
+        {
+            int i = Residents.FindIndex(n => n.Name == name);
+            if (i >= 0) Residents[i] = Residents[i] with { Position = at };
+        }
+    }
+    /// <summary>Puts back every resident staff removed that is not present again; returns how many.</summary>
+    public int RestoreStaffResidents()
+    {
+        int restored = 0;
+        foreach (var resident in StaffRemovedResidents.Values)
+            if (Residents.All(n => n.Name != resident.Name)) { Residents.Add(resident); restored++; }
+        StaffRemovedResidents.Clear();
+        return restored;
+    }
+    /// <summary>
+    /// Once per region. The sanctuary's first furnishing: a library on the furniture at (19,9), a
+    /// bench on each furniture tile beside the aisle and lanterns on the side walls. Update nine
+    /// replaces them (RefreshSanctuaryNine).
+    /// </summary>
+    public void RefreshGmDecor()
+    {
+        if (gmDecorRevision >= 1) return;
+        gmDecorRevision = 1;
+        if (Depth != 21) return;
+        Props.Add(new TownProp(new Tile(19, 9), 401, "Celestial library", Ground.Floor, 2, 1));
+        foreach (int x in new[] { 13, 26 }) foreach (int y in new[] { 11, 16, 20 }) Props.Add(new TownProp(new Tile(x, y), 501, "Council bench", Ground.Floor));
+        foreach (int x in new[] { 10, 29 }) foreach (int y in new[] { 12, 17 }) Props.Add(new TownProp(new Tile(x, y), 9, "Astral wall lantern", Ground.Wall));
+    }
+    /// <summary>The first gaol: a walled hall around PrisonArrival; RefreshPrisonNine furnishes it.</summary>
+    private void BuildPrison()
+    {
+        for (int y = 0; y < Height; y++) for (int x = 0; x < Width; x++) Tiles[x, y] = Ground.Wall;
+        for (int y = 12; y <= 21; y++) for (int x = 13; x <= 26; x++) Tiles[x, y] = Ground.Floor;
+        Rooms.Add(new DungeonRoom("The Silent Gaol", 13, 12, 14, 10, 7));
     }
 }

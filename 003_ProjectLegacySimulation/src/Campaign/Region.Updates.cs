@@ -60,7 +60,7 @@ public sealed partial class Region
         foreach (Tile t in new[] { new Tile(37, 56), new Tile(41, 56) })
         { Props.Add(new TownProp(t, 913, "Iron Oath practice dummy", Ground.Floor)); Residents.Add(new Resident("Practice dummy", Service.Citizen, t, "trainer", false) { Role = "knight-practice-dummy" }); }
         Residents.Add(new Resident("Practice lockbox", Service.Citizen, new Tile(20, 39), "banker", false) { Role = "rogue-practice-lockbox" });
-        Props.Add(new TownProp(new Tile(20, 39), 301, "Practice lockbox"));
+        Props.Add(new TownProp(new Tile(20, 39), 301, "Practice lockbox", At(new Tile(20, 39))));
         NineSign("sparring-warning", "Live Combat", new Tile(40, 40), "WARNING: LIVE COMBAT. Inside the straw-matted room, adventurers may attack and kill one another. Normal death consequences apply. Actions follow the battle rhythm within the marked floor. Enter at your own risk.");
         NineSign("dummy-instructions", "The First Lessons", new Tile(42, 60), "The dummies teach only the earliest ranks of a weapon skill. Beyond those basics, seek real opponents. Practice follows the battle rhythm inside the ornate floor; this room does not permit attacks on other adventurers. No experience or treasure is awarded.");
     }
@@ -104,9 +104,9 @@ public sealed partial class Region
     private void ExpandNinthIsland()
     {
         for (int x = 10; x <= 32; x++) for (int y = 7; y <= 23; y++)
-        { Tiles[x, y] = (x==10 || y==7) ? Ground.Sand : ((x*17+y*11)%9==0 ? Ground.Forest : Ground.Grass); }
+        { Tiles[x, y] = (x==10 || y==7) ? Ground.Sand : ((x*17+y*11)%9==0 ? Ground.Tree : Ground.Grass); }
         for (int x = 11; x <= 34; x++) for (int y = 67; y <= 85; y++)
-        { Tiles[x, y] = (x == 11 || y == 85) ? Ground.Sand : ((x*13+y*7)%11==0 ? Ground.Forest : Ground.Grass); }
+        { Tiles[x, y] = (x == 11 || y == 85) ? Ground.Sand : ((x*13+y*7)%11==0 ? Ground.Tree : Ground.Grass); }
         Road(new Tile(23, 23), new Tile(23, 15), 1);
         Road(new Tile(23, 23), new Tile(32, 25));
         Road(new Tile(39, 63), new Tile(40, 73), 1);
@@ -144,7 +144,7 @@ public sealed partial class Region
     private void BuildOreMine()
     {
         for (int x = 0; x < Width; x++) for (int y = 0; y < Height; y++) Tiles[x, y] = Ground.Wall;
-        DungeonRoom[] rooms = { new("Entry gallery", 2,11,10,9), new("Ore sorting hall", 14,4,10,9), new("Forked workings", 14,18,11,9), new("Deep seam", 28,10,10,11) };
+        DungeonRoom[] rooms = { new("Entry gallery", 2,11,10,9,0), new("Ore sorting hall", 14,4,10,9,0), new("Forked workings", 14,18,11,9,0), new("Deep seam", 28,10,10,11,0) };
         foreach (DungeonRoom room in rooms) { Rooms.Add(room); for (int x = room.X; x < room.X + room.Width; x++) for (int y = room.Y; y < room.Y + room.Height; y++) Tiles[x,y]=Ground.Floor; }
         Road(new Tile(7,15), new Tile(18,15)); Road(new Tile(18,8), new Tile(18,23)); Road(new Tile(18,15), new Tile(33,15));
         // Road lays down Path tiles. Inside the mine they become Floor, and the border is left as
@@ -158,7 +158,7 @@ public sealed partial class Region
         // bonus.
         int gate=Depth==OreMine?7:9;
         foreach(var(x,y,kind,bonus)in new[]{(9,13,"orc",0),(16,7,"hobgoblin",0),(21,9,"orc",1),(16,22,"orc",0),(22,24,"hobgoblin",1),(30,12,"orc",0),(35,18,"hobgoblin",1)}) Spawn(kind,x,y,gate+bonus,null,false,3);
-        foreach(Tile t in new[]{new Tile(15,5),new Tile(23,25),new Tile(36,11)}) Props.Add(new TownProp(t,Depth==YttrilMine?915:914,Depth==YttrilMine?"Yttril seam":"Black ore seam"));
+        foreach(Tile t in new[]{new Tile(15,5),new Tile(23,25),new Tile(36,11)}) Props.Add(new TownProp(t,Depth==YttrilMine?915:914,Depth==YttrilMine?"Yttril seam":"Black ore seam",At(t)));
         NineSign("mine-warning-"+Depth,"Briarclan Claim",new Tile(6,16),"The clan's mark is cut deep: OUR STONE. OUR FIRE. The orcs and goblins carry the finest fragments, keeping them away from intruders.");
     }
 
@@ -171,10 +171,10 @@ public sealed partial class Region
         // The flood fill starts from every open exit tile and the Up tile. A tile reached from
         // more than one start is queued only once.
         foreach(Tile start in Exits.Keys.Append(Up).Where(Open)) if(reached.Add(start))q.Enqueue(start);
-        // Closed doors count as passable. Water, bridges and roads stop the fill, so spawn spots
+        // Closed doors count as passable. Water and bridges stop the fill, so spawn spots
         // stay on dry ground that can be reached from an entrance.
         while(q.TryDequeue(out Tile t)) foreach(Tile n in new[]{new Tile(t.X-1,t.Y),new Tile(t.X+1,t.Y),new Tile(t.X,t.Y-1),new Tile(t.X,t.Y+1)})
-            if(Inside(n)&&(Open(n)||At(n)==Ground.DoorClosed)&&At(n)is not(Ground.Water or Ground.Bridge or Ground.Road)&&reached.Add(n))q.Enqueue(n);
+            if(Inside(n)&&(Open(n)||At(n)==Ground.DoorClosed)&&At(n)is not(Ground.Water or Ground.Bridge)&&reached.Add(n))q.Enqueue(n);
         for(int n=0;n<5;n++){
             // The scan skips a two-tile margin. A spot must be at least 7 from exits, 5 from
             // residents, 3 from story sites, 5 from mob homes, and 8 from a boss home.
@@ -203,7 +203,7 @@ public sealed partial class Region
     /// <summary>
     /// This matches the flood-fill rule above, with lava also excluded.
     /// </summary>
-    private bool TenDry(Tile t)=>Inside(t)&&(Open(t)||At(t)==Ground.DoorClosed)&&At(t)is not(Ground.Water or Ground.Lava or Ground.Bridge or Ground.Road);
+    private bool TenDry(Tile t)=>Inside(t)&&(Open(t)||At(t)==Ground.DoorClosed)&&At(t)is not(Ground.Water or Ground.Lava or Ground.Bridge);
     private HashSet<Tile> TenReach(Tile start)
     { var seen=new HashSet<Tile>();var q=new Queue<Tile>(); if(TenDry(start)){seen.Add(start);q.Enqueue(start);} while(q.TryDequeue(out Tile t))foreach(Tile n in TenNeighbors(t))if(TenDry(n)&&seen.Add(n))q.Enqueue(n); return seen; }
     private static double TenEllipse(int x,int y,double cx,double cy,double rx,double ry)=>Math.Pow((x-cx)/rx,2)+Math.Pow((y-cy)/ry,2);

@@ -53,10 +53,10 @@ public sealed partial class Region {
   // so nothing is placed.
   var imported=Mobs.Where(m=>!m.Boss&&!m.NamedBoss).ToArray(); if (imported.Length==0) return;
   var reachable=new HashSet<Tile>(); var fill=new Queue<Tile>();
-  // Flood fill from every open exit and the up stair; closed doors pass, but shallow water, rubble
-  // and locked doors stop it, so sites behind them are never chosen.
+  // Flood fill from every open exit and the up stair; closed doors pass, but shallow water and
+  // locked doors stop it, so sites behind them are never chosen.
   foreach(var entrance in Exits.Keys.Append(Up).Where(Open)) if(reachable.Add(entrance)) fill.Enqueue(entrance);
-  while(fill.TryDequeue(out var current)) foreach(var next in new[]{new Tile(current.X+1,current.Y),new Tile(current.X-1,current.Y),new Tile(current.X,current.Y+1),new Tile(current.X,current.Y-1)}) if(Inside(next) && (Open(next)||At(next)==Ground.DoorClosed) && At(next) is not (Ground.Shallow or Ground.Rubble or Ground.DoorLocked) && reachable.Add(next)) fill.Enqueue(next);
+  while(fill.TryDequeue(out var current)) foreach(var next in new[]{new Tile(current.X+1,current.Y),new Tile(current.X-1,current.Y),new Tile(current.X,current.Y+1),new Tile(current.X,current.Y-1)}) if(Inside(next) && (Open(next)||At(next)==Ground.DoorClosed) && At(next) is not Ground.Shallows && !Locked(next) && reachable.Add(next)) fill.Enqueue(next);
   // Up to three sites, each the reachable floor tile farthest from its nearest monster, ties
   // broken by lowest Y then X. Each spawn joins Mobs, so later ranks keep their distance from
   // earlier picks; the loop stops when no tile qualifies.
@@ -96,11 +96,11 @@ public sealed partial class Region {
      // The donor must be an unsummoned legendary native to this region, at least 6 from every
      // entrance and 8 from every named boss or higher, nearest the chronicle coordinates; with
      // none the migration throws instead of placing the boss unsafely.
-     var donor=Mobs.Where(m=>BossChronicle.Tier(m)==BossTier.Legendary&&!m.Boss&&!m.IgnarethSummoned&&!m.NocturneSummoned&&m.SpawnRegion==Depth&&Exits.Keys.Append(Up).All(t=>CampaignWorld.Distance(t,m.Home)>=6)&&Mobs.Where(x=>BossChronicle.Tier(x)>=BossTier.NamedBoss).All(x=>CampaignWorld.Distance(x.Home,m.Home)>=8)).OrderBy(m=>CampaignWorld.Distance(m.Home,new(b.X,b.Y))).FirstOrDefault() ?? throw new InvalidOperationException("No safe existing encounter for "+b.Name);
+     var donor=Mobs.Where(m=>BossChronicle.Tier(m)==EncounterTier.Ordinary&&!m.Boss&&!m.IgnarethSummoned&&!m.NocturneSummoned&&m.SpawnRegion==Depth&&Exits.Keys.Append(Up).All(t=>CampaignWorld.Distance(t,m.Home)>=6)&&Mobs.Where(x=>BossChronicle.Tier(x)>=EncounterTier.Mini).All(x=>CampaignWorld.Distance(x.Home,m.Home)>=8)).OrderBy(m=>CampaignWorld.Distance(m.Home,new(b.X,b.Y))).FirstOrDefault() ?? throw new InvalidOperationException("No safe existing encounter for "+b.Name);
      var pos=donor.Home; var ground=At(pos); var boss=b.Kind.StartsWith("ignareth-",StringComparison.Ordinal)?IgnarethEncounters.Create(b.Kind,Shared?.NextCreatureId() ?? Depth*10_000+900,Depth,pos):Spawn(b.Kind,pos.X,pos.Y,b.Level,b.Name,true,3); if(!Mobs.Contains(boss)) Mobs.Add(boss);
      // Restores the donor's ground tile, and carries over health proportionally; a living donor
      // keeps at least 1 health and a dead one gives 0.
-     Tiles[pos.X,pos.Y]=ground;boss.Name=b.Name;boss.EncounterId=b.Id;boss.Level=b.Level;boss.MaxHealth=Math.Max(boss.MaxHealth,180+b.Level*35);boss.Health=donor.Alive?Math.Max(1,(int)Math.Ceiling(boss.MaxHealth*(double)donor.Health/Math.Max(1,donor.MaxHealth))):0;boss.Clock=donor.Clock;boss.State=donor.Alive?Behavior.Wandering:Behavior.Dead;boss.Carried.Clear();boss.SpawnLoot.Clear();
+     Tiles[pos.X,pos.Y]=ground;boss.Name=b.Name;boss.EncounterId=b.Id;boss.Level=b.Level;boss.MaxHealth=Math.Max(boss.MaxHealth,180+b.Level*35);boss.Health=donor.Alive?Math.Max(1,(int)Math.Ceiling(boss.MaxHealth*(double)donor.Health/Math.Max(1,donor.MaxHealth))):0;boss.Clock=donor.Clock;boss.State=donor.Alive?Behavior.Patrol:Behavior.Dead;boss.Carried.Clear();boss.SpawnLoot.Clear();
      Mobs.Remove(donor);
     }
    }
@@ -112,7 +112,7 @@ public sealed partial class Region {
     // Throws rather than move the keeper onto a blocked tile.
     var porch=new Tile(9,15); if(!Open(porch))throw new InvalidOperationException("Ashmaw's entrance approach must remain walkable.");
     // Only idle or dead keepers are snapped to the porch, so one in combat is left where it is.
-    ashmaw.Home=ashmaw.SpawnHome=porch; if(!ashmaw.Alive||(ashmaw.State is Behavior.Wandering or Behavior.Guarding or Behavior.Returning))ashmaw.Position=porch;
+    ashmaw.Home=ashmaw.SpawnHome=porch; if(!ashmaw.Alive||(ashmaw.State is Behavior.Patrol or Behavior.Idle or Behavior.Returning))ashmaw.Position=porch;
     entranceKeeperRevision=1;
    }
   }

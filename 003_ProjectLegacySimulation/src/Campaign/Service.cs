@@ -12,5 +12,8 @@ public enum Service
     Sage,
     Citizen,
     Vault,
-    Tanner
+    Tanner,
+    Mining,
+    Transport,
+    OriginSite
 }

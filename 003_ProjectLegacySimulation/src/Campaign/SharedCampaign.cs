@@ -134,7 +134,7 @@ public sealed class SharedCampaign
         {
             // A creature keeps its current owner only while it is chasing or attacking a living,
             // unprotected owner on its own region. Otherwise the owner is picked again every tick.
-            bool busy=owners.TryGetValue(mob,out var owner) && Players.Contains(owner) && owner.Depth==map.Depth && owner.Hero.Health>0 && !owner.StaffProtected && mob.State is Behavior.Chase or Behavior.Attack;
+            bool busy=owners.TryGetValue(mob,out var owner) && Players.Contains(owner) && owner.Depth==map.Depth && owner.Hero.Health>0 && !owner.StaffProtected && mob.State is Behavior.Pursuing or Behavior.WindingUp or Behavior.Casting or Behavior.Recovering;
             if(!busy)
             {
                 // The nearest living unprotected player on this region wins. Failing that, the

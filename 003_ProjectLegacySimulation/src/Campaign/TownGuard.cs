@@ -16,6 +16,9 @@ public sealed class TownGuard
     public bool Royal { get; init; }
     public Tile Position { get; internal set; }
     public int Health { get; internal set; }
+    public bool Alive => Health > 0;
+    /// <summary>Whether the guard had a creature to fight at its last action.</summary>
+    public bool Alerted { get; internal set; }
     internal double Clock;
     internal int PatrolIndex;
 }

@@ -3,13 +3,6 @@ using System.Linq;
 
 namespace ProjectLegacy.Simulation.Campaign;
 
-public sealed record TownInterior(string Name,int X,int Y,int Width,int Height)
-{
-    public bool Contains(Tile t)=>t.X>=X&&t.X<X+Width&&t.Y>=Y&&t.Y<Y+Height;
-}
-
-public sealed record TownProp(string Name,Tile Position,int Art,int Width=1,int Height=1);
-
 public sealed partial class Region
 {
     void BuildIsland()
@@ -156,7 +149,7 @@ public sealed partial class Region
                 // The dragon is only moved into the roost when this is region 4, it is alive, it
                 // is not fighting or chasing, and it is within 4 tiles of its old home; a dragon
                 // that has been drawn away keeps its position and walks back.
-                if(Depth==4&&mob.Alive&&(mob.State==Behavior.Idle||mob.State==Behavior.Wandering||mob.State==Behavior.Returning)&&
+                if(Depth==4&&mob.Alive&&(mob.State==Behavior.Idle||mob.State==Behavior.Patrol||mob.State==Behavior.Returning)&&
                     CampaignWorld.Distance(mob.Position,originalHome)<=4)mob.Position=CinderheartRoost;}
             mob.RefreshHobgoblinTheme();mob.RefreshRoostBalance();
         }
@@ -180,8 +173,8 @@ public sealed partial class Region
                     var master=occupants.FirstOrDefault(n=>n.Service==Service.Trainer);
                     if(occupants.Any(n=>n.Service is Service.Banker or Service.Vault))Props[propIndex]=prop with{Art=401,Name="Account ledgers and sealed records"};
                     else if(occupants.Any(n=>n.Service==Service.Tanner))Props[propIndex]=prop with{Art=103,Name="Hides stretched for curing"};
-                    else if(master!=null)Props[propIndex]=prop with{Art=master.Class is Profession.Warrior or Profession.Rogue?404:master.Class==Profession.MartialArtist?405:401,
-                        Name=master.Class is Profession.Warrior or Profession.Rogue?"Guild arms and spare shields":master.Class==Profession.MartialArtist?"Practice equipment":"Guild lesson archive"};
+                    else if(master!=null)Props[propIndex]=prop with{Art=master.Class is Profession.Knight or Profession.Rogue?404:master.Class==Profession.MartialArtist?405:401,
+                        Name=master.Class is Profession.Knight or Profession.Rogue?"Guild arms and spare shields":master.Class==Profession.MartialArtist?"Practice equipment":"Guild lesson archive"};
                     else if(occupants.Any(n=>n.Service==Service.Healer))Props[propIndex]=prop with{Art=403,Name="Herbal remedies and tinctures"};
                 }
                 else

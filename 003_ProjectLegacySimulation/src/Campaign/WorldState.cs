@@ -125,16 +125,16 @@ public static class LootLifetime
             {
                 // Only bundles with neither an origin nor a deadline are reclassified; a label
                 // that matches none of the patterns stays Legacy.
-                if (bundle.Origin == LootOrigin.Legacy && bundle.ExpiresUtc == default)
+                if (bundle.Origin == LootOrigin.Authored && bundle.ExpiresUtc == default)
                     bundle.Origin = bundle.Label.EndsWith("'s fallen pack", StringComparison.Ordinal)
                         ? LootOrigin.PlayerDeath
                     : bundle.Label == "Dropped belongings"
                         ? LootOrigin.Dropped
                     : !string.IsNullOrEmpty(bundle.CorpseKind) || bundle.Label.EndsWith(" remains", StringComparison.Ordinal)
                         ? LootOrigin.Monster
-                    : LootOrigin.Legacy;
+                    : LootOrigin.Authored;
                 // Legacy bundles never get a deadline and are never swept.
-                if (bundle.Origin == LootOrigin.Legacy) continue;
+                if (bundle.Origin == LootOrigin.Authored) continue;
                 // A bundle first seen without a deadline gets its full lifetime from this sweep,
                 // not from when it was made.
                 if (bundle.ExpiresUtc == default)

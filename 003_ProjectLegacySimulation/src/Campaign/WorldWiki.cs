@@ -606,7 +606,7 @@ document.querySelectorAll('canvas.map').forEach(canvas=>{const ctx=canvas.getCon
         // The cut is fitted inside the 110-unit box while keeping its aspect ratio. A 220×110 cut
         // scales by 0.5 to 110×55 and is centered with y = 27.5.
         var scale = Math.Min(110.0 / cut.Width, 110.0 / cut.Height);
-        var width = cut.Width * scale, height = cut.Height * scale;
+        double width = cut.Width * scale, height = cut.Height * scale;
         // The nested viewBox selects the cut region from the full atlas. preserveAspectRatio none
         // is safe because the image is given the atlas's exact pixel size, so no stretching
         // occurs.
