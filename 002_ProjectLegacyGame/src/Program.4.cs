@@ -218,18 +218,12 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     private static bool MatchesArmorScene(string scene, Profession profession) => scene == "armor-" + profession.ToString().ToLowerInvariant();
 
     /// <summary>
-    /// Dresses the staged hero for a class portrait: each armour slot takes the highest-level
-    /// ordinary catalog piece the profession may wear at the hero's level (ties by id), or stays
-    /// empty when there is none. The hands are left to the caller.
+    /// Dresses the staged hero in the profession's armour family, the way the armour-fit "relic"
+    /// fixture dresses a sample hero of that class; the caller then chooses the hands.
     /// </summary>
     private void EquipSceneProfession(Profession profession)
     {
-        var hero = campaign.Hero;
-        foreach (var slot in new[] { "Head", "Chest", "Arms", "Bracers", "Hands", "Legs", "Feet" })
-            hero.Gear[slot] = Catalog.Items.Values
-                .Where(item => item.Slot == slot && !item.Rare && item.Allowed(profession) && item.MinimumLevel <= hero.Level)
-                .OrderByDescending(item => item.MinimumLevel).ThenBy(item => item.Id, StringComparer.Ordinal)
-                .FirstOrDefault()?.Id;
+        foreach (var (slot, item) in VisualFixtureHero(profession, campaign.Hero.Body, "relic").Gear) campaign.Hero.Gear[slot] = item;
     }
 
     /// <summary>

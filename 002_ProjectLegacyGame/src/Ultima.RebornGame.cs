@@ -345,11 +345,10 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             skirt = [];
             var upperScale = (float)top.Width / upper.Width;
             var upperOffset = top.X - upper.X * upperScale;
-            if (facing is 2 or 6)
+            // The chest must be drawn first; a chest that produced no rows (nothing opaque to fit,
+            // as on a blank sheet) leaves the skirt on the upper fit.
+            if (facing is 2 or 6 && profileChestPanels[cacheKey] is [.., var last])
             {
-                // Indexing throws if the chest cache has no rows for this key; the chest must be
-                // drawn first and have produced at least one row.
-                var last = profileChestPanels[cacheKey][^1];
                 upperScale = (float)last.Dest.Width / last.Source.Width;
                 upperOffset = last.Dest.X - last.Source.X * upperScale;
             }

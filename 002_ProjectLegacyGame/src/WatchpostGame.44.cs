@@ -362,7 +362,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     private static Rectangle VeilbinderStockRow(int index) => new(155, 460 + index * 64, 440, 54);
     private static Rectangle VeilbinderBindButton => new(655, 604, 440, Left);
 
-    private void WrappedText(string value, Rectangle bounds, Color color, float scale)
+    private void WrappedText(string value, Rectangle bounds, Color color, float scale = .9f)
     {
         var y = bounds.Top;
         // Character width is estimated as 9 pixels per unit of scale, with a floor of 8. At scale

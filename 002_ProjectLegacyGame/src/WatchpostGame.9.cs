@@ -163,7 +163,7 @@ void DrawFactionFoe(string kind, Rectangle destination)
     {
         // A standalone orc texture, when loaded, takes precedence over the orc slot in the shared
         // sheet.
-        if (kind == "orc" && campaignArt.TryGetValue("world-orc-v6", out var orc)) { ReadableTexture(orc, destination); return; }
+        if (kind == "orc" && campaignArt.TryGetValue("world-orc-v6", out var orc)) { ReadableTexture(orc, destination, null, Color.White); return; }
         // Without the sheet, nothing is drawn.
         if (!campaignArt.TryGetValue("foes-v4", out var soldiers)) return;
         // Column boundaries in the foe sheet, expressed for a 2048-pixel-wide sheet and scaled to
@@ -172,6 +172,6 @@ void DrawFactionFoe(string kind, Rectangle destination)
         // Kinds that are not recognised use slot 2.
         int slot = kind == "orc" ? 0 : kind == "hobgoblin" ? 1 : kind == "bonearcher" ? 3 : 2;
         int left = edges[slot] * soldiers.Width / 2048, right = edges[slot + 1] * soldiers.Width / 2048;
-        ReadableTexture(soldiers, destination, new Rectangle(left, 0, right - left, soldiers.Height));
+        ReadableTexture(soldiers, destination, new Rectangle(left, 0, right - left, soldiers.Height), Color.White);
     }
 }

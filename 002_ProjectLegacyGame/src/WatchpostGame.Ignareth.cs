@@ -160,8 +160,9 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
                     {
                         size++;
                         left = Math.Min(left, at.X); right = Math.Max(right, at.X); top = Math.Min(top, at.Y); bottom = Math.Max(bottom, at.Y);
-                        foreach (var next in new[] { new Point(at.X + 1, at.Y), new Point(at.X - 1, at.Y), new Point(at.X, at.Y + 1), new Point(at.X, at.Y - 1) })
+                        for (var side = 0; side < 4; side++)
                         {
+                            var next = side switch { 0 => new Point(at.X + 1, at.Y), 1 => new Point(at.X - 1, at.Y), 2 => new Point(at.X, at.Y + 1), _ => new Point(at.X, at.Y - 1) };
                             if (next.X < 0 || next.Y < 0 || next.X >= cell.Width || next.Y >= cell.Height || seen[next.Y * cell.Width + next.X]
                                 || alpha[(cell.Y + next.Y) * texture.Width + cell.X + next.X] <= 36) continue;
                             seen[next.Y * cell.Width + next.X] = true;

@@ -48,13 +48,13 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     private readonly Dictionary<(string, int, bool), Vector2> measuredGrips = [];
     private readonly Dictionary<string, Texture2D> foregroundArmLayers = [];
     private static readonly Rectangle[] VestBounds;
-    private readonly Dictionary<(string, string, int), List<(Rectangle, Rectangle)>> profileChestPanels = [];
+    private readonly Dictionary<(string, string, int), List<(Rectangle Dest, Rectangle Source)>> profileChestPanels = [];
     private readonly Dictionary<(string, int), Rectangle> legGarmentSources = [];
     private readonly Dictionary<(string, int), Rectangle?> garmentArmholes = [];
-    private readonly Dictionary<(string, int, Texture2D), List<(Rectangle, Rectangle)>> fittedBoots = [];
-    private readonly Dictionary<(string, string, int), List<(Rectangle, Rectangle)>> shoulderPanels = [];
+    private readonly Dictionary<(string, int, Texture2D), List<(Rectangle Dest, Rectangle Source)>> fittedBoots = [];
+    private readonly Dictionary<(string, string, int), List<(Rectangle Dest, Rectangle Source)>> shoulderPanels = [];
     private readonly Dictionary<(Texture2D, Rectangle, int), Rectangle> upperGarmentSources = [];
-    private readonly Dictionary<(string, string, int), List<(Rectangle, Rectangle)>> robeSkirtPanels = [];
+    private readonly Dictionary<(string, string, int), List<(Rectangle Dest, Rectangle Source)>> robeSkirtPanels = [];
     private readonly Dictionary<Texture2D, byte[]> artworkAlpha = [];
     private readonly Dictionary<string, string[]> audioCues = [];
     private readonly Dictionary<string, string> creatureProfiles = [];
@@ -195,7 +195,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     private StorySite? dialogueLandmark;
     private bool landmarkActivated;
     private long landmarkPending;
-    private readonly Dictionary<int, (int Variation, Behavior Behavior, double Seen)> creatureVoices = [];
+    private readonly Dictionary<int, (int Health, Behavior State, double LastLine)> creatureVoices = [];
     private CampaignWorld? heardWorld; private int heardRegion;
     private double nextCreatureIdle, nextDungeonDetail, nextCreaturePoll;
     /// <summary>
@@ -351,7 +351,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     /// Starts at 1, meaning unscaled layout.
     /// </summary>
     private float groupLayoutScale = 1;
-    private readonly List<(string Text, string Color, int Width)> groupRows = [];
+    private readonly List<(string Prefix, string Body, int Width)> groupRows = [];
     /// <summary>
     /// Nine visible rows at 20 px each give a 180 px tall chat view.
     /// </summary>
@@ -425,7 +425,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     private bool itemArtAudit;
     private int itemArtPage;
     private bool signatureArtAudit;
-    private readonly List<(Rectangle Bounds, string ItemId)> inspectTargets = [];
+    private readonly List<(Rectangle Bounds, string Id)> inspectTargets = [];
     private static readonly string[] ItemInspectionScenes =
         ["equipped-weapon-inspect-panel-fits", "equipped-shield-inspect-panel-fits", "equipped-unarmed-flurry-inspect-panel-fits"];
     private readonly Dictionary<(string Id, int Hue), Rectangle> fittedHeadCuts = [];
@@ -475,7 +475,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     private PlayerAppearance[]? onlinePeers = [];
     private string[]? onlineCapabilities = [];
     private Dictionary<string, CharacterOverview>? onlineRosterOverview = [];
-    private readonly Dictionary<string, (string Face, Adventurer Model)> peerArtwork = [];
+    private readonly Dictionary<string, (string Appearance, Adventurer Hero)> peerArtwork = [];
     /// <summary>
     /// Read once at construction. It stays null when the variable is unset and cannot change for
     /// the life of the game.
@@ -556,7 +556,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     /// <summary>
     /// Nullable tuple: null means no trade pickup is in progress.
     /// </summary>
-    private (string OwnerId, string Kind, int Serial, long Sequence)? tradePickup;
+    private (string TradeId, string Item, int Amount, long Coins)? tradePickup;
     private readonly Dictionary<string, double> speechUntil = [];
     private bool portraitDesignerOpen;
     private int creationProfileFace;
@@ -581,7 +581,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     private string? soundscapeLabel;
     private float musicDuck;
     private readonly Dictionary<string, ReviewedVoiceProfile> reviewedVoiceProfiles = [];
-    private readonly Dictionary<int, (int Variation, Behavior Behavior, double Seen)> reviewedCreatureVoices = [];
+    private readonly Dictionary<int, (int Health, Behavior State, double LastVoice)> reviewedCreatureVoices = [];
     private readonly Dictionary<string, double> reviewedFamilyLastSound = [];
     private CampaignWorld? reviewedHeardWorld;
     private int reviewedHeardRegion;
@@ -607,7 +607,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     /// <summary>
     /// Nullable tuple: null means no book read is pending.
     /// </summary>
-    private (long, string, string, bool)? bookReadPending;
+    private (long sequence, string item, string ability, bool unknown)? bookReadPending;
     private static readonly Rectangle BookScrollButton;
     private static readonly Rectangle BookPutBackButton;
     private static readonly string[] SpellbookScrollScenes;

@@ -58,10 +58,14 @@ public sealed partial class Region
     {
         const int left=16,right=63,top=26,bottom=65;
         Tile[] gates={new(left,43),new(right,43),new(39,top),new(40,bottom)};
+        // The south-west corner below row 46 and west of column 30 stays outside the walls, so the
+        // old tidewatch ruins and their restless guards remain in the wilds.
+        bool City(int x,int y)=>x>=left&&x<=right&&y>=top&&y<=bottom&&!(x<30&&y>46);
         for(int x=left;x<=right;x++)for(int y=top;y<=bottom;y++)
         {
+            if(!City(x,y))continue;
             var t=new Tile(x,y);townTiles.Add(t);
-            bool wall=x==left||x==right||y==top||y==bottom;
+            bool wall=Enumerable.Range(-1,3).Any(dx=>Enumerable.Range(-1,3).Any(dy=>!City(x+dx,y+dy)));
             Tiles[x,y]=wall&&!gates.Contains(t)?Ground.Wall:wall||y is >=42 and <=44?Ground.Concrete:Ground.Grass;
         }
         for(int x=36;x<=44;x++)for(int y=45;y<=48;y++)Tiles[x,y]=Ground.Concrete;
@@ -85,10 +89,10 @@ public sealed partial class Region
         Residents.Add(new Resident("Queen Seraphine",Service.Citizen,new Tile(59,32),"merchant",false){Role="queen"});
         Residents.Add(new Resident("Pip the jester",Service.Citizen,new Tile(54,34),"merchant",false){Role="jester"});
         foreach(var post in new Tile[]{new(54,30),new(60,30),new(55,35),new(59,35)})Guards.Add(new TownGuard(post){Royal=true});
-        Hall("The Dawn Chapel",25,46,9,7,7,"Sister Alis / Cleric",Service.Trainer,7,Profession.Cleric,"");
+        Hall("The Dawn Chapel",54,47,9,7,7,"Sister Alis / Cleric",Service.Trainer,7,Profession.Cleric,"");
         Hall("The Astral Archive",45,49,9,8,6,"Magister Orin / Wizard",Service.Trainer,7,Profession.Wizard,"");
         Residents.Add(new Resident("Seer Nyra / Thaumaturge",Service.Trainer,new Tile(51,51),Catalog.Class(Profession.Thaumaturge).Art,false){Class=Profession.Thaumaturge});
-        Hall("The Iron Oath",35,54,9,9,7,"Captain Sen / Knight",Service.Trainer,7,Profession.Knight,"");
+        Hall("The Iron Oath",35,54,9,8,7,"Captain Sen / Knight",Service.Trainer,7,Profession.Knight,"");
 
         int ilya=Residents.FindIndex(n=>n.Name=="Ilya / Healer");
         if(ilya>=0)Residents[ilya]=Residents[ilya] with{Position=new Tile(36,47)};
@@ -96,13 +100,10 @@ public sealed partial class Region
         Residents.Add(new Resident("Lumen / Recall rings",Service.Merchant,new Tile(43,44),"merchant",false){Role="recall"});
         Residents.Add(new Resident("Tomas the courier",Service.Citizen,new Tile(50,46),"merchant",false){Role="wanderer"});
         Residents.Add(new Resident("Mae the gardener",Service.Citizen,new Tile(35,44),"healer",false){Role="wanderer"});
-        Residents.Add(new Resident("Hale / Tanner",Service.Tanner,new Tile(28,58),"merchant",false));
+        Residents.Add(new Resident("Hale / Tanner",Service.Tanner,new Tile(57,59),"merchant",false));
         Furnish(new Tile(39,46),100,"Fountain of First Light");
         foreach(var post in new Tile[]{new(left+2,43),new(right-2,43),new(39,top+2),new(40,bottom-2)})Guards.Add(new TownGuard(post));
         Guards.Add(new TownGuard(new Tile(46,43)){PatrolIndex=2});
-        // Residents of the old shore hamlet that the city did not take in stay where they are;
-        // nothing may stand on a wall.
-        foreach(var n in Residents.Where(n=>!Open(n.Position)).ToArray())Residents[Residents.IndexOf(n)]=n with{Position=Seat(n.Position)};
 
         // Willowcross, the small supply outpost on the road to the Greywind crossing.
         FrontierTown(Willowcross,"Willowcross",false);
@@ -123,7 +124,7 @@ public sealed partial class Region
             Furnish(new Tile(49,28),1012,"Edrin's stitching table",1,1);
             Furnish(new Tile(45,36),1011,"Mira's counter",3,1);
             Furnish(new Tile(46,50),401,"Star charts and sealed records",2,1);
-            Furnish(new Tile(29,47),403,"The chapel's dawn altar",1,1);
+            Furnish(new Tile(58,48),403,"The chapel's dawn altar",1,1);
             return;
         }
         var (town,sage,extra)=Depth switch
