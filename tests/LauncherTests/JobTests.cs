@@ -150,6 +150,8 @@ namespace Zennevo.LauncherTests
         {
             string helper = Path.Combine(Root, ".zennevo-work", "helper", "Zennevo.Update.exe");
             Directory.CreateDirectory(Path.GetDirectoryName(helper)); File.Copy(Path.Combine(Root, "Zennevo.exe"), helper, true);
+            // The helper refuses while any ProjectLegacy.Game runs on this machine (the game's own tests may start one).
+            for (int i = 0; i < 240 && new UpdateEngine(Root, null).GameRunning(); i++) Thread.Sleep(500);
             ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + helper + "\" --remove \"" + Root + "\" 999999") { UseShellExecute = false };
             start.EnvironmentVariables["HOME"] = PathOf("home"); start.EnvironmentVariables["XDG_DATA_HOME"] = PathOf("home/.local/share"); start.EnvironmentVariables["XDG_CONFIG_HOME"] = PathOf("home/.config");
             start.EnvironmentVariables[UpdateEngine.KeySetting] = keyFile;
