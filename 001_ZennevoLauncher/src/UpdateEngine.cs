@@ -80,7 +80,7 @@ namespace Zennevo.Launcher
         {
             CheckAncestors(Work); Directory.CreateDirectory(Work);
             FileStream stream = null;
-            try { stream = new FileStream(Path.Combine(Work, "update.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); return stream; }
+            try { stream = new FileStream(Path.Combine(Work, "update.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); stream.Lock(0, 1); return stream; }
             catch (IOException) { if (stream != null) stream.Dispose(); throw new IOException("Another Zennevo launcher is working on this installation. Close it and try again."); }
         }
 

@@ -42,7 +42,6 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         if (map.Depth is 11 or 12 && g is not (Ground.Wall or Ground.Tree)) {
             QuietGround(3, t, r); return true;
         }
-        if (g == Ground.Floor) { QuietGround(3, t, r); return true; }
         if (map.Depth == 16 && (g == Ground.Path || g == Ground.Floor || g == Ground.DoorClosed || g == Ground.DoorOpen))
         { QuietGround(0, t, r); return true; }
         if (map.Depth == 15 && g == Ground.Path) {
@@ -68,8 +67,8 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         // draws the wave line below.
         int mask = (n ? 1 : 0) | (e ? 2 : 0) | (s ? 4 : 0) | (w ? 8 : 0);
         if (profileLiveTerrain)
-            DrawMarshOverlay(t, r, ground == Ground.Water, mask);
-        else if (shoreCache.TryGetValue(((t.X % 3 + 3) % 3, (t.Y % 3 + 3) % 3, mask, ground == Ground.Water), out var shore))
+            DrawMarshOverlay(t, r, ground == Ground.FoulWater, mask);
+        else if (shoreCache.TryGetValue(((t.X % 3 + 3) % 3, (t.Y % 3 + 3) % 3, mask, ground == Ground.FoulWater), out var shore))
             sprites!.Draw(shore, r, Color.White);
         if (n && e && s && w) {
             var wave = (int)(Math.Sin(uiTime * 0.28 + t.X) * 4);

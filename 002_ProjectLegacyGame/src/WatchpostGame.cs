@@ -286,7 +286,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     private int friendPage;
     private static string[]? frontierScenes;
     private bool polishGallery;
-    private int frontierScene;
+    private int frontierScene = -1;
     private Resident conversationNpc;
     private int buyPage;
     private int sellPage;

@@ -41,6 +41,7 @@ namespace Zennevo.Realm
         RealmServer server;
         Accounts accounts;
         string invitation, clientVersion;
+        Task<SharedCampaign> building;
         SharedCampaign shared;
         long noticeId;
 
@@ -54,6 +55,9 @@ namespace Zennevo.Realm
                 staff[gm.Split(':')[0]] = gm.Contains(':') ? int.Parse(gm.Split(':')[1]) : 255;
             if (server.Option("online") == null) server.Online = () => { lock (gate) return sessions.Values.Count(s => s.World != null); };
             Console.WriteLine($"Game realm: invitation code {invitation}; client version {clientVersion}; data in {Path.GetFullPath(server.Option("data", "realm-data"))}");
+            // Building the forty regions takes a while, so it starts at once rather than on the first entry.
+            var started = Stopwatch.StartNew();
+            building = Task.Run(() => { var world = new SharedCampaign(); Console.WriteLine($"Game world ready ({started.Elapsed.TotalSeconds:0.0} s)."); return world; });
             AppDomain.CurrentDomain.ProcessExit += (_, _) => { lock (gate) foreach (Session s in sessions.Values.Where(s => s.World != null)) accounts.Store(s.Account, s.World); };
 
             server.Map("POST", "/api/register", Api(Register, false));
@@ -146,7 +150,7 @@ namespace Zennevo.Realm
         /// <summary>Puts the character in the shared world (taking it over from another session of the account) and answers a full frame.</summary>
         WorldFrame Join(Session session, CharacterChoice choice)
         {
-            if (shared == null) { shared = new SharedCampaign(); _ = Task.Run(Tick); }
+            if (shared == null) { shared = building.Result; _ = Task.Run(Tick); }
             Depart(session);
             foreach (Session other in sessions.Values.Where(s => s.World?.Hero.Name == choice.Name).ToArray()) Depart(other);
             CampaignWorld world = shared.Join(choice, Random.Shared.Next());

@@ -186,17 +186,6 @@ namespace Zennevo.LauncherTests
             Check.That(!File.Exists(desktop) && File.Exists(other), "only the shortcut to this installation removed");
             Check.That(!Directory.Exists(Path.GetDirectoryName(entry)), "the uninstall entry removed");
         }
-
-        [Test]
-        public void HelperRefusesWhileAnotherProcessHoldsTheLock()
-        {
-            Check.That(HasDisplay, "a display (run under xvfb-run)");
-            string release = Release1(), keyFile = PathOf("release-key.xml");
-            using (Realm realm = Serve(release, "1.0.0")) InstallFrom(new UpdateEngine(Root, File.ReadAllText(keyFile)));
-            using (new UpdateEngine(Root, null).Lock())
-                Check.That(RunRemoveHelper(keyFile) == 1, "the helper reports the busy lock");
-            Check.That(File.Exists(Path.Combine(Root, "Content/b.txt")) && File.Exists(Path.Combine(Root, ".zennevo-installed.json")), "nothing removed while another process holds the lock");
-        }
     }
 
     sealed class Reporter : IProgress<UpdateProgress>

@@ -15,6 +15,8 @@ namespace Zennevo.LauncherTests
     {
         static int Main(string[] args)
         {
+            // Another process holding an installation's lock until its input closes (RuleTests.LockIsHeldAcrossProcesses).
+            if (args.Length == 2 && args[0] == "--hold-lock") using (new Zennevo.Launcher.UpdateEngine(args[1], null).Lock()) { Console.WriteLine("locked"); Console.In.ReadToEnd(); return 0; }
             int passed = 0, failed = 0;
             foreach (MethodInfo test in typeof(Program).Assembly.GetTypes().SelectMany(t => t.GetMethods()).Where(m => m.GetCustomAttribute<TestAttribute>() != null).OrderBy(m => m.DeclaringType.Name + "." + m.Name))
             {

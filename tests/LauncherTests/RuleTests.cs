@@ -138,10 +138,17 @@ namespace Zennevo.LauncherTests
         }
 
         [Test]
-        public void LockIsRefusedWhileHeld()
+        public void LockIsHeldAcrossProcesses()
         {
             UpdateEngine engine = Engine();
-            using (engine.Lock()) Check.Throws<IOException>(() => Engine().Lock(), "a second lock on the same installation");
+            using (engine.Lock()) Check.Throws<IOException>(() => Engine().Lock(), "a second lock in this process");
+            var start = new System.Diagnostics.ProcessStartInfo("mono", "\"" + typeof(RuleTests).Assembly.Location + "\" --hold-lock \"" + Root + "\"") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+            using (var other = System.Diagnostics.Process.Start(start))
+            {
+                Check.That(other.StandardOutput.ReadLine() == "locked", "the other process holds the lock");
+                Check.Throws<IOException>(() => engine.Lock(), "the lock while another process holds it");
+                other.StandardInput.Close(); other.WaitForExit();
+            }
             using (engine.Lock()) { }
         }
     }

@@ -71,7 +71,7 @@ public class WorldBuildTests(SharedRegions shared)
             Assert.Single(shared.Regions[Region.GreywindRegion].Residents, n => n.Service == Service.Trainer && n.Class == profession && n.Advanced);
         }
         var reach = Reachable(city);
-        foreach (var gate in new Tile[] { new(16, 43), new(63, 43), new(39, 26), new(40, 65) })
+        foreach (var gate in new Tile[] { new(16, 43), new(63, 43), new(39, 29), new(40, 65) })
             Assert.True(city.InTown(gate) && reach.Contains(gate), $"gate {gate}");
         Assert.DoesNotContain(city.Mobs, m => city.InTown(m.Position));
         // The old tidewatch ruins lie outside the walls and keep their restless guards.

@@ -48,15 +48,15 @@ public sealed partial class Region
         Furnish(center,100,name+" fountain");
     }
     /// <summary>
-    /// Asterfall: a walled city between x 16–63 and y 26–65 with gates west (16,43), east (63,43),
-    /// south (40,65) and north (39,26), the main street on rows 42–44 and the plaza where new
+    /// Asterfall: a walled city between x 16–63 and y 29–65 with gates west (16,43), east (63,43),
+    /// south (40,65) and north (39,29), the main street on rows 42–44 and the plaza where new
     /// adventurers arrive (CampaignWorld.Spawn). The halls are the interiors other code looks up by
     /// name: the guild halls that RefreshGuildPractice furnishes, The Astral Archive where Miren
     /// is seated, The Threadbound Lantern north of Mira's Outfitters, and the Crown Hall.
     /// </summary>
     void RebuildTowns()
     {
-        const int left=16,right=63,top=26,bottom=65;
+        const int left=16,right=63,top=29,bottom=65;
         Tile[] gates={new(left,43),new(right,43),new(39,top),new(40,bottom)};
         // The south-west corner below row 46 and west of column 30 stays outside the walls, so the
         // old tidewatch ruins and their restless guards remain in the wilds.
@@ -77,18 +77,18 @@ public sealed partial class Region
         Guards.Clear();
 
         Hall("The Quiet Knife",17,35,6,7,6,"Vessa / Rogue",Service.Trainer,7,Profession.Rogue,"");
-        Hall("Asterfall Counting House",23,33,10,6,6,"Oren / Banker",Service.Banker,7,null,"");
+        Hall("Asterfall Exchange",23,33,10,6,6,"Oren / Banker",Service.Banker,7,null,"");
         Residents.RemoveAll(n=>n.Name=="Oren / Banker"&&!InTown(n.Position));
-        Furnish(new Tile(30,34),603,"Asterfall vault door");
-        Residents.Add(new Resident("Vault",Service.Vault,new Tile(30,35),"banker",false){Role="vault"});
+        Vault("Asterfall",new Tile(29,34));
+        Residents.Add(new Resident("Asterfall Provisioner",Service.Merchant,new Tile(25,36),"merchant",false));
         Hall("Hall of Still Water",35,35,7,7,6,"Master Ren / Martial Artist",Service.Trainer,7,Profession.MartialArtist,"");
         Hall("Mira's Outfitters",44,35,7,7,6,"Mira / Outfitter",Service.Merchant,7,null,"");
         Residents.RemoveAll(n=>n.Name=="Mira / Outfitter"&&!InTown(n.Position));
-        Hall("The Threadbound Lantern",44,27,7,6,6,CampaignWorld.VeilbinderName,Service.Merchant,9,null,"veilbinder");
-        Hall("The Crown Hall",52,28,11,10,7,"King Aurelian",Service.Sage,805,null,"king");
-        Residents.Add(new Resident("Queen Seraphine",Service.Citizen,new Tile(59,32),"merchant",false){Role="queen"});
-        Residents.Add(new Resident("Pip the jester",Service.Citizen,new Tile(54,34),"merchant",false){Role="jester"});
-        foreach(var post in new Tile[]{new(54,30),new(60,30),new(55,35),new(59,35)})Guards.Add(new TownGuard(post){Royal=true});
+        Hall("The Threadbound Lantern",44,30,7,4,6,CampaignWorld.VeilbinderName,Service.Merchant,9,null,"veilbinder");
+        Hall("The Crown Hall",52,30,11,10,7,"King Aurelian",Service.Sage,805,null,"king");
+        Residents.Add(new Resident("Queen Seraphine",Service.Citizen,new Tile(59,34),"merchant",false){Role="queen"});
+        Residents.Add(new Resident("Pip the jester",Service.Citizen,new Tile(54,36),"merchant",false){Role="jester"});
+        foreach(var post in new Tile[]{new(54,32),new(60,32),new(55,37),new(59,37)})Guards.Add(new TownGuard(post){Royal=true});
         Hall("The Dawn Chapel",54,47,9,7,7,"Sister Alis / Cleric",Service.Trainer,7,Profession.Cleric,"");
         Hall("The Astral Archive",45,49,9,8,6,"Magister Orin / Wizard",Service.Trainer,7,Profession.Wizard,"");
         Residents.Add(new Resident("Seer Nyra / Thaumaturge",Service.Trainer,new Tile(51,51),Catalog.Class(Profession.Thaumaturge).Art,false){Class=Profession.Thaumaturge});
@@ -119,9 +119,9 @@ public sealed partial class Region
     {
         if(Depth==0)
         {
-            Furnish(new Tile(57,29),501,"The throne of Asterfall",1,1);
-            Furnish(new Tile(45,28),503,"Bolts of veil-thread and pack leather",2,1);
-            Furnish(new Tile(49,28),1012,"Edrin's stitching table",1,1);
+            Furnish(new Tile(57,31),501,"The throne of Asterfall",1,1);
+            Furnish(new Tile(45,31),503,"Bolts of veil-thread and pack leather",2,1);
+            Furnish(new Tile(49,31),1012,"Edrin's stitching table",1,1);
             Furnish(new Tile(45,36),1011,"Mira's counter",3,1);
             Furnish(new Tile(46,50),401,"Star charts and sealed records",2,1);
             Furnish(new Tile(58,48),403,"The chapel's dawn altar",1,1);
@@ -135,16 +135,19 @@ public sealed partial class Region
             _=>(default(Tile),null,null)
         };
         if(sage is null||Residents.Any(n=>n.Name==sage))return;
-        Residents.Add(new Resident(sage,Service.Sage,Seat(new Tile(town.X-2,town.Y-2)),"healer",false){Role="sage"});
-        Residents.Add(new Resident(extra+" Supplier",Service.Merchant,Seat(new Tile(town.X+2,town.Y-2)),"merchant",false));
-        Residents.Add(new Resident(extra+" Banker",Service.Banker,Seat(new Tile(town.X+3,town.Y)),"banker",false));
-        Residents.Add(new Resident(extra+" Tanner",Service.Tanner,Seat(new Tile(town.X-3,town.Y)),"merchant",false));
-        Residents.Add(new Resident(extra+" recall rings",Service.Merchant,Seat(new Tile(town.X+2,town.Y+2)),"merchant",false){Role="recall"});
-        if(Depth==15)Residents.Add(new Resident("Sister Meriel",Service.Sage,Seat(new Tile(town.X-2,town.Y+2)),"healer",false){Role="story"});
+        // The town's exchange: its trader, banker and wall vault under one roof in the south-east
+        // of the square.
+        Hall(extra+" Exchange",town.X+1,town.Y+1,5,5,6,extra+" Supplier",Service.Merchant,7,null,"");
+        Residents.Add(new Resident(extra+" Banker",Service.Banker,new Tile(town.X+4,town.Y+3),"banker",false));
+        Vault(extra,new Tile(town.X+2,town.Y+2));
+        Residents.Add(new Resident(sage,Service.Sage,Seat(new Tile(town.X-2,town.Y-2),true),"healer",false){Role="sage"});
+        Residents.Add(new Resident(extra+" Tanner",Service.Tanner,Seat(new Tile(town.X-3,town.Y),true),"merchant",false));
+        Residents.Add(new Resident(extra+" recall rings",Service.Merchant,Seat(new Tile(town.X+2,town.Y-2),true),"merchant",false){Role="recall"});
+        if(Depth==15)Residents.Add(new Resident("Sister Meriel",Service.Sage,Seat(new Tile(town.X-2,town.Y+2),true),"healer",false){Role="story"});
         if(Depth==GreywindRegion)
             foreach(var profession in Enum.GetValues<Profession>())
-                Residents.Add(new Resident(extra+" "+Catalog.Class(profession).Name+" master",Service.Trainer,Seat(new Tile(town.X-4+2*(int)profession,town.Y+3)),Catalog.Class(profession).Art,true){Class=profession});
-        foreach(var post in new Tile[]{new(town.X-5,town.Y),new(town.X+5,town.Y)})Guards.Add(new TownGuard(Seat(post)));
+                Residents.Add(new Resident(extra+" "+Catalog.Class(profession).Name+" master",Service.Trainer,Seat(new Tile(town.X-4+2*(int)profession,town.Y+3),true),Catalog.Class(profession).Art,true){Class=profession});
+        foreach(var post in new Tile[]{new(town.X-5,town.Y),new(town.X+5,town.Y)})Guards.Add(new TownGuard(Seat(post,true)));
     }
     /// <summary>
     /// The story sites QuestCatalog's site steps name and the residents who give those quests,
@@ -248,16 +251,25 @@ public sealed partial class Region
         }
     }
     /// <summary>
-    /// The open, dry square nearest the wanted one that nothing else stands on, no door touches and
-    /// no travel link uses; ties go to the lower Y, then the lower X.
+    /// The open, dry square nearest the wanted one (inside the town when asked) that nothing else
+    /// stands on, no door touches and no travel link uses; ties go to the lower Y, then the lower X.
     /// </summary>
-    Tile Seat(Tile near)=>Enumerable.Range(1,Width-2).SelectMany(x=>Enumerable.Range(1,Height-2).Select(y=>new Tile(x,y)))
+    Tile Seat(Tile near,bool inTown=false)=>Enumerable.Range(1,Width-2).SelectMany(x=>Enumerable.Range(1,Height-2).Select(y=>new Tile(x,y)))
         .OrderBy(t=>CampaignWorld.Distance(t,near)).ThenBy(t=>t.Y).ThenBy(t=>t.X)
-        .First(t=>TenDry(t)&&Open(t)&&At(t) is not (Ground.FoulWater or Ground.Acid or Ground.Up or Ground.Down or Ground.Portal)&&!ThemeOccupied(t)&&!DoorApproach(t));
+        .First(t=>TenDry(t)&&Open(t)&&At(t) is not (Ground.FoulWater or Ground.Acid or Ground.Up or Ground.Down or Ground.Portal)&&!ThemeOccupied(t)&&!DoorApproach(t)&&(!inTown||InTown(t)));
     /// <summary>
     /// A story site with its sign. Nocturne's signs are left out: the night pass turns every
     /// art-707 prop there into the refuge's own marker.
     /// </summary>
+    /// <summary>
+    /// A three-wide vault door on a hall's back row with its keeper standing at it, the way
+    /// RefreshWideVaults leaves one.
+    /// </summary>
+    void Vault(string town,Tile at)
+    {
+        Props.Add(new TownProp(at,603,town+" vault",Ground.Floor,3,1));
+        Residents.Add(new Resident(town+" Vault",Service.Vault,at,"banker",false){Role="vault"});
+    }
     void Site(string id,string title,Tile near,string text)
     {
         var at=Seat(near);
