@@ -50,7 +50,7 @@ namespace Zennevo.LauncherTests
             int port; TcpListener probe = new TcpListener(IPAddress.Loopback, 0); probe.Start(); port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
             Url = "http://127.0.0.1:" + port + "/";
             PublicKeyFile = Path.Combine(keyDir, "release-key.xml");
-            string args = Dll + " --port " + port + " --key \"" + Path.Combine(keyDir, "realm-key.xml") + "\" --public-key \"" + PublicKeyFile + "\" --version " + version
+            string args = Dll + " --port " + port + " --key \"" + Path.Combine(keyDir, "realm-key.xml") + "\" --public-key \"" + PublicKeyFile + "\" --data \"" + Path.Combine(keyDir, "realm-data") + "\" --version " + version
                 + (release != null ? " --release \"" + release + "\"" : "") + " " + string.Join(" ", options);
             process = Process.Start(new ProcessStartInfo("dotnet", args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
             var ready = new ManualResetEventSlim();

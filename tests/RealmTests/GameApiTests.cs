@@ -58,8 +58,8 @@ public sealed class GameApiTests(RealmProcess realm)
     {
         var client = Client();
         await client.SignIn("mova", register: true);
-        await client.Enter("Mova", create: true);
-        Tile origin = client.Replica.Position, next = Step(client);
+        var entered = await client.Enter("Mova", create: true);
+        Tile origin = client.Replica.Position, next = Step(client, entered);
         Assert.True(client.Replica.Move(next));
 
         var frame = await client.Play();
@@ -81,8 +81,7 @@ public sealed class GameApiTests(RealmProcess realm)
     {
         var client = Client();
         await client.SignIn("lena", register: true);
-        await client.Enter("Lena", create: true);
-        Tile next = Step(client);
+        Tile next = Step(client, await client.Enter("Lena", create: true));
         client.Replica.Move(next);
         for (int i = 0; i < 50 && client.Replica.Position != next; i++) await client.Play();
         Assert.Equal(HttpStatusCode.OK, (await client.Post("/api/leave", new { })).Status);
@@ -151,11 +150,34 @@ public sealed class GameApiTests(RealmProcess realm)
         Assert.Equal("The bridge is open.", Assert.Single((await player.Play()).Notices).Text);
     }
 
-    /// <summary>The first open neighbour with a route, as the game's online check picks it.</summary>
-    static Tile Step(RealmClient client)
+    [Fact]
+    public async Task Players_see_each_other_tell_and_group_in_the_shared_world()
+    {
+        var tara = Client();
+        await tara.SignIn("tara", register: true);
+        await tara.Enter("Tara", create: true);
+        var bram = Client();
+        await bram.SignIn("bram", register: true);
+        Assert.Contains((await bram.Enter("Bram", create: true)).Players, p => p.Name == "Tara");
+
+        tara.Replica.Chat("/tell Bram meet me at the fountain");
+        tara.Replica.PartyAction("invite", "Bram");
+        await tara.Play();
+        var heard = await bram.Play();
+        Assert.Contains(heard.ChatSignals, c => c.Kind == "tell" && c.Sender == "Tara" && c.Body == "meet me at the fountain");
+        Assert.Equal("Tara", heard.Party.Invitation);
+
+        bram.Replica.PartyAction("accept", "Tara");
+        var grouped = await bram.Play();
+        Assert.Equal(["Bram", "Tara"], grouped.Party.Members.Select(m => m.Name).Order());
+        Assert.Equal("Tara", grouped.Party.Leader);
+    }
+
+    /// <summary>The first open neighbour with a route, as the game's online check picks it, that no other player stands on.</summary>
+    static Tile Step(RealmClient client, WorldFrame frame)
     {
         Tile origin = client.Replica.Position;
         return new[] { new Tile(origin.X + 1, origin.Y), new Tile(origin.X, origin.Y + 1), new Tile(origin.X - 1, origin.Y) }
-            .First(t => client.Replica.Map.Open(t) && client.Replica.Route(t).Count > 1);
+            .First(t => client.Replica.Map.Open(t) && client.Replica.Route(t).Count > 1 && frame.Players.All(p => p.Position != t));
     }
 }

@@ -47,6 +47,8 @@ public sealed class RealmClient(string url, string version = ClientRelease.Versi
 {
     static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(2) };
     static readonly JsonSerializerOptions WebJson = new(JsonSerializerDefaults.Web);
+    /// <summary>Built once: a replica takes its own view of each region, and building forty takes seconds.</summary>
+    static readonly Lazy<Region[]> Regions = new(() => Enumerable.Range(0, 40).Select(i => new Region(i)).ToArray());
     public string Token = "";
     public FrameDecoder Decoder = new();
     public CampaignWorld Replica;
@@ -82,7 +84,7 @@ public sealed class RealmClient(string url, string version = ClientRelease.Versi
             create ? new CharacterChoice(name, Profession.Wizard, 0, CharacterChoice.Preset(Profession.Wizard)) : new { Name = name });
         Assert.True(status == HttpStatusCode.OK, body);
         var frame = JsonSerializer.Deserialize<WorldFrame>(body, StateCodec.Options);
-        Replica = new CampaignWorld(frame.Choice);
+        Replica = new CampaignWorld(frame.Choice, 731, false, Regions.Value);
         Replica.ApplyFrame(frame);
         sequence = frame.Ack;
         Replica.AttachReplica(c => queued.Add(c with { Sequence = ++sequence }));

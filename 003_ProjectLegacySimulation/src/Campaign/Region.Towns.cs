@@ -258,10 +258,6 @@ public sealed partial class Region
         .OrderBy(t=>CampaignWorld.Distance(t,near)).ThenBy(t=>t.Y).ThenBy(t=>t.X)
         .First(t=>TenDry(t)&&Open(t)&&At(t) is not (Ground.FoulWater or Ground.Acid or Ground.Up or Ground.Down or Ground.Portal)&&!ThemeOccupied(t)&&!DoorApproach(t)&&(!inTown||InTown(t)));
     /// <summary>
-    /// A story site with its sign. Nocturne's signs are left out: the night pass turns every
-    /// art-707 prop there into the refuge's own marker.
-    /// </summary>
-    /// <summary>
     /// A three-wide vault door on a hall's back row with its keeper standing at it, the way
     /// RefreshWideVaults leaves one.
     /// </summary>
@@ -270,6 +266,10 @@ public sealed partial class Region
         Props.Add(new TownProp(at,603,town+" vault",Ground.Floor,3,1));
         Residents.Add(new Resident(town+" Vault",Service.Vault,at,"banker",false){Role="vault"});
     }
+    /// <summary>
+    /// A story site with its sign. Nocturne's signs are left out: the night pass turns every
+    /// art-707 prop there into the refuge's own marker.
+    /// </summary>
     void Site(string id,string title,Tile near,string text)
     {
         var at=Seat(near);
