@@ -8,7 +8,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
 {
     // Private messages ("tells"): one conversation per person for the session, laid out and
     // scrolled like the group chat in Program.6.cs.
-    private static Rectangle TellHistoryButton => new(384, 86, 96, 18);
+    private static Rectangle TellHistoryButton => new(384, 86, 30, 18);
     private static Rectangle TellWindow => new(70, 140, 680, 610);
     private static Rectangle TellClose => new(690, 156, 38, 34);
     private static Rectangle TellPrevious => new(90, 204, 90, 30);
@@ -24,11 +24,13 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     /// </summary>
     private string? VisibleTell => TellNames.FirstOrDefault(n => !tellConversations[n].Dismissed);
     /// <summary>
-    /// The badge sits right of the history button and is as wide as its label plus the 15 px X.
+    /// The badge sits right of the history button and is as wide as its label plus the 15 px X;
+    /// as on the trade badge, names longer than 11 characters are cut to 10 and an ellipsis.
     /// </summary>
     private Rectangle TellBadge => VisibleTell is { } name
-        ? new(TellHistoryButton.Right + 8, TellHistoryButton.Y, TextWidth("TELL · " + name, Math.Max(10, (int)Math.Round(16 * Math.Max(expanded ? .82f : .65f, .68f) * UiScale))) + 32, 18)
+        ? new(TellHistoryButton.Right + 8, TellHistoryButton.Y, TextWidth(TellBadgeLabel(name), Math.Max(10, (int)Math.Round(16 * Math.Max(expanded ? .82f : .65f, .68f) * UiScale))) + 32, 18)
         : Rectangle.Empty;
+    private static string TellBadgeLabel(string name) => "TELL · " + (name.Length > 11 ? name[..10] + "…" : name);
     private Vector2 MeasureString(string text) => new(TextWidth(text, TellFont), TellLineHeight);
 
     private void ReceiveTell(ChatSignal signal)
@@ -168,18 +170,22 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     }
     private void DrawTellBadge()
     {
+        // The compact list covers the badge row, so, like the trade badge under its own window,
+        // the badges are hidden while it is open.
+        if (modal == "tell-list") return;
         Panel(TellHistoryButton, TellHistoryButton.Contains(pointerPosition) ? gold : null);
-        Text("✉ TELLS", TellHistoryButton.X + 8, TellHistoryButton.Y + 1, gold, .68f);
+        Text("✉", TellHistoryButton.X + 8, TellHistoryButton.Y + 1, gold, .68f);
         if (VisibleTell is not { } name) return;
         var badge = TellBadge; var c = tellConversations[name];
         // Pulses for two seconds after a message, like the group tab.
         Fill(badge, uiTime < c.PulseUntil ? Color.Lerp(new Color(43, 33, 58), Color.MediumPurple, 0.3f + 0.2f * MathF.Sin((float)uiTime * 7)) : new Color(43, 33, 58));
         Fill(new Rectangle(badge.X, badge.Bottom - 1, badge.Width, 1), c.Unread > 0 ? Color.LightSkyBlue : Color.MediumPurple);
-        Text("TELL · " + name, badge.X + 6, badge.Y + 1, c.Unread > 0 ? Color.White : ink, .68f);
+        Text(TellBadgeLabel(name), badge.X + 6, badge.Y + 1, c.Unread > 0 ? Color.White : ink, .68f);
         Text("×", badge.Right - 12, badge.Y - 1, ink, .9f);
     }
     private bool ClickTellBadge(Point p)
     {
+        if (modal == "tell-list") return false;
         if (TellHistoryButton.Contains(p)) { OpenTellHistory(); return true; }
         if (VisibleTell is not { } name || !TellBadge.Contains(p)) return false;
         // The right 15 px are the notice's X: it dismisses the notice only, keeping the history

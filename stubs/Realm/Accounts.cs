@@ -29,7 +29,6 @@ namespace Zennevo.Realm
         public Accounts(string folder)
         {
             this.folder = folder;
-            Directory.CreateDirectory(Path.Combine(folder, "characters"));
             string file = Path.Combine(folder, "accounts.json");
             if (File.Exists(file)) foreach (Account account in JsonSerializer.Deserialize<List<Account>>(File.ReadAllText(file))) accounts[account.Name] = account;
             string items = Path.Combine(folder, "items.json");
@@ -68,7 +67,6 @@ namespace Zennevo.Realm
         public void Store(Account account, CampaignWorld world)
         {
             var save = new CharacterSave(StateCodec.Capture(world), world.Regions.Select(r => r.Explored.ToArray()).ToArray(), new CharacterOverview(world.Hero.Level, world.Map.Name));
-            Directory.CreateDirectory(Path.GetDirectoryName(SavePath(account, world.Hero.Name)));
             Write(SavePath(account, world.Hero.Name), JsonSerializer.Serialize(save, StateCodec.Options));
             Write(Path.Combine(folder, "items.json"), JsonSerializer.Serialize(Catalog.Items.Where(p => p.Value.DefinitionId != null).ToDictionary(), StateCodec.Options));
         }
@@ -86,6 +84,7 @@ namespace Zennevo.Realm
 
         static void Write(string path, string text)
         {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path + ".tmp", text);
             File.Move(path + ".tmp", path, true);
         }

@@ -38,6 +38,7 @@ namespace Zennevo.Realm
         readonly object gate = new();
         readonly Dictionary<string, Session> sessions = new();
         readonly Dictionary<string, int> staff = new(StringComparer.OrdinalIgnoreCase);
+        readonly List<System.Runtime.InteropServices.PosixSignalRegistration> stopping = new();
         RealmServer server;
         Accounts accounts;
         string invitation, clientVersion;
@@ -58,7 +59,9 @@ namespace Zennevo.Realm
             // Building the forty regions takes a while, so it starts at once rather than on the first entry.
             var started = Stopwatch.StartNew();
             building = Task.Run(() => { var world = new SharedCampaign(); Console.WriteLine($"Game world ready ({started.Elapsed.TotalSeconds:0.0} s)."); return world; });
-            AppDomain.CurrentDomain.ProcessExit += (_, _) => { lock (gate) foreach (Session s in sessions.Values.Where(s => s.World != null)) accounts.Store(s.Account, s.World); };
+            // Stopping the stand-in (Ctrl+C, kill) saves the characters in the world first.
+            foreach (var signal in new[] { System.Runtime.InteropServices.PosixSignal.SIGINT, System.Runtime.InteropServices.PosixSignal.SIGTERM })
+                stopping.Add(System.Runtime.InteropServices.PosixSignalRegistration.Create(signal, _ => { lock (gate) foreach (Session s in sessions.Values.Where(s => s.World != null)) accounts.Store(s.Account, s.World); }));
 
             server.Map("POST", "/api/register", Api(Register, false));
             server.Map("POST", "/api/login", Api(Login, false));

@@ -51,8 +51,8 @@ namespace Zennevo.Realm
             server.Online = () => online;
             if (server.Option("shutdown-in") is string minutes) server.ShutdownAt = DateTimeOffset.UtcNow.AddMinutes(double.Parse(minutes, System.Globalization.CultureInfo.InvariantCulture));
             server.Map("GET", "/health", c => Json(c, server.ShutdownAt is DateTimeOffset at
-                ? new Dictionary<string, object> { ["game"] = "Zennevo", ["online"] = server.Online(), ["shutdownAt"] = at.ToString("o") }
-                : new Dictionary<string, object> { ["game"] = "Zennevo", ["online"] = server.Online() }));
+                ? new Dictionary<string, object> { ["game"] = "Zennevo", ["online"] = server.Online(), ["shutdownAt"] = at.ToString("o"), ["protocol"] = ProjectLegacy.Simulation.Online.OnlineProtocol.Version, ["clientVersion"] = server.Option("client-version", ProjectLegacy.Simulation.Online.ClientRelease.Version) }
+                : new Dictionary<string, object> { ["game"] = "Zennevo", ["online"] = server.Online(), ["protocol"] = ProjectLegacy.Simulation.Online.OnlineProtocol.Version, ["clientVersion"] = server.Option("client-version", ProjectLegacy.Simulation.Online.ClientRelease.Version) }));
             // News: the text of --news-file, read again on every request (so it can change while running), else --news.
             server.Map("GET", "/launcher-news", c => Json(c, new Dictionary<string, object> {
                 ["news"] = server.Option("news-file") is string file && File.Exists(file) ? File.ReadAllText(file) : server.Option("news", "") }));
