@@ -22,7 +22,10 @@ namespace Zennevo.Launcher
         /// cannot escape the closing quote on the command line.
         /// </summary>
         public static string Quote(string value) { return "\"" + value.Replace("\"", "").TrimEnd('\\') + "\""; }
-        public static void Start(string file, string args = "") { Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = true, WorkingDirectory = Path.GetDirectoryName(file) }); }
+        [DllImport("libc")]
+        private static extern int chmod(string path, uint mode);
+        /// <summary>Release files carry no Unix mode, so under Mono the file started is made executable (0755) first.</summary>
+        public static void Start(string file, string args = "") { if (Environment.OSVersion.Platform == PlatformID.Unix) chmod(file, 493); Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = true, WorkingDirectory = Path.GetDirectoryName(file) }); }
         public static void Link(string url) { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
         [STAThread]
         static int Main(string[] args)

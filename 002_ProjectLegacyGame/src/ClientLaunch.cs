@@ -76,11 +76,17 @@ public static class ClientLaunch
     {
         string launcher = Path.Combine(AppContext.BaseDirectory, "Zennevo.exe");
         if (args.Length > 0 || Environment.GetEnvironmentVariable("WATCHPOST_SMOKE_TEST") == "1" || !File.Exists(launcher)) return false;
+        StartLauncher(launcher);
+        return true;
+    }
+
+    /// <summary>Starts the launcher Zennevo.exe at the given path from its own folder.</summary>
+    public static void StartLauncher(string launcher)
+    {
         // The launcher is a .NET Framework program: Windows runs it directly, elsewhere Mono does.
         var start = OperatingSystem.IsWindows() ? new ProcessStartInfo(launcher) : new ProcessStartInfo("mono", [launcher]);
         start.WorkingDirectory = AppContext.BaseDirectory;
         start.UseShellExecute = false;
         Process.Start(start)?.Dispose();
-        return true;
     }
 }

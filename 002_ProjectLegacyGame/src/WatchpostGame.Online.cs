@@ -120,7 +120,8 @@ public sealed partial class WatchpostGame
             : "https://downloads.example/download.html";
         try
         {
-            Process.Start(new ProcessStartInfo(target) { UseShellExecute = true });
+            if (File.Exists(portable)) ClientLaunch.StartLauncher(portable);
+            else Process.Start(new ProcessStartInfo(target) { UseShellExecute = true });
             // The game exits only after a local installer was started, so the installer can
             // replace this executable; opening the web page leaves the game running.
             if (File.Exists(portable)) Exit();

@@ -93,6 +93,7 @@ namespace Zennevo.Realm
                     if (signedIn && !sessions.TryGetValue(token, out session)) throw new Refused(401, "Your session has ended. Sign in again.");
                     if (session != null) session.Seen = DateTime.UtcNow;
                     result = work(session, path ? context.Request.Url.AbsolutePath : body);
+                    if (session != null) session.Seen = DateTime.UtcNow; // a long first entry (the world still building) is not idleness
                 }
             }
             catch (Refused refused) { await Error(context, refused.Status, refused.Message); return; }
