@@ -236,7 +236,7 @@ public sealed partial class WatchpostGame
             // Coin count and bag identity are noted before making a second character, so switching
             // back can prove each world kept its own state and no bag was shared.
             var first = campaign!; first.Test("coins"); var coins = first.Hero.Coins;
-            choice = choice with { Name = "Second traveller", Class = Profession.Knight, Scores = CharacterChoice.Preset(Profession.Knight) };
+            choice = choice with { Name = "Second", Surname = "Traveller", Class = Profession.Knight, Scores = CharacterChoice.Preset(Profession.Knight) };
             StartCampaign();
             var second = campaign!;
             // The lobby click points pick the first and second characters by screen position.

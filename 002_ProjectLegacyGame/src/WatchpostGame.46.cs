@@ -372,7 +372,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
                     // contains any one of the tokens.
                     if (layerFilter != null && !layerFilter.Split(',').Any(token => name.Contains(token, StringComparison.Ordinal))) continue;
                     if (evidenceOutfit != null && outfit != evidenceOutfit) continue;
-                    using var target = new RenderTarget2D(GraphicsDevice, 1536, 1104, false, SurfaceFormat.Color, DepthFormat.None);
+                    using var target = new RenderTarget2D(GraphicsDevice, 1536, 1104, false, SurfaceFormat.Color, DepthFormat.None, 0, RenderTargetUsage.PreserveContents);
                     GraphicsDevice.SetRenderTarget(target); GraphicsDevice.Clear(new(18, 28, 34)); sprites.Begin(samplerState: SamplerState.LinearClamp);
                     var sample = VisualFixtureHero(profession, female, outfit);
                     if (evidenceItem != null) sample.Gear["Chest"] = evidenceItem;

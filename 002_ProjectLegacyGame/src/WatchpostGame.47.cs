@@ -260,8 +260,8 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             .Concat(new (Tile, string)[]
             {
                 (new(41, 46), "Sage Elowen"), (new(36, 47), "Ilya · Healer"),
-                (new(43, 44), "Lumen · Recall rings"), (new(39, 16), "Fountain of First Light"),
-                (new(39, 6), "North gate · forest stair"), (new(63, 43), "East gate · Willowcross"),
+                (new(43, 44), "Lumen · Recall rings"), (new(39, 46), "Fountain of First Light"),
+                (new(39, 29), "North gate · forest stair"), (new(63, 43), "East gate · Willowcross"),
                 (new(16, 43), "West gate · meadows"), (new(40, 65), "South gate · shore road"),
             }).ToArray();
     }

@@ -163,6 +163,8 @@ namespace Zennevo.Realm
             world.SetSkinRank(session.Rank);
             world.ApplyOnlinePermissions(session.Rank >= 25, capabilities.Contains("invulnerable"), capabilities.Contains("survey"), capabilities.Contains("alterPace"));
             session.World = world; session.Choice = choice; session.Encoder = new FrameEncoder(); session.Ack = 0;
+            // The client builds its own forty regions before its first poll, which can take minutes on a slow machine.
+            session.Seen = DateTime.UtcNow.AddMinutes(3);
             accounts.Store(session.Account, world);
             return Frame(session);
         }

@@ -12,13 +12,13 @@ public class CampaignJobTests1(SharedRegions shared)
     static void SetLevel(CampaignWorld world, int level) => typeof(Adventurer).GetProperty(nameof(Adventurer.Level))!.SetValue(world.Hero, level);
 
     /// <summary>An open dungeon square with a fresh orc beside it; the caller removes the orc.</summary>
-    (CampaignWorld World, Creature Orc) BesideAnOrc(Profession profession)
+    (CampaignWorld World, Creature Orc, Region Map) BesideAnOrc(Profession profession)
     {
         var world = shared.World(profession);
-        var map = shared.Regions[1];
-        var at = SharedRegions.OpenSquare(map, 2)!.Value;
-        SharedRegions.Place(world, 1, at);
-        return (world, map.Spawn("orc", at.X + 1, at.Y, 1));
+        var map = shared.Regions.Skip(1).First(r => SharedRegions.OpenSquare(r, 1) is not null);
+        var at = SharedRegions.OpenSquare(map, 1)!.Value;
+        SharedRegions.Place(world, map.Depth, at);
+        return (world, map.Spawn("orc", at.X + 1, at.Y, 1), map);
     }
 
     [Fact] // job 9: the creation screen's checks (CreationClick → CharacterChoice.Validate → new CampaignWorld)
@@ -40,14 +40,16 @@ public class CampaignJobTests1(SharedRegions shared)
     public void TheLobbyIsOpenFromTownButNotFromAFightInTheWilds()
     {
         Assert.True(shared.World().TryReturnToLobby());
-        var (world, orc) = BesideAnOrc(Profession.Knight);
+        var (world, orc, map) = BesideAnOrc(Profession.Knight);
         try
         {
+            WaitReady(world);
+            Assert.True(world.Attack(orc.Position));
             Assert.True(world.InCombat);
             Assert.False(world.TryReturnToLobby());
             Assert.StartsWith("Leave combat for 30 seconds", world.Messages[^1]);
         }
-        finally { shared.Regions[1].Mobs.Remove(orc); }
+        finally { map.Mobs.Remove(orc); }
     }
 
     [Fact] // job 12: a map click selects a route (SelectMove), a second click confirms it; a stair click travels
@@ -55,8 +57,10 @@ public class CampaignJobTests1(SharedRegions shared)
     {
         var world = shared.World();
         var start = world.Position;
-        Assert.False(world.SelectMove(new Tile(start.X + world.MovementLimit + 5, start.Y)));
-        Assert.Null(world.Selection);
+        // A far click is cut to the first squares of the route, within the movement limit.
+        Assert.True(world.SelectMove(new Tile(start.X, start.Y + world.MovementLimit + 5)));
+        Assert.InRange(CampaignWorld.Distance(start, world.Selection!.Value), 1, world.MovementLimit);
+        world.CancelMove();
         var near = Enumerable.Range(-2, 5).SelectMany(dx => Enumerable.Range(-2, 5).Select(dy => new Tile(start.X + dx, start.Y + dy)))
             .First(t => CampaignWorld.Distance(t, start) == 2 && world.SelectMove(t) && world.Selection == t);
         Assert.Equal(start, world.Position);
@@ -74,7 +78,7 @@ public class CampaignJobTests1(SharedRegions shared)
     [Fact] // jobs 13 and 14: clicking a creature targets it, Tab cycles, the attack and a warmed spell's hold and release
     public void ATargetedCreatureCanBeAttackedAndAWarmedSpellIsHeldUntilReleasedOrDismissed()
     {
-        var (world, orc) = BesideAnOrc(Profession.Wizard);
+        var (world, orc, map) = BesideAnOrc(Profession.Wizard);
         try
         {
             Assert.True(world.SelectTarget(orc.Id));
@@ -87,7 +91,7 @@ public class CampaignJobTests1(SharedRegions shared)
             Assert.False(world.UseAbility(spell.Id, orc.Position));
             Assert.StartsWith("Warm this spell first", world.Messages[^1]);
             WaitReady(world);
-            int mana = world.Hero.Mana;
+            var mana = world.Hero.Mana;
             Assert.True(world.Warm(spell.Id));
             Assert.True(world.Hero.Mana < mana);
             Assert.Equal(spell.Id, world.Warming?.Id);
@@ -101,7 +105,7 @@ public class CampaignJobTests1(SharedRegions shared)
             Assert.True(world.Attack(orc.Position));
             Assert.True(world.InCombat);
         }
-        finally { shared.Regions[1].Mobs.Remove(orc); }
+        finally { map.Mobs.Remove(orc); }
     }
 
     [Fact] // job 15: reading a discovery scroll from the pack copies it into the spellbook

@@ -9,14 +9,18 @@ namespace ProjectLegacy.Simulation.Tests;
 [Collection("world")]
 public class CampaignJobTests2(SharedRegions shared)
 {
-    /// <summary>Stands the hero on an open tile beside the named Asterfall resident.</summary>
+    /// <summary>Stands the hero on an open tile from which the Asterfall resident serves.</summary>
     static Resident Beside(CampaignWorld world, Func<Resident, bool> who)
     {
         var npc = world.Map.Residents.First(who);
-        var spot = Enumerable.Range(-1, 3).SelectMany(dx => Enumerable.Range(-1, 3).Select(dy => new Tile(npc.Position.X + dx, npc.Position.Y + dy)))
-            .First(t => t != npc.Position && world.Map.Open(t) && world.Map.Residents.All(n => n.Position != t));
-        SharedRegions.Place(world, 0, spot);
-        return npc;
+        // A vault is served from the front of its three-wide door, so the spot is the first open one in reach.
+        foreach (var spot in Enumerable.Range(-2, 5).SelectMany(dy => Enumerable.Range(-2, 5).Select(dx => new Tile(npc.Position.X + dx, npc.Position.Y + dy)))
+            .Where(t => world.Map.Open(t) && world.Map.Residents.All(n => n.Position != t)))
+        {
+            SharedRegions.Place(world, 0, spot);
+            if (world.WithinServiceRange(npc)) return npc;
+        }
+        throw new InvalidOperationException("No open tile in reach of " + npc.Name);
     }
 
     [Fact]
@@ -95,12 +99,15 @@ public class CampaignJobTests2(SharedRegions shared)
         Assert.True(world.BankMoney(100, false));
         Assert.Equal((500L, 0L), (world.Hero.Coins, world.Hero.BankCoins));
         world.Hero.Bag["balm"] = 2;
+        Assert.False(world.BankItem("balm", true));
+        Beside(world, n => n.Service == Service.Vault);
         Assert.True(world.BankItem("balm", true));
         Assert.Equal(1, world.Hero.Vault["balm"]);
         Assert.True(world.BankItem("balm", false));
         Assert.False(world.Hero.Vault.ContainsKey("balm"));
         Assert.Equal(2, world.Hero.Bag["balm"]);
         // 25 platinum: the bank pays what it holds and the purse the rest.
+        Beside(world, n => n.Service == Service.Banker);
         world.Hero.BankCoins = 100_000;
         world.Hero.Coins = CampaignWorld.VaultUpgradePrice - 100_000 - 1;
         Assert.False(world.UpgradeVault());
@@ -152,6 +159,7 @@ public class CampaignJobTests2(SharedRegions shared)
         Assert.Equal(("round-robin", "collector"), (realm.ViewParty(bran).LootMode, realm.ViewParty(bran).CoinMode));
 
         tess.Hero.Bag["balm"] = 3;
+        var brans = bran.Hero.Bag.GetValueOrDefault("balm");
         bran.Hero.Coins = 200;
         Assert.True(tess.BeginTrade("Bran", "balm", 2));
         var offer = realm.ViewTrade(bran);
@@ -162,7 +170,7 @@ public class CampaignJobTests2(SharedRegions shared)
         Assert.True(tess.AcceptTrade(terms.Id, terms.Revision));
         Assert.True(bran.AcceptTrade(terms.Id, terms.Revision));
         Assert.Equal(1, tess.Hero.Bag["balm"]);
-        Assert.Equal(2, bran.Hero.Bag["balm"]);
+        Assert.Equal(brans + 2, bran.Hero.Bag["balm"]);
         Assert.Equal(150, bran.Hero.Coins);
         Assert.Null(realm.ViewTrade(tess));
         Assert.True(bran.PartyAction("leave", ""));
