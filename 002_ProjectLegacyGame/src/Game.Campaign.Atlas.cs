@@ -252,19 +252,19 @@ public sealed partial class WatchpostGame
         if (a.Contains("--campaign-lobby")) { OpenLobby(); return; }
         if (a.Contains("--campaign-lessons"))
         {
-            SmokeWalkTo(new Tile(47, 52));
+            SmokeWalkTo(new Tile(49, 57)); campaign!.ToggleDoor(new Tile(49, 56)); SmokeWalkTo(new Tile(49, 54));
             InteractCampaign(campaign!.Nearby(Service.Trainer)!);
             ModalClick(new(900, 205), 1);
             // Coins are read between the two clicks so that only the lesson purchase counts toward
             // the price check.
             var before = campaign!.Hero.Coins;
-            ModalClick(new(930, 295), 2);
+            ModalClick(LessonButton(0).Center, 2);
             if (modal is not "lessons" || before - campaign.Hero.Coins != campaign.LessonPrice("Casting"))
                 throw new InvalidOperationException("Trainer lesson UI failed to buy instruction.");
         }
         if (a.Contains("--campaign-vault"))
         {
-            SmokeWalkTo(new Tile(31, 36));
+            SmokeWalkTo(new Tile(28, 39)); campaign!.ToggleDoor(new Tile(28, 38)); SmokeWalkTo(new Tile(29, 35));
             InteractCampaign(campaign!.Nearby(Service.Vault)!);
             // Putting balm in the vault and taking it back must leave the bag count unchanged and
             // the vault empty.
@@ -364,7 +364,7 @@ public sealed partial class WatchpostGame
         if (a.Contains("--campaign-character")) modal = "character";
         if (a.Contains("--campaign-bank"))
         {
-            SmokeWalkTo(new Tile(26, 36)); InteractCampaign(campaign!.Nearby(Service.Banker)!);
+            SmokeWalkTo(new Tile(28, 39)); campaign!.ToggleDoor(new Tile(28, 38)); SmokeWalkTo(new Tile(28, 37)); InteractCampaign(campaign!.Nearby(Service.Banker)!);
             long before = campaign.Hero.Coins;
             // The bank check expects both the bank balance and the purse to move by exactly 100
             // each way.

@@ -191,8 +191,8 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
                 CampaignClick(QuestButton.Center, 1);
                 if (modal != "journal" || live.AcceptedQuests.Count != 1) throw new Exception("Journal not connected to accepted quests."); break;
             case "--campaign-v8-tanner":
-                SmokeWalkTo(new(27, 58)); live.Test("hides"); live.Test("coins"); InteractCampaign(live.Nearby(Service.Tanner));
-                ModalClick(new(700, 400), 1);
+                SmokeWalkTo(new(56, 59)); live.Test("hides"); live.Test("coins"); InteractCampaign(live.Nearby(Service.Tanner));
+                ModalClick(new(957, 331), 1);
                 if (!live.Hero.Bag.ContainsKey("tanned-jerkin")) throw new Exception("Tanner crafting UI failed."); break;
             case "--campaign-v8-settings":
                 CampaignClick(SettingsButton.Center, 1); ModalClick(new(400, 210), 2);

@@ -94,7 +94,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     private int heardDoor;
     private FrontScreen front;
     private CampaignWorld? campaign;
-    private CharacterChoice choice = new("Wayfarer", Profession.Knight, 0, CharacterChoice.Preset(Profession.Knight));
+    private CharacterChoice choice = new("Wayfarer", Profession.Wizard, 0, CharacterChoice.Preset(Profession.Wizard));
     /// <summary>
     /// Readonly, so this value is fixed once the game is constructed.
     /// </summary>
