@@ -77,7 +77,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         if (!ItemizationScenes.Contains(scene)) return false;
         var profession = scene.Contains("knight") ? Profession.Knight : scene.Contains("martial") ? Profession.MartialArtist : Profession.Wizard;
         var regions = campaign.Regions;
-        choice = new("Equipment review", profession, 0, CharacterChoice.Preset(profession), 0, -1, 0, "");
+        choice = new("Equipment", profession, 0, CharacterChoice.Preset(profession), 0, -1, 0, "Review");
         // A fresh campaign with a fixed seed keeps the review scene the same on every run, and it
         // keeps the current regions.
         campaign = new(choice, 731, true, regions);

@@ -355,7 +355,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         p.Equals(name, StringComparison.OrdinalIgnoreCase));
 
     string PreferencesPath => preferencesFixturePath ??
-        System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Zennevo", "client-settings.json");
+        System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Zennevo", "client-settings.json");
     /// <summary>
     /// Settings are written only when a fixture path is set or the launch is not an automated
     /// smoke, screenshot or campaign run.

@@ -76,9 +76,9 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     private int bankDenomination;
     private int vaultPage;
     private static readonly Rectangle BankUpgrade;
-    private int bankCoinSource;
+    private int bankCoinSource = -1;
     private Point bankPickupPoint;
-    private int bankQuantitySource;
+    private int bankQuantitySource = -1;
     private static readonly string[] BankingInterfaceScenes;
     private static readonly string[] BuffTypeKeys;
     private static readonly int[] BuffAtlasColumns;
