@@ -338,9 +338,9 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         else
         {
             Tile companionDrop = new(w.Position.X + 1, w.Position.Y);
-            onlinePeers = [new PlayerAppearance("Fallen companion", companionDrop,
+            onlinePeers = [new PlayerAppearance("Companion", companionDrop,
                 0, Profession.Knight, 12, 0, 0, new Dictionary<string, string>(), "Empty hand", "Empty hand")];
-            selectedPlayer = "Fallen companion";
+            selectedPlayer = "Companion";
             RememberSelection(SelectedKind.Player, companionDrop);
             if (scene == "resurrection-orb")
             {
