@@ -68,7 +68,7 @@ public sealed partial class WatchpostGame
 		typeof(CampaignWorld).GetProperty(nameof(CampaignWorld.Depth))!.SetValue(world, depth);
 		typeof(CampaignWorld).GetProperty(nameof(CampaignWorld.Position))!.SetValue(world, position);
 		world.RefreshOnlineVision();
-		frontError = "";
+		frontError = world.ReleaseFront();
 		// The conversation opens before the hero is moved again, so the inn scene keeps the
 		// dialogue with the bard while the camera shows tile (27, 28).
 		BeginConversation(npc);
@@ -108,7 +108,7 @@ public sealed partial class WatchpostGame
 			// draws, so this tests the on-screen button and not only the recipe call.
 			CampaignClick(IgnarethServiceAction(0).Center, 1);
 			Verify(world.Hero.Bag.GetValueOrDefault(recipe.Item) == 1 && world.Hero.Coins == 40500, "forge click consumes fee and creates shown item");
-			frontError = "";
+			frontError = world.ReleaseFront();
 			serviceFeedback = "";
 		}
 		else
@@ -136,7 +136,7 @@ public sealed partial class WatchpostGame
 			{
 				var before = displayedRecoveryCases[0].Fee;
 				CampaignClick(IgnarethServiceAction(0).Center, 1);
-				frontError = "";
+				frontError = world.ReleaseFront();
 				// Three recovered items match the three entries put into the pack, so every item
 				// must move for this check to pass.
 				Verify(world.IgnarethRecoveredItems.Count == 3 && world.Hero.BankCoins == 3000 - before && world.IgnarethRecoveryCases.Count == 0,

@@ -277,7 +277,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         if (deleteConfirmation != deleteName) { frontError = "Type the full character name exactly to confirm."; return; }
         // The values are copied before the async call so later edits to the fields cannot change
         // what is sent or removed.
-        if (Online) { var name = deleteName; var confirmation = deleteConfirmation; OnlineWork(async () => { await Lobby("delete", new Dictionary<string, string> { ["name"] = name, ["confirmation"] = confirmation }); onlineBusy = false; FinishCharacterDeletion(name); }); return; }
+        if (Online) { var name = deleteName; var confirmation = deleteConfirmation; OnlineWork(async () => { await Lobby("delete", new Dictionary<string, string> { ["name"] = name, ["confirmation"] = confirmation, ["dimension"] = choice.SelectedDimension }); onlineBusy = false; FinishCharacterDeletion(name); }); return; }
         FinishCharacterDeletion(deleteName);
     }
     private void FinishCharacterDeletion(string name)

@@ -138,10 +138,10 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     private double lastCampaignClick;
     /// <summary>
     /// Built once when the type is initialised: one "/travel &lt;city&gt;" entry per field-test
-    /// city, then "/gold 5000000" last. No field-test city list exists any more, and the static
-    /// constructor replaces this list with the tester commands.
+    /// city, in catalog order, then "/gold 5000000" last. With three cities there are four
+    /// commands.
     /// </summary>
-    private static readonly string[] TesterCommands = Array.Empty<string>().Select(name => $"/travel {name}").Append("/gold 5000000").ToArray();
+    private static readonly string[] TesterCommands = LocationCatalog.FieldTestCities.Select(name => $"/travel {name}").Append("/gold 5000000").ToArray();
     private bool shopAllClasses;
     /// <summary>
     /// Scissor testing is on, so sprites drawn with this state are clipped to the device's current

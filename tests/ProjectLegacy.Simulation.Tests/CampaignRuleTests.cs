@@ -53,27 +53,6 @@ public class CampaignRuleTests(SharedRegions shared)
     }
 
     [Fact]
-    public void AnAcceptedQuestToSlayAKindStopsThoseCreaturesFromRecovering()
-    {
-        var world = shared.World(Profession.MartialArtist);
-        var quest = QuestCatalog.All.First(q => q.RequiredClass == Profession.MartialArtist && q.Steps.Any(s => s.Kind == "kill" && s.Key == "skeleton"));
-        var region = quest.Steps.First(s => s.Key == "skeleton").Region;
-        var skeleton = shared.Regions[region].Mobs.First(m => m.Alive && m.Kind == "skeleton");
-        var health = skeleton.Health;
-        try
-        {
-            skeleton.Health = skeleton.MaxHealth / 2; skeleton.RecoveryQuietSeconds = CreatureRecovery.QuietSeconds;
-            world.AcceptedQuests.Add(quest.Id);
-            world.Advance(6);
-            Assert.Equal(skeleton.MaxHealth / 2, skeleton.Health);
-            world.AcceptedQuests.Remove(quest.Id);
-            world.Advance(CreatureRecovery.QuietSeconds + 6);
-            Assert.True(skeleton.Health > skeleton.MaxHealth / 2);
-        }
-        finally { skeleton.Health = health; }
-    }
-
-    [Fact]
     public void AGuardIsAlertedWhileItHasACreatureToFight()
     {
         var world = shared.World();

@@ -56,6 +56,10 @@ public sealed class Adventurer
     public HashSet<string> Learned { get; } = [];
     public Dictionary<string, int> Practice { get; } = new() { ["Weapons"] = 0, ["Magic"] = 0, ["Defense"] = 0 };
     public List<string> Friends { get; internal set; } = [];
+    private List<Vow>? vows;
+    /// <summary>Vows the hero holds; a creature whose kind an unwithdrawn vow names does not recover.
+    /// A save from before vows has no such field, so the list starts empty on first read.</summary>
+    public List<Vow> Vows => vows ??= [];
     public int[] AllocatedStats { get; } = new int[6];
     public int ClassKitRevision {get;internal set;}=1;
     public double LanternFuel {get;internal set;}=600;

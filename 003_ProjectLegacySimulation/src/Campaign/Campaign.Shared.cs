@@ -44,7 +44,20 @@ public sealed partial class CampaignWorld
     private bool Fail(string message)
     {
         Log(message);
+        frontRefusal = message;
         return false;
+    }
+
+    private string? frontRefusal;
+    /// <summary>
+    /// The reason the last refused action gave, for the game's front line (frontError), or empty
+    /// when nothing was refused since the last call; each call releases it.
+    /// </summary>
+    public string ReleaseFront()
+    {
+        var text = frontRefusal ?? "";
+        frontRefusal = null;
+        return text;
     }
 
     private void Log(string message)

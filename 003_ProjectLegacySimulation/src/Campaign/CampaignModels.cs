@@ -8,6 +8,9 @@ public sealed record CharacterChoice(string Name, Campaign.Profession Class, int
     /// the primary stat gets +6, and Wisdom gets +4, or Intelligence when Wisdom is primary. Stat
     /// values index the array directly, so they must fall in 0–5.
     /// </summary>
+    /// <summary>The realm dimension the character was chosen in, sent with its online deletion; one realm
+    /// has one dimension, left empty.</summary>
+    public string SelectedDimension { get; init; } = "";
     public const int Pool = 24; public static int[] Preset(Campaign.Profession p){int[] s=[10,10,12,10,10,10]; int a=(int)Campaign.Catalog.Class(p).Primary; s[a]+=6; s[a==(int)Campaign.Attribute.Wisdom?(int)Campaign.Attribute.Intelligence:(int)Campaign.Attribute.Wisdom]+=4; return s;}
     /// <summary>
     /// Returns null when the choice is valid. The surname limit reuses Pool, so the "24" in its

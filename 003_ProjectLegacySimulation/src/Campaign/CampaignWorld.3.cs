@@ -1,4 +1,5 @@
 using System;
+using ProjectLegacy.Simulation.Quests;
 using System.Linq;
 namespace ProjectLegacy.Simulation.Campaign;
 public sealed partial class CampaignWorld
@@ -73,11 +74,12 @@ public sealed partial class CampaignWorld
 
     private bool CreatureRecoveryBlocked(Region region, Creature creature)
     {
-        // A player is engaged if in combat or holding an accepted quest with a kill step for this
-        // creature's kind in this region.
+        // A player is engaged if in combat or holding any unwithdrawn vow whose resolved target
+        // equals this creature's kind. Region vows resolve using this region's depth. Other vow
+        // kinds pass -1.
         Func<CampaignWorld, bool> engaged = p => p.InCombat
-            || QuestCatalog.All.Any(q => p.AcceptedQuests.Contains(q.Id)
-                && q.Steps.Any(s => s.Kind == "kill" && s.Key == creature.Kind && s.Region == region.Depth));
+            || p.Hero.Vows.Any(v => !v.Withdrawn && v.TargetKind is "monster" or "boss" or "class" or "region"
+                && QuestRuntime.ResolveTarget(v.TargetKind, v.TargetDetail, v.TargetKind == "region" ? region.Depth : -1, v.Objective) == creature.Kind);
         return CreatureRecovery.HasActiveAffliction(creature)
             || region.Guards.Any(g => g.Alerted)
             || (Shared?.Players.Any(engaged) ?? engaged(this));

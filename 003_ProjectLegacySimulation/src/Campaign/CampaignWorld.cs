@@ -287,7 +287,8 @@ public sealed partial class CampaignWorld
  creature.AggressionRemaining=0;creature.UnreachableTurns=0;creature.PursuitExit=null;creature.PursuitRemaining=0;
  creature.IgnarethMarkers?.Clear();creature.IgnarethAttack=""; // Ignareth markers and attack
  creature.NocturneMarkers?.Clear();creature.NocturneAttack=null; // Nocturne gaze/hunger, incantation and cloud
- if(creature.Alive&&creature.State is Behavior.Pursuing or Behavior.WindingUp or Behavior.Casting or Behavior.Recovering or Behavior.Fleeing)creature.State=creature.Position==creature.Home?Behavior.Idle:Behavior.Returning; // an engaged or fleeing creature converges home, then rests
+ // A range check on Behavior covers Pursuing and the next two states.
+ if(creature.Alive&&creature.State is (>=Behavior.Pursuing and<=Behavior.Pursuing+2) or Behavior.Fleeing)creature.State=creature.Position==creature.Home?Behavior.Idle:Behavior.Returning; // an engaged or fleeing creature converges home, then rests
  }
 
  void AlertCreature(Creature creature)
