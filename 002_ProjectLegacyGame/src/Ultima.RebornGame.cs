@@ -181,9 +181,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
                 float wearerSum = 0, wearerCount = 0, bootSum = 0, bootCount = 0;
                 // Compares mean x of opaque pixels in a 12-row band near the boot tops with the
                 // wearer's legs at the same height; if either band is empty no shift is applied.
-                // A blank boot sheet trims to the whole 512-row cut, so the band starts at row 0 at
-                // the latest instead of above the frame.
-                for (var y = Math.Max(0, bootTop + 2); y < bootTop + 14; y++)
+                for (var y = bootTop + 2; y < bootTop + 14; y++)
                     for (var x = left; x < right; x++)
                         if (wAlpha[(oy+y) * wearer.Width + ox+x] is >= 40)
                         { wearerSum += x; wearerCount++; }
@@ -345,10 +343,11 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             skirt = [];
             var upperScale = (float)top.Width / upper.Width;
             var upperOffset = top.X - upper.X * upperScale;
-            // The chest must be drawn first; a chest that produced no rows (nothing opaque to fit,
-            // as on a blank sheet) leaves the skirt on the upper fit.
-            if (facing is 2 or 6 && profileChestPanels[cacheKey] is [.., var last])
+            if (facing is 2 or 6)
             {
+                // Indexing throws if the chest cache has no rows for this key; the chest must be
+                // drawn first and have produced at least one row.
+                var last = profileChestPanels[cacheKey][^1];
                 upperScale = (float)last.Dest.Width / last.Source.Width;
                 upperOffset = last.Dest.X - last.Source.X * upperScale;
             }

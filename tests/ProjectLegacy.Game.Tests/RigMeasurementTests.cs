@@ -5,7 +5,7 @@ namespace ProjectLegacy.Game.Tests;
 
 /// <summary>
 /// WatchpostGame.MeasureBody (WatchpostGame.Rig.cs, private static, reached by reflection): the body
-/// read from an identity sheet's alpha, and the fallback to the reference tables for blank art.
+/// read from an identity sheet's alpha.
 /// </summary>
 public class RigMeasurementTests
 {
@@ -26,26 +26,11 @@ public class RigMeasurementTests
     }
 
     [Fact]
-    public void ABlankPlaceholderSheetKeepsTheReferenceBody()
-    {
-        var blank = new byte[SheetWidth * SheetHeight];
-        for (var facing = 0; facing < 8; facing++)
-            Assert.Equal(Body(null, facing), Body(blank, facing));
-        Assert.Equal(478, Get<Rectangle>(Body(null, 0), "Legs").Bottom);
-    }
-
-    [Fact]
     public void ADrawnBodyIsMeasuredAtItsNeckWaistAndLegs()
     {
         var body = Body(Sheet(new(180, 40, 60, 60), new(200, 100, 30, 25), new(140, 125, 160, 105), new(170, 230, 100, 20), new(170, 250, 90, 220)), 0);
         Assert.Equal((215f, 100), (Get<float>(body, "Neck"), Get<int>(body, "NeckY")));
         Assert.Equal((215f, 250, 90f), (Get<float>(body, "Waist"), Get<int>(body, "WaistY"), Get<float>(body, "Width")));
         Assert.Equal(new Rectangle(170, 250, 90, 220), Get<Rectangle>(body, "Legs"));
-    }
-
-    [Fact]
-    public void AFrameWithANeckButNoWaistFallsBackToTheReference()
-    {
-        Assert.Equal(Body(null, 0), Body(Sheet(new(180, 40, 60, 60), new(200, 100, 30, 25)), 0));
     }
 }
