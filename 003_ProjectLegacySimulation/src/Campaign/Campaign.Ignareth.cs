@@ -43,7 +43,7 @@ public sealed partial class CampaignWorld
     {
         // A usable tile is open, not a hazard or column, not a safe tile, more than 3 from every
         // exit and more than 2 from every resident.
-        bool SafeFloor(Tile t) => Map.Open(t) && Map.At(t) is not (Ground.Water or Ground.Lava) &&
+        bool SafeFloor(Tile t) => Map.Open(t) && Map.At(t) is not (Ground.Water or Ground.Lava or Ground.SteamVent or Ground.ObsidianColumn) &&
             !Map.Safe(t) && Map.Exits.Keys.All(e=>Distance(e,t)>3) && Map.Residents.All(n=>Distance(n.Position,t)>2);
         var tiles=new List<Tile>{origin};
         foreach(var q in new[]{new Tile(origin.X+1,origin.Y),new Tile(origin.X-1,origin.Y),new Tile(origin.X,origin.Y+1),new Tile(origin.X,origin.Y-1)})

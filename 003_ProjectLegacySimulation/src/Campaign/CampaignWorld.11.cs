@@ -142,7 +142,7 @@ public sealed partial class CampaignWorld{
         // Respect the same terrain and collision rules as other walking
         // surfaces. Keep the scan local to the soulbinder or settlement anchor.
         return Enumerable.Range(-10,21).SelectMany(dx=>Enumerable.Range(-10,21).Select(dy=>new Tile(point.X+dx,point.Y+dy)))
-            .Where(t=>map.Open(t) && map.Safe(t) && !map.InSparringRoom(t) && map.At(t) is not Ground.Water and not Ground.Shallows and not Ground.FoulWater
+            .Where(t=>map.Open(t) && map.Safe(t) && !map.InSparringRoom(t) && map.At(t) is not Ground.Water and not Ground.Shallows and not Ground.Marsh
                 && !map.Props.Any(p=>p.Contains(t)) && !map.Residents.Any(n=>n.Position==t) && !map.Guards.Any(g=>g.Health>0&&g.Position==t) && !map.Mobs.Any(m=>m.Alive&&m.Occupies(t)))
             .OrderBy(t=>Distance(t,point)).ThenBy(t=>t.Y).ThenBy(t=>t.X).FirstOrDefault(town.Region==0?Spawn:town.Anchor);
     }

@@ -80,7 +80,7 @@ public sealed partial class CampaignWorld
   // The nearest open, non-hazard tile free of residents and living mobs is picked. If none exists,
   // FirstOrDefault gives the default Tile.
   var landing=Enumerable.Range(0,map.Width).SelectMany(x=>Enumerable.Range(0,map.Height).Select(y=>new Tile(x,y)))
-   .Where(t=>map.Open(t)&&map.At(t) is not (Ground.Water or Ground.Lava)&&!Enumerable.Any(map.Residents,n=>n.Position==t)&&!Enumerable.Any(map.Mobs,m=>m.Alive&&m.Occupies(t)))
+   .Where(t=>map.Open(t)&&map.At(t) is not (Ground.Water or Ground.Lava or Ground.Pit or Ground.Chasm)&&!Enumerable.Any(map.Residents,n=>n.Position==t)&&!Enumerable.Any(map.Mobs,m=>m.Alive&&m.Occupies(t)))
     .OrderBy(t=>Distance(t,entry)).FirstOrDefault();
   Depth=region;Position=landing;FindOnlineLanding();CancelMove();Held=Warming=null;UpdateVision(true);
   Log("[GM] Travelled to "+map.Name+".");
@@ -108,7 +108,7 @@ public sealed partial class CampaignWorld
   // residents and living mobs, with the nearest valid tile chosen.
   var tile=Enumerable.Range(-6,13).SelectMany(x=>Enumerable.Range(-6,13).Select(y=>new Tile(Position.X+x,Position.Y+y)))
    .Where(t=>Distance(t,Position)>=3&&template.Footprint(t).All(p=>Map.Inside(p)&&Map.Open(p)&&!Map.Safe(p)
-    &&Map.At(p) is not (Ground.Water or Ground.Lava)&&!Map.Exits.ContainsKey(p)&&!Map.Props.Any(prop=>prop.Contains(p))
+    &&Map.At(p) is not (Ground.Water or Ground.Lava or Ground.Pit or Ground.Chasm)&&!Map.Exits.ContainsKey(p)&&!Map.Props.Any(prop=>prop.Contains(p))
     &&!Map.Residents.Any(n=>n.Position==p)&&!Map.Mobs.Any(m=>m.Alive&&m.Occupies(p))))
    .OrderBy(t=>Distance(t,Position)).Cast<Tile?>().FirstOrDefault();
   if(tile is not {} point)return Fail("Move to an open area outside town to spawn a creature.");

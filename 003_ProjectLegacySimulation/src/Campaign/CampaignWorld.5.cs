@@ -353,7 +353,7 @@ public sealed partial class CampaignWorld
         {
             // Only open, safe tiles within 3 of the destination are expanded, so blocked or
             // hazardous tiles end a branch and the search stays bounded even across open ground.
-            if (region.Open(at) && region.At(at) is not (Ground.Water or Ground.Lava) &&
+            if (region.Open(at) && region.At(at) is not (Ground.Water or Ground.Lava or Ground.AshBuried or Ground.AshburstVent) &&
                 Distance(at, rope.Destination) <= 3)
             {
                 // A tile may be walkable yet occupied; it still expands its neighbours so the
@@ -371,7 +371,7 @@ public sealed partial class CampaignWorld
     /// guard or another player's living pet on the tile. The calling player's own pet is not
     /// counted, since it moves with the climb.
     /// </summary>
-    private bool RopeTileFree(Region region, Tile at) => region.Open(at) && region.At(at) is not (Ground.Water or Ground.Lava) &&
+    private bool RopeTileFree(Region region, Tile at) => region.Open(at) && region.At(at) is not (Ground.Water or Ground.Lava or Ground.AshBuried or Ground.AshburstVent) &&
         (Shared?.Occupied(this, region.Depth, at) != true) &&
         region.Mobs.All(m => !m.Alive || !m.Occupies(at)) && region.Residents.All(n => n.Position != at) &&
         region.Guards.All(g => g.Health <= 0 || g.Position != at) && Shared?.Players.Any(p => p != this && p.Pet is { Health: > 0 } e && e.Region == region.Depth && e.Position == at) != true;

@@ -870,7 +870,7 @@ public sealed partial class CampaignWorld
                 }
                 // A move is only accepted onto open walking ground that is free of players, the
                 // hero, other residents and guards.
-                if (city.At(target) is Ground.Concrete or Ground.Sand or Ground.Path &&
+                if (city.At(target) is Ground.Cobblestone or Ground.Sand or Ground.Plaza &&
                     city.Safe(target) && !city.DoorApproach(target) &&
                     Shared?.PlayerAt(city.Depth, target) != true &&
                     !(Depth == city.Depth && target == Position) &&

@@ -111,7 +111,8 @@ public sealed partial class CampaignWorld
 
     public int WalkingEnduranceCost(Ground ground) =>
         ground == Ground.Grass ? 0
-        : (Encumbered ? 4 : 0) + (ground is Ground.Sand or Ground.Ice ? 2 : 0);
+        : (Encumbered ? 4 : 0) + (ground is Ground.Sand or Ground.Ice ? 2
+            : ground is Ground.Road or Ground.WoodFloor ? 4 : 0);
 
     private void SurvivalTick()
     {

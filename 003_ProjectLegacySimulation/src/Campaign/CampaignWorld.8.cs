@@ -208,7 +208,7 @@ public sealed partial class CampaignWorld
         }
         // The route goal is a tile next to the enemy in sight, or next to the hero but off any
         // loot pile; hazard ground and live mobs block the path.
-        var step = RegionRoute(Map, pet.Position, t => enemy is not null ? enemy.Footprint().Any(edge => Distance(t, edge) <= 1 && Sight(t, edge)) : Distance(t, Position) <= 1 && !Map.Loot.Any(p => p.Position == t), t => Map.Open(t) && Map.At(t) is not (Ground.Water or Ground.Lava or Ground.Acid) && !Map.Mobs.Any(m => m.Alive && m.Occupies(t)), 100);
+        var step = RegionRoute(Map, pet.Position, t => enemy is not null ? enemy.Footprint().Any(edge => Distance(t, edge) <= 1 && Sight(t, edge)) : Distance(t, Position) <= 1 && !Map.Loot.Any(p => p.Position == t), t => Map.Open(t) && Map.At(t) is not (Ground.Water or Ground.Lava or Ground.Chasm or Ground.Acid) && !Map.Mobs.Any(m => m.Alive && m.Occupies(t)), 100);
         // The pet advances up to two tiles per action along the route.
         if (step != null && step.Count > 1) pet.Position = step[Math.Min(2, step.Count - 1)];
     }

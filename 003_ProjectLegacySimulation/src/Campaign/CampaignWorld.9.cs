@@ -18,7 +18,7 @@ public sealed partial class CampaignWorld
         // preferred, then the tile nearest the player.
         Tile[] steps = Enumerable.Range(destination.Y - 1, 3).SelectMany(y =>
             Enumerable.Range(destination.X - 1, 3), (y, x) => new { y, x }).Select(a => new { a, tile = new Tile(a.x, a.y) }).Where(a =>
-            a.tile != destination && a.tile != Position && Map.Open(a.tile) && !Occupied(a.tile) && Map.At(a.tile) is not (Ground.Water or Ground.Lava or Ground.Ice) && CanWalk(destination, a.tile, Map.Open, t => Map.Inside(t) && Map.At(t) == Ground.Tree)).OrderBy(a => Map.Loot.Any(loot => loot.Position == a.tile)).ThenBy(a => Distance(a.tile, Position)).Select(a => a.tile).Take(1).ToArray();
+            a.tile != destination && a.tile != Position && Map.Open(a.tile) && !Occupied(a.tile) && Map.At(a.tile) is not (Ground.Water or Ground.Lava or Ground.Ice or Ground.IceCave) && CanWalk(destination, a.tile, Map.Open, t => Map.Inside(t) && Map.At(t) == Ground.Tree)).OrderBy(a => Map.Loot.Any(loot => loot.Position == a.tile)).ThenBy(a => Distance(a.tile, Position)).Select(a => a.tile).Take(1).ToArray();
         if (steps.Length != 0) pet.Position = steps[0];
     }
     void ClearNocturneOathkeepers(Region region)

@@ -21,7 +21,7 @@ public sealed partial class Region
         Tile start=Exits.First(e=>e.Value.Region==0).Key;
         q.Enqueue(start); reachable.Add(start);
         while(q.TryDequeue(out Tile t))
-            foreach(Tile d in new Tile[]{new(1,0),new(-1,0),new(0,1),new(0,-1)}){ Tile n=new(t.X+d.X,t.Y+d.Y); if(Inside(n)&&Open(n)&&At(n) is not Ground.Water and not Ground.Lava&&reachable.Add(n))q.Enqueue(n); }
+            foreach(Tile d in new Tile[]{new(1,0),new(-1,0),new(0,1),new(0,-1)}){ Tile n=new(t.X+d.X,t.Y+d.Y); if(Inside(n)&&Open(n)&&At(n) is not Ground.Water and not Ground.Lava and not Ground.Cavern and not Ground.Chasm&&reachable.Add(n))q.Enqueue(n); }
         // Each creature in a pack takes the nearest free tile within an 11x11 square around the
         // anchor. Ties in distance are broken by (X*17+Y*31)%23, which gives a fixed order; for
         // example (20,27) gives (340+837)%23 = 4. A creature with no tile that qualifies is

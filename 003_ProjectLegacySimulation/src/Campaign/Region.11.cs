@@ -41,7 +41,7 @@ public sealed partial class Region
         Tiles[85, 12] = Ground.Down;
         // Walls off rows 11 and 13 for x 82..88 around the stairs at (85,12), skipping tiles
         // already plain ground.
-        ThemeObstacle(Enumerable.Range(82, 7).SelectMany(x => new[] { new Tile(x, 11), new Tile(x, 13) }).Where(t => At(t) != Ground.Grass), Ground.Wall, true);
+        ThemeObstacle(Enumerable.Range(82, 7).SelectMany(x => new[] { new Tile(x, 11), new Tile(x, 13) }).Where(t => At(t) != Ground.Ground), Ground.Wall, true);
         Rooms.Add(new("Reedwatch marsh", 55, 8, 54, 27, 0));
         // Picks the shelter prop nearest the cave entrance, so the two extra guards join whichever
         // raider camp sits closer to the stairs down; First throws if neither camp managed to

@@ -218,7 +218,7 @@ public sealed partial class Region
             {
                 var n = new Tile(q.X + d.X, q.Y + d.Y);
                 if (Inside(n) && (Open(n) || At(n) == Ground.DoorClosed) &&
-                    At(n) is not (Ground.Wall or Ground.FoulWater) && mouth.Add(n)) queue.Enqueue(n);
+                    At(n) is not (Ground.Wall or Ground.FoulWater or Ground.Tombstone) && mouth.Add(n)) queue.Enqueue(n);
             }
         var home = lair.Item4;
         // The lair tunnel starts at the reachable floor tile closest to the lair. Exits are

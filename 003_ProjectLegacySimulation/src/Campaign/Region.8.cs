@@ -75,7 +75,7 @@ public sealed partial class Region
             NightWalk(1.1, spot, new Tile((spot.X + closest.X) / 2, (spot.Y + closest.Y) / 2), closest);
         }
         foreach (var exit in Exits)
-            Tiles[exit.Key.X, exit.Key.Y] = exit.Value.Region == 7 ? Ground.Down : Depth == 18 ? Ground.Portal : Ground.Up;
+            Tiles[exit.Key.X, exit.Key.Y] = exit.Value.Region == 7 ? Ground.Down : Depth == 18 ? Ground.Fill : Ground.Up;
         // Props with art 707 are retargeted to the depth-specific art and name. The record is
         // replaced with a copy through `with`, not edited in place.
         for (int i = 0; i < Props.Count; i++)
@@ -193,7 +193,7 @@ public sealed partial class Region
             && !Guards.Any(g => g.Position == t) && !Exits.ContainsKey(t)
             && new[] { new Tile(t.X - 1, t.Y), new Tile(t.X + 1, t.Y), new Tile(t.X, t.Y - 1), new Tile(t.X, t.Y + 1) }.Count(Open) >= 3
             && !Enumerable.Range(-1, 3).SelectMany(x => Enumerable.Range(-1, 3).Select(y => new Tile(t.X + x, t.Y + y)))
-                .Any(p => At(p) is Ground.Wall))
+                .Any(p => At(p) is Ground.Wall or Ground.Crystal))
             .OrderBy(t => CampaignWorld.Distance(t, near)).ThenBy(t => t.Y).ThenBy(t => t.X).First();
         Residents.Add(new Resident(name, Service.Citizen, spot, art, false) { Role = "story" });
     }

@@ -55,11 +55,11 @@ public sealed partial class Region
                 if ((x >= 129 && x <= 139 || y >= 9 && y <= 17) && (y != 19 || x >= 131 && x <= 137))
                     fort.Add(new Tile(x, y));
         foreach (var p in fort)
-            Tiles[p.X, p.Y] = TenNeighbors(p).Any(n => !fort.Contains(n)) ? Ground.Wall : Ground.Floor;
+            Tiles[p.X, p.Y] = TenNeighbors(p).Any(n => !fort.Contains(n)) ? Ground.StoneWall : Ground.Floor;
         foreach (var tower in new[] { new Tile(128, 8), new Tile(139, 8) })
             for (int y = tower.Y; y < tower.Y + 3; y++)
                 for (int x = tower.X; x < tower.X + 3; x++)
-                    Tiles[x, y] = y == tower.Y || x == tower.X || x == tower.X + 2 ? Ground.Wall : Ground.Floor;
+                    Tiles[x, y] = y == tower.Y || x == tower.X || x == tower.X + 2 ? Ground.StoneWall : Ground.Floor;
         TenTrail(Ground.Floor, 0, new Tile(134, 17), new Tile(134, Region.GreywindRegion));
         // This is set after the floor trail so the gate's outer end meets the shore as sand.
         Tiles[134, 21] = Ground.Sand;
@@ -164,7 +164,7 @@ public sealed partial class Region
             TenTrail(Ground.Floor, 0, new Tile(18, OreMine), new Tile(OreMine, ThawingVein), new Tile(IgnarethShelf, IgnarethRidge), new Tile(SunkenProcessional, 22), new Tile(MourningVein, 18), new Tile(IgnarethShelf, 16), new Tile(ThawingVein, 17), new Tile(21, 19));
             TenTrail(Ground.Floor, 0, new Tile(10, YttrilMine), new Tile(7, 21), new Tile(7, 19));
             // These walls are set after the trails so no trail can reopen them.
-            Tiles[IgnarethTerraces, 8] = Tiles[IgnarethTerraces, 9] = Tiles[SunkenProcessional, 12] = Ground.Wall;
+            Tiles[IgnarethTerraces, 8] = Tiles[IgnarethTerraces, 9] = Tiles[SunkenProcessional, 12] = Ground.StoneWall;
         }
         // The up stair is set last, after caverns and trails that would otherwise overwrite it.
         Tiles[4, 15] = Ground.Up;

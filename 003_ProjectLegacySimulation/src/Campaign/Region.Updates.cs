@@ -104,9 +104,9 @@ public sealed partial class Region
     private void ExpandNinthIsland()
     {
         for (int x = 10; x <= 32; x++) for (int y = 7; y <= 23; y++)
-        { Tiles[x, y] = (x==10 || y==7) ? Ground.Sand : ((x*17+y*11)%9==0 ? Ground.Tree : Ground.Grass); }
+        { Tiles[x, y] = (x==10 || y==7) ? Ground.Sand : ((x*17+y*11)%9==0 ? Ground.Forest : Ground.Grass); }
         for (int x = 11; x <= 34; x++) for (int y = 67; y <= 85; y++)
-        { Tiles[x, y] = (x == 11 || y == 85) ? Ground.Sand : ((x*13+y*7)%11==0 ? Ground.Tree : Ground.Grass); }
+        { Tiles[x, y] = (x == 11 || y == 85) ? Ground.Sand : ((x*13+y*7)%11==0 ? Ground.Forest : Ground.Grass); }
         Road(new Tile(23, 23), new Tile(23, 15), 1);
         Road(new Tile(23, 23), new Tile(32, 25));
         Road(new Tile(39, 63), new Tile(40, 73), 1);
@@ -171,10 +171,10 @@ public sealed partial class Region
         // The flood fill starts from every open exit tile and the Up tile. A tile reached from
         // more than one start is queued only once.
         foreach(Tile start in Exits.Keys.Append(Up).Where(Open)) if(reached.Add(start))q.Enqueue(start);
-        // Closed doors count as passable. Water and bridges stop the fill, so spawn spots
+        // Closed doors count as passable. Water, bridges and roads stop the fill, so spawn spots
         // stay on dry ground that can be reached from an entrance.
         while(q.TryDequeue(out Tile t)) foreach(Tile n in new[]{new Tile(t.X-1,t.Y),new Tile(t.X+1,t.Y),new Tile(t.X,t.Y-1),new Tile(t.X,t.Y+1)})
-            if(Inside(n)&&(Open(n)||At(n)==Ground.DoorClosed)&&At(n)is not(Ground.Water or Ground.Bridge)&&reached.Add(n))q.Enqueue(n);
+            if(Inside(n)&&(Open(n)||At(n)==Ground.DoorClosed)&&At(n)is not(Ground.Water or Ground.Bridge or Ground.Road)&&reached.Add(n))q.Enqueue(n);
         for(int n=0;n<5;n++){
             // The scan skips a two-tile margin. A spot must be at least 7 from exits, 5 from
             // residents, 3 from story sites, 5 from mob homes, and 8 from a boss home.
@@ -203,7 +203,7 @@ public sealed partial class Region
     /// <summary>
     /// This matches the flood-fill rule above, with lava also excluded.
     /// </summary>
-    private bool TenDry(Tile t)=>Inside(t)&&(Open(t)||At(t)==Ground.DoorClosed)&&At(t)is not(Ground.Water or Ground.Lava or Ground.Bridge);
+    private bool TenDry(Tile t)=>Inside(t)&&(Open(t)||At(t)==Ground.DoorClosed)&&At(t)is not(Ground.Water or Ground.Lava or Ground.Bridge or Ground.Road);
     private HashSet<Tile> TenReach(Tile start)
     { var seen=new HashSet<Tile>();var q=new Queue<Tile>(); if(TenDry(start)){seen.Add(start);q.Enqueue(start);} while(q.TryDequeue(out Tile t))foreach(Tile n in TenNeighbors(t))if(TenDry(n)&&seen.Add(n))q.Enqueue(n); return seen; }
     private static double TenEllipse(int x,int y,double cx,double cy,double rx,double ry)=>Math.Pow((x-cx)/rx,2)+Math.Pow((y-cy)/ry,2);

@@ -53,10 +53,10 @@ public sealed partial class Region {
   // so nothing is placed.
   var imported=Mobs.Where(m=>!m.Boss&&!m.NamedBoss).ToArray(); if (imported.Length==0) return;
   var reachable=new HashSet<Tile>(); var fill=new Queue<Tile>();
-  // Flood fill from every open exit and the up stair; closed doors pass, but shallow water and
-  // locked doors stop it, so sites behind them are never chosen.
+  // Flood fill from every open exit and the up stair; closed doors pass, but shallow water, rubble
+  // and locked doors stop it, so sites behind them are never chosen.
   foreach(var entrance in Exits.Keys.Append(Up).Where(Open)) if(reachable.Add(entrance)) fill.Enqueue(entrance);
-  while(fill.TryDequeue(out var current)) foreach(var next in new[]{new Tile(current.X+1,current.Y),new Tile(current.X-1,current.Y),new Tile(current.X,current.Y+1),new Tile(current.X,current.Y-1)}) if(Inside(next) && (Open(next)||At(next)==Ground.DoorClosed) && At(next) is not Ground.Shallows && !Locked(next) && reachable.Add(next)) fill.Enqueue(next);
+  while(fill.TryDequeue(out var current)) foreach(var next in new[]{new Tile(current.X+1,current.Y),new Tile(current.X-1,current.Y),new Tile(current.X,current.Y+1),new Tile(current.X,current.Y-1)}) if(Inside(next) && (Open(next)||At(next)==Ground.DoorClosed) && At(next) is not (Ground.Shallows or Ground.Rubble or Ground.DoorLocked) && reachable.Add(next)) fill.Enqueue(next);
   // Up to three sites, each the reachable floor tile farthest from its nearest monster, ties
   // broken by lowest Y then X. Each spawn joins Mobs, so later ranks keep their distance from
   // earlier picks; the loop stops when no tile qualifies.
