@@ -175,11 +175,12 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         if (map.Depth is not (>= 26 and <= 30) || !campaignArt.TryGetValue("ignareth-ground", out var t)) return false;
         var frame = ground switch
         {
-            Ground.Lava => 2,
-            Ground.Grass or Ground.Sand or Ground.DoorOpen => 3,
-            Ground.Concrete => 4,
-            Ground.Path => 6,
-            Ground.DoorClosed or Ground.Floor => 0,
+            Ground.Glassworks => 2,
+            Ground.AshBrush or Ground.ConsecratedAsh or Ground.Gate => 3,
+            Ground.BurnedOuter or Ground.Courtyard => 4,
+            Ground.Causeway => 6,
+            Ground.Pathway => 7,
+            Ground.DoorClosed or Ground.Chapel => 0,
             _ => map.Depth == 26 ? 5 : 1,
         };
         if (map.RopeAt(tile) != null) frame = 0;
@@ -188,7 +189,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         if (map.Depth == 26 && tile.X < map.Width / 3 && frame is <= 1 or 5) frame = 4;
         // The pattern binds only to ground, so the check is interiors AND one of the three ground
         // kinds.
-        if (map.Interiors.Any(h => h.Contains(tile)) && ground is Ground.Grass or Ground.Sand or Ground.Lava) frame = 6;
+        if (map.Interiors.Any(h => h.Contains(tile)) && ground is Ground.AshBrush or Ground.ConsecratedAsh or Ground.Glassworks) frame = 6;
         SeamlessTerrain(t, IgnarethTerrainSource(t, frame), tile, box, Color.White);
         if (frame == 2)
         {
@@ -200,7 +201,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
                 var outside = new Tile(
                     tile.X + (edge == 3 ? -1 : edge == 1 ? 1 : 0),
                     tile.Y + (edge == 2 ? 1 : edge == 0 ? -1 : 0));
-                if (map.At(outside) == Ground.Lava) continue;
+                if (map.At(outside) == Ground.Glassworks) continue;
                 for (var i = 0; i < 8; i++)
                 {
                     // Thickness ranges from 5 to 12 and is fixed per tile and segment, so seams
@@ -239,7 +240,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             // The seed is stable per tile. Roughly a third of glassworks tiles emit embers, and
             // about one in eleven other tiles shows drifting ash.
             var seed = Math.Abs(visible.X * 73 + visible.Y * 197);
-            if (w.Map.At(visible) == Ground.Lava && seed % 3 == 0)
+            if (w.Map.At(visible) == Ground.Glassworks && seed % 3 == 0)
             {
                 var y = ((float)uiTime * .23f + seed * .013f) % 1;
                 var flake = new Vector2(p.X + seed % 67, p.Y + 55 - y * 70);

@@ -26,8 +26,8 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
                 // Tiles one row above the vault face, kept only if in bounds and plain ground;
                 // free tiles are tried before occupied ones. The ground ordering never splits ties
                 // because the filter already kept only plain ground.
-                foreach (var front in world.Map.VaultFace(chosen).Select(t => t.Above()).Where(front => world.Map.Inside(front) && world.Map.At(front) == Ground.Grass)
-                    .OrderBy(front => world.Map.At(front) == Ground.Grass ? 0 : 1).ThenBy(front => world.Map.Occupied(front) ? 1 : 0))
+                foreach (var front in world.Map.VaultFace(chosen).Select(t => t.Above()).Where(front => world.Map.Inside(front) && world.Map.At(front) == Ground.Ground)
+                    .OrderBy(front => world.Map.At(front) == Ground.Ground ? 0 : 1).ThenBy(front => world.Map.Occupied(front) ? 1 : 0))
                     if (world.SelectMove(front) && world.ConfirmMove())
                     {
                         // The move may end outside service range, so range is checked again before
@@ -269,7 +269,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             // Name priority: rope, landmark, loot, travel exit, cave entrance, door, veil, and
             // otherwise stairs.
             name = rope is not null ? (rope.Ascending ? "Rope upwards" : "Rope downwards")
-                : landmark?.Name ?? loot?.Label ?? (travel != null ? travel.Name : caveEntrance ? "Cave entrance" : ground is Ground.DoorClosed or Ground.DoorOpen ? "Door" : ground == Ground.Portal ? "Veil passage" : "Stairs");
+                : landmark?.Name ?? loot?.Label ?? (travel != null ? travel.Name : caveEntrance ? "Cave entrance" : ground is Ground.DoorClosed or Ground.DoorOpen ? "Door" : ground == Ground.Veil ? "Veil passage" : "Stairs");
             position = landmark is not null ? "A place with a story to uncover"
                 : ground switch { Ground.DoorOpen => "Open passage", Ground.DoorClosed => "Closed · blocks passage and sight", _ => loot is not null ? "Dropped belongings" : "Travel to another region" };
             if (landmark is not null)

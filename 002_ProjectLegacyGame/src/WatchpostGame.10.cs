@@ -41,24 +41,26 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             Ground ground = campaign.Map.At(tile);
             if (campaign.Depth == TellVisibleRows)
             {
-                int variant = ground == Ground.Path ? 1 : ground == Ground.Dirt ? 3 : ground == Ground.Grass ? 2 : 0;
+                int variant = ground == Ground.Path ? 1 : ground == Ground.TownDirt ? 3 : ground == Ground.TownGrassBright ? 2 : 0;
                 SanctuaryArt(variant, bounds);
             }
-            else if (campaign.Depth == 22 && ground == Ground.Palisade) DrawPrisonBars(bounds);
+            else if (campaign.Depth == 22 && ground == Ground.PrisonBars) DrawPrisonBars(bounds);
             else DrawModernGround(campaign.Map, tile, bounds, ground);
             if (campaign.Depth > 0 && campaign.Depth < 18 && campaign.Depth is not 2 and not (>= 4 and <= 6) and not 14
-                && !campaign.Map.FrostLand && !campaign.Map.MireLand && ground is Ground.Tree or Ground.DoorClosed or Ground.DoorOpen)
+                && !campaign.Map.FrostLand && !campaign.Map.MireLand && ground is Ground.TallRock or Ground.DarkBich or Ground.TallBoulder or Ground.DoorClosed or Ground.TownDoor)
                 DrawDungeonFloor(campaign.Map, tile, bounds);
-            if (ground is Ground.DoorClosed or Ground.DoorOpen) DrawFittedDoor(tile, bounds);
+            if (ground is Ground.DoorClosed or Ground.TownDoor) DrawFittedDoor(tile, bounds);
         }
-        // Runs after the whole ground pass so oversized props, such as the woodland trees, are not
-        // painted over by ground tiles drawn later.
+        // Runs after the whole ground pass so oversized props are not painted over by ground tiles
+        // drawn later. The bone drift art is 88x92 and starts 4 px left of and 8 px above its
+        // tile.
         for (int row = -2; row < 9; row++) for (int column = -2; column < 11; column++)
         {
             Tile tile = CampaignCamera.ToWorld(column * TileSize, row * TileSize);
             if (!campaign.Visible.Contains(tile)) continue;
             Rectangle bounds = new(Left + column * TileSize, Top + row * TileSize, TileSize, TileSize);
-            if (campaign.Map.At(tile) == Ground.Tree && !campaign.Map.FrostLand) DrawWalkableWoodland(tile, bounds);
+            if (campaign.Map.At(tile) == Ground.TownLake && !campaign.Map.FrostLand) DrawWalkableWoodland(tile, bounds);
+            if (campaign.Map.At(tile) == Ground.BoneDrift) AtlasArt("landmarks-v9", 4, 4, 2, new(bounds.X - 4, bounds.Y - 8, 88, 92));
             // The hash scatters props on about one grass tile in 13. It depends only on the
             // coordinates, so the same tiles get a prop every frame.
             if (campaign.Depth == 15 && !campaign.Map.InTown(tile) && campaign.Map.At(tile) == Ground.Grass && (tile.X * 17 + tile.Y * 31) % 13 == 0)

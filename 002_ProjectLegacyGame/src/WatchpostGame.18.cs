@@ -17,7 +17,7 @@ public sealed partial class WatchpostGame:Microsoft.Xna.Framework.Game{
   typeof(CampaignWorld).GetProperty("Position")!.SetValue(c,new Tile(12,12));typeof(CampaignWorld).GetProperty("Depth")!.SetValue(c,2);
   // The 18×18 block from 6 to 23 is paved with stone and every actor, prop and loot list is
   // emptied. Vision is then refreshed so it matches the cleared map.
-  for(int y=6;y<24;y++)for(int x=6;x<24;x++)c.Map.Tiles[x,y]=Ground.Floor;c.Map.Mobs.Clear();c.Map.Guards.Clear();c.Map.Residents.Clear();c.Map.Props.Clear();c.Map.Loot.Clear();c.RefreshOnlineVision();
+  for(int y=6;y<24;y++)for(int x=6;x<24;x++)c.Map.Tiles[x,y]=Ground.Stone;c.Map.Mobs.Clear();c.Map.Guards.Clear();c.Map.Residents.Clear();c.Map.Props.Clear();c.Map.Loot.Clear();c.RefreshOnlineVision();
   modal="";sidebarTab=0;worldZoomIndex=1;cleanupPointer=new(800,880);CancelActionAim();
   foreach(var ability in Catalog.Abilities){
    var detailRows=AbilityHelpRows(ability.Description,0.82f,522);var nameRows=AbilityHelpRows(ability.Name,0.95f,522);

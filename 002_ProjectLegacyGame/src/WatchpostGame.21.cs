@@ -85,7 +85,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             if(frontierScenes[frontierScene]=="door-open")campaign.ToggleDoor(new(Left,41));
             break;
         case "door-side":
-            campaign.Map.Tiles[Left,40]=Ground.Wall;campaign.Map.Tiles[Left,41]=Ground.DoorOpen;campaign.Map.Tiles[Left,42]=Ground.Wall;
+            campaign.Map.Tiles[Left,40]=Ground.StoneWall;campaign.Map.Tiles[Left,41]=Ground.Doorway;campaign.Map.Tiles[Left,42]=Ground.StoneWall;
             PlaceHero(new(47,41),0);break;
         case "shop":PlaceHero(new(Left,39),0);break;
         case "chapel":PlaceHero(new(29,49),0);break;
@@ -98,7 +98,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             // Clears a 10 by 10 floor patch from (65,55) to (74,64) so only the two walls placed
             // next can block sight.
             for(int x=cornerSlant;x<cornerSlant+10;x++)for(int y=cornerRow;y<cornerRow+10;y++)campaign.Map.Tiles[x,y]=Ground.Floor;
-            campaign.Map.Tiles[70,59]=Ground.Wall;campaign.Map.Tiles[69,60]=Ground.Wall;
+            campaign.Map.Tiles[70,59]=Ground.StoneWall;campaign.Map.Tiles[69,60]=Ground.StoneWall;
             PlaceHero(new(69,59),0);
             // The two walls touch only at a corner; seeing (70,60) from (69,59) means sight
             // slipped between them.

@@ -313,7 +313,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         {
             // The nearest visible thermal vent bubbles. With none visible, a faint crack plays
             // instead: ice at depths 25 and 26, rock deeper down.
-            var vents = world.Visible.Where(t => world.Map.At(t) == Ground.Lava)
+            var vents = world.Visible.Where(t => world.Map.At(t) == Ground.ThermalVent)
                 .OrderBy(t => CampaignWorld.Distance(world.Position, t)).Take(1).ToArray();
             if (vents.Length != 0)
                 PlayIgnarethSound("bubble", vents[0], 0.30f, ambience: true);

@@ -14,7 +14,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     private bool DrawInteriorCorner(Tile tile, Rectangle box)
     {
         var w = campaign;
-        if (w.Map.At(tile) != Ground.Concrete) return false;
+        if (w.Map.At(tile) != Ground.Plaster) return false;
         foreach (var h in w.Map.Interiors.Where(h => h.Contains(w.Position)))
         {
             var west = tile.X == h.X; var east = tile.X == h.X + h.Width - 1;
@@ -25,8 +25,8 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             var x = tile with { X = tile.X + (west ? 1 : -1) }; var y = tile with { Y = tile.Y + (north ? 1 : -1) };
             // Both inward neighbours must be plaster and visible. Otherwise the corner is left to
             // the normal drawing.
-            if (w.Map.At(x) != Ground.Concrete || w.Map.At(y) != Ground.Concrete || !w.Visible.Contains(x) || !w.Visible.Contains(y)) continue;
-            DrawModernGround(w.Map, tile, box, Ground.Concrete);
+            if (w.Map.At(x) != Ground.Plaster || w.Map.At(y) != Ground.Plaster || !w.Visible.Contains(x) || !w.Visible.Contains(y)) continue;
+            DrawModernGround(w.Map, tile, box, Ground.Plaster);
             return true;
         }
         return false;

@@ -137,9 +137,10 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
                 var step = world.Map.At(world.Position);
                 var floor = step switch
                 {
-                    Ground.Water or Ground.Ice => "water",
-                    Ground.Grass => "grass",
-                    Ground.Floor when world.Map.Interiors.Any(h => h.Contains(world.Position)) => "wood",
+                    Ground.Water or Ground.DeepWater or Ground.DeepIce => "water",
+                    Ground.Grass or Ground.WildWheat => "grass",
+                    Ground.Snow => "snow",
+                    Ground.WoodFloor when world.Map.Interiors.Any(h => h.Contains(world.Position)) => "wood",
                     _ => "concrete"
                 };
                 PlayAuthoredCue("step-" + floor, 0.50f, priority: 0);
@@ -198,8 +199,8 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         {
             world.Map.Loot.Clear(); world.Hero.Bag.Clear();
             var here = world.Position; var adjacent = new Tile(here.X + 1, here.Y);
-            world.Map.Tiles[adjacent.X, adjacent.Y] = Ground.Furniture;
-            world.Map.Props.Add(new TownProp(adjacent, 406, "Old monument", Ground.Furniture, 1, 1));
+            world.Map.Tiles[adjacent.X, adjacent.Y] = Ground.Monument;
+            world.Map.Props.Add(new TownProp(adjacent, 406, "Old monument", Ground.Monument, 1, 1));
             var under = new GroundLoot { Id = 98101, Position = here, Label = "At your feet" }; under.Items["balm"] = 1;
             var beside = new GroundLoot { Id = 98102, Position = adjacent, Label = "Remains beside the monument" }; beside.Items["tonic"] = 2;
             world.Map.Loot.Add(under); world.Map.Loot.Add(beside); world.RefreshOnlineVision();

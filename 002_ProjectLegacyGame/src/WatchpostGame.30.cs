@@ -156,15 +156,15 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             // A stable per-tile seed gives each tile its own phase and offset without touching
             // simulation randomness; Abs keeps the modulo results below non-negative.
             int seed = Math.Abs(wTile.X * 73 + wTile.Y * 193);
-            if (g is Ground.Water)
+            if (g is Ground.Water or Ground.DeepWater or Ground.MineFloor)
             {
                 // Ripples loop about every 3.1 seconds; only every third tile gets one, growing
                 // from radius 3 to 18 while fading out.
                 float u = ((float)uiTime * .32f + seed * .017f) % 1;
                 if (seed % 3 == 0) Ring(new(p.X + 18 + seed % 43, p.Y + 20 + seed % 39), 3 + u * 15,
-                    Color.LightSeaGreen * (1 - u) * .34f, 1, 1);
+                    (g == Ground.MineFloor ? Color.YellowGreen : Color.LightSeaGreen) * (1 - u) * .34f, 1, 1);
             }
-            if (w.Map.MireLand)
+            if (w.Map.MireLand || g == Ground.MireSantuary)
             {
                 if (seed % 7 == 0)
                 {
@@ -174,9 +174,9 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
                     Fill(new((int)mote.X, (int)mote.Y, 2, 2), Color.LightGoldenrodYellow * .6f);
                 }
             }
-            // Snow skips crevasse crossings, and only every other tile draws a flake,
+            // Snow skips crevasses and drift ground, and only every other tile draws a flake,
             // which wraps within a 76-pixel cell.
-            if (w.Map.FrostLand && g is not Ground.Bridge && seed % 2 == 0)
+            if (w.Map.FrostLand && g is not (Ground.DeepCrevasse or Ground.CrevasseCrossing or Ground.Drift) && seed % 2 == 0)
             {
                 float u = (float)uiTime;
                 var flake = new Vector2(p.X + (seed + u * 13) % 76, p.Y + (seed * 3 + u * 20) % 76);
@@ -291,10 +291,11 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             int standY = gathering.Position.Y + 1;
             desired = new(standX, standY);
         }
-        // The hero goes on the open interior tile nearest the desired spot that is not water and
-        // not held by a resident or live creature; First throws if no such tile exists.
+        // The hero goes on the open interior tile nearest the desired spot that is not water,
+        // chasm or mine floor and not held by a resident or live creature; First throws if no such
+        // tile exists.
         var position = Enumerable.Range(1, map.Width - 2).SelectMany(x => Enumerable.Range(1, map.Height - 2).Select(y => new Tile(x, y)))
-            .Where(t => map.Open(t) && map.At(t) is not Ground.Water && !map.Residents.Any(n => n.Position == t) && !map.Mobs.Any(m => m.Alive && m.Occupies(t)))
+            .Where(t => map.Open(t) && map.At(t) is not (Ground.Water or Ground.Chasm or Ground.DeepWater or Ground.MineFloor) && !map.Residents.Any(n => n.Position == t) && !map.Mobs.Any(m => m.Alive && m.Occupies(t)))
             .OrderBy(t => CampaignWorld.Distance(t, desired)).ThenBy(t => Math.Abs(t.X - desired.X) + Math.Abs(t.Y - desired.Y)).First();
         typeof(CampaignWorld).GetProperty(nameof(CampaignWorld.Depth))!.SetValue(w, depth);
         typeof(CampaignWorld).GetProperty(nameof(CampaignWorld.Position))!.SetValue(w, position);

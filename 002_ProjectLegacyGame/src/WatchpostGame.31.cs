@@ -107,7 +107,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         subject.GetType().GetProperty("Depth").SetValue(subject, 2);
         for (var y = 6; y < 23; y++)
             for (var x = 6; x < 23; x++)
-                subject.Map.Tiles[x, y] = Ground.Floor;
+                subject.Map.Tiles[x, y] = Ground.CarvedFloor;
         subject.Map.Mobs.Clear(); subject.Map.Guards.Clear();
         subject.Map.Residents.Clear(); subject.Map.Props.Clear();
         for (var i = 0; i < 3; i++) { var mob = new Creature { Id = 9000 + i, Kind = "orc", Name = "Orc raider", SpawnRegion = 2 };
@@ -247,7 +247,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
                 // A segment is skipped unless both of its ends sit on visible carved floor, so the
                 // inlay never crosses walls or unseen ground.
                 if (!subject.Visible.Contains(pt) || !subject.Visible.Contains(qt) ||
-                    subject.Map.At(pt) != Ground.Floor || subject.Map.At(qt) != Ground.Floor) continue;
+                    subject.Map.At(pt) != Ground.CarvedFloor || subject.Map.At(qt) != Ground.CarvedFloor) continue;
                 DrawLine(center + p * TileSize, center + q * TileSize, new Color(145, 139, 151) * .27f, 2);
                 if (i % 12 == 0) DrawLine(center + p * (TileSize * .95f), center + p * (TileSize * 1.05f), new Color(160, 148, 124) * .32f, 2);
             }

@@ -261,7 +261,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
       SelectedKind.Player => InspectedPlayer()?.Position,
       SelectedKind.Pet when world.Pet is { } pet && pet.Health > 0 && pet.Region == world.Depth => pet.Position,
       SelectedKind.Guard when selectedGuard is { Health: > 0 } guard && world.Map.Guards.Contains(selectedGuard) => guard.Position,
-      SelectedKind.Object when world.Map.At(selectedObjectTile) is Ground.Furniture or Ground.Building ||
+      SelectedKind.Object when world.Map.At(selectedObjectTile) is Ground.Monument or Ground.GuardTower ||
           world.Map.Exits.ContainsKey(selectedObjectTile) || world.StorySiteAt(selectedObjectTile) is not null => selectedObjectTile,
       _ => null
     };
@@ -322,7 +322,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
       RememberSelection(SelectedKind.Guard, tile);
       return true;
     }
-    if (world.Map.At(tile) is Ground.Furniture or Ground.Building
+    if (world.Map.At(tile) is Ground.Monument or Ground.GuardTower
         || world.Map.Exits.ContainsKey(tile) || world.StorySiteAt(tile) is not null)
     {
       RememberSelection(SelectedKind.Object, tile);

@@ -20,13 +20,13 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         if (map.TimberCrossing(t, out bool narrow)) { DrawTimberCrossing(map, t, r, narrow); return true; }
         // Dark land covers every walkable ground kind and returns true even if the texture is
         // missing, so no later branch repaints it.
-        if (map.DarkLand && g is not (Ground.Wall or Ground.Tree)) {
+        if (map.DarkLand && g is not (Ground.Wall or Ground.Tree or Ground.Rock or Ground.Pillar)) {
             if (campaignArt.TryGetValue("dark-ground-v14", out var darkGround)) {
                 int cell = darkGround.Width / 2;
                 // The 2x2 sheet is indexed 0..3: grass and water use 2, depths 19 and 34 use 1,
                 // paths use 3, and everything else uses 0; for example, variant 3 starts at (cell,
                 // cell).
-                int variant = g == Ground.Grass || g is Ground.Water ? 2
+                int variant = g == Ground.Grass || g is Ground.Water or Ground.DeepWater ? 2
                     : map.Depth is 19 or 34 ? 1 : g == Ground.Path ? 3 : 0;
                 SeamlessTerrain(darkGround, new(variant % 2 * cell, variant / 2 * cell, cell, cell), t, r, Color.White);
                 // Variant 2 gets a lighter darkening wash (0.18) than the others (0.48).
@@ -34,22 +34,23 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             }
             return true;
         }
-        if (g == Ground.Acid) { LiquidTexture(0, t, r, Color.White); Fill(r, new Color(36, 16, 13) * 0.25f); return true; }
+        if (g == Ground.ToxicPool) { LiquidTexture(0, t, r, Color.White); Fill(r, new Color(36, 16, 13) * 0.25f); return true; }
         // In mire land, grass counts as marsh water and gets shore blending.
-        if (g is Ground.Water || (map.MireLand && g == Ground.Grass)) {
+        if (g is Ground.Water or Ground.DeepWater || (map.MireLand && g == Ground.Grass)) {
             DrawMarshWater(map, t, r, g); return true;
         }
-        if (map.Depth is 11 or 12 && g is not (Ground.Wall or Ground.Tree)) {
+        if (map.Depth is 11 or 12 && g is not (Ground.Wall or Ground.Tree or Ground.Rock or Ground.Pillar)) {
             QuietGround(3, t, r); return true;
         }
-        if (map.Depth == 16 && (g == Ground.Path || g == Ground.Floor || g == Ground.DoorClosed || g == Ground.DoorOpen))
+        if (g == Ground.ShopFloor) { QuietGround(3, t, r); return true; }
+        if (map.Depth == 16 && (g == Ground.Plaza || g == Ground.Floor || g == Ground.Carpet || g == Ground.DoorClosed || g == Ground.DoorOpen))
         { QuietGround(0, t, r); return true; }
-        if (map.Depth == 15 && g == Ground.Path) {
+        if (map.Depth == 15 && (g == Ground.Plaza || g == Ground.Road || g == Ground.Path)) {
             QuietGround(2, t, r); return true;
         }
-        if (map.Depth == 17 && (g == Ground.Path || g == Ground.Floor))
+        if (map.Depth == 17 && (g == Ground.Plaza || g == Ground.Floor || g == Ground.Carpet))
         { QuietGround(2, t, r, new Color(154, 164, 149)); return true; }
-        if (map.Depth is 2 or 4 && (g == Ground.Path || g == Ground.Floor || g == Ground.DoorOpen || g == Ground.DoorClosed))
+        if (map.Depth is 2 or 4 && (g == Ground.Plaza || g == Ground.Floor || g == Ground.Carpet || g == Ground.DoorOpen || g == Ground.DoorClosed))
         { QuietGround(1, t, r); return true; }
         // False means none of these styles applies to this tile.
         return false;
@@ -58,7 +59,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     {
         // Grass counts as water for neighbour tests, so marsh grass blends seamlessly into open
         // water.
-        bool Water(Tile p) { var g = map.At(p); return g == Ground.Grass || g is Ground.Water; }
+        bool Water(Tile p) { var g = map.At(p); return g == Ground.Grass || g is Ground.Water or Ground.DeepWater; }
         QuietGround(map.Depth == 16 ? 0 : 2, t, r);
         // Despite the names, n and s are the west and east neighbours, and e and w are the lower
         // and upper ones; the mask bits follow these names, not compass directions.
@@ -67,8 +68,8 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         // draws the wave line below.
         int mask = (n ? 1 : 0) | (e ? 2 : 0) | (s ? 4 : 0) | (w ? 8 : 0);
         if (profileLiveTerrain)
-            DrawMarshOverlay(t, r, ground == Ground.FoulWater, mask);
-        else if (shoreCache.TryGetValue(((t.X % 3 + 3) % 3, (t.Y % 3 + 3) % 3, mask, ground == Ground.FoulWater), out var shore))
+            DrawMarshOverlay(t, r, ground == Ground.DeepWater, mask);
+        else if (shoreCache.TryGetValue(((t.X % 3 + 3) % 3, (t.Y % 3 + 3) % 3, mask, ground == Ground.DeepWater), out var shore))
             sprites!.Draw(shore, r, Color.White);
         if (n && e && s && w) {
             var wave = (int)(Math.Sin(uiTime * 0.28 + t.X) * 4);

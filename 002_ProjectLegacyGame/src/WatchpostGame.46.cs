@@ -257,11 +257,11 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
                 var tile = CampaignCamera.ToWorld(screenX * TileSize, screenY * TileSize);
                 if (!campaign.Visible.Contains(tile)) continue;
                 var ground = campaign.Map.At(tile);
-                if (ground is not Ground.Water) continue;
+                if (ground is not (Ground.Water or Ground.MawlandSunkenRoad or Ground.ElvenSunkenRoad)) continue;
                 // Abs keeps the seed non-negative, so the modulo terms below stay in the positive
                 // range.
                 var point = CampaignPoint(tile); var seed = Math.Abs(tile.X * 71 + tile.Y * 197);
-                var color = campaign.Map.DarkLand ? Color.SlateBlue : campaign.Map.MireLand ? Color.CadetBlue : Color.LightSkyBlue;
+                var color = ground == Ground.MawlandSunkenRoad ? Color.YellowGreen : campaign.Map.DarkLand ? Color.SlateBlue : campaign.Map.MireLand ? Color.CadetBlue : Color.LightSkyBlue;
                 for (var ring = 0; ring < 3; ring++)
                 {
                     // The phase cycles from 0 to 1. Sin(phase·π) fades each ripple in and out,

@@ -151,18 +151,19 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         ? StartingTownChart : new Rectangle(0, 0, map.Width, map.Height);
 
     private static Color TerrainColor(Region map, Ground ground) => map.FrostLand && ground is
-        Ground.Water or Ground.Grass or Ground.Tree
+        Ground.Water or Ground.Land or Ground.Foliage or Ground.DeadWood
         ? ground == Ground.Water ? new Color(211, 227, 235) : new Color(156, 185, 198)
         : ground switch
     {
-        Ground.Grass => new(153, 187, 33),
-        Ground.Bridge => new(159, 93, 44),
-        Ground.Palisade => new(207, 163, 113), Ground.Water => new(27, 68, 99),
-        Ground.Tree => new(26, 65, 43),
-        Ground.Wall => new(14, 19, 28),
-        Ground.Concrete => new(139, 123, 90),
-        Ground.Dirt => new Color(181, 69, 30),
-        Ground.Furniture => Color.CornflowerBlue,
+        Ground.Cove => new(111, 172, 194), Ground.FloweringMeadow => new(153, 187, 33),
+        Ground.Canopy => new(55, 90, 34), Ground.Pier => new(159, 93, 44),
+        Ground.Fence => new(207, 163, 113), Ground.Water => new(27, 68, 99),
+        Ground.Forest => new(26, 65, 43),
+        Ground.Wall or Ground.ChestColumn or Ground.ArcaneSystem => new(14, 19, 28),
+        Ground.Foliage or Ground.DeadWood => new(175, 190, 201),
+        Ground.Land => new(170, 148, 98), Ground.Cobblestone or Ground.Flagstone => new(139, 123, 90),
+        Ground.Mud => new Color(181, 69, 30), Ground.Winter => Color.LightCyan,
+        Ground.Treasure or Ground.TreasureFrame => Color.CornflowerBlue,
         _ => new(62, 93, 65),
     };
 

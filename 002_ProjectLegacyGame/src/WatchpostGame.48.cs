@@ -306,7 +306,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
                 for (int dx = -1; dx <= 1; dx++)
                 {
                     var ledge = new Tile(at.X + dx, at.Y - 1);
-                    if (campaign.Map.At(ledge) == Ground.Grass) { var q = CampaignPoint(ledge); DrawGlacierGround(campaign.Map, ledge, new(q.X, q.Y, TileSize, TileSize), Ground.Grass); }
+                    if (campaign.Map.At(ledge) == Ground.Snow) { var q = CampaignPoint(ledge); DrawGlacierGround(campaign.Map, ledge, new(q.X, q.Y, TileSize, TileSize), Ground.Snow); }
                 }
         }
         DrawWorldTravelPortrait(campaign.Map, at, WorldTravelBounds(campaign.Map, at));

@@ -14,12 +14,12 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         // On depth 4, road tiles inside a wobbling ellipse centred on (32, 22), radius 9 by 6, get
         // the crystal ground. The sine term of up to 0.14 roughens the rim so the patch is not a
         // clean oval.
-        if (map.Depth == 4 && ground == Ground.Floor && Math.Pow((tile.X - 32) / 9.0, 2) + Math.Pow((tile.Y - 22) / 6.0, 2) < 1 + 0.14 * Math.Sin(tile.X * 0.71 + tile.Y * 0.51) && campaignArt.TryGetValue("ignareth-ground", out var crystal)) { SeamlessTerrain(crystal, IgnarethTerrainSource(crystal, 1), tile, r, Color.White); return true; }
-        // A wall tile counts as cliff edge if it sits one row above, and within one column of, a
+        if (map.Depth == 4 && ground == Ground.CobbleRoad && Math.Pow((tile.X - 32) / 9.0, 2) + Math.Pow((tile.Y - 22) / 6.0, 2) < 1 + 0.14 * Math.Sin(tile.X * 0.71 + tile.Y * 0.51) && campaignArt.TryGetValue("ignareth-ground", out var crystal)) { SeamlessTerrain(crystal, IgnarethTerrainSource(crystal, 1), tile, r, Color.White); return true; }
+        // A forest tile counts as cliff edge if it sits one row above, and within one column of, a
         // cliff-face exit that is not an Ignareth exit. A fixed block on depth 0 also counts.
-        bool cliffEdge = ground == Ground.Wall && (map.Depth == 0 && tile.X is >= 82 and <= 88 && tile.Y is >= 8 and <= 11 || map.Exits.Keys.Any(e => !IsIgnarethExit(map, e) && WorldTravel.Describe(map, e).CliffFace && Math.Abs(e.X - tile.X) <= 1 && e.Y - tile.Y == 1));
+        bool cliffEdge = ground == Ground.ForestGround && (map.Depth == 0 && tile.X is >= 82 and <= 88 && tile.Y is >= 8 and <= 11 || map.Exits.Keys.Any(e => !IsIgnarethExit(map, e) && WorldTravel.Describe(map, e).CliffFace && Math.Abs(e.X - tile.X) <= 1 && e.Y - tile.Y == 1));
         bool mourningApproach = map.Depth == 20 && CampaignWorld.Distance(tile, Region.MourningEntrance) <= 6;
-        bool naturalCave = ground == Ground.Wall && (map.NaturalCave || cliffEdge || mourningApproach);
+        bool naturalCave = ground == Ground.ForestGround && (map.NaturalCave || cliffEdge || mourningApproach);
         // Order matters here: frontier depths and depth 4 take their own cave art before the
         // shared cave-wall sheet is tried.
         if (naturalCave) { if (map.Depth is 8 or >= 10 and <= 12) { FrontierTerrain(2, tile, r); return true; } if (map.Depth == 4 && campaignArt.TryGetValue("ignareth-ground", out var cave)) { SeamlessTerrain(cave, IgnarethTerrainSource(cave, 3), tile, r, Color.White); return true; } if (campaignArt.TryGetValue("world-cave-walls-v5", out var walls)) {
@@ -37,11 +37,11 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             } }
         // Depth 10 roads within two tiles of the four listed points use frontier art. All other
         // paved ground there gets tinted quiet ground.
-        if (map.Depth == 10 && (ground == Ground.Floor || ground == Ground.Ice)) { if (new[] { new Tile(13, 7), new Tile(48, 8), new Tile(49, 39), new Tile(13, 40) }.Any(t => CampaignWorld.Distance(t, tile) <= 2)) FrontierTerrain(3, tile, r); else QuietGround(3, tile, r, new(161, 190, 208)); return true; }
-        if (map.Depth == 32 && (ground == Ground.Floor || ground == Ground.Ice)) { QuietGround(1, tile, r); return true; }
-        if (map.Depth == 15 && ground == Ground.Floor && map.Interiors.Any(h => h.Name == "The Blue Lantern" && h.Contains(tile))) { AtlasArt("terrain-v7", 6, 4, 2, r); return true; }
-        if (mourningApproach && ground is Ground.Floor or Ground.Ice) { LivingTerrain(0, tile, r); return true; }
-        if (map.Depth == 31 && (ground == Ground.Floor || ground == Ground.Ice)) { QuietGround(2, tile, r); return true; }
+        if (map.Depth == 10 && (ground == Ground.CobbleRoad || ground == Ground.Pavement || ground == Ground.Ice)) { if (new[] { new Tile(13, 7), new Tile(48, 8), new Tile(49, 39), new Tile(13, 40) }.Any(t => CampaignWorld.Distance(t, tile) <= 2)) FrontierTerrain(3, tile, r); else QuietGround(3, tile, r, new(161, 190, 208)); return true; }
+        if (map.Depth == 32 && (ground == Ground.CobbleRoad || ground == Ground.Pavement || ground == Ground.Ice)) { QuietGround(1, tile, r); return true; }
+        if (map.Depth == 15 && ground == Ground.CobbleRoad && map.Interiors.Any(h => h.Name == "The Blue Lantern" && h.Contains(tile))) { AtlasArt("terrain-v7", 6, 4, 2, r); return true; }
+        if (mourningApproach && ground is Ground.Pavement or Ground.Ice) { LivingTerrain(0, tile, r); return true; }
+        if (map.Depth == 31 && (ground == Ground.CobbleRoad || ground == Ground.Pavement || ground == Ground.Ice)) { QuietGround(2, tile, r); return true; }
         if (map.Depth == 0 && map.Exits.TryGetValue(tile, out var en) && en.Region == 31) { LivingTerrain(0, tile, r); return true; }
         return false;
     }
@@ -68,7 +68,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         var desired = p[1] == "bridge" ? (depth == 0 ? new Tile(80, 49) : new Tile(72, 32)) : new Tile(source.X + 1, source.Y + 1);
         // Takes the nearest open interior tile that is not water, bridge, door or stairs, with
         // Manhattan distance breaking ties. First() throws if no such tile exists.
-        var destination = Enumerable.Range(1, m.Width - 2).SelectMany(x => Enumerable.Range(1, m.Height - 2).Select(y => new Tile(x, y))).Where(t => m.Open(t) && m.At(t) is not (Ground.Water or Ground.Bridge or Ground.DoorClosed or Ground.Up or Ground.Down)).OrderBy(t => CampaignWorld.Distance(t, desired)).ThenBy(t => Math.Abs(t.X - desired.X) + Math.Abs(t.Y - desired.Y)).First();
+        var destination = Enumerable.Range(1, m.Width - 2).SelectMany(x => Enumerable.Range(1, m.Height - 2).Select(y => new Tile(x, y))).Where(t => m.Open(t) && m.At(t) is not (Ground.Water or Ground.Bridge or Ground.DoorClosed or Ground.Stair)).OrderBy(t => CampaignWorld.Distance(t, desired)).ThenBy(t => Math.Abs(t.X - desired.X) + Math.Abs(t.Y - desired.Y)).First();
         // Depth and Position are set through reflection, so renaming either property breaks this
         // without a compile error.
         typeof(CampaignWorld).GetProperty("Depth").SetValue(c, depth); typeof(CampaignWorld).GetProperty("Position").SetValue(c, destination);

@@ -188,7 +188,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     {
         // The larger footprint is water-led like every other crossing; the planks remain
         // secondary detail rather than the whole world-map background.
-        if (map.MireLand) DrawMarshWater(map, tile, r, Ground.FoulWater);
+        if (map.MireLand) DrawMarshWater(map, tile, r, Ground.Marsh);
         else AtlasArt("terrain-v7", 2, 4, 2, r);
         var sideInset = Math.Max(8, r.Width / 8); var railW = Math.Max(4, r.Width / 16);
         var deck = vertical ? new Rectangle(r.X + sideInset, r.Y, r.Width - sideInset * 2, r.Height)

@@ -294,8 +294,8 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
   System.Linq.Enumerable.Range(desired.Y-3,7),y=>new Tile(x,y));
 
   internal System.Boolean IsFree(Tile t)
-  =>map.Inside(t)&&map.Open(t)&&map.At(t) is not(Campaign.Ground.Down or
-  Campaign.Ground.Up)&&
+  =>map.Inside(t)&&map.Open(t)&&map.At(t) is not(Campaign.Ground.Hole or
+  Campaign.Ground.RopeDown or Campaign.Ground.RopeUp)&&
   !System.Linq.Enumerable.Any(map.Mobs,m=>m.Alive&&m.Occupies(t))&&
   !System.Linq.Enumerable.Any(map.Residents,n=>n.Position==t)&&
   !System.Linq.Enumerable.Any(map.Guards,g=>g.Position==t);
@@ -455,7 +455,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
       // Fragile ice is always avoided. Locked doors count as passable and are opened when reached.
       // Creatures block the route only when fighting is off; otherwise they are fought when they
       // stand on the next step.
-      if(previous.ContainsKey(next)||!w.Map.Inside(next)||w.Map.FragileIce(next)||!(w.Map.Open(next)||w.Map.Locked(next))||
+      if(previous.ContainsKey(next)||!w.Map.Inside(next)||w.Map.FragileIce(next)||!(w.Map.Open(next)||w.Map.At(next)==Ground.DoorLocked)||
       System.Linq.Enumerable.Any(w.Map.Residents,r=>r.Position==next)||
       System.Linq.Enumerable.Any(w.Map.Guards,g=>g.Health>0&&g.Position==next)||
       !fight&&System.Linq.Enumerable.Any(w.Map.Mobs,m=>m.Alive&&m.Occupies(next)))
@@ -488,7 +488,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
      }
     }
     // Opening a door uses up this iteration, and the route is planned again from the same spot.
-    if(w.Map.Locked(chosen.step))
+    if(w.Map.At(chosen.step)==Ground.DoorLocked)
     {
      w.ToggleDoor(chosen.step);
      Settle();
@@ -657,7 +657,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
   /// Climbing and falling tiles are excluded, so a placed hero does not change region on arrival.
   /// </summary>
   internal System.Boolean IsFree(Tile t)
-  =>map.Open(t)&&map.At(t) is not(Campaign.Ground.Down or Campaign.Ground.Up);
+  =>map.Open(t)&&map.At(t) is not(Campaign.Ground.Hole or Campaign.Ground.Ladder or Campaign.Ground.RopeDown or Campaign.Ground.RopeUp);
 
   internal System.Int32 Distance(Tile t)
   =>Campaign.CampaignWorld.Distance(t,desired);

@@ -51,40 +51,40 @@ public sealed partial class WatchpostGame
     }
     private void DrawModernGround(Region map, Tile tile, Rectangle r, Ground ground)
     {
-            if (ground is Ground.Tree) ground = Ground.Grass;
+            if (ground is Ground.Hedge or Ground.ModernHedge) ground = Ground.Yard;
             // A roof plot takes the surface of the first prop covering it, falling back to yard.
-            if (ground == Ground.Building) ground = map.Props.FirstOrDefault(p => p.Contains(tile))?.Surface ?? Ground.Grass;
+            if (ground == Ground.RoofPlot) ground = map.Props.FirstOrDefault(p => p.Contains(tile))?.Surface ?? Ground.Yard;
             // A tile where a mountain cave path arrives on this depth becomes packed snow or
             // trail, overriding the stored ground.
             foreach (var (depth, _, to, snow) in Region.MountainCaves)
-                if (map.Depth == depth && to == tile) ground = snow ? Ground.Path : Ground.ForestPath;
+                if (map.Depth == depth && to == tile) ground = snow ? Ground.PackedSnow : Ground.Trail;
             if (map.Depth == 20 && tile.X >= 150 && tile.Y <= 22 && ground == Ground.Wall && campaignArt.TryGetValue("ignareth-ground", out var royalImage))
             { SeamlessTerrain(royalImage, IgnarethTerrainSource(royalImage, 3), tile, r, Color.White, -1, -1); return; }
             if (DrawIgnarethGround(map, tile, r, ground)) return;
             if (DrawWorldThemeGround(map, tile, r, ground)) return;
             // Order matters because each handler returns once it draws. Themed and polished ground
             // win over the frontier, mire and frost fallbacks below.
-            if (PolishedGround(map, tile, r, ground)) return; if (ground is Ground.Path or Ground.Sand) { FrontierTerrain(ground == Ground.Sand ? 5 : 4, tile, r); return; }
-            if (ground == Ground.Dirt && !map.FrostLand && !map.MireLand) { LivingTerrain(0, tile, r); return; }
+            if (PolishedGround(map, tile, r, ground)) return; if (ground is Ground.PackedSnow or Ground.Path or Ground.Beach) { FrontierTerrain(ground == Ground.PackedSnow ? 1 : ground == Ground.Beach ? 5 : 4, tile, r); return; }
+            if (ground == Ground.PlowedField && !map.FrostLand && !map.MireLand) { LivingTerrain(0, tile, r); return; }
             // Mire ground skips walls, fences and building interiors. Depth 16 and depth 17 swap
             // in their own terrain cells.
-            if (map.MireLand && ground is not (Ground.Wall or Ground.Palisade) && !map.Interiors.Any(b => b.Contains(tile))) { if (ground is Ground.ForestPath or Ground.Dirt) { LivingTerrain(3, tile, r); return; } if (map.Depth == 16 && ground is Ground.Grass or Ground.Dirt) { LivingTerrain(2, tile, r); return; } if (ground is Ground.Floor or Ground.Grass or Ground.Dirt) { LivingTerrain(map.Depth == 17 ? 0 : 1, tile, r); return; } }
+            if (map.MireLand && ground is not (Ground.Wall or Ground.Fence or Ground.ModernFence) && !map.Interiors.Any(b => b.Contains(tile))) { if (ground is Ground.Trail or Ground.Dirt) { LivingTerrain(3, tile, r); return; } if (map.Depth == 16 && ground is Ground.Yard or Ground.FarmPatch or Ground.Stubble) { LivingTerrain(2, tile, r); return; } if (ground is Ground.Stone or Ground.Yard or Ground.FarmPatch or Ground.Stubble or Ground.PlowedField or Ground.TempleStone) { LivingTerrain(map.Depth == 17 ? 0 : 1, tile, r); return; } }
             // In frost lands, only stone, trail and plowed tiles inside town get snow. Every tile
             // outside town does.
-            if (map.FrostLand && (!map.InTown(tile) || ground is Ground.Floor or Ground.ForestPath or Ground.Dirt))
-            { int index = ground == Ground.Wall ? 2 : map.Depth is 9 or 10 ? 3 : ground == Ground.Grass ? 1 : 0; FrontierTerrain(index, tile, r); if (ground is Ground.ForestPath or Ground.Dirt) TintSnowTrail(map, tile, r); Fill(r, (index == 0 ? new Color(172, 196, 208) : new Color(13, 25, 40)) * (index == 0 ? 0.15f : 0.22f)); return; }
-            if (map.Depth is 5 or 6 or 14 && ground is Ground.Grass or Ground.Dirt) { AtlasArt("terrain-v9", 6, 4, 2, r); return; }
-            if (map.Depth == 2 && ground is Ground.Grass or Ground.Dirt) { AtlasArt("terrain-v9", 7, 4, 2, r); return; }
+            if (map.FrostLand && (!map.InTown(tile) || ground is Ground.Stone or Ground.Trail or Ground.PlowedField))
+            { int index = ground == Ground.Wall ? 2 : map.Depth is 9 or 10 ? 3 : ground == Ground.Grass ? 1 : 0; FrontierTerrain(index, tile, r); if (ground is Ground.Trail or Ground.PlowedField) TintSnowTrail(map, tile, r); Fill(r, (index == 0 ? new Color(172, 196, 208) : new Color(13, 25, 40)) * (index == 0 ? 0.15f : 0.22f)); return; }
+            if (map.Depth is 5 or 6 or 14 && ground is Ground.Yard or Ground.FarmPatch or Ground.Stubble) { AtlasArt("terrain-v9", 6, 4, 2, r); return; }
+            if (map.Depth == 2 && ground is Ground.Yard or Ground.FarmPatch or Ground.Stubble) { AtlasArt("terrain-v9", 7, 4, 2, r); return; }
             var building = map.Interiors.FirstOrDefault(b => b.Contains(tile));
             // A building's floor overrides the ground, and unlisted ground falls to cell 0.
-            int floor = building?.Floor ?? ground switch { Ground.Floor => 1, Ground.Grass => 2, Ground.Dirt => 3, Ground.ForestPath => 4, _ => 0 };
+            int floor = building?.Floor ?? ground switch { Ground.Floor => 1, Ground.Grass => 2, Ground.Dirt => 3, Ground.Trail or Ground.PlowedField => 4, Ground.Yard or Ground.FarmPatch or Ground.Stubble => 5, _ => 0 };
             var index2 = floor; AtlasArt("terrain-v7", index2, 4, 2, r);
             // The pulse phase is offset by tile.X so bridge tiles shimmer out of step. Alpha
             // ranges from 0.07 to 0.19.
             if (ground == Ground.Bridge) { AtlasArt("terrain", 7, 4, 2, r); Fill(r, new Color(70, 14, 7) * (0.13f + 0.06f * MathF.Sin((float)uiTime * 2 + tile.X))); }
-            if (ground is Ground.Wall or Ground.Palisade)
+            if (ground is Ground.Wall or Ground.Fence or Ground.ModernFence)
             {
-                if (ground == Ground.Palisade) AtlasArt("terrain-v7", 6, 4, 2, r); else AtlasArt("terrain", 5, 4, 2, r); Fill(r, new Color(20, 30, 38) * .24f);
+                if (ground == Ground.ModernFence) AtlasArt("terrain-v7", 6, 4, 2, r); else AtlasArt("terrain", 5, 4, 2, r); Fill(r, new Color(20, 30, 38) * .24f);
                 // A lit top edge is drawn only where the tile above is open.
                 if (map.Open(new(tile.X, tile.Y - 1))) Fill(new(r.X, r.Y, TileSize, 4), new Color(150, 154, 145) * 0.8f);
                 // A shadow is drawn on the lower face only where the tile below is open.
@@ -96,7 +96,7 @@ public sealed partial class WatchpostGame
     }
     private void TintSnowTrail(Region map, Tile tile, Rectangle r)
     {
-        static bool Trail(Region m, int x, int y) { var g = m.At(new(x, y)); return g is Ground.ForestPath or Ground.Dirt; }
+        static bool Trail(Region m, int x, int y) { var g = m.At(new(x, y)); return g is Ground.Trail or Ground.PlowedField; }
         var west = Trail(map, tile.X - 1, tile.Y); var east = Trail(map, tile.X + 1, tile.Y); var north = Trail(map, tile.X, tile.Y - 1); var south = Trail(map, tile.X, tile.Y + 1);
         for (var fy = 0; fy < 8; fy++) for (var fx = 0; fx < 8; fx++)
                 {
