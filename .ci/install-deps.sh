@@ -3,7 +3,7 @@
 set -euo pipefail
 SUDO=""; [ "$(id -u)" = 0 ] || SUDO="sudo"
 PKGS="mono-runtime libmono-system-windows-forms4.0-cil libmono-system-web-extensions4.0-cil libmono-microsoft-csharp4.0-cil
- libmono-system-net-http4.0-cil libmono-system-io-compression4.0-cil libgdiplus xvfb xauth imagemagick xdotool
+ libmono-system-net-http4.0-cil libmono-system-io-compression4.0-cil libgdiplus xvfb xauth imagemagick xdotool xdg-utils
  libsdl2-2.0-0 libopenal1 libgl1-mesa-dri libgl1 fonts-dejavu-core"
 missing=""
 for p in $PKGS; do dpkg -s "$p" >/dev/null 2>&1 || missing="$missing $p"; done

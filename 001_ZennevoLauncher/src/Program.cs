@@ -26,7 +26,8 @@ namespace Zennevo.Launcher
         private static extern int chmod(string path, uint mode);
         /// <summary>Release files carry no Unix mode, so under Mono the file started is made executable (0755) first.</summary>
         public static void Start(string file, string args = "") { if (Environment.OSVersion.Platform == PlatformID.Unix) chmod(file, 493); Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = true, WorkingDirectory = Path.GetDirectoryName(file) }); }
-        public static void Link(string url) { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
+        /// <summary>Under Mono the URL is handed to xdg-open, which Mono's shell execute does not carry out.</summary>
+        public static void Link(string url) { if (Environment.OSVersion.Platform == PlatformID.Unix) { Process.Start("xdg-open", url); return; } Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
         [STAThread]
         static int Main(string[] args)
         {

@@ -121,9 +121,9 @@ public sealed partial class WatchpostGame:Microsoft.Xna.Framework.Game{
   // With no fresh key, capture stays active and the input is still consumed.
   if(fresh==Keys.None)return true;
   if(fresh==Keys.Escape){bindingCapture=null;return true;}
-  // Number keys 1–4, Tab, Enter, V, F10 and the modifier range from LeftShift to RightAlt cannot
+  // Number keys 1–5, Tab, Enter, V, F10 and the modifier range from LeftShift to RightAlt cannot
   // be rebound.
-  bool reserved=fresh is Keys.Tab or Keys.Enter or >=Keys.D1 and <=Keys.D4 or Keys.V or Keys.F10 or >=Keys.LeftShift and <=Keys.RightAlt;
+  bool reserved=fresh is Keys.Tab or Keys.Enter or >=Keys.D1 and <=Keys.D5 or Keys.V or Keys.F10 or >=Keys.LeftShift and <=Keys.RightAlt;
   if(reserved){bindingMessage="That key is reserved. Choose another key; Esc cancels.";return true;}
   // The action being rebound is left out of the search, so pressing its current key again is
   // accepted. Key is null when no other action uses the key.

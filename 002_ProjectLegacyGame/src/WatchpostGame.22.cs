@@ -17,13 +17,13 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         var w = campaign;
         if (modal == "merchant")
         {
-            var smith = w.Nearby(Service.Trainer);
+            var smith = w.Nearby(Service.Merchant);
             if (smith is not null && smith.Role == "ignareth-smith")
             {
                 var authored = new Rectangle(420, 195, 190, 34);
                 if (authored.Contains(p)) { BeginConversation(smith); return true; }
             }
-            if (w.Nearby(Service.Trainer)?.Role != "ignareth-smith")
+            if (w.Nearby(Service.Merchant)?.Role != "ignareth-smith")
             {
                 var toggle = new Rectangle(400, 195, 210, 34);
                 if (toggle.Contains(p)) { shopAllClasses = !shopAllClasses; buyPage = 0; return true; }
@@ -61,7 +61,8 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
                     // every click on it would sell the item.
                     var mark = SaleLockBox(TradeRow(1, i));
                     if (mark.Contains(p)) ServiceAction(() => w.SetItemSaleLock(rightItems[i], !w.Hero.SaleLocked(rightItems[i])));
-                    else ServiceAction(() => w.Sell(rightItems[i]));
+                    // Rares and Orbs open the game's sale confirmation (or sell at once with FAST RARE SELL).
+                    else ServiceAction(() => RequestItemSale(rightItems[i]) || rareSaleTarget != null);
                 }
             }
             return true;

@@ -291,9 +291,10 @@ namespace Zennevo.Realm
             return frame;
         }
 
-        static PlayerAppearance Appearance(CampaignWorld p) => new(p.Hero.Name, p.Position, p.Facing, p.Hero.Class, p.Hero.Level, p.Hero.Body, p.Hero.Portrait,
+        /// <summary>A peer as others see it; its name rank is the rank its character's session holds.</summary>
+        PlayerAppearance Appearance(CampaignWorld p) => new(p.Hero.Name, p.Position, p.Facing, p.Hero.Class, p.Hero.Level, p.Hero.Body, p.Hero.Portrait,
             p.Hero.Gear.Where(g => g.Value != null).ToDictionary(g => g.Key, g => g.Value), p.Hero.Gear.GetValueOrDefault("Main hand"), p.Hero.Gear.GetValueOrDefault("Off hand"),
-            p.GmSkin, 0, p.HomecomingRemaining, p.Hero.Health <= 0, p.HiddenFromPlayers, p.Hero.Surname);
+            p.GmSkin, sessions.Values.FirstOrDefault(s => s.World == p)?.Rank ?? 0, p.HomecomingRemaining, p.Hero.Health <= 0, p.HiddenFromPlayers, p.Hero.Surname);
 
         /// <summary>Advances the shared world in real time; drops characters whose client went quiet, saves now and then, and closes the realm at a scheduled shutdown.</summary>
         async Task Tick()

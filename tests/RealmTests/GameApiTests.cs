@@ -144,10 +144,13 @@ public sealed class GameApiTests(RealmProcess realm)
         var entered = await gm.Enter("Warden", create: true);
         Assert.Contains("announce", entered.Capabilities);
         Assert.DoesNotContain("grantCoins", entered.Capabilities);
-        Assert.Contains(entered.Players, p => p.Name == "Pell");
+        Assert.Equal(0, entered.Players.Single(p => p.Name == "Pell").NameRank);
         gm.Replica.Announce("The bridge is open.");
         Assert.Equal("Announcement sent.", Assert.Single((await gm.Play()).Feedback).Text);
-        Assert.Equal("The bridge is open.", Assert.Single((await player.Play()).Notices).Text);
+        var heard = await player.Play();
+        Assert.Equal("The bridge is open.", Assert.Single(heard.Notices).Text);
+        // Peers travel with the rank their session holds, so the game draws the warden's name in its colour.
+        Assert.Equal(100, heard.Players.Single(p => p.Name == "Warden").NameRank);
     }
 
     [Fact]
