@@ -4,8 +4,9 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading;
-using System.Web.Script.Serialization;
 using Zennevo.Launcher;
 
 namespace Zennevo.LauncherTests
@@ -115,23 +116,38 @@ namespace Zennevo.LauncherTests
             }
         }
 
+        /// <summary>Opens the setup window as the launcher does; its Shown handler reads the news and the health, and the texts it then shows are returned.</summary>
+        string[] WindowTexts(Func<string[], bool> settled)
+        {
+            // The first window puts a Windows Forms synchronization context on this thread; the other tests wait on tasks here, so it is put back after.
+            SynchronizationContext context = SynchronizationContext.Current;
+            LauncherForm form = new LauncherForm(Root, true, false);
+            Func<string[]> texts = () => new[] { "news", "newsMeta", "serverState", "serverDetail" }
+                .Select(name => ((System.Windows.Forms.Control)typeof(LauncherForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).Text).ToArray();
+            // Closing a shown window disposes it.
+            try
+            {
+                form.Show();
+                for (int i = 0; i < 1200 && !settled(texts()); i++) { System.Windows.Forms.Application.DoEvents(); Thread.Sleep(50); }
+                return texts();
+            }
+            finally { form.Close(); SynchronizationContext.SetSynchronizationContext(context); }
+        }
+
         [Test]
         public void NewsAndServerStatusAndUnreachable()
         {
-            HttpClient http;
+            Check.That(HasDisplay, "a display (run under xvfb-run)");
+            string[] shown;
             using (Realm realm = new Realm(Dir, null, "1", "--news", "\"Gates open Friday.\"", "--online", "5", "--shutdown-in", "10"))
             {
                 Environment.SetEnvironmentVariable(UpdateEngine.RealmSetting, realm.Url);
-                http = UpdateEngine.Client();
-                var json = new JavaScriptSerializer();
-                Check.That((string)json.Deserialize<Dictionary<string, object>>(UpdateEngine.ReadSmall(http, "https://play.zennevo.example/launcher-news", CancellationToken.None).Result)["news"] == "Gates open Friday.", "live news");
-                var health = json.Deserialize<Dictionary<string, object>>(UpdateEngine.ReadSmall(http, "https://play.zennevo.example/health", CancellationToken.None).Result);
-                Check.That((string)health["game"] == "Zennevo" && Convert.ToInt32(health["online"]) == 5, "online with the player count");
-                double minutes = (DateTimeOffset.Parse((string)health["shutdownAt"]) - DateTimeOffset.UtcNow).TotalMinutes;
-                Check.That(minutes > 9 && minutes <= 10, "the scheduled shutdown");
+                shown = WindowTexts(t => t[1] != "NEWS FROM ZENNEVO" && t[2] != "●  CHECKING SERVER");
             }
-            Check.Throws<HttpRequestException>(() => UpdateEngine.ReadSmall(http, "https://play.zennevo.example/health", CancellationToken.None).Wait(), "unreachable once the stand-in stops");
-            http.Dispose();
+            Check.That(shown[0] == "Gates open Friday." && shown[1].StartsWith("LIVE NEWS · UPDATED "), "the live news: " + string.Join(" | ", shown));
+            Check.That(shown[2] == "●  SHUTDOWN SCHEDULED" && Regex.IsMatch(shown[3], "^Server closes in (9|10) minutes · 5 online$"), "the scheduled shutdown with the player count: " + string.Join(" | ", shown));
+            shown = WindowTexts(t => t[1] != "NEWS FROM ZENNEVO" && t[2] != "●  CHECKING SERVER");
+            Check.That(shown[1] == "LIVE NEWS UNAVAILABLE · YOU CAN STILL UPDATE" && shown[2] == "●  SERVER UNREACHABLE", "unreachable once the stand-in stops: " + string.Join(" | ", shown));
         }
 
         [Test]

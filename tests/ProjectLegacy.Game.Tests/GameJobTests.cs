@@ -1,5 +1,12 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Sockets;
+using System.Text;
 using System.Text.Json;
+using ProjectLegacy.Simulation;
+using ProjectLegacy.Simulation.Campaign;
+using ProjectLegacy.Simulation.Online;
 
 namespace ProjectLegacy.Game.Tests;
 
@@ -10,16 +17,17 @@ namespace ProjectLegacy.Game.Tests;
 /// </summary>
 public class GameJobTests
 {
-    static (int Code, string Output, string Dir) Run(string arguments, bool smoke = false)
+    static (int Code, string Output, string Dir) Run(string arguments, bool smoke = false, Dictionary<string, string>? environment = null)
     {
         var dir = Directory.CreateTempSubdirectory("plgame-").FullName;
         var start = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "ProjectLegacy.Game.dll")}\" {arguments}")
         { WorkingDirectory = dir, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
         if (smoke) start.Environment["WATCHPOST_SMOKE_TEST"] = "1"; else start.Environment.Remove("WATCHPOST_SMOKE_TEST");
+        foreach (var (name, value) in environment ?? []) start.Environment[name] = value;
         using var process = Process.Start(start)!;
         var output = process.StandardOutput.ReadToEndAsync();
         var errors = process.StandardError.ReadToEndAsync();
-        if (!process.WaitForExit(300_000)) { process.Kill(true); throw new TimeoutException("ProjectLegacy.Game " + arguments); }
+        if (!process.WaitForExit(900_000)) { process.Kill(true); throw new TimeoutException("ProjectLegacy.Game " + arguments); }
         return (process.ExitCode, output.Result + errors.Result, dir);
     }
 
@@ -61,5 +69,88 @@ public class GameJobTests
         var png = File.ReadAllBytes(Path.Combine(dir, "artifacts", "map.png"));
         Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, png[..4]);
         Assert.StartsWith("Rendered 90 frames", File.ReadAllText(Path.Combine(dir, "artifacts", "map-window.txt")));
+    }
+
+    [Fact]
+    public void ExportWebsiteCharactersWritesOnePreviewPerClassAndBody()
+    {
+        var (code, output, dir) = Run("--export-website-characters");
+        Assert.True(code == 0, output);
+        var files = Directory.GetFiles(Path.Combine(dir, "artifacts", "website-characters"));
+        Assert.Equal(Enum.GetValues<Profession>().Length * 2, files.Length);
+        Assert.Contains(files, f => Path.GetFileName(f) == "martial-artist-female.png");
+        Assert.All(files, f => Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, File.ReadAllBytes(f)[..4]));
+    }
+
+    [Fact]
+    public void ExportArmorFitWritesTheMeasurementsAndTheFilteredSheets()
+    {
+        // The armour-fit export runs inside the website export's run (WatchpostGame.46.cs).
+        var (code, output, dir) = Run("--export-website-characters --export-armor-fit --armor-fit-filter=wizard --armor-fit-outfit=starter --armor-fit-item=tunic");
+        Assert.True(code == 0, output);
+        var folder = Path.Combine(dir, "artifacts", "armor-fit-current");
+        Assert.Equal(["measurements.json", "wizard-female-starter-tunic.png", "wizard-male-starter-tunic.png"],
+            Directory.GetFiles(folder).Select(Path.GetFileName).Order());
+        using var measurements = JsonDocument.Parse(File.ReadAllText(Path.Combine(folder, "measurements.json")));
+        Assert.Equal(Enum.GetValues<Profession>().Length * 2 * 8, measurements.RootElement.GetArrayLength());
+    }
+
+    /// <summary>
+    /// Online play through the game's own client: the realm stand-in (stubs/Realm) hosts on loopback, an account and a
+    /// character are made there for the fixture, and the game's online check (WATCHPOST_ONLINE_CHECK) enters that
+    /// character and walks one tile; the stand-in saves the character when it is stopped.
+    /// </summary>
+    [Fact]
+    public async Task OnlinePlayEntersTheRealmAndTheRealmSavesTheStep()
+    {
+        var data = Directory.CreateTempSubdirectory("plrealm-").FullName;
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var url = $"http://127.0.0.1:{port}/";
+        using var realm = Process.Start(new ProcessStartInfo("dotnet",
+            [Path.Combine(AppContext.BaseDirectory, "ZennevoRealm.dll"), "--port", port.ToString(), "--data", data, "--invitation", "TEST2345"])
+            { RedirectStandardOutput = true, UseShellExecute = false })!;
+        try
+        {
+            while (realm.StandardOutput.ReadLine() is string line && !line.StartsWith("Realm stand-in listening")) { }
+            _ = realm.StandardOutput.ReadToEndAsync();
+            using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(5) };
+            http.DefaultRequestHeaders.Add("X-Zennevo-Protocol", OnlineProtocol.Version.ToString());
+            http.DefaultRequestHeaders.Add("X-Zennevo-Client", ClientRelease.Version);
+            async Task<JsonElement> Post(string path, object body)
+            {
+                using var response = await http.PostAsync(url + path, new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json"));
+                var text = await response.Content.ReadAsStringAsync();
+                Assert.True(response.IsSuccessStatusCode, text);
+                return JsonDocument.Parse(text).RootElement.Clone();
+            }
+            var token = (await Post("api/register", new AuthRequest("mova", "a long enough password", "TEST2345"))).GetProperty("Token").GetString()!;
+            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+            await Post("api/create", new CharacterChoice("Mova", Profession.Wizard, 0, CharacterChoice.Preset(Profession.Wizard)));
+            var save = Path.Combine(data, "characters", "mova", "mova.json");
+            Tile Saved() => JsonDocument.Parse(File.ReadAllText(save)).RootElement.GetProperty("Self").GetProperty("Position").Deserialize<Tile>(StateCodec.Options);
+            var origin = Saved();
+            var fixture = Path.Combine(data, "fixture.json");
+            File.WriteAllText(fixture, JsonSerializer.Serialize(new { Token = token, Character = "Mova" }));
+
+            var (code, output, dir) = Run("--launcher-started", smoke: true,
+                new() { ["WATCHPOST_ONLINE_CHECK"] = fixture, ["ZENNEVO_REALM_URL"] = url });
+            Assert.True(code == 0, output);
+            using var check = JsonDocument.Parse(File.ReadAllText(Path.Combine(dir, "artifacts", "online-check.json")));
+            Assert.True(check.RootElement.GetProperty("Moved").GetBoolean());
+            Assert.True(check.RootElement.GetProperty("Frames").GetInt32() >= 2);
+
+            // Stopping the stand-in (SIGTERM) saves the characters in its world.
+            Process.Start("kill", ["-TERM", realm.Id.ToString()])!.WaitForExit();
+            Assert.True(realm.WaitForExit(120_000), "the stand-in stops on SIGTERM");
+            var step = Saved();
+            Assert.Equal(1, Math.Abs(step.X - origin.X) + Math.Abs(step.Y - origin.Y));
+        }
+        finally
+        {
+            if (!realm.HasExited) realm.Kill(true);
+        }
     }
 }

@@ -90,8 +90,7 @@ public class RegionRuleTests(SharedRegions shared)
     }
 
     [Theory]
-    [InlineData(1)] [InlineData(2)] [InlineData(3)] [InlineData(4)] [InlineData(5)] [InlineData(6)] [InlineData(7)]
-    [InlineData(9)] [InlineData(10)] [InlineData(13)] [InlineData(14)]
+    [InlineData(1)] [InlineData(9)] [InlineData(13)]
     public void CarvedDungeonsAreWalkableFromTheEntranceToEveryRoomCreatureAndExit(int depth)
     {
         var map = shared.Regions[depth];

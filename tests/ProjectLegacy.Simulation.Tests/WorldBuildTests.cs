@@ -2,7 +2,7 @@ using ProjectLegacy.Simulation.Campaign;
 
 namespace ProjectLegacy.Simulation.Tests;
 
-/// <summary>The world-building members: every region, the campaign, the quests' givers and sites, the wiki.</summary>
+/// <summary>The world-building members: every region, the campaign, the quests' givers and sites.</summary>
 [Collection("world")]
 public class WorldBuildTests(SharedRegions shared)
 {
@@ -92,21 +92,5 @@ public class WorldBuildTests(SharedRegions shared)
         Assert.True(fen.InTown(Region.Lanternwake) && greywind.InTown(thornwatch));
         Assert.Single(fen.Props, p => p.Name == "Lanternwake fountain" && p.Art == 100);
         Assert.Single(greywind.Props, p => p.Name == "Thornwatch fountain");
-    }
-
-    [Fact]
-    public void WorldWikiExportWritesItsPages()
-    {
-        var path = Path.Combine(Directory.CreateTempSubdirectory("plsim-wiki-").FullName, "docs", "Zennevo-World-Wiki.html");
-        WorldWiki.Export(path);
-        var folder = Path.GetDirectoryName(path)!;
-        var index = File.ReadAllText(path);
-        Assert.Contains("Sage Elowen", index);
-        Assert.Contains("The Astral Archive", index);
-        foreach (var page in new[] { "Quests", "Maps", "Landmarks", "Bestiary", "Items" })
-            Assert.True(File.Exists(Path.Combine(folder, $"Zennevo-Wiki-{page}.html")), page);
-        var quests = File.ReadAllText(Path.Combine(folder, "Zennevo-Wiki-Quests.html"));
-        Assert.All(QuestCatalog.All, q => Assert.Contains($"quest-{q.Id}", quests));
-        Assert.Contains("Edrin / Veilbinder", quests);
     }
 }
