@@ -150,6 +150,44 @@ namespace Zennevo.LauncherTests
             Check.That(shown[1] == "LIVE NEWS UNAVAILABLE · YOU CAN STILL UPDATE" && shown[2] == "●  SERVER UNREACHABLE", "unreachable once the stand-in stops: " + string.Join(" | ", shown));
         }
 
+        /// <summary>
+        /// PLAY in the installed launcher, as its button's click runs it once the check is done (Ready): the game beside it,
+        /// here a script under the game's name that records its arguments, starts with --launcher-started and the window
+        /// minimises; while a ProjectLegacy.Game runs, PLAY refuses.
+        /// </summary>
+        [Test]
+        public void PlayStartsTheInstalledGameAndRefusesWhileOneRuns()
+        {
+            Check.That(HasDisplay, "a display (run under xvfb-run)");
+            string arguments = PathOf("arguments.txt");
+            Write("Programs/Zennevo/ProjectLegacy.Game.exe", "#!/bin/sh\necho \"$@\" > \"" + arguments + ".part\" && mv \"" + arguments + ".part\" \"" + arguments + "\"\n");
+            for (int i = 0; i < 240 && new UpdateEngine(Root, null).GameRunning(); i++) Thread.Sleep(500);
+            SynchronizationContext context = SynchronizationContext.Current;
+            LauncherForm form = new LauncherForm(Root, false, false);
+            Func<string, object[], object> call = (name, values) => typeof(LauncherForm).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, values);
+            Func<string> status = () => ((System.Windows.Forms.Control)typeof(LauncherForm).GetField("status", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).Text;
+            try
+            {
+                call("Ready", new object[] { "1.0.0" });
+                ((System.Threading.Tasks.Task)call("MainAction", null)).Wait();
+                for (int i = 0; i < 100 && !File.Exists(arguments); i++) Thread.Sleep(100);
+                Check.That(File.Exists(arguments) && File.ReadAllText(arguments).Trim() == "--launcher-started", "the game started with --launcher-started");
+                Check.That(form.WindowState == System.Windows.Forms.FormWindowState.Minimized, "the launcher minimised");
+
+                // A game running on this machine: any process named ProjectLegacy.Game.
+                string running = PathOf("ProjectLegacy.Game");
+                File.Copy("/bin/sleep", running);
+                using (Process game = Process.Start(new ProcessStartInfo(running, "60") { UseShellExecute = false }))
+                    try
+                    {
+                        call("MainAction", null);
+                        Check.That(status() == "Zennevo is already running.", "PLAY refused while the game runs: " + status());
+                    }
+                    finally { game.Kill(); game.WaitForExit(); }
+            }
+            finally { form.Dispose(); SynchronizationContext.SetSynchronizationContext(context); }
+        }
+
         [Test]
         public void ShortcutIsWrittenThroughTheShellStandIn()
         {

@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Headers;
@@ -69,6 +70,61 @@ public class GameJobTests
         var png = File.ReadAllBytes(Path.Combine(dir, "artifacts", "map.png"));
         Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, png[..4]);
         Assert.StartsWith("Rendered 90 frames", File.ReadAllText(Path.Combine(dir, "artifacts", "map-window.txt")));
+    }
+
+    [Fact]
+    public void CampaignLoginSceneRunPassesItsChecksAndCapturesTheLoginScreen()
+    {
+        // The campaign's smoke run stays on the login screen (CampaignSmoke); Capture checks the canvas transforms
+        // and names the capture after the flag.
+        var (code, output, dir) = Run("--campaign-login", smoke: true);
+        Assert.True(code == 0, output);
+        var png = File.ReadAllBytes(Path.Combine(dir, "artifacts", "campaign-login.png"));
+        Assert.Equal((1280, 900), (BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(16)), BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(20))));
+        Assert.Contains("client fits: True. Native target 1280x900.", File.ReadAllText(Path.Combine(dir, "artifacts", "campaign-login-window.txt")));
+    }
+
+    [Fact]
+    public void PerformanceRunStagesTheTownAndWritesItsMeasurements()
+    {
+        var (code, output, dir) = Run("--performance=town", smoke: true);
+        Assert.True(code == 0, output);
+        using var report = JsonDocument.Parse(File.ReadAllText(Path.Combine(dir, "artifacts", "performance-2026.11.02.1-town-audio-on.json")));
+        Assert.True(report.RootElement.GetProperty("ContentReadyMilliseconds").GetDouble() > 0);
+        // Frame intervals from frame 31 to 599; the report is saved at frame 600 (WatchpostGame.33.cs).
+        Assert.Equal(569, report.RootElement.GetProperty("NativeFrame").GetProperty("Samples").GetInt32());
+    }
+
+    /// <summary>
+    /// An installed copy started on its own: the game's files with the built launcher beside them as Zennevo.exe.
+    /// The game starts the launcher (through mono here) and exits 0 without opening its window.
+    /// </summary>
+    [Fact]
+    public void StartedBesideItsLauncherTheGameStartsTheLauncherAndExits()
+    {
+        var dir = Directory.CreateTempSubdirectory("plinstalled-").FullName;
+        foreach (var file in Directory.GetFiles(AppContext.BaseDirectory)) File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
+        var repo = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(repo, "Zennevo.sln"))) repo = Path.GetDirectoryName(repo)!;
+        var launcher = Path.Combine(dir, "Zennevo.exe");
+        File.Copy(Path.Combine(repo, "001_ZennevoLauncher", "bin", "Debug", "net48", "Zennevo.exe"), launcher);
+        // The launcher outlives the game, so its output is not redirected here (a redirected pipe stays open while it runs).
+        var start = new ProcessStartInfo("dotnet", [Path.Combine(dir, "ProjectLegacy.Game.dll")]) { WorkingDirectory = dir, UseShellExecute = false };
+        start.Environment.Remove("WATCHPOST_SMOKE_TEST");
+        int[] Launchers() => Directory.GetDirectories("/proc").Select(Path.GetFileName).Where(p => p!.All(char.IsDigit)).Select(int.Parse)
+            .Where(pid => { try { return File.ReadAllText($"/proc/{pid}/cmdline").Split('\0').Contains(launcher); } catch (IOException) { return false; } }).ToArray();
+        using var game = Process.Start(start)!;
+        try
+        {
+            Assert.True(game.WaitForExit(60_000), "the game exits instead of opening its window");
+            Assert.Equal(0, game.ExitCode);
+            Assert.Single(Launchers());
+        }
+        finally
+        {
+            if (!game.HasExited) game.Kill(true);
+            foreach (var pid in Launchers()) using (var process = Process.GetProcessById(pid)) process.Kill();
+        }
     }
 
     [Fact]
