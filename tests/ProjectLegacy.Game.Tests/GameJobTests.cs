@@ -1,4 +1,3 @@
-using System.Buffers.Binary;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Headers;
@@ -73,15 +72,12 @@ public class GameJobTests
     }
 
     [Fact]
-    public void CampaignLoginSceneRunPassesItsChecksAndCapturesTheLoginScreen()
+    public void ACampaignSceneRunPassesItsOwnChecks()
     {
-        // The campaign's smoke run stays on the login screen (CampaignSmoke); Capture checks the canvas transforms
-        // and names the capture after the flag.
-        var (code, output, dir) = Run("--campaign-login", smoke: true);
+        // The forge scene (Game1.Ignareth.cs) clicks Torvin's forge on screen and verifies the fee and the item made.
+        var (code, output, _) = Run("--campaign-v11-scene=ignareth-forge", smoke: true);
         Assert.True(code == 0, output);
-        var png = File.ReadAllBytes(Path.Combine(dir, "artifacts", "campaign-login.png"));
-        Assert.Equal((1280, 900), (BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(16)), BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(20))));
-        Assert.Contains("client fits: True. Native target 1280x900.", File.ReadAllText(Path.Combine(dir, "artifacts", "campaign-login-window.txt")));
+        Assert.Contains("Ignareth service UI: ignareth-forge: 2 checks passed.", output);
     }
 
     [Fact]
