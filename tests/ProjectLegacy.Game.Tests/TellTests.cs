@@ -9,6 +9,7 @@ namespace ProjectLegacy.Game.Tests;
 /// counts it unread. The game is constructed but never run (no graphics device, no window shown);
 /// its private members are reached by reflection. Needs a display for SDL (tests/run.sh).
 /// </summary>
+[Collection(nameof(WatchpostGame))]
 public sealed class TellTests : IDisposable
 {
     const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
