@@ -407,7 +407,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     bool ignarethWasClimbing;
     private Spell selectedSpell = Spell.ArcBolt;
     private int selectedTab;
-    private readonly Color ink = new(33, 28, 26);
+    private readonly Color ink = new(232, 220, 198);
     private readonly Color muted = new(105, 88, 77);
     private readonly Color gold = new(184, 134, 11);
     private static readonly Rectangle WarmedBox = new(665, 916, 514, 48);

@@ -13,9 +13,11 @@ public enum Ground
     CrevasseCrossing, Crystal, DarkBich, DeadWood, DeepCrevasse, DeepIce, DeepWater, DoorLocked, Doorway, Drift,
     ElvenSunkenRoad, FarmPatch, Fence, Fill, Flagstone, FloweringMeadow, Foliage, Forest, ForestGround, Gate,
     Glassworks, Ground, GuardTower, Hedge, Hole, IceCave, Ladder, Land, Marsh, MawlandSunkenRoad, MindShrine,
-    MineFloor, MireSantuary, ModernFence, ModernHedge, Monument, Mud, ObsidianColumn, PackedSnow, Pathway, Pavement,
+    MineFloor, MireSantuary, ModernFence, ModernHedge, Mud, ObsidianColumn, PackedSnow, Pathway, Pavement,
     Pier, Pillar, Pit, Plaster, Plaza, PlowedField, PrisonBars, Road, Rock, RoofPlot, RopeDown, RopeUp, Rubble,
     ShopFloor, Snow, Stair, SteamVent, Stone, StoneWall, Stubble, TallBoulder, TallRock, TempleStone, ThermalVent,
     Tombstone, TownDirt, TownDoor, TownGrassBright, TownLake, ToxicPool, Trail, Treasure, TreasureFrame, Veil,
-    WildWheat, Winter, WoodFloor, Yard
+    WildWheat, Winter, WoodFloor, Yard,
+    // A monument is furniture: solid, yet loot that lies on it can be reached.
+    Monument = Furniture
 }

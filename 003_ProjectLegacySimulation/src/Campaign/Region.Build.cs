@@ -163,7 +163,7 @@ public sealed partial class Region
     /// </summary>
     public bool Open(Tile t) => Inside(t) && !IceBlocked(t) && At(t) is not (Ground.Wall or Ground.Cliff or Ground.Tree or Ground.Building or Ground.Lava or Ground.Furniture or Ground.Palisade or Ground.DoorClosed
         or Ground.StoneWall or Ground.Pillar or Ground.ChestColumn or Ground.ObsidianColumn or Ground.Crystal or Ground.Rock or Ground.TallRock or Ground.TallBoulder
-        or Ground.Fence or Ground.ModernFence or Ground.Hedge or Ground.ModernHedge or Ground.PrisonBars or Ground.Monument or Ground.GuardTower or Ground.Tombstone or Ground.Forest);
+        or Ground.Fence or Ground.ModernFence or Ground.Hedge or Ground.ModernHedge or Ground.PrisonBars or Ground.GuardTower or Ground.Tombstone or Ground.Forest);
     public bool SeeThrough(Tile t) => Inside(t) && !IceBlocked(t) && At(t) is not (Ground.Wall or Ground.Cliff or Ground.Building or Ground.Palisade or Ground.DoorClosed or Ground.StoneWall or Ground.GuardTower);
     public bool Inside(Tile t) => t.X >= 0 && t.Y >= 0 && t.X < Width && t.Y < Height;
     public bool Safe(Tile t) => Depth is 21 or 22 || InTown(t);
