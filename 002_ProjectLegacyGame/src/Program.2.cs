@@ -175,12 +175,12 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         if (map.Depth is not (>= 26 and <= 30) || !campaignArt.TryGetValue("ignareth-ground", out var t)) return false;
         var frame = ground switch
         {
-            Ground.Glassworks => 2,
-            Ground.AshBrush or Ground.ConsecratedAsh or Ground.Gate => 3,
-            Ground.BurnedOuter or Ground.Courtyard => 4,
-            Ground.Causeway => 6,
+            Ground.Glassworks or Ground.Lava => 2,
+            Ground.AshBrush or Ground.ConsecratedAsh or Ground.Gate or Ground.DoorOpen => 3,
+            Ground.BurnedOuter or Ground.Courtyard or Ground.Concrete => 4,
+            Ground.Causeway or Ground.Path => 6,
             Ground.Pathway => 7,
-            Ground.DoorClosed or Ground.Chapel => 0,
+            Ground.DoorClosed or Ground.Chapel or Ground.Floor => 0,
             _ => map.Depth == 26 ? 5 : 1,
         };
         if (map.RopeAt(tile) != null) frame = 0;

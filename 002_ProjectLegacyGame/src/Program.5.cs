@@ -269,7 +269,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             // Name priority: rope, landmark, loot, travel exit, cave entrance, door, veil, and
             // otherwise stairs.
             name = rope is not null ? (rope.Ascending ? "Rope upwards" : "Rope downwards")
-                : landmark?.Name ?? loot?.Label ?? (travel != null ? travel.Name : caveEntrance ? "Cave entrance" : ground is Ground.DoorClosed or Ground.DoorOpen ? "Door" : ground == Ground.Veil ? "Veil passage" : "Stairs");
+                : landmark?.Name ?? loot?.Label ?? (travel != null ? travel.Name : caveEntrance ? "Cave entrance" : ground is Ground.DoorClosed or Ground.DoorOpen ? "Door" : ground is Ground.Veil or Ground.Portal ? "Veil passage" : "Stairs");
             position = landmark is not null ? "A place with a story to uncover"
                 : ground switch { Ground.DoorOpen => "Open passage", Ground.DoorClosed => "Closed · blocks passage and sight", _ => loot is not null ? "Dropped belongings" : "Travel to another region" };
             if (landmark is not null)

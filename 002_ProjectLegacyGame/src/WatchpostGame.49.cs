@@ -68,7 +68,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         var desired = p[1] == "bridge" ? (depth == 0 ? new Tile(80, 49) : new Tile(72, 32)) : new Tile(source.X + 1, source.Y + 1);
         // Takes the nearest open interior tile that is not water, bridge, door or stairs, with
         // Manhattan distance breaking ties. First() throws if no such tile exists.
-        var destination = Enumerable.Range(1, m.Width - 2).SelectMany(x => Enumerable.Range(1, m.Height - 2).Select(y => new Tile(x, y))).Where(t => m.Open(t) && m.At(t) is not (Ground.Water or Ground.Bridge or Ground.DoorClosed or Ground.Stair)).OrderBy(t => CampaignWorld.Distance(t, desired)).ThenBy(t => Math.Abs(t.X - desired.X) + Math.Abs(t.Y - desired.Y)).First();
+        var destination = Enumerable.Range(1, m.Width - 2).SelectMany(x => Enumerable.Range(1, m.Height - 2).Select(y => new Tile(x, y))).Where(t => m.Open(t) && m.At(t) is not (Ground.Water or Ground.Bridge or Ground.DoorClosed or Ground.Stair or Ground.Up or Ground.Down)).OrderBy(t => CampaignWorld.Distance(t, desired)).ThenBy(t => Math.Abs(t.X - desired.X) + Math.Abs(t.Y - desired.Y)).First();
         // Depth and Position are set through reflection, so renaming either property breaks this
         // without a compile error.
         typeof(CampaignWorld).GetProperty("Depth").SetValue(c, depth); typeof(CampaignWorld).GetProperty("Position").SetValue(c, destination);

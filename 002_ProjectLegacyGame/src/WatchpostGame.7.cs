@@ -369,7 +369,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             ExamineLandmark(landmark);
             return;
         }
-        if (world.Map.At(world.Position) is Ground.Stair or Ground.Gate or Ground.MindShrine)
+        if (world.Map.At(world.Position) is Ground.Stair or Ground.Gate or Ground.MindShrine or Ground.Up or Ground.Down or Ground.Portal)
         {
             world.Travel();
             return;

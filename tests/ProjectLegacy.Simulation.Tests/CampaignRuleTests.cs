@@ -104,4 +104,28 @@ public class CampaignRuleTests(SharedRegions shared)
         }
         finally { foreach (var m in added) map.Mobs.Remove(m); }
     }
+
+    [Fact]
+    public void AsterfallsWanderersStepOnStreetAndPlazaAndStayNearTheirHomeSpots()
+    {
+        var world = shared.World();
+        var town = shared.Regions[0];
+        var homes = new Dictionary<string, Tile> { ["Mae the gardener"] = new(35, 44), ["Tomas the courier"] = new(50, 46) };
+        var before = town.Residents.ToList();
+        try
+        {
+            var seen = homes.Keys.ToDictionary(name => name, _ => new HashSet<Tile>());
+            for (int i = 0; i < 600; i++)
+            {
+                world.Advance(.05);
+                foreach (var n in town.Residents.Where(n => homes.ContainsKey(n.Name))) seen[n.Name].Add(n.Position);
+            }
+            foreach (var (name, home) in homes)
+            {
+                Assert.True(seen[name].Count > 1, name + " never stepped");
+                Assert.All(seen[name], t => Assert.True(CampaignWorld.Distance(t, home) <= 2 && town.At(t) is Ground.Cobblestone or Ground.Plaza));
+            }
+        }
+        finally { town.Residents.Clear(); town.Residents.AddRange(before); }
+    }
 }

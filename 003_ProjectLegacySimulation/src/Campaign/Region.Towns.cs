@@ -18,7 +18,7 @@ public sealed partial class Region
         foreach(var t in cells){townTiles.Add(t);Tiles[t.X,t.Y]=(t.X==x||t.X==x+width-1||t.Y==y||t.Y==y+height-1)?Ground.Wall:Ground.Floor;}
         var door=new Tile(x+width/2,y+height-1);Tiles[door.X,door.Y]=Ground.DoorClosed;
         var step=new Tile(door.X,door.Y+1);townTiles.Add(step);
-        if(At(step) is not (Ground.Concrete or Ground.Path or Ground.Floor))Tiles[step.X,step.Y]=Ground.Path;
+        if(At(step) is not (Ground.Concrete or Ground.Cobblestone or Ground.Path or Ground.Floor))Tiles[step.X,step.Y]=Ground.Path;
         Interiors.Add(new TownInterior(name,x,y,width,height,floorStyle));
         Rooms.Add(new DungeonRoom(name,x+1,y+1,width-2,height-2,floorStyle));
         Residents.Add(new Resident(resident,service,new Tile(x+width/2,y+height/2),
@@ -66,9 +66,10 @@ public sealed partial class Region
             if(!City(x,y))continue;
             var t=new Tile(x,y);townTiles.Add(t);
             bool wall=Enumerable.Range(-1,3).Any(dx=>Enumerable.Range(-1,3).Any(dy=>!City(x+dx,y+dy)));
-            Tiles[x,y]=wall&&!gates.Contains(t)?Ground.Wall:wall||y is >=42 and <=44?Ground.Concrete:Ground.Grass;
+            Tiles[x,y]=wall&&!gates.Contains(t)?Ground.Wall:wall||y is >=42 and <=44?Ground.Cobblestone:Ground.Grass;
         }
-        for(int x=36;x<=44;x++)for(int y=45;y<=48;y++)Tiles[x,y]=Ground.Concrete;
+        // The plaza reaches east over the courier's rounds, so the wanderers walk on street and plaza.
+        for(int x=36;x<=52;x++)for(int y=45;y<=48;y++)Tiles[x,y]=Ground.Plaza;
         Road(new Tile(39,top-1),new Tile(39,17),1);
         Road(new Tile(left-1,43),new Tile(left-6,43),1);
         Tiles[left-1,43]=Tiles[right+1,43]=Tiles[39,top-1]=Tiles[40,bottom+1]=Ground.Path;
