@@ -52,7 +52,7 @@ namespace Zennevo.Launcher {
             root = installRoot; setup = installer; apply = applying;
             Text = setup ? "Install Zennevo" : "Zennevo · Echoes of the Veil"; ClientSize = new Size(1040, 730); MaximumSize = MinimumSize = new Size(1056, 769); MaximizeBox = false;
             StartPosition = FormStartPosition.CenterScreen; AutoScaleMode = AutoScaleMode.Dpi; BackColor = Color.FromArgb(13, 20, 23); ForeColor = Color.FromArgb(230, 226, 214); DoubleBuffered = true;
-            using (Stream stream = typeof(LauncherForm).Assembly.GetManifestResourceStream("LauncherBackdrop.png")) art = new Bitmap(stream);
+            using (Stream stream = typeof(LauncherForm).Assembly.GetManifestResourceStream("LauncherBackdrop.png")) using (Bitmap source = new Bitmap(stream)) art = new Bitmap(source);
             try { Icon = Icon.ExtractAssociatedIcon(Program.Exe); } catch { }
             LabelAt("FROM THE STEWARD", 40, 365, 470, 24, 10, Color.FromArgb(207, 173, 111), true);
             LabelAt(setup ? "YOUR ADVENTURE STARTS HERE" : "LATEST RELEASE", 552, 365, 440, 24, 10, Color.FromArgb(207, 173, 111), true);
