@@ -34,10 +34,11 @@ public sealed partial class WatchpostGame
             try
             {
                 // A failure body may give a readable "error" field; a body that is not JSON keeps
-                // the status-code message. A JSON body without an "error" field raises
-                // KeyNotFoundException, which is not caught here.
+                // the status-code message. A JSON body without an "error" field also keeps the
+                // status-code message.
                 var document = JsonDocument.Parse(text).RootElement;
-                error = document.GetProperty("error").GetString() ?? error;
+                if (document.TryGetProperty("error", out var field))
+                    error = field.GetString() ?? error;
             }
             catch (JsonException) { }
             // 426 Upgrade Required is reported as its own exception type, so callers set
