@@ -307,7 +307,7 @@ public sealed partial class CampaignWorld
             else Hurt(m, field.Power, map, true, field.Element);
         }
         ReceiveField(field, System.Linq.Enumerable.ToList(tiles));
-        if (Shared is not null && field.Region == Depth) foreach (var other in Shared.Players.Where(p => p != this && tiles.Contains(p.Position)).ToArray()) DealSparringDamage(other, field.Power, field.Element);
+        if (Shared is not null && field.Region == Depth) foreach (var other in Shared.Players.Where(p => p != this && p.Depth == field.Region && tiles.Contains(p.Position)).ToArray()) DealSparringDamage(other, field.Power, field.Element);
     }
 
     private void ReleaseLightningOrb(Tile target) => ReleaseControlOrb(target, false);
