@@ -80,6 +80,16 @@ public class WorldBuildTests(SharedRegions shared)
     }
 
     [Fact]
+    public void FrostmereReachIsASnowfieldCrossedByItsRoadsWithOutcropsAndBonesOnTheSnow()
+    {
+        var reach = shared.Regions[8];
+        var ground = reach.Tiles.Cast<Ground>().ToArray();
+        Assert.True(ground.Count(g => g == Ground.Grass) > 4 * ground.Count(g => g == Ground.ForestPath));
+        Assert.Contains(reach.Props, p => p.Name == "Wind-carved ice outcrop");
+        Assert.Contains(reach.Props, p => p.Name == "Bones in the whiteout");
+    }
+
+    [Fact]
     public void OnlyAWalledFrontierTownGetsAPalisadeAndEachTownItsFountain()
     {
         var greywind = shared.Regions[Region.GreywindRegion];

@@ -59,7 +59,7 @@ public sealed partial class Region
             // The order of the tests sets priority. A 2-tile wall border wins over everything,
             // then the ice band and the ice ellipse centred on (104,103), then the noisy walls in
             // the north-east.
-            Tiles[x,y]=x<2||y<2||x>=Width-2||y>=Height-2?Ground.Wall:Math.Abs(y-wind)<3||Math.Pow((x-104)/26.0,2)+Math.Pow((y-103)/15.0,2)<1?Ground.Ice:x>158&&y<53&&(Math.Sin(x*.25+y*.14)+.65*Math.Sin(y*.37-x*.11))>.15?Ground.Wall:Ground.Path;
+            Tiles[x,y]=x<2||y<2||x>=Width-2||y>=Height-2?Ground.Wall:Math.Abs(y-wind)<3||Math.Pow((x-104)/26.0,2)+Math.Pow((y-103)/15.0,2)<1?Ground.Ice:x>158&&y<53&&(Math.Sin(x*.25+y*.14)+.65*Math.Sin(y*.37-x*.11))>.15?Ground.Wall:Ground.Grass;
         }
         Rooms.Add(new("The White Threshold · levels 5–6",2,16,PaleFirst,47,0));
         Rooms.Add(new("Glasswind March · levels 7–10",37,5,45,65,0));
