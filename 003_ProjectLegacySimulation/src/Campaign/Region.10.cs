@@ -61,8 +61,10 @@ public sealed partial class Region
                         // marked as furniture, so a move that overlaps its old position still ends
                         // up as furniture.
                         if (At(old) == Ground.Furniture) Tiles[old.X, old.Y] = other.Surface;
-                        Tiles[target.X + dx, target.Y + dy] = Ground.Furniture;
                     }
+                    for (int dx = 0; dx < other.Width; dx++)
+                    for (int dy = 0; dy < other.Height; dy++)
+                        Tiles[target.X + dx, target.Y + dy] = Ground.Furniture;
                     Props[Props.IndexOf(other)] = other with { Position = target };
                 }
 
