@@ -106,8 +106,8 @@ public sealed partial class Region
                claimed.Any(p=>CampaignWorld.Distance(p,candidate)<7))continue;
             claimed.Add(candidate);
             // The count after adding drives the mix: below depth 9 every third claimed spot is a
-            // cultist, deeper floors alternate frostcultist and icewraith.
-            string assignment=Depth>=9?(claimed.Count%2==0?"frostcultist":"icewraith"):(Depth is 6 or 14?"orc":claimed.Count%3==0?"cultist":"skeleton");
+            // cultist, deeper floors other than 14 alternate frostcultist and icewraith.
+            string assignment=Depth is 6 or 14?"orc":Depth>=9?(claimed.Count%2==0?"frostcultist":"icewraith"):(claimed.Count%3==0?"cultist":"skeleton");
             Spawn(assignment,candidate.X,candidate.Y,level);
         }
         // Grid sweep every 9 columns and 8 rows fills gaps with weak vermin one level lower, never
