@@ -105,6 +105,13 @@ public class RegionRuleTests(SharedRegions shared)
     }
 
     [Fact]
+    public void EveryWayOutOfTheNocturneExpanseIsAStairThatTheInteractKeyTakes()
+    {
+        var expanse = shared.Regions[18];
+        Assert.All(expanse.Exits.Keys, exit => Assert.True(expanse.At(exit) is Ground.Up or Ground.Down or Ground.Portal, $"{exit} lies on {expanse.At(exit)}"));
+    }
+
+    [Fact]
     public void CaveRadiiLeaveTheEmberLakeAsARingAroundTheRoost()
     {
         var lair = shared.Regions[4];

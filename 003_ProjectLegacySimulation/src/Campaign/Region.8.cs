@@ -75,7 +75,7 @@ public sealed partial class Region
             NightWalk(1.1, spot, new Tile((spot.X + closest.X) / 2, (spot.Y + closest.Y) / 2), closest);
         }
         foreach (var exit in Exits)
-            Tiles[exit.Key.X, exit.Key.Y] = exit.Value.Region == 7 ? Ground.Down : Depth == 18 ? Ground.Fill : Ground.Up;
+            Tiles[exit.Key.X, exit.Key.Y] = exit.Value.Region == 7 ? Ground.Down : Ground.Up;
         // Props with art 707 are retargeted to the depth-specific art and name. The record is
         // replaced with a copy through `with`, not edited in place.
         for (int i = 0; i < Props.Count; i++)
