@@ -123,9 +123,9 @@ public sealed partial class Region
         Clearing("Briarwood hunters",30,82,3,Ground.ForestPath); Spawn("boar",29,82,5,null,false,3);Spawn("bear",32,83,6,null,false,3);
 
         for (int x = 123; x <= 145; x++) for (int y = 3; y <= 23; y++) Tiles[x, y] = Ground.Water;
-        // The keep's outer ring is Cliff and its inside is Wall. Later lines carve only the gate
-        // and the spawn tiles to Floor.
-        for (int x = 128; x <= 140; x++) for (int y = 7; y <= 19; y++) Tiles[x, y] = (x is 128 or 140 || y is 7 or 19) ? Ground.Cliff : Ground.Wall;
+        // The keep's outer ring is Cliff and its inside is Floor. Later lines carve the gate
+        // and set the spawn tiles to Floor.
+        for (int x = 128; x <= 140; x++) for (int y = 7; y <= 19; y++) Tiles[x, y] = (x is 128 or 140 || y is 7 or 19) ? Ground.Cliff : Ground.Floor;
         Tiles[134,19]=Ground.Floor;Tiles[134,20]=Ground.Sand;
         Rooms.Add(new DungeonRoom("Tidebound Keep",128,7,13,13,7));
         Spawn("skeleton",130,16,9,null,false,3); Spawn("bonearcher",138,16,9,null,false,3);
