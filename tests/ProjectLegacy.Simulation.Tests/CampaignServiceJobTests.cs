@@ -3,11 +3,11 @@ using ProjectLegacy.Simulation.Online;
 
 namespace ProjectLegacy.Simulation.Tests;
 
-/// <summary>The rules behind the town services, quests, fellowship and trade screens (issue 10, second half):
+/// <summary>The rules behind the town services, quests, fellowship and trade screens:
 /// each test stands the hero beside the resident the screen talks to and calls the CampaignWorld
 /// command the screen's button calls.</summary>
 [Collection("world")]
-public class CampaignJobTests2(SharedRegions shared)
+public class CampaignServiceJobTests(SharedRegions shared)
 {
     /// <summary>Stands the hero on an open tile from which the Asterfall resident serves.</summary>
     static Resident Beside(CampaignWorld world, Func<Resident, bool> who)

@@ -2,10 +2,10 @@ using ProjectLegacy.Simulation.Campaign;
 
 namespace ProjectLegacy.Simulation.Tests;
 
-/// <summary>The rules behind character creation, the lobby and the play loop (issue 10, first half): each test
+/// <summary>The rules behind character creation, the lobby and the play loop: each test
 /// calls the CampaignWorld command that the screen's click or key calls.</summary>
 [Collection("world")]
-public class CampaignJobTests1(SharedRegions shared)
+public class CampaignPlayJobTests(SharedRegions shared)
 {
     static void WaitReady(CampaignWorld world) { for (int i = 0; i < 80 && !world.Ready; i++) world.Advance(.25); }
 
