@@ -113,11 +113,11 @@ public sealed class Adventurer
     /// Spell bonus from rings is capped at 6; other gear adds without a cap.
     /// </summary>
     public int EquipmentSpellBonus => Gear.Values.Where(id => id != null).Sum(id => Catalog.Items[id!].SpellBonus) +
-        Math.Min(6, Rings.Where(id => id != null).Sum(id => Catalog.Items[id!].SpellBonus));
+        Math.Min(Catalog.RingSpellPowerLimit, Rings.Where(id => id != null).Sum(id => Catalog.Items[id!].SpellBonus));
     /// <summary>
-    /// Potency from matching gear is capped at BeltStackLimit, which is 10.
+    /// Potency from matching gear is capped at 10.
     /// </summary>
-    public int SpellPotency(Ability a) => Math.Min(BeltStackLimit, WornItems
+    public int SpellPotency(Ability a) => Math.Min(10, WornItems
         .Where(i => i.SpellAffinity == a.Id || i.SpellAffinity == "healing" && a.Effect == Effect.Heal ||
                     i.SpellAffinity == Catalog.DamageElement(a))
         .Sum(i => i.PotencyPercent));
@@ -385,7 +385,7 @@ public sealed class Adventurer
 
     private string ResolveSkill(string skill) => skill switch { "Magic" => "Casting", "Weapons" => WeaponSkill, _ => skill };
 
-    public int RingArmorBonus => Math.Min(4, Rings.Where(r => r != null).Sum(r => Catalog.Items[r].Power));
+    public int RingArmorBonus => Math.Min(Catalog.RingArmorLimit, Rings.Where(r => r != null).Sum(r => Catalog.Items[r].Power));
     private int HeroRingArmor => RingArmorBonus;
 
     public int Armor => StanceDefense + HeroRingArmor + 10 + Proficiency("Defense") + (HasShield ? Proficiency("Shields") : 0) +

@@ -294,7 +294,7 @@ public sealed partial class CampaignWorld
             var power = Catalog.AbilityPower(Hero, ability, FocusRemaining > 0);
             power = IgnarethSpellPower(ability, power);
         // The curse reduction uses the same integer formula as weapon damage.
-        if (AfflictionRemaining > 0 && AfflictionElement == "curse") power = power * (100 - GuildPracticeCap *
+        if (AfflictionRemaining > 0 && AfflictionElement == "curse") power = power * (100 - 10 *
             (100 - Hero.Resistance("curse")) / 100) / 100;
         EffectKey = ability.Id;
         EffectIcon = ability.Icon;
@@ -447,9 +447,9 @@ public sealed partial class CampaignWorld
     // Damage adds weapon power, a non-negative attribute modifier, level, 8 while focused and a
     // d6; a negative modifier can lower the hit roll but never the damage.
     var damage = Hero.WeaponPower + Math.Max(0, ability) + Hero.Level + (FocusRemaining > 0 ? 8 : 0) + random.Next(1, 7);
-    // Integer curse reduction: with GuildPracticeCap 40 and curse resistance 25, damage is scaled
-    // by (100 - 40*75/100)/100 = 70%, so 50 becomes 35. Full resistance leaves damage unchanged.
-    if (AfflictionRemaining > 0 && AfflictionElement == "curse") damage = damage * (100 - GuildPracticeCap *
+    // Integer curse reduction: with curse resistance 25, damage is scaled by
+    // (100 - 10*75/100)/100 = 93%, so 50 becomes 46. Full resistance leaves damage unchanged.
+    if (AfflictionRemaining > 0 && AfflictionElement == "curse") damage = damage * (100 - 10 *
         (100 - Hero.Resistance("curse")) / 100) / 100;
     damage = damage * (100 + Hero.StanceDamagePercent) / 100;
     // Stance scaling is applied before doubling, so a critical doubles the already-scaled value.

@@ -13,10 +13,9 @@ public sealed record CharacterChoice(string Name, Campaign.Profession Class, int
     public string SelectedDimension { get; init; } = "";
     public const int Pool = 24; public static int[] Preset(Campaign.Profession p){int[] s=[10,10,12,10,10,10]; int a=(int)Campaign.Catalog.Class(p).Primary; s[a]+=6; s[a==(int)Campaign.Attribute.Wisdom?(int)Campaign.Attribute.Intelligence:(int)Campaign.Attribute.Wisdom]+=4; return s;}
     /// <summary>
-    /// Returns null when the choice is valid. The surname limit reuses Pool, so the "24" in its
-    /// message only holds while Pool is 24.
+    /// Returns null when the choice is valid.
     /// </summary>
-    public string FullName=>string.IsNullOrWhiteSpace(Surname)?Name:Name+" "+Surname; public string? Validate() { if(string.IsNullOrWhiteSpace(Name)||Name.Trim().Length>20||Name.Trim().Any(c=>!char.IsLetterOrDigit(c)&&c!='-')) return "Choose a one-word first name, up to 20 letters, digits or hyphens."; if(Surname?.Trim().Length>Pool||(Surname??"").Trim().Any(c=>!char.IsLetter(c)&&c!='-'&&c!='\'')) return "A surname is optional: up to 24 letters, hyphens or apostrophes."; if(!Enum.IsDefined(Class)||Portrait<0||Portrait>4||Body<0||Body>1) return "Select a class and portrait."; if(ProfileFace<-1||ProfileFace>7||ProfileLook<0||ProfileLook>1) return "Select an available portrait face and look."; if(Scores.Length!=6||Scores.Any(s=>s<8||s>18)||Scores.Sum()!=Pool*3) return "Distribute all 24 points; each starting score must be 8–18."; return null; }
+    public string FullName=>string.IsNullOrWhiteSpace(Surname)?Name:Name+" "+Surname; public string? Validate() { if(string.IsNullOrWhiteSpace(Name)||Name.Trim().Length>20||Name.Trim().Any(c=>!char.IsLetterOrDigit(c)&&c!='-')) return "Choose a one-word first name, up to 20 letters, digits or hyphens."; if(Surname?.Trim().Length>24||(Surname??"").Trim().Any(c=>!char.IsLetter(c)&&c!='-'&&c!='\'')) return "A surname is optional: up to 24 letters, hyphens or apostrophes."; if(!Enum.IsDefined(Class)||Portrait<0||Portrait>4||Body<0||Body>1) return "Select a class and portrait."; if(ProfileFace<-1||ProfileFace>7||ProfileLook<0||ProfileLook>1) return "Select an available portrait face and look."; if(Scores.Length!=6||Scores.Any(s=>s<8||s>18)||Scores.Sum()!=Pool*3) return "Distribute all 24 points; each starting score must be 8–18."; return null; }
 }
 
 /// <summary>Authored gameplay action.</summary>

@@ -206,7 +206,7 @@ public sealed partial class CampaignWorld{
         else Log("Sacred light calls you back. Your hard-won experience remains with you.");
         // A returned hero starts with a fraction of maximum health, but never less than 1, and
         // with no mana or endurance.
-        ClearFallenEffects();Hero.Health=Math.Max(1,Hero.MaxHealth/GuildPracticeCap);Hero.Mana=0;Hero.Endurance=0;survivalClock=0;ManaRecoveryDelay=8;combatRemaining=Turn*2;Cooldown=Turn;Action="Returning to life";EffectKey="resurrection";EffectIcon="mend";EffectIsMagic=true;EffectFrom=EffectTo=Position;EffectRemaining=1.5;ReleaseSerial++;UpdateVision(true);
+        ClearFallenEffects();Hero.Health=Math.Max(1,Hero.MaxHealth/10);Hero.Mana=0;Hero.Endurance=0;survivalClock=0;ManaRecoveryDelay=8;combatRemaining=Turn*2;Cooldown=Turn;Action="Returning to life";EffectKey="resurrection";EffectIcon="mend";EffectIsMagic=true;EffectFrom=EffectTo=Position;EffectRemaining=1.5;ReleaseSerial++;UpdateVision(true);
     }
     bool ResurrectPlayer(string name){
         // Select the soul before validating the caller's cast.

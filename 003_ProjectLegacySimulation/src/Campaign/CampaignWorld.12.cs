@@ -418,7 +418,7 @@ public sealed partial class CampaignWorld
         <= 2 => "Stay near Asterfall's gates: meadow bees and moss beetles are fair first opponents. Take one at a time. Camps and the eastern woods can wait.",
         <= 4 => "You know the first roads now. Try the Drowned Halls with a lantern, or the western woodland. The Iron Warrens below require stronger equipment.",
         <= 7 => "You look seasoned enough for the Iron Warrens and Saltglass. Greywind March beyond Willowcross and Frostmere's western threshold open around level five. Follow their roads; the eastern camps and deep glacier can wait.",
-        <= GuildPracticeCap => "The Sepulchre, Hollowroot and western Mireveil now offer worthwhile journeys. The eastern fen and named guardians are a different matter. Train, wear resistance gear, and keep a recall ring.",
+        <= 10 => "The Sepulchre, Hollowroot and western Mireveil now offer worthwhile journeys. The eastern fen and named guardians are a different matter. Train, wear resistance gear, and keep a recall ring.",
         <= 13 => "Bellwater and the Rimebound Halls await an equipped traveller. Asterfall's deepest lair holds Varkesh; prepare fire resistance before challenging a dragon.",
         <= 16 => "Seek the Ashen Observatory, Glass Sepulchre and Shatterspine. Skeld guards the ascent; Vaelrith above is harder still. Nocturne begins beyond the Observatory's night gate—carry a lantern.",
         _ => "You have survived the long roads. Your class teacher has a relic trial. The Verdant Maw, Vaelrith's summit and Nocturne's palace test the strongest travellers. In Nocturne, even a lantern cannot push the darkness far from your feet."

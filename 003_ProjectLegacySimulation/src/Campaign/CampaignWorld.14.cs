@@ -265,7 +265,7 @@ public sealed partial class CampaignWorld
                 {
                     balmClock-=Turn;
                     Hero.Health=Math.Min(Hero.MaxHealth,
-                        Hero.Health+GuildPracticeCap);
+                        Hero.Health+10);
                 }
             }
         }

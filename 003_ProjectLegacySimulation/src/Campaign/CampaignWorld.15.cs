@@ -311,7 +311,7 @@ public sealed partial class CampaignWorld
                 Hero.Health = 0;
                 Die();
                 break;
-            case "supplies": Adventurer.Add(Hero.Bag, "balm", GuildPracticeCap); Adventurer.Add(Hero.Bag, "tonic", GuildPracticeCap); break;
+            case "supplies": Adventurer.Add(Hero.Bag, "balm", 10); Adventurer.Add(Hero.Bag, "tonic", 10); break;
             case "town": Depth = 0; Position = Spawn; break;
             default:
                 if (command.StartsWith("floor") && int.TryParse(command[5..], out int floor) && floor is >= 1 and <= 4)

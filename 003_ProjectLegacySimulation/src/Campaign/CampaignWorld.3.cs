@@ -296,9 +296,9 @@ public sealed partial class CampaignWorld
         if (!InteractionReady || !Adventurer.BeltKinds.Contains(id)) return Fail("Choose a potion when ready.");
         var source = toBelt ? Hero.Bag : Hero.Belt; var target = toBelt ? Hero.Belt : Hero.Bag;
         if (source.GetValueOrDefault(id) < 1) return Fail("No potion available to transfer.");
-        // Belt slots are capped per potion at GuildPracticeCap. The bag instead checks overall
+        // Belt slots are capped per potion at Adventurer.BeltStackLimit. The bag instead checks overall
         // capacity.
-        if (toBelt ? target.GetValueOrDefault(id) >= GuildPracticeCap : !Adventurer.Fits(target, id, 1, Hero.BagCapacity)) return Fail("That destination is full.");
+        if (toBelt ? target.GetValueOrDefault(id) >= Adventurer.BeltStackLimit : !Adventurer.Fits(target, id, 1, Hero.BagCapacity)) return Fail("That destination is full.");
         Adventurer.Remove(source, id, 1); Adventurer.Add(target, id, 1); return true;
     }
     public bool LightLantern()

@@ -407,13 +407,13 @@ bool TickIgnarethCreature(Creature mob)
     if (mob.Kind == "kharzun")
     {
         // The phase bits make each threshold fire once; each triggers when health drops to 7 or 3
-        // parts of maximum health per GuildPracticeCap parts.
-        if (mob.Health * GuildPracticeCap <= mob.MaxHealth * 7 && (mob.IgnarethPhase & 1) == 0)
+        // parts of maximum health per 10 parts.
+        if (mob.Health * 10 <= mob.MaxHealth * 7 && (mob.IgnarethPhase & 1) == 0)
         { mob.IgnarethPhase |= 1; SummonIgnarethAdds(mob, "ignareth-slagling", IgnarethOccupants.Count() >= 3 ? 2 : 1); }
-        if (mob.Health * GuildPracticeCap <= mob.MaxHealth * 3 && (mob.IgnarethPhase & 2) == 0)
+        if (mob.Health * 10 <= mob.MaxHealth * 3 && (mob.IgnarethPhase & 2) == 0)
         { mob.IgnarethPhase |= 2; SummonIgnarethAdds(mob, "ignareth-slagling", IgnarethOccupants.Count() >= 3 ? 2 : 1); }
     }
-    if (mob.Kind == "vharaxis" && mob.Health * GuildPracticeCap <= mob.MaxHealth * 3 && (mob.IgnarethPhase & 1) == 0)
+    if (mob.Kind == "vharaxis" && mob.Health * 10 <= mob.MaxHealth * 3 && (mob.IgnarethPhase & 1) == 0)
     {
         mob.IgnarethPhase |= 1;
         SummonIgnarethAdds(mob, "ignareth-drakeling", 2);

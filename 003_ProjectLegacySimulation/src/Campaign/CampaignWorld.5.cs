@@ -337,7 +337,7 @@ public sealed partial class CampaignWorld
     /// </summary>
     private bool RopePursued() => Map.Mobs.Any(m => m.Alive &&
         (m.State is Behavior.Pursuing or Behavior.Returning or Behavior.Recovering || m.PursuitRemaining > 0) &&
-        Distance(m.Position, Position) <= Math.Max(GuildPracticeCap, m.AwarenessRadius) && Sight(m.Position, Position));
+        Distance(m.Position, Position) <= Math.Max(10, m.AwarenessRadius) && Sight(m.Position, Position));
     /// <summary>
     /// Breadth-first search outward from the rope's destination; the first tile reached that is
     /// free and, when a living pet is present, has a free neighbour for it, is the landing. Returns

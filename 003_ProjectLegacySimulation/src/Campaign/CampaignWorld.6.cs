@@ -161,7 +161,7 @@ public sealed partial class CampaignWorld
                     return true;
                 }
                 else if (location.StartsWith("ring:", StringComparison.Ordinal) &&
-                    int.TryParse(location[5..], out var ring) && ring is >= 0 and < GuildPracticeCap)
+                    int.TryParse(location[5..], out var ring) && ring is >= 0 and < 10)
                 {
                     worn = Hero.Rings[ring];
                     error = "";
@@ -480,8 +480,8 @@ public sealed partial class CampaignWorld
             if (pair.Key == Hero.Belt)
             {
                 // The belt is checked on its own terms: only belt potion kinds, at most
-                // GuildPracticeCap of each.
-                if (pair.Value.Any(p => !Adventurer.BeltKinds.Contains(p.Key) || p.Value > GuildPracticeCap))
+                // Adventurer.BeltStackLimit of each.
+                if (pair.Value.Any(p => !Adventurer.BeltKinds.Contains(p.Key) || p.Value > Adventurer.BeltStackLimit))
                 {
                     return "A belt pocket holds at most 10 matching potions.";
                 }

@@ -273,7 +273,7 @@ public sealed partial class CampaignWorld
         Fields.RemoveAll(f => f.Pattern == pattern);
         var field = new SpellField { Region = Depth, Center = target, Pattern = pattern,
             Direction = MovingAreas.Direction(Position, target), Element = effect == Effect.PoisonCloud ? "poison" : "arcane",
-            Power = Math.Max(2, power / (effect == Effect.PoisonCloud ? 12 : GuildPracticeCap)),
+            Power = Math.Max(2, power / (effect == Effect.PoisonCloud ? 12 : 10)),
             TickSeconds = Turn, Clock = Turn, ExpiresUtc = DateTimeOffset.UtcNow.AddSeconds(Turn * 8) };
         Fields.Add(field); PulseMovingField(field);
     }

@@ -116,9 +116,9 @@ public sealed partial class CampaignWorld
  // Rolls the rare drops a slain creature may leave: orbs, arrows, bows, foci and eggs.
  void RollAetherLoot(Creature mob,GroundLoot pile,int region)
  {
- // The resurrection orb drops only from named bosses at or above GuildPracticeCap in region 1 or
+ // The resurrection orb drops only from named bosses at or above level 10 in region 1 or
  // deeper. Summoned bosses never drop it.
- if(region>0&&mob.Level>=GuildPracticeCap&&mob.NamedBoss&&!mob.NocturneSummoned&&!mob.IgnarethSummoned&&random.NextDouble()<.02)Adventurer.Add(pile.Items,"orb-dawns-reprieve",1);
+ if(region>0&&mob.Level>=10&&mob.NamedBoss&&!mob.NocturneSummoned&&!mob.IgnarethSummoned&&random.NextDouble()<.02)Adventurer.Add(pile.Items,"orb-dawns-reprieve",1);
  // Each roll draws on its own, so one creature can drop several rare items at once.
  if(mob.Level>=4&&random.NextDouble()<.008){string[] orbs=Catalog.AetherOrbDropPool(mob,region);Adventurer.Add(pile.Items,orbs[random.Next(orbs.Length)],1);}
  // TS aetherLootFor arrows (8%; 3-8, silver from level 12), Warbows (1.5%).
