@@ -72,11 +72,11 @@ public sealed partial class CampaignWorld
   var map=Regions[region];
   Tile entry=(region==0?Spawn:region==8?new(8,35):
    region==25?new(7,39):region==27?new(9,54):
-   region==15?Region.MireveilEntry:region==26?new(6,GuildPracticeCap):
+   region==15?Region.MireveilEntry:region==26?new(6,10):
    region==18?Region.DarkEntry:region==20?Region.GreywindEntry:
    region==21?new(19,17):region==22?PrisonArrival:
    region==30?new(13,37):region==29?new(14,43):
-   region==28?new(62,GuildPracticeCap):map.Up);
+   region==28?new(62,10):map.Up);
   // The nearest open, non-hazard tile free of residents and living mobs is picked. If none exists,
   // FirstOrDefault gives the default Tile.
   var landing=Enumerable.Range(0,map.Width).SelectMany(x=>Enumerable.Range(0,map.Height).Select(y=>new Tile(x,y)))
@@ -212,10 +212,10 @@ public sealed partial class CampaignWorld
  bool CanTrade(Service service)=>Ready&&Nearby(service)!=null;
  /// <summary>
  /// The starter pack always sells at its fixed price. Other items get 2% off per Charisma modifier
- /// point, clamped between 0 and GuildPracticeCap, and never cost less than 1.
+ /// point, clamped between 0 and 10, and never cost less than 1.
  /// </summary>
  public long BuyPrice(string id)=>(Catalog.Items[id].DefinitionId??id)=="starterbag"
-  ?FirstPackPrice:Math.Max(1,Catalog.Items[id].Price*(100-Math.Clamp(Hero.Modifier(Attribute.Charisma),0,GuildPracticeCap)*2)/100);
+  ?FirstPackPrice:Math.Max(1,Catalog.Items[id].Price*(100-Math.Clamp(Hero.Modifier(Attribute.Charisma),0,10)*2)/100);
  /// <summary>
  /// Items sell for half their catalogue price, with a floor of 1.
  /// </summary>

@@ -61,7 +61,7 @@ public sealed partial class Region
             // the north-east.
             Tiles[x,y]=x<2||y<2||x>=Width-2||y>=Height-2?Ground.Wall:Math.Abs(y-wind)<3||Math.Pow((x-104)/26.0,2)+Math.Pow((y-103)/15.0,2)<1?Ground.Ice:x>158&&y<53&&(Math.Sin(x*.25+y*.14)+.65*Math.Sin(y*.37-x*.11))>.15?Ground.Wall:Ground.Grass;
         }
-        Rooms.Add(new("The White Threshold · levels 5–6",2,16,PaleFirst,47,0));
+        Rooms.Add(new("The White Threshold · levels 5–6",2,16,35,47,0));
         Rooms.Add(new("Glasswind March · levels 7–10",37,5,45,65,0));
         Rooms.Add(new("The Dead Glacier · levels 11–14",82,8,49,65,0));
         Rooms.Add(new("The Starved East · levels 15–18",131,4,59,120,0));
@@ -110,9 +110,9 @@ public sealed partial class Region
         for(int x=0;x<Width;x++)for(int y=0;y<Height;y++)Tiles[x,y]=Ground.Wall;
         // The last tile of the route is not counted as a guard post. Guards spawn only on route[1]
         // to route[length-2].
-        Tile[] route=Depth==11?[Up,new(12,35),new(27,35),new(27,12),new(43,12),new(43,35),new(55,35)]:[Up,new(14,15),new(22,29),new(PaleLast,29),new(RegionCount,13)];
+        Tile[] route=Depth==11?[Up,new(12,35),new(27,35),new(27,12),new(43,12),new(43,35),new(55,35)]:[Up,new(14,15),new(22,29),new(39,29),new(40,13)];
         for(int i=1;i<route.Length;i++)Road(route[i-1],route[i],2);
-        Tile summit=Depth==11?new(51,32):new(PaleLast,18);
+        Tile summit=Depth==11?new(51,32):new(39,18);
         Clearing(Depth==11?"Skeld's wind-scoured shelf":"Throne of the White Silence",summit.X,summit.Y,Depth==11?6:10,Ground.Ice);
         Rooms.Add(new(Depth==11?"The Shatterspine switchbacks":"The breathless summit",1,1,Width-2,Height-2,7));
         Tiles[Up.X,Up.Y]=Ground.Up;
@@ -143,8 +143,8 @@ public sealed partial class Region
         // its edge is Wall.
         for(int y=0;y<Height;y++)for(int x=0;x<Width;x++)Tiles[x,y]=Ground.Water;
         for(int y=7;y<=22;y++)for(int x=10;x<=29;x++)Tiles[x,y]=x==10||x==29||y==7||y==22?Ground.Wall:Ground.Floor;
-        for(int y=11;y<=21;y++)for(int x=19;x<=GreywindRegion;x++)Tiles[x,y]=Ground.Path;
-        Tiles[19,9]=Ground.Furniture;Tiles[GreywindRegion,9]=Ground.Furniture;
+        for(int y=11;y<=21;y++)for(int x=19;x<=20;x++)Tiles[x,y]=Ground.Path;
+        Tiles[19,9]=Ground.Furniture;Tiles[20,9]=Ground.Furniture;
         foreach(int x in new[]{13,26})foreach(int y in new[]{11,16,20})Tiles[x,y]=Ground.Furniture;
         Residents.Add(new("Malistre",Service.Sage,new(21,11),"jettison",false){Role="jettison"});
         RefreshGmDecor();

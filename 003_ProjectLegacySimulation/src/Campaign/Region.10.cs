@@ -20,7 +20,7 @@ public sealed partial class Region
                 Props[index] = prop with { Width = 3 };
                 AddVaultBacking(prop.Position, 3);
                 int quincy = Props.FindIndex(p => p.Art == 403);
-                if (quincy >= 0) Props[quincy] = Props[quincy] with { Position = new Tile(IgnarethBase, 10) };
+                if (quincy >= 0) Props[quincy] = Props[quincy] with { Position = new Tile(27, 10) };
             }
             else
             {
@@ -131,7 +131,7 @@ public sealed partial class Region
         }
 
         // Small bandit camps.
-        Tile[] camps = [new(73, MourningVein), new(41, 83), new(80, 67), new(107, 49)];
+        Tile[] camps = [new(73, 32), new(41, 83), new(80, 67), new(107, 49)];
         foreach (Tile site in camps)
         {
             if (townTiles.Any(p => CampaignWorld.Distance(p, site) < 7)) continue;
@@ -195,12 +195,12 @@ public sealed partial class Region
         var sites = new[]
         {
             (new Tile(17, 65), 704, "The drowned ferry crossing", "bogtoad", 8),
-            (new Tile(ReedwatchHideout, 46), 705, "The willow that broke the causeway", "bogtoad", 9),
+            (new Tile(31, 46), 705, "The willow that broke the causeway", "bogtoad", 9),
             (new Tile(49, 43), 706, "Reedwatch ruin", "rotguard", 10),
-            (new Tile(64, ReedwatchHideout), 704, "The old pilgrim bridge", "fenstalker", 11),
+            (new Tile(64, 31), 704, "The old pilgrim bridge", "fenstalker", 11),
             (new Tile(80, 19), 706, "The silent tollhouse", "rotguard", 12),
             (new Tile(99, 37), 707, "Memorial to the drowned parish", "mirewitch", 13),
-            (new Tile(115, PaleLast), 705, "The lightning-struck willow", "fenstalker", 14),
+            (new Tile(115, 39), 705, "The lightning-struck willow", "fenstalker", 14),
             (new Tile(78, 87), 704, "The abandoned reed ferry", "fenstalker", 11),
             (new Tile(98, 97), 706, "The sunken watch", "rotguard", 13),
             (new Tile(119, 83), 705, "The root-choked bank", "fenstalker", 14),

@@ -14,7 +14,7 @@ public sealed partial class Region
             (new(99, 14), 5, 2.5),
             (new(91, 30), 3, 2),
         };
-        for (int y = 9; y <= SunkenProcessional; y++)
+        for (int y = 9; y <= 33; y++)
         for (int x = 56; x <= 108; x++)
         {
             var t = new Tile(x, y);

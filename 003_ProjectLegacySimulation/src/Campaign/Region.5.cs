@@ -42,7 +42,7 @@ public sealed partial class Region
         for (var i = 1; i < main.Length; i++) Road(main[i - 1], main[i], 1);
         Tile[] verdant = [new(91, 51), new(111, 56), new(125, 62), new(131, 76), VerdantGate];
         for (var i = 1; i < verdant.Length; i++) Road(verdant[i - 1], verdant[i], 1);
-        Tile[] underground = [new(34, 63), new(38, 43), new(54, IgnarethTerraces), new(77, OreMine), new(92, IgnarethTerraces), BellwaterGate];
+        Tile[] underground = [new(34, 63), new(38, 43), new(54, 28), new(77, 23), new(92, 28), BellwaterGate];
         for (var i = 1; i < underground.Length; i++) Road(underground[i - 1], underground[i], 1);
         Tile[] hungry = [Lanternwake, new(77, 96), new(104, 94), new(127, 88), VerdantGate];
         for (var i = 1; i < hungry.Length; i++) Road(hungry[i - 1], hungry[i], 1);
@@ -75,10 +75,10 @@ public sealed partial class Region
         (Tile position, string kind, int level, string lair)[] habitats =
         [
             (new(22, 49), "bogtoad", 8, "Lanternback shallows"), (new(29, 67), "bogtoad", 9, "Mosslight hollow"),
-            (new(35, 32), "bogtoad", 9, "The leaning reeds"), (new(47, HollowCrown), "fenstalker", 10, "Crocodile crossing"),
-            (new(65, 19), "rotguard", 11, "Old parish watch"), (new(78, MourningVein), "fenstalker", 11, "Sunken ferry"),
+            (new(35, 32), "bogtoad", 9, "The leaning reeds"), (new(47, 34), "fenstalker", 10, "Crocodile crossing"),
+            (new(65, 19), "rotguard", 11, "Old parish watch"), (new(78, 32), "fenstalker", 11, "Sunken ferry"),
             (new(86, 43), "rotguard", 12, "Broken watchtower"), (new(94, 18), "mirewitch", 13, "The widow's garden"),
-            (new(119, IgnarethShelf), "rotguard", 14, "Abandoned bellwalk"), (new(112, 48), "mirewitch", 14, "Drowned pilgrimage"),
+            (new(119, 29), "rotguard", 14, "Abandoned bellwalk"), (new(112, 48), "mirewitch", 14, "Drowned pilgrimage"),
             (new(88, 89), "fenstalker", 12, "The blackwater bend"), (new(112, 101), "fenstalker", 14, "Mossjaw hollow"),
             (new(125, 71), "rotguard", 15, "The rootward sentry"), (new(141, 63), "mirewitch", 16, "Lanterns of the lost"),
             (new(150, 93), "rotguard", 16, "The root-scarred bank"), (new(163, 82), "fenstalker", 16, "Oruun's feeding pool")
@@ -99,8 +99,8 @@ public sealed partial class Region
                 Props.Add(new(new(habitat.position.X + 2, habitat.position.Y + 1), 307, "A traveller who left the lantern road", Ground.Grass, 1, 1));
         }
 
-        var jetty = new Tile(130, YttrilMine);
-        FenTrail(BellwaterGate, new(130, IgnarethTerraces), 0);
+        var jetty = new Tile(130, 24);
+        FenTrail(BellwaterGate, new(130, 28), 0);
         Clearing("The oath-stone of the drowned", jetty.X, jetty.Y, 4, Ground.Grass);
         AddMireProp(jetty, 702, "The drowned oath-stone", 2, 2, solid: true);
         AddMireProp(new(71, 79), 703, "Lanternwake ferry skiff", 2, 1, solid: true);

@@ -4,8 +4,8 @@ using System.Linq;
 namespace ProjectLegacy.Simulation.Campaign;
 public sealed partial class Region {
  void BuildVerdantMaw(){for(int x=0;x<Width;x++)for(int y=0;y<Height;y++)Tiles[x,y]=Ground.Wall;
-  FenEllipse("The hollow beneath the root",new Tile(40,IgnarethThroat),PaleFirst,YttrilMine,Ground.Acid,4);
-  Tile[] nodes=[Up,new(13,GreywindRegion-2),new(GreywindRegion-2,40),new(MourningVein,45),new(38,IgnarethShelf),new(PaleFirst,11),new(52,11),new(62,ThawingVein),new(60,43),new(72,38)];
+  FenEllipse("The hollow beneath the root",new Tile(40,30),35,24,Ground.Acid,4);
+  Tile[] nodes=[Up,new(13,20-2),new(20-2,40),new(32,45),new(38,29),new(35,11),new(52,11),new(62,26),new(60,43),new(72,38)];
   // Node 7 is the boss heart, which is larger (9×9) than the 6×5 terraces. Node 0 is Up, which is
   // left uncarved here and linked separately below.
   for(int i=1;i<nodes.Length;i++)FenEllipse(i==7?"Oruun's living heart":"Interwoven root terrace",nodes[i],i==7?9:6,i==7?9:5,Ground.Floor,5);
@@ -13,11 +13,11 @@ public sealed partial class Region {
   // can be reached by more than one route.
   foreach(var (left,right) in new[]{(0,1),(1,2),(2,3),(3,4),(4,5),(5,6),(6,7),(7,8),(8,9),(4,7),(3,8)})FenPassage(nodes[left],nodes[right],0);
   FenPassage(Up,nodes[1],1);
-  foreach(var(at,kind,level) in new[]{(new Tile(13,GreywindRegion),"fenstalker",15),(new Tile(GreywindRegion-1,41),"rotguard",15),(new Tile(MourningVein,44),"mirewitch",16),(new Tile(36,IgnarethBase),"fenstalker",16),(new Tile(PaleFirst,11),"mirewitch",16),(new Tile(53,11),"rotguard",17),(new Tile(59,43),"rotguard",17),(new Tile(72,PaleLast),"fenstalker",17)})Spawn(kind,at.X,at.Y,level);
-  Spawn("ancienttreant",61,ThawingVein,19,"Oruun, Root of Ruin");
+  foreach(var(at,kind,level) in new[]{(new Tile(13,20),"fenstalker",15),(new Tile(20-1,41),"rotguard",15),(new Tile(32,44),"mirewitch",16),(new Tile(36,27),"fenstalker",16),(new Tile(35,11),"mirewitch",16),(new Tile(53,11),"rotguard",17),(new Tile(59,43),"rotguard",17),(new Tile(72,39),"fenstalker",17)})Spawn(kind,at.X,at.Y,level);
+  Spawn("ancienttreant",61,26,19,"Oruun, Root of Ruin");
   Exits[Up]=new(15,VerdantGate);Tiles[Up.X,Up.Y]=Ground.Up;
-  foreach(var p in new[]{new Tile(10,16),new Tile(18,37),new Tile(SunkenProcessional,8),new Tile(56,ThawingVein-5),new Tile(65,MourningVein)})AddMireProp(p,701,"The roots remember every footfall",2,2,true);
-  foreach(var p in new[]{new Tile(GreywindRegion,44),new Tile(SunkenProcessional,46),new Tile(69,42)})Props.Add(new TownProp(p,307,"Armor swallowed by the roots",Ground.Floor,1,1));
+  foreach(var p in new[]{new Tile(10,16),new Tile(18,37),new Tile(33,8),new Tile(56,26-5),new Tile(65,32)})AddMireProp(p,701,"The roots remember every footfall",2,2,true);
+  foreach(var p in new[]{new Tile(20,44),new Tile(33,46),new Tile(69,42)})Props.Add(new TownProp(p,307,"Armor swallowed by the roots",Ground.Floor,1,1));
   FenCache(new Tile(72,36),"The rootbound expedition chest",17);
  }
  /// <summary>
@@ -33,11 +33,11 @@ public sealed partial class Region {
   // Rewalls an irregular ellipse centred on (29,31). The sine term wobbles its edge by up to ±0.1.
   // Cells that ThemeOccupied reports stay as they are, and the trail and cavern below are carved
   // afterwards, so they cut through the new wall.
-  if(Depth==GreywindRegion){for(int y=IgnarethShelf;y<=HollowCrown;y++)for(int x=YttrilMine;x<=HollowCrown;x++)if(TenEllipse(x,y,29.0,31.0,5.2,3.5)<1.0+.1*Math.Sin(x+y)&&!ThemeOccupied(new Tile(x,y)))Tiles[x,y]=Ground.Wall;
-   TenTrail(Ground.ForestPath,0,new Tile(IgnarethShelf,64),new Tile(IgnarethBase,56),new Tile(IgnarethRidge,47),new Tile(IgnarethShelf,40),new Tile(IgnarethShelf,HollowCrown));
-   TenCavern(new Tile(IgnarethShelf,36),2.3,2.0,Ground.ForestPath,.6);
+  if(Depth==GreywindRegion){for(int y=29;y<=34;y++)for(int x=24;x<=34;x++)if(TenEllipse(x,y,29.0,31.0,5.2,3.5)<1.0+.1*Math.Sin(x+y)&&!ThemeOccupied(new Tile(x,y)))Tiles[x,y]=Ground.Wall;
+   TenTrail(Ground.ForestPath,0,new Tile(29,64),new Tile(27,56),new Tile(25,47),new Tile(29,40),new Tile(29,34));
+   TenCavern(new Tile(29,36),2.3,2.0,Ground.ForestPath,.6);
    Tiles[MourningEntrance.X,MourningEntrance.Y]=Ground.Down;Exits[MourningEntrance]=new(MourningVein,MourningExit);
-   Rooms.Add(new("The Mourning Vein outcrop",YttrilMine,IgnarethTerraces,11,12,0));
+   Rooms.Add(new("The Mourning Vein outcrop",24,28,11,12,0));
    BuildCommissionShop("Dain's Silver Hearth",149,79,7,6,"Dain / Silversmith","silversmith",new(151,82));
    CommissionProp(new(150,80),1003,"Dain's charcoal kiln");CommissionProp(new(153,81),1201,"Silversmith's anvil and tools");CommissionProp(new(154,82),1102,"Graded ore and drawing tongs");
    CommissionLane(new(152,85),new(147,85),new(147,76));}
@@ -108,14 +108,14 @@ public sealed partial class Region {
    for(int x=0;x<Width;x++)for(int y=0;y<Height;y++)if(Tiles[x,y]==Ground.Path)Tiles[x,y]=Ground.Floor;
    Exits[DarkEntry]=new(7,new(49,36));Exits[EclipseGate]=new(19,Up);Tiles[DarkEntry.X,DarkEntry.Y]=Ground.Portal;Tiles[EclipseGate.X,EclipseGate.Y]=Ground.Down;
    // This rectangle is marked as town, and SpawnOnDarkCauseway never places a creature inside it.
-   for(int x=21;x<=IgnarethBase;x++)for(int y=SunkenProcessional;y<=PaleLast;y++)townTiles.Add(new(x,y));
-   foreach(var (x,y,kind,level) in new[]{(15,36,"shadehound",16),(33,38,"duskmaw",17),(39,25,"hollowknight",18),(48,18,"gloomweaver",18),(60,18,"shadehound",18),(73,28,"hollowknight",19),(74,40,"duskmaw",19),(65,47,"gloomweaver",19),(54,51,"shadehound",18),(37,47,"duskmaw",17),(82,24,"hollowknight",GreywindRegion),(85,14,"gloomweaver",GreywindRegion)}){SpawnOnDarkCauseway(kind,new(x,y),level);}
+   for(int x=21;x<=27;x++)for(int y=33;y<=39;y++)townTiles.Add(new(x,y));
+   foreach(var (x,y,kind,level) in new[]{(15,36,"shadehound",16),(33,38,"duskmaw",17),(39,25,"hollowknight",18),(48,18,"gloomweaver",18),(60,18,"shadehound",18),(73,28,"hollowknight",19),(74,40,"duskmaw",19),(65,47,"gloomweaver",19),(54,51,"shadehound",18),(37,47,"duskmaw",17),(82,24,"hollowknight",20),(85,14,"gloomweaver",20)}){SpawnOnDarkCauseway(kind,new(x,y),level);}
    Props.Add(new TownProp(new Tile(24,34),707,"The Last Refuge",Ground.Floor,2,1));return;}
   foreach(var(name,x,y,width,height)in new[]{("The Sunless Vestibule",2,11,13,10),("Gallery of Unmade Kings",18,4,16,12),("The Covenant Chapel",10,32,16,15),("The Silent Court",34,23,15,15),("Throne of the Last Eclipse",47,5,15,17),("The Broken Horizon",40,42,18,10)})CarveRoom(name,x,y,width,height,9);
   foreach(var pair in new[]{(Up,new Tile(25,10)),(new Tile(25,10),new Tile(54,13)),(Up,new Tile(17,39)),(new Tile(17,39),new Tile(41,30)),(new Tile(41,30),new Tile(54,13)),(new Tile(41,30),new Tile(49,47))})Road(pair.Item1,pair.Item2,1);
   // Turn the long approach into one contiguous courtyard, not detached teleporting rooms.
   for(int x=0;x<Width;x++)for(int y=0;y<Height;y++)if(Tiles[x,y]==Ground.Path)Tiles[x,y]=Ground.Floor;
-  foreach(var(x,y,kind,level)in new[]{(17,12,"hollowknight",19),(26,9,"gloomweaver",GreywindRegion),(15,29,"shadehound",19),(19,42,"duskmaw",GreywindRegion),(33,35,"hollowknight",GreywindRegion),(43,28,"gloomweaver",GreywindRegion),(49,47,"duskmaw",GreywindRegion),(43,14,"hollowknight",21)})SpawnOnDarkCauseway(kind,new(x,y),level);
+  foreach(var(x,y,kind,level)in new[]{(17,12,"hollowknight",19),(26,9,"gloomweaver",20),(15,29,"shadehound",19),(19,42,"duskmaw",20),(33,35,"hollowknight",20),(43,28,"gloomweaver",20),(49,47,"duskmaw",20),(43,14,"hollowknight",21)})SpawnOnDarkCauseway(kind,new(x,y),level);
   var king=Spawn("eclipseking",54,12,21,"Avaroth, King of the Last Eclipse");Adventurer.Add(king.Carried,"eclipse-heart",1);king.SpawnLoot["eclipse-heart"]=1;
   Props.Add(new TownProp(new Tile(53,7),707,"The Stolen Sunrise",Ground.Floor,3,2));Exits[Up]=new(18,EclipseGate);Tiles[Up.X,Up.Y]=Ground.Up;}
  /// <summary>

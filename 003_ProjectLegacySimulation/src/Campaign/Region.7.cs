@@ -10,81 +10,81 @@ public sealed partial class Region
     {
         // The final flag true gives these islands irregular rims; the Hollow Crown islands use
         // false and stay plain ellipses.
-        foreach (var (cx, cy, rx, ry) in new[]{(8,16,6,5),(19,IgnarethShelf,8,6),(16,46,8,6),(SunkenProcessional,48,9,6),(37,IgnarethShelf,8,7),(HollowCrown,13,8,5),(54,16,9,7),(61,HollowCrown,8,7),(74,16,7,5),(77,48,8,7),(52,50,7,5)}) NightIsland(cx,cy,rx,ry,true);
-        NightWalk(1.8,Up,new(11,21),new(19,IgnarethShelf),new(13,38),new(16,46),new(IgnarethRidge,49),new(SunkenProcessional,48),new(44,52),new(52,50),new(61,45),ProcessionalDescent);
-        NightWalk(1.8,new(19,IgnarethShelf),new(IgnarethBase,IgnarethRidge),new(HollowCrown,13),new(44,12),new(54,16),new(60,YttrilMine),new(61,HollowCrown),new(69,RegionCount),ProcessionalDescent);
-        NightWalk(1.5,new(SunkenProcessional,48),new(RegionCount,RegionCount),new(37,IgnarethShelf),new(41,OreMine),new(54,16));
-        NightWalk(1.6,new(54,16),new(65,12),new(74,16),new(78,ThawingVein),new(72,ReedwatchHideout),new(61,HollowCrown));
+        foreach (var (cx, cy, rx, ry) in new[]{(8,16,6,5),(19,29,8,6),(16,46,8,6),(33,48,9,6),(37,29,8,7),(34,13,8,5),(54,16,9,7),(61,34,8,7),(74,16,7,5),(77,48,8,7),(52,50,7,5)}) NightIsland(cx,cy,rx,ry,true);
+        NightWalk(1.8,Up,new(11,21),new(19,29),new(13,38),new(16,46),new(25,49),new(33,48),new(44,52),new(52,50),new(61,45),ProcessionalDescent);
+        NightWalk(1.8,new(19,29),new(27,25),new(34,13),new(44,12),new(54,16),new(60,24),new(61,34),new(69,40),ProcessionalDescent);
+        NightWalk(1.5,new(33,48),new(40,40),new(37,29),new(41,23),new(54,16));
+        NightWalk(1.6,new(54,16),new(65,12),new(74,16),new(78,26),new(72,31),new(61,34));
         NightShore();
         Rooms.AddRange(new[]{
-            new DungeonRoom("The descending pilgrim road",1,8,IgnarethRidge,IgnarethShelf,8),
-            new DungeonRoom("The drowned bell terraces",6,PaleFirst,38,IgnarethRidge,8),
-            new DungeonRoom("The procession of empty crowns",ThawingVein,19,OreMine,YttrilMine,9),
-            new DungeonRoom("The blind astronomers' walk",ThawingVein,3,58,22,8),
-            new DungeonRoom("The last funeral landing",47,IgnarethBase,38,HollowCrown,9)});
+            new DungeonRoom("The descending pilgrim road",1,8,25,29,8),
+            new DungeonRoom("The drowned bell terraces",6,35,38,25,8),
+            new DungeonRoom("The procession of empty crowns",26,19,23,24,9),
+            new DungeonRoom("The blind astronomers' walk",26,3,58,22,8),
+            new DungeonRoom("The last funeral landing",47,27,38,34,9)});
         // Each exit is registered and also stamped as an up or down tile so the map shows the
         // stairs; NightShore has already run, so the shoreline pass does not change them.
         Exits[Up] = new(18,EclipseGate); Exits[ProcessionalDescent] = new(HollowCrown,Up);
         Tiles[Up.X,Up.Y] = Ground.Up; Tiles[ProcessionalDescent.X,ProcessionalDescent.Y] = Ground.Down;
         // Each foul-water patch covers five tiles: a 2x2 block plus one extra tile to the right of
         // its lower row.
-        foreach (Tile t in new Tile[]{new(18,43),new(PaleFirst,49),new(51,16),new(72,18)}) ThemeObstacle([t,new(t.X+1,t.Y),new(t.X,t.Y+1),new(t.X+1,t.Y+1),new(t.X+2,t.Y+1)],Ground.FoulWater,false);
-        foreach (Tile t in new Tile[]{new(37,IgnarethTerraces),new(61,PaleFirst),new(ReedwatchHideout,12)}) ThemeObstacle([t,new(t.X+1,t.Y),new(t.X,t.Y+1)],Ground.Wall,false);
-        AddNightProp(new(17,IgnarethRidge),1303,"A pilgrim who never reached dawn",2,2);
+        foreach (Tile t in new Tile[]{new(18,43),new(35,49),new(51,16),new(72,18)}) ThemeObstacle([t,new(t.X+1,t.Y),new(t.X,t.Y+1),new(t.X+1,t.Y+1),new(t.X+2,t.Y+1)],Ground.FoulWater,false);
+        foreach (Tile t in new Tile[]{new(37,28),new(61,35),new(31,12)}) ThemeObstacle([t,new(t.X+1,t.Y),new(t.X,t.Y+1)],Ground.Wall,false);
+        AddNightProp(new(17,25),1303,"A pilgrim who never reached dawn",2,2);
         AddNightProp(new(12,43),1300,"The drowned bell arch",3,2);
-        AddNightProp(new(MourningVein,45),1303,"The last of the candle bearers",2,2);
-        AddNightProp(new(MourningVein,9),1301,"The orrery of extinguished moons",3,2);
+        AddNightProp(new(32,45),1303,"The last of the candle bearers",2,2);
+        AddNightProp(new(32,9),1301,"The orrery of extinguished moons",3,2);
         AddNightProp(new(53,12),1300,"The astronomers' broken colonnade",3,2);
         AddNightProp(new(72,13),1301,"A lens turned toward an absent sky",2,2);
-        AddNightProp(new(59,ReedwatchHideout),1303,"The funeral standard bearer",2,2);
+        AddNightProp(new(59,31),1303,"The funeral standard bearer",2,2);
         AddNightProp(new(75,44),1300,"The gate beneath the black water",3,2);
         AddNightProp(new(15,47),1303,"The drowned bell keeper",2,2);
         AddNightProp(new(20,43),1301,"A broken funerary star",1,2);
-        AddNightProp(new(IgnarethTerraces,49),1303,"The nameless candle bearer",2,1);
+        AddNightProp(new(28,49),1303,"The nameless candle bearer",2,1);
         AddNightProp(new(37,45),1301,"A sunless votive",1,2);
         AddNightProp(new(48,49),1300,"The fallen procession arch",2,2);
         AddNightProp(new(55,18),1303,"An astronomer turned from dawn",2,2);
-        AddNightProp(new(65,MourningVein),1301,"The ferryman's extinguished star",1,2);
+        AddNightProp(new(65,32),1301,"The ferryman's extinguished star",1,2);
         AddNightProp(new(80,51),1303,"The keeper of the last landing",2,2);
-        NightMemory("nocturne-pilgrim-vow","A pilgrim's last vow",new Tile(18,MourningVein),"We carried candles down these steps for the king's long life. The water rose, the bells drowned, and still we were told to descend. No one was permitted to turn a light toward home.");
-        NightMemory("nocturne-empty-procession","The empty procession",new Tile(38,ReedwatchHideout),"A line of hollow crowns is carved along the stone. Beneath them, another hand has scratched: He buried every possible heir before he buried the morning.");
+        NightMemory("nocturne-pilgrim-vow","A pilgrim's last vow",new Tile(18,32),"We carried candles down these steps for the king's long life. The water rose, the bells drowned, and still we were told to descend. No one was permitted to turn a light toward home.");
+        NightMemory("nocturne-empty-procession","The empty procession",new Tile(38,31),"A line of hollow crowns is carved along the stone. Beneath them, another hand has scratched: He buried every possible heir before he buried the morning.");
     }
     private void BuildHollowCrown()
     {
-        foreach (var (cx,cy,rx,ry) in new[]{(9,15,7,5),(YttrilMine,11,9,6),(42,17,9,7),(63,12,10,6),(19,MourningVein,8,8),(HollowCrown,PaleLast,8,7),(18,51,8,6),(47,52,9,5),(58,HollowCrown,10,8),(69,46,8,7)}) NightIsland(cx,cy,rx,ry,false);
-        NightWalk(1.9,Up,new(15,13),new(YttrilMine,11),new(HollowCrown,12),new(42,17),new(53,13),new(63,12));
-        NightWalk(1.9,new(9,15),new(12,IgnarethRidge),new(19,MourningVein),new(IgnarethTerraces,MourningVein),new(HollowCrown,PaleLast),new(44,36),new(58,HollowCrown),HollowCrownDescent);
-        NightWalk(1.6,new(19,MourningVein),new(13,42),new(18,51),new(ReedwatchHideout,54),new(47,52),new(59,50),HollowCrownDescent);
-        NightWalk(1.7,new(42,17),new(PaleLast,IgnarethBase),new(HollowCrown,PaleLast));
-        NightWalk(1.8,new(63,12),new(69,22),new(65,IgnarethTerraces),new(58,HollowCrown));
+        foreach (var (cx,cy,rx,ry) in new[]{(9,15,7,5),(24,11,9,6),(42,17,9,7),(63,12,10,6),(19,32,8,8),(34,39,8,7),(18,51,8,6),(47,52,9,5),(58,34,10,8),(69,46,8,7)}) NightIsland(cx,cy,rx,ry,false);
+        NightWalk(1.9,Up,new(15,13),new(24,11),new(34,12),new(42,17),new(53,13),new(63,12));
+        NightWalk(1.9,new(9,15),new(12,25),new(19,32),new(28,32),new(34,39),new(44,36),new(58,34),HollowCrownDescent);
+        NightWalk(1.6,new(19,32),new(13,42),new(18,51),new(31,54),new(47,52),new(59,50),HollowCrownDescent);
+        NightWalk(1.7,new(42,17),new(39,27),new(34,39));
+        NightWalk(1.8,new(63,12),new(69,22),new(65,28),new(58,34));
         // Stamps a 3x3 wall block around each listed centre after the walks are carved, so these
         // blocks survive as pillars inside floor.
-        foreach (var (cx,cy) in new[]{(YttrilMine,10),(GreywindRegion,MourningVein),(43,17),(58,HollowCrown),(47,51)}) for (int dy=-1;dy<=1;dy++) for (int dx=-1;dx<=1;dx++) Tiles[cx+dx,cy+dy]=Ground.Wall;
+        foreach (var (cx,cy) in new[]{(24,10),(20,32),(43,17),(58,34),(47,51)}) for (int dy=-1;dy<=1;dy++) for (int dx=-1;dx<=1;dx++) Tiles[cx+dx,cy+dy]=Ground.Wall;
         Rooms.AddRange(new[]{
             new DungeonRoom("The wardens' descent",1,6,16,19,9),
-            new DungeonRoom("The gallery of forsaken heirs",15,3,PaleFirst,OreMine,9),
-            new DungeonRoom("The oathkeepers' vigil",51,3,ThawingVein,OreMine,9),
-            new DungeonRoom("The cloister of ashless urns",7,YttrilMine,37,37,9),
-            new DungeonRoom("The court beneath the court",43,IgnarethRidge,HollowCrown,36,9)});
+            new DungeonRoom("The gallery of forsaken heirs",15,3,35,23,9),
+            new DungeonRoom("The oathkeepers' vigil",51,3,26,23,9),
+            new DungeonRoom("The cloister of ashless urns",7,24,37,37,9),
+            new DungeonRoom("The court beneath the court",43,25,34,36,9)});
         Exits[Up]=new(SunkenProcessional,ProcessionalDescent); Exits[HollowCrownDescent]=new(19,Up);
         // The stair tiles are set after the pillars and walks so that nothing later overwrites
         // them.
         Tiles[Up.X,Up.Y]=Ground.Up; Tiles[HollowCrownDescent.X,HollowCrownDescent.Y]=Ground.Down;
-        AddNightProp(new(IgnarethRidge,14),1303,"The heir whose name was erased",2,2);
-        AddNightProp(new(RegionCount,12),1300,"The royal ossuary arch",3,2);
+        AddNightProp(new(25,14),1303,"The heir whose name was erased",2,2);
+        AddNightProp(new(40,12),1300,"The royal ossuary arch",3,2);
         AddNightProp(new(60,8),1301,"The sentries' last star",3,2);
-        AddNightProp(new(14,ReedwatchHideout),1303,"An oathkeeper kneeling forever",2,2);
+        AddNightProp(new(14,31),1303,"An oathkeeper kneeling forever",2,2);
         AddNightProp(new(16,47),1302,"The empty seat of the first heir",3,2);
-        AddNightProp(new(SunkenProcessional,PaleFirst),1300,"The broken cloister doorway",3,2);
+        AddNightProp(new(33,35),1300,"The broken cloister doorway",3,2);
         AddNightProp(new(49,48),1303,"The unburied royal herald",2,2);
         AddNightProp(new(64,43),1300,"The arch of the final audience",3,2);
         AddNightProp(new(17,36),1303,"The kneeling keeper of names",2,2);
-        AddNightProp(new(22,IgnarethTerraces),1301,"A star sealed above an empty urn",1,2);
-        AddNightProp(new(GreywindRegion,54),1303,"The heir's forgotten herald",2,2);
-        AddNightProp(new(SunkenProcessional,43),1301,"A royal vigil light, long extinguished",1,2);
-        AddNightProp(new(52,MourningVein),1300,"The divided court's arch",2,2);
+        AddNightProp(new(22,28),1301,"A star sealed above an empty urn",1,2);
+        AddNightProp(new(20,54),1303,"The heir's forgotten herald",2,2);
+        AddNightProp(new(33,43),1301,"A royal vigil light, long extinguished",1,2);
+        AddNightProp(new(52,32),1300,"The divided court's arch",2,2);
         AddNightProp(new(65,36),1303,"The sworn keeper of the descent",2,2);
-        NightMemory("nocturne-heirs-lament","The heirs' lament",new Tile(IgnarethBase,9),"Every carved face has been struck from this family stone. Only the king remains. The inscription promises that his children will inherit the dawn; a later chisel has changed inherit to guard.");
+        NightMemory("nocturne-heirs-lament","The heirs' lament",new Tile(27,9),"Every carved face has been struck from this family stone. Only the king remains. The inscription promises that his children will inherit the dawn; a later chisel has changed inherit to guard.");
         NightMemory("nocturne-last-oath","The last royal oath",new Tile(61,37),"Beyond this court, the royal guard still hears its master's breathing. Their oath was to stand until sunrise. Here, that vow has become a sentence without an end.");
     }
     private void NightShore()
@@ -104,8 +104,8 @@ public sealed partial class Region
     private void PopulateNocturneMiddleDepth()
     {
         Tile[] sites=Depth==SunkenProcessional ?
-        [new(17,22),new(22,IgnarethThroat),new(13,PaleFirst),new(12,47),new(21,48),new(IgnarethThroat,50),new(38,46),new(47,52),new(55,49),new(IgnarethTerraces,YttrilMine),new(IgnarethThroat,13),new(37,14),new(45,12),new(52,19),new(56,12),new(63,15),new(72,17),new(77,IgnarethRidge),new(70,ReedwatchHideout),new(61,IgnarethThroat),new(64,37),new(54,36),new(37,IgnarethBase),new(RegionCount,HollowCrown),new(RegionCount,RegionCount),new(67,44),new(73,52),new(81,42)] :
-        [new(19,13),new(IgnarethTerraces,9),new(PaleFirst,13),new(42,22),new(48,16),new(57,12),new(64,16),new(70,21),new(65,IgnarethTerraces),new(14,ThawingVein),new(16,SunkenProcessional),new(YttrilMine,PaleFirst),new(IgnarethThroat,MourningVein),new(SunkenProcessional,41),new(38,36),new(RegionCount,IgnarethTerraces),new(47,36),new(55,IgnarethShelf),new(61,HollowCrown),new(57,PaleLast),new(13,43),new(16,53),new(YttrilMine,51),new(MourningVein,54),new(43,52),new(50,54),new(58,50),new(64,45),new(72,PaleLast),new(72,51)];
+        [new(17,22),new(22,30),new(13,35),new(12,47),new(21,48),new(30,50),new(38,46),new(47,52),new(55,49),new(28,24),new(30,13),new(37,14),new(45,12),new(52,19),new(56,12),new(63,15),new(72,17),new(77,25),new(70,31),new(61,30),new(64,37),new(54,36),new(37,27),new(40,34),new(40,40),new(67,44),new(73,52),new(81,42)] :
+        [new(19,13),new(28,9),new(35,13),new(42,22),new(48,16),new(57,12),new(64,16),new(70,21),new(65,28),new(14,26),new(16,33),new(24,35),new(30,32),new(33,41),new(38,36),new(40,28),new(47,36),new(55,29),new(61,34),new(57,39),new(13,43),new(16,53),new(24,51),new(32,54),new(43,52),new(50,54),new(58,50),new(64,45),new(72,39),new(72,51)];
         string[] archetypes=["shadehound","hollowknight","gloomweaver","duskmaw"];
         // Candidates exclude a two-tile border and are computed once. Mobs spawned in this loop
         // still count, because the mob spacing is checked again for each site.

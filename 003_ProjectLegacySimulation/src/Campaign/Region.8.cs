@@ -21,11 +21,11 @@ public sealed partial class Region
 
         if (Depth == 18)
         {
-            foreach (var island in new[] { (9, 36, 7, 5), (YttrilMine, 36, 7, 6), (IgnarethRidge, 17, 9, 6), (43, 19, 9, 8), (62, 15, 10, 6), (75, IgnarethThroat, 8, 9), (70, 49, 11, 7), (47, 54, 10, 7), (ThawingVein, 55, 9, 6), (86, 17, 7, 6) }) NightIsland(island.Item1, island.Item2, island.Item3, island.Item4, true);
-            NightWalk(1.8, DarkEntry, new Tile(16, 38), new Tile(YttrilMine, 36), new Tile(IgnarethShelf, ThawingVein), new Tile(IgnarethRidge, 17), new Tile(HollowCrown, 13), new Tile(43, 19), new Tile(53, GreywindRegion), new Tile(62, 15), new Tile(74, 18), EclipseGate);
-            NightWalk(1.7, new Tile(YttrilMine, 36), new Tile(19, 45), new Tile(ThawingVein, 55), new Tile(36, 59), new Tile(47, 54), new Tile(58, 49), new Tile(70, 49), new Tile(78, RegionCount), new Tile(75, IgnarethThroat), EclipseGate);
-            NightWalk(1.5, new Tile(43, 19), new Tile(PaleLast, IgnarethThroat), new Tile(42, RegionCount), new Tile(47, 54));
-            NightWalk(1.7, new Tile(42, RegionCount), new Tile(53, 36), new Tile(63, PaleLast), new Tile(70, 49));
+            foreach (var island in new[] { (9, 36, 7, 5), (24, 36, 7, 6), (25, 17, 9, 6), (43, 19, 9, 8), (62, 15, 10, 6), (75, 30, 8, 9), (70, 49, 11, 7), (47, 54, 10, 7), (26, 55, 9, 6), (86, 17, 7, 6) }) NightIsland(island.Item1, island.Item2, island.Item3, island.Item4, true);
+            NightWalk(1.8, DarkEntry, new Tile(16, 38), new Tile(24, 36), new Tile(29, 26), new Tile(25, 17), new Tile(34, 13), new Tile(43, 19), new Tile(53, 20), new Tile(62, 15), new Tile(74, 18), EclipseGate);
+            NightWalk(1.7, new Tile(24, 36), new Tile(19, 45), new Tile(26, 55), new Tile(36, 59), new Tile(47, 54), new Tile(58, 49), new Tile(70, 49), new Tile(78, 40), new Tile(75, 30), EclipseGate);
+            NightWalk(1.5, new Tile(43, 19), new Tile(39, 30), new Tile(42, 40), new Tile(47, 54));
+            NightWalk(1.7, new Tile(42, 40), new Tile(53, 36), new Tile(63, 39), new Tile(70, 49));
             var fouled = new List<Tile>();
             // The two-tile margin keeps the 5x5 neighbourhood test inside the array. Hits are
             // gathered first and written afterwards, so new foul water never counts as a neighbour
@@ -37,30 +37,30 @@ public sealed partial class Region
             // around every carved area.
             foreach (var t in fouled) Tiles[t.X, t.Y] = Ground.FoulWater;
             Rooms.AddRange([
-                new DungeonRoom("The Unlit Threshold", 1, IgnarethBase, MourningVein, 22, 8),
-                new DungeonRoom("The Drowned Orrery", 15, 6, IgnarethTerraces, IgnarethRidge, 8),
-                new DungeonRoom("Chapel of Unwritten Stars", SunkenProcessional, 8, IgnarethBase, ThawingVein, 8),
-                new DungeonRoom("The Funeral Causeway", 17, 43, 47, IgnarethRidge, 8),
+                new DungeonRoom("The Unlit Threshold", 1, 27, 32, 22, 8),
+                new DungeonRoom("The Drowned Orrery", 15, 6, 28, 25, 8),
+                new DungeonRoom("Chapel of Unwritten Stars", 33, 8, 27, 26, 8),
+                new DungeonRoom("The Funeral Causeway", 17, 43, 47, 25, 8),
                 new DungeonRoom("The Crownless March", 57, 6, 37, 56, 9)]);
         }
         else
         {
-        foreach (var island in new[] { (8, 16, 6, 5), (IgnarethRidge, 11, 9, 7), (18, 38, 8, 10), (HollowCrown, IgnarethTerraces, 9, 7), (52, 14, 10, 10), (49, 45, 10, 7), (PaleFirst, 48, 6, 4) })
+        foreach (var island in new[] { (8, 16, 6, 5), (25, 11, 9, 7), (18, 38, 8, 10), (34, 28, 9, 7), (52, 14, 10, 10), (49, 45, 10, 7), (35, 48, 6, 4) })
         NightIsland(island.Item1, island.Item2, island.Item3, island.Item4, false);
-        NightWalk(1.8, Up, new Tile(14, 15), new Tile(17, 9), new Tile(IgnarethRidge, 11), new Tile(PaleFirst, 9), new Tile(43, 14), new Tile(52, 14));
-        NightWalk(1.8, Up, new Tile(9, IgnarethRidge), new Tile(15, IgnarethShelf), new Tile(18, 38), new Tile(IgnarethBase, RegionCount), new Tile(HollowCrown, IgnarethTerraces), new Tile(43, IgnarethRidge), new Tile(52, 14));
-        NightWalk(1.7, new Tile(18, 38), new Tile(OreMine, 48), new Tile(PaleFirst, 48), new Tile(49, 45), new Tile(52, HollowCrown), new Tile(43, IgnarethRidge));
+        NightWalk(1.8, Up, new Tile(14, 15), new Tile(17, 9), new Tile(25, 11), new Tile(35, 9), new Tile(43, 14), new Tile(52, 14));
+        NightWalk(1.8, Up, new Tile(9, 25), new Tile(15, 29), new Tile(18, 38), new Tile(27, 40), new Tile(34, 28), new Tile(43, 25), new Tile(52, 14));
+        NightWalk(1.7, new Tile(18, 38), new Tile(23, 48), new Tile(35, 48), new Tile(49, 45), new Tile(52, 34), new Tile(43, 25));
         // The 3x3 plugs never cover tiles collected in townTiles, so occupied spots stay free for
         // the reconnection pass.
-        foreach (var p in new Tile[] { new(YttrilMine, 10), new(HollowCrown, IgnarethBase), new(48, 44) })
+        foreach (var p in new Tile[] { new(24, 10), new(34, 27), new(48, 44) })
             for (int dy = -1; dy <= 1; dy++) for (int dx = -1; dx <= 1; dx++) if (!townTiles.Contains(new Tile(p.X + dx, p.Y + dy))) Tiles[p.X + dx, p.Y + dy] = Ground.Wall;
         Rooms.AddRange([
             new DungeonRoom("The Sunless Vestibule", 2, 10, 15, 14, 9),
-            new DungeonRoom("Gallery of Unmade Kings", 15, 3, OreMine, 18, 9),
-            new DungeonRoom("The Covenant Chapel", 8, IgnarethBase, YttrilMine, OreMine, 9),
-            new DungeonRoom("The Silent Court", IgnarethRidge, 19, GreywindRegion, 21, 9),
-            new DungeonRoom("Throne of the Last Eclipse", 41, 3, 22, ThawingVein, 9),
-            new DungeonRoom("The Broken Horizon", IgnarethThroat, 38, ReedwatchHideout, 16, 9)]);
+            new DungeonRoom("Gallery of Unmade Kings", 15, 3, 23, 18, 9),
+            new DungeonRoom("The Covenant Chapel", 8, 27, 24, 23, 9),
+            new DungeonRoom("The Silent Court", 25, 19, 20, 21, 9),
+            new DungeonRoom("Throne of the Last Eclipse", 41, 3, 22, 26, 9),
+            new DungeonRoom("The Broken Horizon", 30, 38, 31, 16, 9)]);
         }
         // Every occupied tile left off the floor is joined to its closest floor tile.
         var floors = Enumerable.Range(1, Width - 2).SelectMany(x => Enumerable.Range(1, Height - 2).Select(y => new Tile(x, y))).Where(t => At(t) == Ground.Floor).ToArray();
@@ -82,20 +82,20 @@ public sealed partial class Region
             if (Props[i].Art == 707)
                 Props[i] = Props[i] with { Art = Depth == 18 ? 1300 : 1302,
                     Name = Depth == 18 ? "The Last Refuge" : "Throne of the Last Eclipse" };
-        AddNightProp(new(YttrilMine, 13), 1301, "The drowned orrery", 2, 2);
+        AddNightProp(new(24, 13), 1301, "The drowned orrery", 2, 2);
         if (Depth == 18)
         {
             AddNightProp(new(42, 14), 1303, "Herald of the stolen sunrise", 2, 2);
-            AddNightProp(new(IgnarethRidge, 52), 1303, "The mourning procession", 2, 2);
+            AddNightProp(new(25, 52), 1303, "The mourning procession", 2, 2);
             AddNightProp(new(69, 45), 1301, "The broken evening star", 2, 2);
         }
         else
         {
-            AddNightProp(new(16, SunkenProcessional), 1303, "The last covenant", 2, 2);
+            AddNightProp(new(16, 33), 1303, "The last covenant", 2, 2);
             AddNightProp(new(47, 42), 1301, "The silent astronomer's pillar", 2, 2);
             AddNightProp(new(42, 21), 1300, "The sovereign's arch", 2, 1);
-            foreach (var star in new Tile[] { new(47, 10), new(59, 10), new(47, 18), new(59, 18), new(GreywindRegion, 7), new(14, 41) }) AddNightProp(star, 1301, "An extinguished court star", 1, 2);
-            AddNightProp(new(IgnarethThroat, IgnarethThroat), 1303, "A fallen oathkeeper", 2, 1);
+            foreach (var star in new Tile[] { new(47, 10), new(59, 10), new(47, 18), new(59, 18), new(20, 7), new(14, 41) }) AddNightProp(star, 1301, "An extinguished court star", 1, 2);
+            AddNightProp(new(30, 30), 1303, "A fallen oathkeeper", 2, 1);
         }
     }
 
@@ -117,8 +117,8 @@ public sealed partial class Region
         // The pack index decides the role. On depth 19 entries from index 7 onward are royal
         // guards, and on depth 18 entries 5 and 6 are.
         Tile[] pack = Depth == 18
-            ? new[] { new Tile(18, 18), new Tile(IgnarethShelf, 14), new Tile(37, 18), new Tile(46, OreMine), new Tile(57, 14), new Tile(68, 18), new Tile(77, 22), new Tile(79, MourningVein), new Tile(72, 42), new Tile(64, 51), new Tile(51, 57), new Tile(PaleLast, 57), new Tile(IgnarethRidge, 58), new Tile(22, 49), new Tile(41, PaleFirst), new Tile(58, 37) }
-            : new[] { new Tile(21, 7), new Tile(IgnarethThroat, 14), new Tile(13, HollowCrown), new Tile(YttrilMine, 43), new Tile(MourningVein, MourningVein), new Tile(45, 46), new Tile(54, 41), new Tile(RegionCount, 21), new Tile(47, OreMine), new Tile(57, GreywindRegion) };
+            ? new[] { new Tile(18, 18), new Tile(29, 14), new Tile(37, 18), new Tile(46, 23), new Tile(57, 14), new Tile(68, 18), new Tile(77, 22), new Tile(79, 32), new Tile(72, 42), new Tile(64, 51), new Tile(51, 57), new Tile(39, 57), new Tile(25, 58), new Tile(22, 49), new Tile(41, 35), new Tile(58, 37) }
+            : new[] { new Tile(21, 7), new Tile(30, 14), new Tile(13, 34), new Tile(24, 43), new Tile(32, 32), new Tile(45, 46), new Tile(54, 41), new Tile(40, 21), new Tile(47, 23), new Tile(57, 20) };
         string[] feeders = { "shadehound", "hollowknight", "gloomweaver", "duskmaw" };
         for (int ni = 0; ni < pack.Length; ni++)
         {
@@ -156,13 +156,13 @@ public sealed partial class Region
             // The rounded shelf footprint is filled with rock and a trail leads down to the glacier mouth.
             var footprint = new HashSet<Tile>();
             // The sine term wobbles the ellipse edge, so the shelf outline is irregular.
-            for (int y = 11; y <= GreywindRegion; y++) for (int x = 69; x <= 85; x++)
+            for (int y = 11; y <= 20; y++) for (int x = 69; x <= 85; x++)
                 if (TenEllipse(x, y, 77, 14, 8, 5.8) < 1 + 0.1 * Math.Sin(x * .7 + y * .4)) footprint.Add(new(x, y));
             // A prop touching the footprint at all is removed. The ToArray snapshot lets the list
             // change during the loop.
             foreach (var p in Props.Where(p => footprint.Any(p.Contains)).ToArray()) Props.Remove(p);
             foreach (var t in footprint) Tiles[t.X, t.Y] = Ground.Wall;
-            TenTrail(Ground.ForestPath, 1, new Tile(78, 44), new Tile(83, 36), new Tile(81, IgnarethShelf), new Tile(77, OreMine), PaleMouth);
+            TenTrail(Ground.ForestPath, 1, new Tile(78, 44), new Tile(83, 36), new Tile(81, 29), new Tile(77, 23), PaleMouth);
             for (int x = 76; x <= 78; x++) Tiles[x, 18] = Ground.Wall;
             Tiles[77, 19] = Ground.Down;
             Exits[PaleMouth] = new(PaleFirst, PaleLandings[0]);
@@ -170,10 +170,10 @@ public sealed partial class Region
             foreach (var loot in Loot.Where(p => !Open(p.Position) && footprint.Contains(p.Position))) loot.Position = new Tile(77, 22);
             foreach (var mob in Mobs.Where(m => footprint.Contains(m.Position)))
             {
-                mob.Position = new Tile(83, IgnarethRidge);
+                mob.Position = new Tile(83, 25);
                 // The home is moved only when it was also buried, and the spawn home is reset with
                 // it.
-                if (footprint.Contains(mob.Home)) mob.Home = mob.SpawnHome = new Tile(83, IgnarethRidge);
+                if (footprint.Contains(mob.Home)) mob.Home = mob.SpawnHome = new Tile(83, 25);
             }
             AddPaleResident("Mara / Ice Surveyor", "merchant", new Tile(132, 83));
             AddPaleResident("Wizard Eiris", "wizard", new Tile(132, 91));

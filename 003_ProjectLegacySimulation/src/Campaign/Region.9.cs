@@ -9,35 +9,35 @@ public sealed partial class Region
     private void ShapeTenthIsland()
     {
         static bool Original(int x, int y) => TenEllipse(x, y, 81, 47, 77, 45) <= 1.0;
-        static bool Northwest(int x, int y) => TenEllipse(x, y, 26, 21, 19, 15) <= 1.0 + 0.09 * Math.Sin(y * 0.64) || x >= IgnarethThroat && y >= 19 && Original(x, y);
+        static bool Northwest(int x, int y) => TenEllipse(x, y, 26, 21, 19, 15) <= 1.0 + 0.09 * Math.Sin(y * 0.64) || x >= 30 && y >= 19 && Original(x, y);
         static bool Southwest(int x, int y) => Original(x, y) || TenEllipse(x, y, 28, 74, 22, 16) <= 1.0 + 0.1 * Math.Sin(y * 0.7 + x * 0.2);
-        TenCoast(4, 5, PaleFirst, IgnarethTerraces, Northwest);
-        TenCoast(4, 64, RegionCount, 91, Southwest);
+        TenCoast(4, 5, 35, 28, Northwest);
+        TenCoast(4, 64, 40, 91, Southwest);
 
-        TenTrail(Ground.Path, 0, new Tile(MourningVein, IgnarethRidge), new Tile(IgnarethShelf, OreMine), new Tile(IgnarethRidge, OreMine), new Tile(OreMine, GreywindRegion), MineEntrance);
-        TenCavern(new Tile(OreMine, 18), 4.0, 4.0, Ground.Path, 0.7);
+        TenTrail(Ground.Path, 0, new Tile(32, 25), new Tile(29, 23), new Tile(25, 23), new Tile(23, 20), MineEntrance);
+        TenCavern(new Tile(23, 18), 4.0, 4.0, Ground.Path, 0.7);
         // The mine stair is set after the trail and cavern, which would otherwise overwrite it.
         Tiles[MineEntrance.X, MineEntrance.Y] = Ground.Down;
 
-        TenTrail(Ground.Path, 0, new Tile(RegionCount, 65), new Tile(RegionCount, 71), new Tile(37, 74), new Tile(IgnarethShelf, 75), new Tile(YttrilMine, 73), new Tile(19, 72));
-        TenTrail(Ground.Path, 0, new Tile(IgnarethShelf, 75), new Tile(IgnarethBase, 80), new Tile(IgnarethThroat, 83));
+        TenTrail(Ground.Path, 0, new Tile(40, 65), new Tile(40, 71), new Tile(37, 74), new Tile(29, 75), new Tile(24, 73), new Tile(19, 72));
+        TenTrail(Ground.Path, 0, new Tile(29, 75), new Tile(27, 80), new Tile(30, 83));
         TenCavern(new Tile(19, 73), 5.5, 4.0, Ground.Grass, 1.2);
         TenProp(new Tile(18, 72), 602, "Southwatch raiders' canvas shelter", 2, 1, true);
         TenProp(new Tile(15, 74), 407, "Raider provisions and water barrels", 1, 1, false);
         TenProp(new Tile(22, 70), 3, "Raider weapons rack", 1, 1, false);
         // The raider clearing is recorded as a camp.
         Camps.Add(new Tile(19, 73));
-        TenMoveHome(new Tile(GreywindRegion, 75), new Tile(19, 75));
-        TenMoveHome(new Tile(YttrilMine, 77), new Tile(YttrilMine, 73));
-        TenSpawn("bandit", new Tile(IgnarethBase, 77), 5);
+        TenMoveHome(new Tile(20, 75), new Tile(19, 75));
+        TenMoveHome(new Tile(24, 77), new Tile(24, 73));
+        TenSpawn("bandit", new Tile(27, 77), 5);
 
         ShapeTenthKeep();
         ShapeTenthEasternShore();
-        var reachable = TenReach(new Tile(RegionCount, 65));
+        var reachable = TenReach(new Tile(40, 65));
         // This runs only after the keep and eastern shore are reshaped, because the reach set must
         // reflect the final coast. Only island spawns whose home lies in a changed area and can no
         // longer be reached from the landing square are moved.
-        foreach (var actor in Mobs.Where(m => m.SpawnRegion == 0 && m.SpawnHome.X <= RegionCount && TenChangedIsland(m.SpawnHome) && !reachable.Contains(m.SpawnHome)))
+        foreach (var actor in Mobs.Where(m => m.SpawnRegion == 0 && m.SpawnHome.X <= 40 && TenChangedIsland(m.SpawnHome) && !reachable.Contains(m.SpawnHome)))
             TenRelocate(actor, TenNearest(reachable, actor.SpawnHome));
         TenPreserveDrops();
     }
@@ -47,7 +47,7 @@ public sealed partial class Region
         static bool Island(int x, int y)
             => y <= 22 && x >= 125 && x <= 143
             && TenEllipse(x, y, 134, 14, 10, 9) < 1.0 + 0.12 * Math.Sin(x * 0.7 + y * 0.3);
-        TenCoast(123, 3, 145, YttrilMine, Island);
+        TenCoast(123, 3, 145, 24, Island);
         // Irregular keep courtyard with two corner towers.
         var fort = new HashSet<Tile>();
         for (int y = 7; y <= 19; y++)
@@ -60,7 +60,7 @@ public sealed partial class Region
             for (int y = tower.Y; y < tower.Y + 3; y++)
                 for (int x = tower.X; x < tower.X + 3; x++)
                     Tiles[x, y] = y == tower.Y || x == tower.X || x == tower.X + 2 ? Ground.StoneWall : Ground.Floor;
-        TenTrail(Ground.Floor, 0, new Tile(134, 17), new Tile(134, Region.GreywindRegion));
+        TenTrail(Ground.Floor, 0, new Tile(134, 17), new Tile(134, 20));
         // This is set after the floor trail so the gate's outer end meets the shore as sand.
         Tiles[134, 21] = Ground.Sand;
         // These squares are reopened in the wall ring as slits.
@@ -136,43 +136,43 @@ public sealed partial class Region
         var icemine = Depth == YttrilMine;
         var chambers = icemine ? new (int x, int y, double rx, double ry)[]
         {
-            (6, 15, 3.3, 2.8), (12, 6, 2.8, 2.0), (IgnarethShelf, 10, 7.0, 5.3), (10, YttrilMine, 5.3, 3.3), (IgnarethThroat, IgnarethRidge, 3.8, 2.4),
+            (6, 15, 3.3, 2.8), (12, 6, 2.8, 2.0), (29, 10, 7.0, 5.3), (10, 24, 5.3, 3.3), (30, 25, 3.8, 2.4),
         } : new (int x, int y, double rx, double ry)[]
         {
-            (6, 15, 4.3, 3.4), (12, 7, 5.0, 3.3), (YttrilMine, 10, 4.2, 5.0), (MourningVein, 19, 4.5, 4.7), (19, IgnarethRidge, 5.7, 3.0), (7, YttrilMine, 3.0, 2.5),
+            (6, 15, 4.3, 3.4), (12, 7, 5.0, 3.3), (24, 10, 4.2, 5.0), (32, 19, 4.5, 4.7), (19, 25, 5.7, 3.0), (7, 24, 3.0, 2.5),
         };
         int chamber = 0;
         // Each chamber gets a different phase (0, 0.9, 1.8 …) so their edges are not identical.
         foreach (var c in chambers) TenCavern(new Tile(c.x, c.y), c.rx, c.ry, Ground.Floor, chamber++ * 0.9);
         if (!icemine)
         {
-            TenTrail(Ground.Floor, 0, new Tile(4, 15), new Tile(8, 14), new Tile(8, 10), new Tile(12, 7), new Tile(18, 6), new Tile(21, 9), new Tile(YttrilMine, 10));
-            TenTrail(Ground.Floor, 0, new Tile(YttrilMine, 10), new Tile(IgnarethShelf, 11), new Tile(ReedwatchHideout, 14), new Tile(PaleFirst, 15), new Tile(SunkenProcessional, GreywindRegion), new Tile(IgnarethShelf, YttrilMine), new Tile(YttrilMine, YttrilMine), new Tile(19, IgnarethRidge));
-            TenTrail(Ground.Floor, 0, new Tile(19, IgnarethRidge), new Tile(14, 22), new Tile(12, 18), new Tile(8, 17), new Tile(6, 15));
-            TenTrail(Ground.Floor, 0, new Tile(12, 18), new Tile(18, 16), new Tile(21, 13), new Tile(YttrilMine, 10));
-            TenTrail(Ground.Floor, 0, new Tile(12, 22), new Tile(8, YttrilMine), new Tile(5, YttrilMine));
-            TenTrail(Ground.Floor, 0, new Tile(IgnarethTerraces, 9), new Tile(ReedwatchHideout, 6), new Tile(PaleFirst, 7));
+            TenTrail(Ground.Floor, 0, new Tile(4, 15), new Tile(8, 14), new Tile(8, 10), new Tile(12, 7), new Tile(18, 6), new Tile(21, 9), new Tile(24, 10));
+            TenTrail(Ground.Floor, 0, new Tile(24, 10), new Tile(29, 11), new Tile(31, 14), new Tile(35, 15), new Tile(33, 20), new Tile(29, 24), new Tile(24, 24), new Tile(19, 25));
+            TenTrail(Ground.Floor, 0, new Tile(19, 25), new Tile(14, 22), new Tile(12, 18), new Tile(8, 17), new Tile(6, 15));
+            TenTrail(Ground.Floor, 0, new Tile(12, 18), new Tile(18, 16), new Tile(21, 13), new Tile(24, 10));
+            TenTrail(Ground.Floor, 0, new Tile(12, 22), new Tile(8, 24), new Tile(5, 24));
+            TenTrail(Ground.Floor, 0, new Tile(28, 9), new Tile(31, 6), new Tile(35, 7));
         }
         else
         {
             // The chambers are joined into one continuous, non-linear mine route.
             TenTrail(Ground.Floor, 0, new Tile(4, 15), new Tile(9, 15), new Tile(12, 12), new Tile(16, 13), new Tile(18, 15));
-            TenTrail(Ground.Floor, 0, new Tile(18, 4), new Tile(16, 8), new Tile(GreywindRegion, 11), new Tile(18, 15), new Tile(21, 19), new Tile(18, OreMine), new Tile(GreywindRegion, IgnarethBase));
+            TenTrail(Ground.Floor, 0, new Tile(18, 4), new Tile(16, 8), new Tile(20, 11), new Tile(18, 15), new Tile(21, 19), new Tile(18, 23), new Tile(20, 27));
             TenTrail(Ground.Floor, 0, new Tile(12, 6), new Tile(15, 7), new Tile(16, 8));
-            TenTrail(Ground.Floor, 0, new Tile(IgnarethShelf, 10), new Tile(YttrilMine, 10), new Tile(GreywindRegion, 11));
-            TenTrail(Ground.Floor, 0, new Tile(10, YttrilMine), new Tile(14, YttrilMine), new Tile(18, OreMine));
-            TenTrail(Ground.Floor, 0, new Tile(18, OreMine), new Tile(OreMine, ThawingVein), new Tile(IgnarethShelf, IgnarethRidge), new Tile(SunkenProcessional, 22), new Tile(MourningVein, 18), new Tile(IgnarethShelf, 16), new Tile(ThawingVein, 17), new Tile(21, 19));
-            TenTrail(Ground.Floor, 0, new Tile(10, YttrilMine), new Tile(7, 21), new Tile(7, 19));
+            TenTrail(Ground.Floor, 0, new Tile(29, 10), new Tile(24, 10), new Tile(20, 11));
+            TenTrail(Ground.Floor, 0, new Tile(10, 24), new Tile(14, 24), new Tile(18, 23));
+            TenTrail(Ground.Floor, 0, new Tile(18, 23), new Tile(23, 26), new Tile(29, 25), new Tile(33, 22), new Tile(32, 18), new Tile(29, 16), new Tile(26, 17), new Tile(21, 19));
+            TenTrail(Ground.Floor, 0, new Tile(10, 24), new Tile(7, 21), new Tile(7, 19));
             // These walls are set after the trails so no trail can reopen them.
-            Tiles[IgnarethTerraces, 8] = Tiles[IgnarethTerraces, 9] = Tiles[SunkenProcessional, 12] = Ground.StoneWall;
+            Tiles[28, 8] = Tiles[28, 9] = Tiles[33, 12] = Ground.StoneWall;
         }
         // The up stair is set last, after caverns and trails that would otherwise overwrite it.
         Tiles[4, 15] = Ground.Up;
-        if (!icemine) Tiles[PaleFirst, 15] = Ground.Down;
-        Rooms.Add(new DungeonRoom(icemine ? "The Bluefire Fault" : "Briarclan extraction galleries", 2, 2, 36, IgnarethBase, 0));
+        if (!icemine) Tiles[35, 15] = Ground.Down;
+        Rooms.Add(new DungeonRoom(icemine ? "The Bluefire Fault" : "Briarclan extraction galleries", 2, 2, 36, 27, 0));
         var reachable = TenReach(new Tile(4, 15));
-        Tile[] spaces = icemine ? new Tile[] { new Tile(12, 6), new Tile(IgnarethBase, 8), new Tile(SunkenProcessional, 10), new Tile(IgnarethShelf, 14), new Tile(IgnarethThroat, IgnarethRidge), new Tile(10, YttrilMine), new Tile(GreywindRegion, 18) }
-            : new Tile[] { new Tile(12, 7), new Tile(YttrilMine, 7), new Tile(IgnarethRidge, 12), new Tile(MourningVein, 18), new Tile(IgnarethShelf, 22), new Tile(GreywindRegion, IgnarethRidge), new Tile(7, YttrilMine) };
+        Tile[] spaces = icemine ? new Tile[] { new Tile(12, 6), new Tile(27, 8), new Tile(33, 10), new Tile(29, 14), new Tile(30, 25), new Tile(10, 24), new Tile(20, 18) }
+            : new Tile[] { new Tile(12, 7), new Tile(24, 7), new Tile(25, 12), new Tile(32, 18), new Tile(29, 22), new Tile(20, 25), new Tile(7, 24) };
         int i = 0;
         foreach (var actor in Mobs.Where(m => m.SpawnRegion == Depth))
         {
@@ -183,14 +183,14 @@ public sealed partial class Region
             TenRelocate(actor, reachable.Contains(p) ? p : TenNearest(reachable, p));
         }
         // Fixed ore seams.
-        foreach (var p in icemine ? new[] { new Tile(13, 5), new Tile(ReedwatchHideout, 6), new Tile(PaleFirst, 12), new Tile(ReedwatchHideout, ThawingVein) } : new[] { new Tile(12, 5), new Tile(ThawingVein, 8), new Tile(HollowCrown, GreywindRegion), new Tile(GreywindRegion, IgnarethBase) })
+        foreach (var p in icemine ? new[] { new Tile(13, 5), new Tile(31, 6), new Tile(35, 12), new Tile(31, 26) } : new[] { new Tile(12, 5), new Tile(26, 8), new Tile(34, 20), new Tile(20, 27) })
         {
             // The seam square is forced to floor so the prop sits on open ground even where it was
             // carved into wall.
             Tiles[p.X, p.Y] = Ground.Floor;
             TenProp(p, icemine ? 915 : 914, icemine ? "Sparking Yttril seam" : "Black ore vein", 1, 1, false);
         }
-        foreach (var p in icemine ? new[] { new Tile(11, 7), new Tile(IgnarethTerraces, 14), new Tile(12, IgnarethRidge) } : new[] { new Tile(8, 12), new Tile(18, 7), new Tile(IgnarethTerraces, 21) })
+        foreach (var p in icemine ? new[] { new Tile(11, 7), new Tile(28, 14), new Tile(12, 25) } : new[] { new Tile(8, 12), new Tile(18, 7), new Tile(28, 21) })
             TenProp(p, 407, "Miners' provisions and water barrels", 1, 1, false);
         foreach (var site in StorySites.Where(s => s.Id.StartsWith("mine-warning-")))
         {
@@ -202,7 +202,7 @@ public sealed partial class Region
 
     private void TenPreserveDrops()
     {
-        var sea = TenReach(Depth == 0 ? new Tile(RegionCount, 65) : new Tile(4, 15));
+        var sea = TenReach(Depth == 0 ? new Tile(40, 65) : new Tile(4, 15));
         for (int i = 0; i < Loot.Count; i++)
         {
             // Loot still on dry ground stays put. On the island, loot outside the changed areas is
@@ -211,7 +211,7 @@ public sealed partial class Region
             var corpse = Loot[i];
             // Loot inside the keep's box is searched from the keep courtyard instead of the main
             // landing reach.
-            var zone = Depth == 0 && corpse.Position.X is >= 123 and <= 145 && corpse.Position.Y <= YttrilMine ? TenReach(new Tile(134, 15)) : sea;
+            var zone = Depth == 0 && corpse.Position.X is >= 123 and <= 145 && corpse.Position.Y <= 24 ? TenReach(new Tile(134, 15)) : sea;
             var at = TenNearest(zone, corpse.Position);
             // The drop is rebuilt with the same id at the new position. Fields not listed here
             // take their defaults.
@@ -297,12 +297,12 @@ public sealed partial class Region
         if (Depth != 0 || !TenChangedIsland(old) || At(old) == Ground.Grass) return old;
         // Arrivals in the keep's box resolve against the keep courtyard. All others resolve
         // against the island landing.
-        var gate = old.X is >= 123 and <= 145 && old.Y <= YttrilMine ? new Tile(134, 15) : new Tile(RegionCount, 65);
+        var gate = old.X is >= 123 and <= 145 && old.Y <= 24 ? new Tile(134, 15) : new Tile(40, 65);
         var reachable = TenReach(gate);
         return Open(old) && reachable.Contains(old) ? old : TenNearest(reachable, old);
     }
-    private static bool TenChangedIsland(Tile at) => (at.X <= RegionCount && at.Y >= 64) || (at.X <= PaleFirst && at.Y <= IgnarethTerraces)
-        || (at.X >= 123 && at.X <= 145 && at.Y <= YttrilMine) || at.X >= 139 && at.Y >= 42;
+    private static bool TenChangedIsland(Tile at) => (at.X <= 40 && at.Y >= 64) || (at.X <= 35 && at.Y <= 28)
+        || (at.X >= 123 && at.X <= 145 && at.Y <= 24) || at.X >= 139 && at.Y >= 42;
     /// <summary>
     /// Moves an actor whose stored home or current position is no longer open
     /// ground onto valid ground after the island or mine layout changed.
