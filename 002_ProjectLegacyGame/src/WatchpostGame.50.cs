@@ -97,6 +97,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         // The top 19% of the body, the head, is redrawn so it sits above the clothing layers.
         DrawFittedSegment(body, facing, 0, .19f, r);
         DrawForegroundArms(h, r, facing);
+        // The near arm was drawn again over the clothing, so its sleeve and bracer go on top of it.
         DrawArmEquipment(r, facing, h);
         string mainHand = h.Gear["Main hand"];
         if (mainHand != null && IgnarethIllustrations.ItemKeys.Take(7).Contains(mainHand))

@@ -43,7 +43,8 @@ public sealed record RopeLink(string Id, string Name, Tile Anchor, int Destinati
 
 /// <summary>
 /// An unknown rope id throws ArgumentOutOfRangeException rather than returning a default tile. Each
-/// original landing lies three rows below that rope's own anchor, e.g. anchor (31,6) gives (31,9).
+/// original landing lies three rows below that rope's own anchor, e.g. anchor (31,6) gives (31,9);
+/// throat-descent's lies four below, at (13,37), where the Throat's trail and the GM landing start.
 /// </summary>
 public static class IgnarethTravel
 {
