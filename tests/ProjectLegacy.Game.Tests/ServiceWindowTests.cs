@@ -7,7 +7,7 @@ using ProjectLegacy.Simulation.Campaign;
 namespace ProjectLegacy.Game.Tests;
 
 /// <summary>
-/// Clicks in the merchant window (WatchpostGame.22.cs) and key capture in SETTINGS (WatchpostGame.18.cs),
+/// Clicks in the merchant window (WatchpostGame.FrontierWindowClicks.cs) and key capture in SETTINGS (WatchpostGame.ElementalSceneAndCharacterWindow.cs),
 /// through the game's own handlers on an offline campaign world. The game is constructed but never run;
 /// its private members are reached by reflection. Needs a display for SDL (tests/run.sh). It shares one collection
 /// with TellTests, so no two games are constructed at once in the test process.
