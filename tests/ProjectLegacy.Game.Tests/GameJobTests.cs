@@ -87,7 +87,7 @@ public class GameJobTests
         Assert.True(code == 0, output);
         using var report = JsonDocument.Parse(File.ReadAllText(Path.Combine(dir, "artifacts", "performance-2026.11.02.1-town-audio-on.json")));
         Assert.True(report.RootElement.GetProperty("ContentReadyMilliseconds").GetDouble() > 0);
-        // Frame intervals from frame 31 to 599; the report is saved at frame 600 (WatchpostGame.33.cs).
+        // Frame intervals from frame 31 to 599; the report is saved at frame 600 (WatchpostGame.PerformanceAndSocial.cs).
         Assert.Equal(569, report.RootElement.GetProperty("NativeFrame").GetProperty("Samples").GetInt32());
     }
 
@@ -137,7 +137,7 @@ public class GameJobTests
     [Fact]
     public void ExportArmorFitWritesTheMeasurementsAndTheFilteredSheets()
     {
-        // The armour-fit export runs inside the website export's run (WatchpostGame.46.cs).
+        // The armour-fit export runs inside the website export's run (WatchpostGame.DrawAndExport.cs).
         var (code, output, dir) = Run("--export-website-characters --export-armor-fit --armor-fit-filter=wizard --armor-fit-outfit=starter --armor-fit-item=tunic");
         Assert.True(code == 0, output);
         var folder = Path.Combine(dir, "artifacts", "armor-fit-current");
