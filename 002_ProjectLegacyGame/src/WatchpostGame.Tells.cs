@@ -7,7 +7,7 @@ namespace ProjectLegacy.Game;
 public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
 {
     // Private messages ("tells"): one conversation per person for the session, laid out and
-    // scrolled like the group chat in Program.6.cs.
+    // scrolled like the group chat in WatchpostGame.GroupSidebar.cs.
     private static Rectangle TellHistoryButton => new(384, 86, 30, 18);
     private static Rectangle TellWindow => new(70, 140, 680, 610);
     private static Rectangle TellClose => new(690, 156, 38, 34);

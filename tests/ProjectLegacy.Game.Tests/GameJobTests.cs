@@ -74,7 +74,7 @@ public class GameJobTests
     [Fact]
     public void ACampaignSceneRunPassesItsOwnChecks()
     {
-        // The forge scene (Game1.Ignareth.cs) clicks Torvin's forge on screen and verifies the fee and the item made.
+        // The forge scene (WatchpostGame.IgnarethScenes.cs) clicks Torvin's forge on screen and verifies the fee and the item made.
         var (code, output, _) = Run("--campaign-v11-scene=ignareth-forge", smoke: true);
         Assert.True(code == 0, output);
         Assert.Contains("Ignareth service UI: ignareth-forge: 2 checks passed.", output);

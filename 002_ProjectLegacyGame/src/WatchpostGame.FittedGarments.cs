@@ -38,7 +38,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             var fit = new RigBody { garmentAlpha = garmentAlpha, wearerAlpha = wearerAlpha, clipLeft = clipLeft, clipRight = clipRight, ox = ox, oy = oy,
                 wearer = wearer, opening = opening, waistT = waistT, shoulderT = shoulderT, shoulderSourceY = shoulderSource };
             // Garment columns around a source row, wearer columns on a body row, and the source row
-            // for a 0..1 position down the garment (the lifted helpers in WatchpostGame.52.cs).
+            // for a 0..1 position down the garment (the lifted helpers in WatchpostGame.LiftedHelpers.cs).
             (int Left, int Right) SourceRows(int row) => BeltBounds(row, ref beltArt, ref fit);
             (int Left, int Right) BodyRows(int row) => GarmentBounds(row, ref fit);
             int SourceRow(float t) => WatchpostGame.SourceRow(t, ref beltArt, ref fit);
@@ -223,7 +223,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             // One panel per target row; armY and shift are passed by ref so Panel can change them
             // from row to row.
             for (var y = target.Top; y < target.Bottom; y++) Panel(panels, shoulder, y, y + 1, y >= top && y < shoulderEnd, source, target, facing, wearer.Width, ox, oy, ref armY, opening, ref shift);
-            // One band of jacket rows (ArmBand in WatchpostGame.52.cs), trimmed to the wearer when asked.
+            // One band of jacket rows (ArmBand in WatchpostGame.LiftedHelpers.cs), trimmed to the wearer when asked.
             void Panel(List<(Rectangle Dest, Rectangle Source)> pieces, byte[] alpha, int y0, int y1, bool trim, Rectangle jacket, Rectangle fitted,
                 int side, int wearerWidth, int frameX, int frameY, ref float shoulderRow, Rectangle? armhole, ref float lean)
             {
