@@ -21,8 +21,8 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
         if(nameBox.Contains(p)){textFocus="friendName";return true;}
         // Clicking anywhere but the name box drops text focus before the buttons are tested.
         textFocus="";
-        var heral=new Microsoft.Xna.Framework.Rectangle(794,659,206,40);
-        if(heral.Contains(p)){PreparePrivateTell("Herald");return true;}
+        var heraldButton=new Microsoft.Xna.Framework.Rectangle(794,659,206,40);
+        if(heraldButton.Contains(p)){PreparePrivateTell("Herald");return true;}
         var add=new Microsoft.Xna.Framework.Rectangle(642,659,140,40);
         // An empty or blank name sends nothing; the box is only cleared after a command is sent.
         if(add.Contains(p)&&friendName.Trim().Length>0){campaign.Chat("/friend add "+friendName.Trim());friendName="";return true;}

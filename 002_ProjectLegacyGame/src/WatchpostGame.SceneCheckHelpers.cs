@@ -626,14 +626,14 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
 
  private sealed class InteriorFilter
  {
-  public ah<Campaign.TownProp,System.Int32>v;
+  public PropAndIndex<Campaign.TownProp,System.Int32>v;
 
   internal System.Boolean ContainsProp(Campaign.TownInterior h)
   =>h.Contains(v.p.Position);
  }
 
  // The anonymous (prop, index) pair InteriorFilter was compiled around.
- private sealed class ah<TProp,TIndex>
+ private sealed class PropAndIndex<TProp,TIndex>
  {
   public TProp p;
 

@@ -19,8 +19,8 @@ public sealed partial class Region
             {
                 Props[index] = prop with { Width = 3 };
                 AddVaultBacking(prop.Position, 3);
-                int quincy = Props.FindIndex(p => p.Art == 403);
-                if (quincy >= 0) Props[quincy] = Props[quincy] with { Position = new Tile(27, 10) };
+                int instrumentTable = Props.FindIndex(p => p.Art == 403);
+                if (instrumentTable >= 0) Props[instrumentTable] = Props[instrumentTable] with { Position = new Tile(27, 10) };
             }
             else
             {
