@@ -29,7 +29,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
   {
    // The counter is bumped before stamping, so commands are numbered 1, 2, 3… and the counter
    // always equals the latest stamped value.
-   game.onlineSequence=game.onlineSequence+1L;
+   game.onlineSequence++;
    sent.Add(c with{Sequence=game.onlineSequence});
   }
 
@@ -45,14 +45,14 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
   1,
   game.choice,
   new System.Collections.Generic.Dictionary<
-  System.String,System.Text.Json.JsonElement>(),
+  string,System.Text.Json.JsonElement>(),
   w.Map,
   System.Array.Empty<ProjectLegacy.Simulation.Tile[]>(),
   System.Array.Empty<ProjectLegacy.Simulation.Online.PlayerAppearance>(),
   new System.Collections.Generic.Dictionary<
-  System.String,ProjectLegacy.Simulation.Campaign.Item>(),
-  System.String.Empty,
-  System.Array.Empty<System.String>(),
+  string,ProjectLegacy.Simulation.Campaign.Item>(),
+  string.Empty,
+  System.Array.Empty<string>(),
   null,
   null,
   game.partyView,
@@ -80,7 +80,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
   /// by UiScale and rounded up. For example, offset 40 with 301 px at scale 2 takes 40 + 151 = 191,
   /// which must be no more than the chat area width.
   /// </summary>
-  internal bool Fits(System.ValueTuple<System.String,System.String,System.Int32,System.Boolean>row)
+  internal bool Fits((string,string,int,bool)row)
   =>row.Item3+System.Math.Ceiling(
   capture.game.nativeText.MeasureWidth(
   row.Item2,fontHeight)/capture.game.UiScale)<=WatchpostGame.TellChatArea.Width;
@@ -102,36 +102,34 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
   =>Learning.Source(a)==LearningSource.Discovery&&
   !w.Hero.Learned.Contains(a.Id);
 
-  internal void Check(System.Boolean ok,System.String why)
+  internal void Check(bool ok,string why)
   {
    if(!ok)
    {
     throw new System.Exception("Book scroll: "+why);
    }
-   var old=checks;
-   checks=old+1;
+   checks++;
   }
 
   internal void Click(Microsoft.Xna.Framework.Point p)
   {
    // The counter rises before the click, so each click gets a distinct number that follows the
    // checks already passed.
-   var old=checks;
-   checks=old+1;
+   checks++;
    game.CampaignClick(p,checks);
   }
 
-  internal System.Boolean IsDiscovery(Campaign.Ability a)
+  internal bool IsDiscovery(Campaign.Ability a)
   =>a.Id==discovery.Id;
 
-  internal System.Boolean IsDiscoveryListed(Campaign.Ability a)
+  internal bool IsDiscoveryListed(Campaign.Ability a)
   =>a.Id==discovery.Id;
 
-  internal System.Boolean IsForeignStory(Campaign.Ability a)
+  internal bool IsForeignStory(Campaign.Ability a)
   =>a.Class!=profession&&
   Learning.Source(a)==LearningSource.Discovery;
 
-  internal System.Boolean IsDiscoveryLearned(Campaign.Ability a)
+  internal bool IsDiscoveryLearned(Campaign.Ability a)
   =>a.Id==discovery.Id;
  }
 
@@ -139,7 +137,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
  {
   public Campaign.CampaignWorld w;
 
-  internal void Place(Tile tile,System.Int32 region=0)
+  internal void Place(Tile tile,int region=0)
   {
    // Depth is set before Position, so the tile is read in the target region. UpdateVision(true)
    // then rebuilds sight for the new spot.
@@ -148,14 +146,14 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
    typeof(Campaign.CampaignWorld).GetMethod("UpdateVision",
    System.Reflection.BindingFlags.Instance|
    System.Reflection.BindingFlags.NonPublic).Invoke(w,
-   new System.Object[]{true});
+   new object[]{true});
   }
 
   /// <summary>
   /// Scans the 3x3 block column by column from (-1,-1) and skips the centre tile. First throws
   /// InvalidOperationException when every neighbour is closed or occupied.
   /// </summary>
-  internal Tile FreeNeighbour(Tile tile,System.Int32 region=0)
+  internal Tile FreeNeighbour(Tile tile,int region=0)
   =>System.Linq.Enumerable.First(System.Linq.Enumerable.SelectMany(
   System.Linq.Enumerable.Range(-1,3),x=>System.Linq.Enumerable.Select(
   System.Linq.Enumerable.Range(-1,3),y=>new Tile(tile.X+x,tile.Y+y))),t=>
@@ -173,7 +171,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
   internal bool IsSelected(Online.PlayerAppearance p)
   =>p.Name==game.selectedPlayer;
 
-  internal System.String GearName(System.String slot)
+  internal string GearName(string slot)
   {
    // Shows "Empty hand" both for an empty slot and for an item id that is not in the catalog.
    return h.Gear.GetValueOrDefault(slot) is{}id&&Catalog.Items.TryGetValue(id,out var item)?item.Name:"Empty hand";
@@ -210,36 +208,36 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
   p=>p.Position==t)&&!System.Linq.Enumerable.Any(w.Map.Residents,
   n=>n.Position==t)&&w.EnemyAt(t)==null;
 
-  internal System.Int32 HorizontalDistance(Tile t)
+  internal int HorizontalDistance(Tile t)
   =>System.Math.Abs(t.X-game.selectedObjectTile.X);
 
-  internal System.Int32 HeroDistance(Tile t)
+  internal int HeroDistance(Tile t)
   =>Campaign.CampaignWorld.Distance(w.Position,t);
 
-  internal System.Boolean IsSelectedCreature(Campaign.Creature m)
+  internal bool IsSelectedCreature(Campaign.Creature m)
   =>m.Id==game.selectedCreatureId&&m.Alive;
 
-  internal System.Int32 HeroDistanceForPick(Tile t)
+  internal int HeroDistanceForPick(Tile t)
   =>Campaign.CampaignWorld.Distance(w.Position,t);
  }
 
  private sealed class BankTransfer
  {
-  public System.Int64 amount;
+  public long amount;
 
-  public System.Boolean deposit;
+  public bool deposit;
 
   public WatchpostGame game;
 
-  internal System.Boolean Execute()
+  internal bool Execute()
   =>game.campaign.BankMoney(amount,deposit);
  }
 
  private sealed class RoleFilter
  {
-  public System.String role;
+  public string role;
 
-  internal System.Boolean Matches(Campaign.Resident n)
+  internal bool Matches(Campaign.Resident n)
   =>n.Role==role;
  }
 
@@ -247,20 +245,20 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
  {
   public Microsoft.Xna.Framework.Rectangle box;
 
-  internal System.Boolean IsClear(Microsoft.Xna.Framework.Rectangle old)
+  internal bool IsClear(Microsoft.Xna.Framework.Rectangle old)
   =>!old.Intersects(box);
  }
 
  private sealed class UiChecks
  {
-  public System.Int32 checks;
+  public int checks;
 
   public Campaign.CampaignWorld w;
 
   /// <summary>
   /// A failed check stops the run at once. The counter counts only checks that passed.
   /// </summary>
-  internal void Check(System.Boolean condition,System.String label)
+  internal void Check(bool condition,string label)
   {
    if(!condition)
    {
@@ -270,7 +268,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
    checks++;
   }
 
-  internal System.Boolean IsUnderHero(Campaign.GroundLoot p)
+  internal bool IsUnderHero(Campaign.GroundLoot p)
   =>p.Position==w.Position;
  }
 
@@ -289,11 +287,11 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
   }
 
   internal System.Collections.Generic.IEnumerable<
-  Tile>Column(System.Int32 x)
+  Tile>Column(int x)
   =>System.Linq.Enumerable.Select(
   System.Linq.Enumerable.Range(desired.Y-3,7),y=>new Tile(x,y));
 
-  internal System.Boolean IsFree(Tile t)
+  internal bool IsFree(Tile t)
   =>map.Inside(t)&&map.Open(t)&&map.At(t) is not(Campaign.Ground.Hole or
   Campaign.Ground.RopeDown or Campaign.Ground.RopeUp)&&
   !System.Linq.Enumerable.Any(map.Mobs,m=>m.Alive&&m.Occupies(t))&&
@@ -304,7 +302,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
   /// This moves the hero as a side effect. Callers that only wanted a score must put the hero back
   /// afterwards.
   /// </summary>
-  internal System.Double Score(Tile tile)
+  internal double Score(Tile tile)
   {
    MoveTo(tile);
    // The score is the visible tiles in the 7x7 block around the tile, times 5, minus the distance
@@ -322,27 +320,27 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
  {
   public Campaign.CampaignWorld w;
 
-  public System.Int32 attacks;
+  public int attacks;
 
-  public System.Collections.Generic.List<System.String>log;
+  public System.Collections.Generic.List<string>log;
 
-  public System.Int32 moves;
+  public int moves;
 
-  public System.Int32 water;
+  public int water;
 
-  public System.String id;
+  public string id;
 
-  public System.Func<Campaign.Creature,System.Boolean>adjacentFoe;
+  public System.Func<Campaign.Creature,bool>adjacentFoe;
 
-  public System.Func<Campaign.Creature,System.Boolean>nearbyFoe;
+  public System.Func<Campaign.Creature,bool>nearbyFoe;
 
-  public System.Func<Campaign.QuestDefinition,System.Boolean>questMatch;
+  public System.Func<Campaign.QuestDefinition,bool>questMatch;
 
-  public System.Func<Campaign.ConversationTopic,System.Boolean>topicMatch;
+  public System.Func<Campaign.ConversationTopic,bool>topicMatch;
 
-  public System.Func<Campaign.Creature,System.Int32>foeDistance;
+  public System.Func<Campaign.Creature,int>foeDistance;
 
-  public System.Func<Campaign.ConversationTopic,System.Boolean>followUpTopicMatch;
+  public System.Func<Campaign.ConversationTopic,bool>followUpTopicMatch;
 
   /// <summary>
   /// Runs at most 200 ticks of 0.1, about 20 simulated seconds, waiting for Ready. A dead hero
@@ -411,8 +409,8 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
   /// </summary>
   internal void Walk(
   Tile target,
-  System.Int32 range,
-  System.Boolean fight=true)
+  int range,
+  bool fight=true)
   {
    for(var guard=0;
    Campaign.CampaignWorld.Distance(w.Position,target)>range&&guard<3000;
@@ -422,7 +420,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     var chosen=new StepCheck();
     Recover();
     var visible=System.Linq.Enumerable.FirstOrDefault(w.Map.Mobs,
-    adjacentFoe??=new System.Func<Campaign.Creature,System.Boolean>(IsAdjacentFoe));
+    adjacentFoe??=new System.Func<Campaign.Creature,bool>(IsAdjacentFoe));
     // Only foes that are adjacent and in line of sight interrupt the walk, and only when fighting
     // is allowed.
     if(fight&&visible!=null)
@@ -515,7 +513,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
    }
   }
 
-  internal System.Boolean IsAdjacentFoe(Campaign.Creature m)
+  internal bool IsAdjacentFoe(Campaign.Creature m)
   =>m.Alive&&m.DistanceTo(w.Position)<=1&&
   w.Sight(m.Position,w.Position,false);
 
@@ -523,15 +521,15 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
   /// Each outer pass crosses one exit, then searches again from the new region until the depth
   /// matches.
   /// </summary>
-  internal void GoToDepth(System.Int32 depth)
+  internal void GoToDepth(int depth)
   {
    while(w.Depth!=depth)
    {
-    var pathQueue=new System.Collections.Generic.Queue<System.Int32>();
+    var pathQueue=new System.Collections.Generic.Queue<int>();
     pathQueue.Enqueue(w.Depth);
     var pathTrail=new System.Collections.Generic.Dictionary<
-    System.Int32,(System.Int32 Region,Tile Exit)>();
-    var pathSeen=new System.Collections.Generic.HashSet<System.Int32>{w.Depth};
+    int,(int Region,Tile Exit)>();
+    var pathSeen=new System.Collections.Generic.HashSet<int>{w.Depth};
     // Breadth-first search over the links between regions. It stops as soon as the target region
     // has been reached.
     while(pathQueue.TryDequeue(out var current)&&!pathSeen.Contains(depth))
@@ -565,7 +563,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
     {
      foreach(var creature in System.Linq.Enumerable.ToArray(
      System.Linq.Enumerable.Where(w.Map.Mobs,
-     nearbyFoe??=new System.Func<Campaign.Creature,System.Boolean>(IsNearbyFoe))))
+     nearbyFoe??=new System.Func<Campaign.Creature,bool>(IsNearbyFoe))))
      {
       Fight(creature);
      }
@@ -585,20 +583,20 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
    }
   }
 
-  internal System.Boolean IsNearbyFoe(Campaign.Creature m)
+  internal bool IsNearbyFoe(Campaign.Creature m)
   =>m.Alive&&m.DistanceTo(w.Position)<=6&&
   w.Sight(m.Position,w.Position,false);
 
-  internal System.Boolean IsQuest(Campaign.QuestDefinition q)
+  internal bool IsQuest(Campaign.QuestDefinition q)
   =>q.Id==id;
 
-  internal System.Boolean IsQuestTopic(Campaign.ConversationTopic t)
+  internal bool IsQuestTopic(Campaign.ConversationTopic t)
   =>t.QuestId==id;
 
-  internal System.Int32 DistanceToHero(Campaign.Creature m)
+  internal int DistanceToHero(Campaign.Creature m)
   =>Campaign.CampaignWorld.Distance(w.Position,m.Position);
 
-  internal System.Boolean IsFollowUpQuestTopic(Campaign.ConversationTopic t)
+  internal bool IsFollowUpQuestTopic(Campaign.ConversationTopic t)
   =>t.QuestId==id;
  }
 
@@ -606,7 +604,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
  {
   public Tile step;
 
-  internal System.Boolean Blocks(Campaign.Creature m)
+  internal bool Blocks(Campaign.Creature m)
   =>m.Alive&&m.Occupies(step);
  }
 
@@ -614,21 +612,21 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
  {
   public Tile next;
 
-  internal System.Boolean HasResident(Campaign.Resident r)
+  internal bool HasResident(Campaign.Resident r)
   =>r.Position==next;
 
-  internal System.Boolean HasGuard(Campaign.TownGuard g)
+  internal bool HasGuard(Campaign.TownGuard g)
   =>g.Health>0&&g.Position==next;
 
-  internal System.Boolean HasCreature(Campaign.Creature m)
+  internal bool HasCreature(Campaign.Creature m)
   =>m.Alive&&m.Occupies(next);
  }
 
  private sealed class InteriorFilter
  {
-  public PropAndIndex<Campaign.TownProp,System.Int32>v;
+  public PropAndIndex<Campaign.TownProp,int>v;
 
-  internal System.Boolean ContainsProp(Campaign.TownInterior h)
+  internal bool ContainsProp(Campaign.TownInterior h)
   =>h.Contains(v.p.Position);
  }
 
@@ -649,20 +647,20 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
   /// <summary>
   /// Rows 0 and Height-1 are left out, so border tiles are never picked.
   /// </summary>
-  internal System.Collections.Generic.IEnumerable<Tile>Column(System.Int32 x)
+  internal System.Collections.Generic.IEnumerable<Tile>Column(int x)
   =>System.Linq.Enumerable.Select(
   System.Linq.Enumerable.Range(1,map.Height-2),y=>new Tile(x,y));
 
   /// <summary>
   /// Climbing and falling tiles are excluded, so a placed hero does not change region on arrival.
   /// </summary>
-  internal System.Boolean IsFree(Tile t)
+  internal bool IsFree(Tile t)
   =>map.Open(t)&&map.At(t) is not(Campaign.Ground.Hole or Campaign.Ground.Ladder or Campaign.Ground.RopeDown or Campaign.Ground.RopeUp);
 
-  internal System.Int32 Distance(Tile t)
+  internal int Distance(Tile t)
   =>Campaign.CampaignWorld.Distance(t,desired);
 
-  internal System.Int32 ManhattanDistance(Tile t)
+  internal int ManhattanDistance(Tile t)
   =>System.Math.Abs(t.X-desired.X)+System.Math.Abs(t.Y-desired.Y);
  }
 
@@ -674,28 +672,28 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
 
   public WatchpostGame game;
 
-  public System.String cast;
+  public string cast;
 
-  internal System.Boolean InSlot(System.Int32 i)
+  internal bool InSlot(int i)
   =>WatchpostGame.ActionSlot(i).Contains(p);
 
-  internal System.Boolean IsSpiritHere(Online.PlayerAppearance peer)
+  internal bool IsSpiritHere(Online.PlayerAppearance peer)
   =>peer.Spirit&&peer.Position==tile;
 
-  internal System.Boolean IsSelected(Online.PlayerAppearance peer)
+  internal bool IsSelected(Online.PlayerAppearance peer)
   =>peer.Name==game.selectedPlayer;
 
-  internal System.Boolean IsCast(Campaign.Ability a)
+  internal bool IsCast(Campaign.Ability a)
   =>a.Id==cast;
 
   /// <summary>
   /// Resurrection may only target spirits; every other ability may target any peer on the tile.
   /// </summary>
-  internal System.Boolean IsCastTarget(Online.PlayerAppearance peer)
+  internal bool IsCastTarget(Online.PlayerAppearance peer)
   =>peer.Position==tile&&
   (cast!="cleric-resurrect"||peer.Spirit);
 
-  internal System.Boolean IsSelectedTarget(Online.PlayerAppearance peer)
+  internal bool IsSelectedTarget(Online.PlayerAppearance peer)
   =>peer.Name==game.selectedPlayer;
  }
 }
