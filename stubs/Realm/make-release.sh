@@ -7,7 +7,7 @@ set -euo pipefail
 cd "$(dirname "$0")/../.."
 version=${1:?usage: make-release.sh VERSION [DIR]}; out=${2:-artifacts/release-$version}
 build=artifacts/build-$version
-for project in 001_ZennevoLauncher/ZennevoLauncher.csproj 002_ProjectLegacyGame/ProjectLegacyGame.csproj; do
+for project in Zennevo.Launcher/ZennevoLauncher.csproj ProjectLegacy.Game/ProjectLegacyGame.csproj; do
   dotnet build "$project" -v q -nologo -p:Version="$version" -p:IntermediateOutputPath=obj/release/ -p:OutDir="$PWD/$build/"
 done
 rm -rf "$out" && mkdir -p "$out"

@@ -103,7 +103,7 @@ public class GameJobTests
         var repo = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(repo, "Zennevo.sln"))) repo = Path.GetDirectoryName(repo)!;
         var launcher = Path.Combine(dir, "Zennevo.exe");
-        File.Copy(Path.Combine(repo, "001_ZennevoLauncher", "bin", "Debug", "net48", "Zennevo.exe"), launcher);
+        File.Copy(Path.Combine(repo, "Zennevo.Launcher", "bin", "Debug", "net48", "Zennevo.exe"), launcher);
         // The launcher outlives the game, so its output is not redirected here (a redirected pipe stays open while it runs).
         var start = new ProcessStartInfo("dotnet", [Path.Combine(dir, "ProjectLegacy.Game.dll")]) { WorkingDirectory = dir, UseShellExecute = false };
         start.Environment.Remove("WATCHPOST_SMOKE_TEST");
