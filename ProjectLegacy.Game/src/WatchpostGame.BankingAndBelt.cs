@@ -343,7 +343,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             Text($"In bag: {bag}",x+15,605,muted,.85f);
             // Stowing needs a potion in the bag and room below 10; returning needs at least one
             // potion in the pocket.
-            BeltTransferButton(i,true,bag>0&&amount<10);BeltTransferButton(i,false,amount>0);
+            BeltTransferButton(i,true,bag>0&&amount<Adventurer.BeltStackLimit);BeltTransferButton(i,false,amount>0);
             Inspectable(new(x,295,275,302),kind);
         }
         Text("Move one potion per click. Hover a pocket to inspect its contents.",207,740,muted,.85f);

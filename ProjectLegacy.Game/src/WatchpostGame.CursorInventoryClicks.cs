@@ -252,7 +252,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
                 // counts what fits under ten; a pocket already holding ten gives zero, which is
                 // reported as full without asking the campaign.
                 int count = destination == "belt:" + held.Id && held.Source != destination
-                    ? Math.Min(held.Count, 10 - campaign.Hero.Belt.GetValueOrDefault(held.Id)) : held.Count;
+                    ? Math.Min(held.Count, Adventurer.BeltStackLimit - campaign.Hero.Belt.GetValueOrDefault(held.Id)) : held.Count;
                 cursorPlacementPreviews[key] = error = count <= 0 ? "That belt pocket is full."
                     : campaign.InventoryPlacementError(held.Id, count, held.Source, destination, existingId);
             }

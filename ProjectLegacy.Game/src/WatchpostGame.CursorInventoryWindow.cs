@@ -195,7 +195,7 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             // A belt pocket holds at most ten of one potion; only the room left is stored and the
             // rest stays on the cursor. With 7 already in the pocket and 5 held, 3 go in and 2
             // remain selected.
-            var stored = Math.Min(item.Count, 10 - campaign.Hero.Belt.GetValueOrDefault(item.Id));
+            var stored = Math.Min(item.Count, Adventurer.BeltStackLimit - campaign.Hero.Belt.GetValueOrDefault(item.Id));
             if (stored <= 0) { cursorFeedback = "That belt pocket is full."; return; }
             overflow = item.Count - stored;
             item = item with { Count = stored };

@@ -108,7 +108,7 @@ public static class TrainingEconomy
     /// Levels up to 5 cost 20 each. After that a quadratic term is added: level 10 costs 200 + 25 *
     /// 35 = 1075.
     /// </summary>
-    public static long AbilityPrice(int requiredLevel) { long level = Math.Clamp(requiredLevel, 1, 21), steep = Math.Max(0, level - 5); return level * 20 + steep * steep * 35; }
+    public static long AbilityPrice(int requiredLevel) { long level = Math.Clamp(requiredLevel, 1, Adventurer.MaxLevel), steep = Math.Max(0, level - 5); return level * 20 + steep * steep * 35; }
     /// <summary>
     /// Integer division truncates. A rating of 40 costs 50 + 320 + 160 + 61 = 591.
     /// </summary>

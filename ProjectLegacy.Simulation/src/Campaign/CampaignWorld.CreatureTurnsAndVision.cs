@@ -303,7 +303,7 @@ public sealed partial class CampaignWorld
             case "heal": Hero.Restore(); Cooldown = 0; Action = "Ready"; break;
             // Experience is granted up to the next level's threshold; at level 21 nothing is
             // granted.
-            case "level": Hero.GainExperience(Hero.Level < 21 ? Adventurer.Threshold(Hero.Level + 1) - Hero.Experience : 0); break;
+            case "level": Hero.GainExperience(Hero.Level < Adventurer.MaxLevel ? Adventurer.Threshold(Hero.Level + 1) - Hero.Experience : 0); break;
             case "coins": Hero.Coins += 10_000; break;
             case "die":
                 if (StaffProtected) return Fail("Disable GM mode before testing death.");

@@ -6,7 +6,7 @@ public static class ProgressionPacing
     /// Levels are clamped to 1..21, so level 1 gives 16 and level 21 or higher gives 176, growing
     /// by 8 per level.
     /// </summary>
-    public static int OrdinaryExperience(int level) => 16 + 8 * (Math.Clamp(level, 1, 21) - 1);
+    public static int OrdinaryExperience(int level) => 16 + 8 * (Math.Clamp(level, 1, Adventurer.MaxLevel) - 1);
     public static int OrdinaryKillsPerLevel(int level)
     {
         // Unlike experience, kill counts stop growing at level 20, so levels 20 and 21 need the
@@ -33,7 +33,7 @@ public static class ProgressionPacing
     /// Level 1 and below give an empty range, so the sum is 0.
     /// </summary>
     public static long LevelThreshold(int level) =>
-        Enumerable.Range(1, Math.Clamp(level, 1, 21) - 1).Select(LevelCost).Sum();
+        Enumerable.Range(1, Math.Clamp(level, 1, Adventurer.MaxLevel) - 1).Select(LevelCost).Sum();
 
     /// <summary>
     /// The boss check wins over the mid-tier check, which wins over named, so a mid-tier named
