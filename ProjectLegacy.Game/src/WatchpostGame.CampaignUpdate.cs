@@ -150,10 +150,12 @@ public sealed partial class WatchpostGame : Microsoft.Xna.Framework.Game
             }
             if (Press(Bind("Reply")) && textFocus == "" && lastTellSender.Length > 0) PreparePrivateTell(lastTellSender);
             // Escape first closes an inspected spellbook entry and ends the frame, so the same
-            // press cannot also close the modal.
+            // press cannot also close the modal; the input is stored so a held key is not pressed again.
             if (Press(Keys.Escape) && inspectedBookAbility is not null)
             {
                 inspectedBookAbility = null;
+                previousKeyboard = keyboard;
+                previousMouse = mouse;
                 return;
             }
             bool lanternRefillPending = lanternRefillTarget is not null;

@@ -7,8 +7,8 @@ using ProjectLegacy.Simulation.Campaign;
 namespace ProjectLegacy.Game.Tests;
 
 /// <summary>
-/// Clicks in the merchant window (WatchpostGame.FrontierWindowClicks.cs) and key capture in SETTINGS (WatchpostGame.ElementalSceneAndCharacterWindow.cs),
-/// through the game's own handlers on an offline campaign world. The game is constructed but never run;
+/// Clicks in the merchant window (WatchpostGame.FrontierWindowClicks.cs), key capture in SETTINGS (WatchpostGame.ElementalSceneAndCharacterWindow.cs)
+/// and Escape in the spellbook (WatchpostGame.CampaignUpdate.cs), through the game's own handlers on an offline campaign world. The game is constructed but never run;
 /// its private members are reached by reflection. Needs a display for SDL (tests/run.sh). It shares one collection
 /// with TellTests, so no two games are constructed at once in the test process.
 /// </summary>
@@ -80,5 +80,28 @@ public sealed class ServiceWindowTests : IDisposable
         typeof(WatchpostGame).GetMethod("CaptureBinding", Private)!.Invoke(game, [new KeyboardState(Keys.D5)]);
         Assert.Equal(Keys.L, ((Dictionary<string, Keys>)Field("keyBindings")!)["Loot"]);
         Assert.StartsWith("That key is reserved", (string)Field("bindingMessage")!);
+    }
+
+    [Fact]
+    public void EscapeHeldOverFramesClosesTheInspectedSpellButNotTheSpellbook()
+    {
+        ((IGraphicsDeviceManager)game.Services.GetService(typeof(IGraphicsDeviceManager))!).CreateDevice();
+        var platform = typeof(Microsoft.Xna.Framework.Game).GetField("Platform", Private)!.GetValue(game)!;
+        platform.GetType().GetProperty("IsActive")!.SetValue(platform, true);
+        var keys = (List<Keys>)typeof(Keyboard).GetField("_keys", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        Set("bypassAudio", true);
+        Set("preferencesNextCheck", double.MaxValue);
+        Set("front", FrontScreen.Playing);
+        Set("modal", "spellbook");
+        Set("inspectedBookAbility", Catalog.Abilities[0]);
+        keys.Add(Keys.Escape);
+        try
+        {
+            for (var frame = 0; frame < 3; frame++)
+                typeof(WatchpostGame).GetMethod("UpdateCampaign", Private)!.Invoke(game, [new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(1 / 60d))]);
+        }
+        finally { keys.Remove(Keys.Escape); }
+        Assert.Null(Field("inspectedBookAbility"));
+        Assert.Equal("spellbook", Field("modal"));
     }
 }

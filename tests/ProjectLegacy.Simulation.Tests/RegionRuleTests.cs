@@ -119,4 +119,10 @@ public class RegionRuleTests(SharedRegions shared)
             t => lair.At(t) == Ground.Lava);
         Assert.True(lair.Open(new Tile(32, 22)));
     }
+
+    [Fact]
+    public void AFloorNamedApartFromItsDungeonIsHeadedByItsOwnFloorName()
+    {
+        Assert.Equal("Hollowroot Den", WorldIdentity.Floor(6, shared.Regions[6].Name));
+    }
 }

@@ -42,8 +42,7 @@ public static class WorldIdentity
     public static string Family(int region) => Dungeons.TryGetValue(region, out var d) ? d.Family : "";
 
     /// <summary>
-    /// Despite the method name this returns the Name field, so region 6 gives "The Den" rather than
-    /// "Hollowroot Den"; the Floor field is not read here.
+    /// Returns the Floor field, so region 6 gives "Hollowroot Den" rather than its name "The Den".
     /// </summary>
-    public static string Floor(int region, string fallback) => Dungeons.TryGetValue(region, out var d) ? d.Name : fallback;
+    public static string Floor(int region, string fallback) => Dungeons.TryGetValue(region, out var d) ? d.Floor : fallback;
 }
